@@ -1,0 +1,14 @@
+using Core.Paths;
+
+namespace Core;
+
+public class CoreSettings : Settings
+{
+    /// <summary>
+    /// Passes an empty string to the base Settings constructor.
+    /// </summary>
+    public CoreSettings()
+        : base( "" )
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Core
+{
+    public interface IParentable : IDisposable
+    {
+        [Internal]
+        IParentable? Parent { get; set; }  // null if not owned by CObject
+    }
+}

@@ -1,0 +1,11 @@
+namespace Core.NewTest {
+  public enum StatusType {
+    /// <summary>
+    /// Scheduled is the zero default, so a new test state starts as Scheduled.
+    /// </summary>
+    Scheduled,
+    Running,
+    Passed,
+    Failed
+  }
+}

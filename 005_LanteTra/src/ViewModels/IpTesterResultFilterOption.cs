@@ -1,0 +1,6 @@
+using CalraNo.ah_iptester_net.Models;
+
+namespace LanteTra.ViewModels;
+
+/// <summary>Immutable result-filter choice.</summary>
+public sealed record IpTesterResultFilterOption(string Label, TestResult? Result);

@@ -1,0 +1,89 @@
+using Core;
+
+using RDM.PID;
+
+namespace RDM.PID.CompileTime.ESTA_IPV4
+{
+	/// <summary>
+	/// Parameter definition for IPv4 current address: a set request, a get request and a get
+	/// response.
+	/// </summary>
+	public class Ipv4CurrentAddress : PIDDefinition
+	{
+		public override ParameterId Pid => RDM.ParameterId.IPV4_CURRENT_ADDRESS;
+
+        public Ipv4CurrentAddress()
+		{
+            // Each section is registered under the command class it is used for, which
+            // ResponseType uses for its lookup.
+            this.Register<SetRequest>( RDMCommandClass.SET );
+            this.Register<GetRequest>( RDMCommandClass.GET );
+            this.Register<GetResponse>( RDMCommandClass.GET_RESPONSE );
+        }
+
+		/// <summary>
+		/// Sends an interface identifier followed by a one-byte status, in that order.
+		/// </summary>
+		public class SetRequest : PD.PDSection
+		{
+            [Internal]
+			public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+            [Internal]
+			public IProperty<byte> StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
+
+
+			public uint InterfaceIdentifier
+			{
+				get => InterfaceIdentifierProperty.Value;
+				set => InterfaceIdentifierProperty.Value = value;
+			}
+
+			public byte Status
+			{
+				get => StatusProperty.Value;
+				set => StatusProperty.Value = value;
+			}
+		}
+
+		/// <summary>
+		/// Selects the interface by identifier only.
+		/// </summary>
+		public class GetRequest : PD.PDSection
+		{
+			[Internal]
+            public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+
+
+			public uint InterfaceIdentifier
+			{
+				get => InterfaceIdentifierProperty.Value;
+				set => InterfaceIdentifierProperty.Value = value;
+			}
+		}
+
+		/// <summary>
+		/// Returns the interface identifier, then the status byte, in the same layout as the set
+		/// request.
+		/// </summary>
+		public class GetResponse : PD.PDSection
+		{
+			[Internal]
+			public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+			[Internal]
+			public IProperty<byte> StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
+
+
+			public uint InterfaceIdentifier
+			{
+				get => InterfaceIdentifierProperty.Value;
+				set => InterfaceIdentifierProperty.Value = value;
+			}
+
+			public byte Status
+			{
+				get => StatusProperty.Value;
+				set => StatusProperty.Value = value;
+			}
+		}
+	}
+}

@@ -1,0 +1,254 @@
+namespace CalraNo.telrebex.RDM;
+
+/// <summary>RDM Parameter IDs.</summary>
+public enum RdmParameterId : ushort
+{
+    /// <summary>
+    /// NONE is zero, so default(RdmParameterId) and an unset field read as NONE rather than as a
+    /// real parameter. The IDs are sparse, with gaps between and inside groups, so list them with
+    /// Enum.GetValues instead of walking a numeric range.
+    /// </summary>
+    NONE = 0x0000,
+
+    // General Parameters
+    DISC_UNIQUE_BRANCH = 0x0001,
+    /// <summary>
+    /// Discovery uses 0x0001 to 0x0003, and these go with the discovery command classes 0x10 and
+    /// 0x11 rather than with Get or Set.
+    /// </summary>
+    DISC_MUTE = 0x0002,
+    DISC_UN_MUTE = 0x0003,
+    PROXIED_DEVICES = 0x0010,
+    PROXIED_DEVICES_COUNT = 0x0011,
+    COMMS_STATUS = 0x0015,
+    TEST_DATA = 0x0016,
+    COMMS_STATUS_NSC = 0x0017,
+    QUEUED_MESSAGE = 0x0020,
+    STATUS_MESSAGES = 0x0030,
+    STATUS_ID_DESCRIPTION = 0x0031,
+    CLEAR_STATUS_ID = 0x0032,
+    SUB_DEVICE_STATUS_REPORT_THRESHOLD = 0x0033,
+    QUEUED_MESSAGE_SENSOR_SUBSCRIBE = 0x0034,
+    SUPPORTED_PARAMETERS = 0x0050,
+    PARAMETER_DESCRIPTION = 0x0051,
+    METADATA_PARAMETER_VERSION = 0x0052,
+    METADATA_JSON = 0x0053,
+    METADATA_JSON_URL = 0x0054,
+    SUPPORTED_PARAMETERS_ENHANCED = 0x0055,
+    CONTROLLER_FLAG_SUPPORT = 0x0056,
+    NACK_DESCRIPTION = 0x0057,
+    PACKED_PID_SUB = 0x0058,
+    PACKED_PID_INDEX = 0x0059,
+    ENUM_LABEL = 0x005A,
+    DEVICE_INFO = 0x0060,
+    PRODUCT_DETAIL_ID_LIST = 0x0070,
+    DEVICE_MODEL_DESCRIPTION = 0x0080,
+    MANUFACTURER_LABEL = 0x0081,
+    DEVICE_LABEL = 0x0082,
+    FACTORY_DEFAULTS = 0x0090,
+    LANGUAGE_CAPABILITIES = 0x00A0,
+    LANGUAGE = 0x00B0,
+    SOFTWARE_VERSION_LABEL = 0x00C0,
+    BOOT_SOFTWARE_VERSION_ID = 0x00C1,
+    BOOT_SOFTWARE_VERSION_LABEL = 0x00C2,
+    MANUFACTURER_URL = 0x00D0,
+    PRODUCT_URL = 0x00D1,
+    FIRMWARE_URL = 0x00D2,
+    DEVICE_INFO_OFFSTAGE = 0x00D4,
+    DMX_PERSONALITY = 0x00E0,
+    DMX_PERSONALITY_DESCRIPTION = 0x00E1,
+    DMX_PERSONALITY_ID = 0x00E2,
+    DMX_START_ADDRESS = 0x00F0,
+    SLOT_INFO = 0x0120,
+    SLOT_DESCRIPTION = 0x0121,
+    DEFAULT_SLOT_VALUE = 0x0122,
+    DMX_BLOCK_ADDRESS = 0x0140,
+    DMX_FAIL_MODE = 0x0141,
+    DMX_STARTUP_MODE = 0x0142,
+
+    // Sensor Parameters
+    SENSOR_DEFINITION = 0x0200,
+    SENSOR_VALUE = 0x0201,
+    RECORD_SENSORS = 0x0202,
+    SENSOR_TYPE_CUSTOM = 0x0210,
+    SENSOR_UNIT_CUSTOM = 0x0211,
+
+    // Dimmer Settings
+    DIMMER_INFO = 0x0340,
+    MINIMUM_LEVEL = 0x0341,
+    MAXIMUM_LEVEL = 0x0342,
+    CURVE = 0x0343,
+    CURVE_DESCRIPTION = 0x0344,
+    OUTPUT_RESPONSE_TIME = 0x0345,
+    OUTPUT_RESPONSE_TIME_DESCRIPTION = 0x0346,
+    MODULATION_FREQUENCY = 0x0347,
+    MODULATION_FREQUENCY_DESCRIPTION = 0x0348,
+
+    // Power/Lamp Control Parameters
+    DEVICE_HOURS = 0x0400,
+    LAMP_HOURS = 0x0401,
+    LAMP_STRIKES = 0x0402,
+    LAMP_STATE = 0x0403,
+    LAMP_ON_MODE = 0x0404,
+    DEVICE_POWER_CYCLES = 0x0405,
+    BURN_IN = 0x0440,
+
+    // Display Control Parameters
+    DISPLAY_INVERT = 0x0500,
+    DISPLAY_LEVEL = 0x0501,
+
+    // Configuration Parameters
+    PAN_INVERT = 0x0600,
+    TILT_INVERT = 0x0601,
+    PAN_TILT_SWAP = 0x0602,
+    REAL_TIME_CLOCK = 0x0603,
+
+    // Control Parameters
+    LOCK_PIN = 0x0640,
+    LOCK_STATE = 0x0641,
+    LOCK_STATE_DESCRIPTION = 0x0642,
+    SHIPPING_LOCK = 0x0650,
+
+    // Tags
+    LIST_TAGS = 0x0651,
+    ADD_TAG = 0x0652,
+    REMOVE_TAG = 0x0653,
+    CHECK_TAG = 0x0654,
+    CLEAR_TAGS = 0x0655,
+
+    // Control Parameters
+    DEVICE_UNIT_NUMBER = 0x0656,
+
+    /// <summary>
+    /// Interface and IPv4/DNS settings occupy 0x0700 to 0x070D without gaps.
+    /// </summary>
+    LIST_INTERFACES = 0x0700,
+    INTERFACE_LABEL = 0x0701,
+    INTERFACE_HARDWARE_ADDRESS_TYPE = 0x0702,
+    IPV4_DHCP_MODE = 0x0703,
+    IPV4_ZEROCONF_MODE = 0x0704,
+    IPV4_CURRENT_ADDRESS = 0x0705,
+    IPV4_STATIC_ADDRESS = 0x0706,
+    INTERFACE_RENEW_DHCP = 0x0707,
+    INTERFACE_RELEASE_DHCP = 0x0708,
+    INTERFACE_APPLY_CONFIGURATION = 0x0709,
+    IPV4_DEFAULT_ROUTE = 0x070A,
+    DNS_IPV4_NAME_SERVER = 0x070B,
+    DNS_HOSTNAME = 0x070C,
+    DNS_DOMAIN_NAME = 0x070D,
+
+    // Configuration Parameters
+    COMPONENT_SCOPE = 0x0800,
+
+    /// <summary>
+    /// Scope and broker entries continue at 0x0801, and the endpoint IDs fill 0x0900 to 0x090F
+    /// without gaps.
+    /// </summary>
+    SEARCH_DOMAIN = 0x0801,
+    TCP_COMMS_STATUS = 0x0802,
+    BROKER_STATUS = 0x0803,
+    ENDPOINT_LIST = 0x0900,
+    ENDPOINT_LIST_CHANGE = 0x0901,
+    IDENTIFY_ENDPOINT = 0x0902,
+    ENDPOINT_TO_UNIVERSE = 0x0903,
+    ENDPOINT_MODE = 0x0904,
+    ENDPOINT_LABEL = 0x0905,
+    RDM_TRAFFIC_ENABLE = 0x0906,
+    DISCOVERY_STATE = 0x0907,
+    BACKGROUND_DISCOVERY = 0x0908,
+    ENDPOINT_TIMING = 0x0909,
+    ENDPOINT_TIMING_DESCRIPTION = 0x090A,
+    ENDPOINT_RESPONDERS = 0x090B,
+    ENDPOINT_RESPONDER_LIST_CHANGE = 0x090C,
+    BINDING_CONTROL_FIELDS = 0x090D,
+    BACKGROUND_QUEUED_STATUS_POLICY = 0x090E,
+    BACKGROUND_QUEUED_STATUS_POLICY_DESCRIPTION = 0x090F,
+
+    IDENTIFY_DEVICE = 0x1000,
+    RESET_DEVICE = 0x1001,
+    POWER_STATE = 0x1010,
+    PERFORM_SELFTEST = 0x1020,
+    SELF_TEST_DESCRIPTION = 0x1021,
+    SELFTEST_ENHANCED = 0x1022,
+    CAPTURE_PRESET = 0x1030,
+    PRESET_PLAYBACK = 0x1031,
+    IDENTIFY_MODE = 0x1040,
+    PRESET_INFO = 0x1041,
+    PRESET_STATUS = 0x1042,
+    PRESET_MERGEMODE = 0x1043,
+    POWER_ON_SELF_TEST = 0x1044,
+    IDENTIFY_TIMEOUT = 0x1050,
+    POWER_OFF_READY = 0x1051,
+
+    // File Transfer
+    FTC_INITIATE = 0x1200,
+    /// <summary>
+    /// These pair with the limits and status codes in FtcConstants. The download transfer ID 0x1205
+    /// is not next to the upload one at 0x1201.
+    /// </summary>
+    FTC_TRANSFER_UPLOAD = 0x1201,
+    FTC_COMMIT = 0x1202,
+    FTC_CANCEL = 0x1203,
+    FTC_FILELIST = 0x1204,
+    FTC_TRANSFER_DOWNLOAD = 0x1205,
+
+    /// <summary>
+    /// From here on the IDs are 0x8000 or above, the manufacturer-specific range. A device from
+    /// another manufacturer may give the same number a different meaning or not support it.
+    /// </summary>
+    NETWORK_PROTOCOL = 0x8131,
+    ARTNET_UNIVERSE = 0x8132,
+    SACN_UNIVERSE = 0x8133,
+    NETWORK_SIGNAL_ROUTING = 0x8136,
+
+    // Wireless
+    WIRELESS_STATE = 0x8211,
+    WIRELESS_OPERATING_MODE = 0x8212,
+    WIRELESS_LINKING_KEY = 0x8216,
+    WIRELESS_LINKING_KEY_MODE = 0x8217,
+    WIRELESS_LINKING_KEY_UNIT_CRMX = 0x8218,
+    WIRELESS_LINKING_KEY_UNIT_CRMX2 = 0x8219,
+    WIRELESS_UNI_META_CCODE = 0x821A,
+    WIRELESS_UNI_META_NAME = 0x821B,
+    WIRELESS_SIGNAL_ROUTING = 0x821F,
+    REDSHIFT = 0x8224,
+
+    // Colour Controls
+    COLOR_OPTIMIZATION_MODE = 0x8231,
+    COLOR_COLOR_SPACE = 0x8232,
+    COLOR_WHITEPOINT = 0x8233,
+    COLOR_CCT_BRIGHTNESS = 0x8234,
+
+    FAN_MODE = 0x8241,
+
+    // Moving Lights
+    PAN_ANGLE = 0x8253,
+    PAN_TILT_FEEDBACK = 0x8254,
+    PAN_TILT_BLACKOUT = 0x8255,
+    SILENT_MOVEMENT = 0x8256,
+    PAN_TILT_RESET_MODE = 0x8257,
+
+    // Effects Support
+    GOBOW_POSITION = 0x8261,
+    GOBOW_MOVEMENT = 0x8262,
+    GOBOW_COLORCORRECTION = 0x8263,
+    COLORW_POSITION = 0x8264,
+    COLORW_MOVEMENT = 0x8265,
+    WHEEL_BLACKOUT = 0x8266,
+
+    // Video Controls
+    FRAMING_CONTROL = 0x8267,
+
+    SUNPROTECTION = 0x8271,
+    SIGNAL_FAIL = 0x8281,
+    PIXEL_MIRROR = 0x8291,
+    DISPLAY_OFF_TIMER = 0x82A2,
+    DISPLAY_AUTOLOCK = 0x82A3,
+
+    CLEAR_ERROR_LOG = 0x8363,
+    FIRMWARE_VERSIONS = 0x8411,
+    WIRELESS_MODULE = 0x8421,
+    RUNTIME_COUNTERS = 0x8441,
+    SERIAL_NUMBER = 0x8451,
+    RDM_UID = 0x8471
+}
