@@ -64,6 +64,14 @@ namespace CalraNo.evvera
             }
         }
         protected string? _BearerToken;
+        protected string? _IdToken;
+
+        /// <summary>B2C application (client) id and redirect URI; configuration values that the deployment sets.</summary>
+        public string ClientId { get; set; } = "";
+        public string RedirectURI { get; set; } = "";
+
+        /// <summary>Interactive B2C sign-in; only platforms with a sign-in browser override it.</summary>
+        public virtual Task AuthenticateB2C(CancellationToken ct) => throw new PlatformNotSupportedException("B2C sign-in is not available on this platform.");
         /// <summary>
         /// All three conditions must hold: a non-blank token, an AuthInfo, and a ValidUntil still
         /// in the future in UTC. The inbox methods check this before sending and return early

@@ -7,6 +7,7 @@ namespace CalraNo.evvera
     public enum AuthenticationMethod
     {
         None,
+        B2C = 1,
         APIUser = 2,
     }
 }

@@ -9,5 +9,6 @@ namespace CalraNo.evvera
         Pressure = 1,
         Vacuum = 2,
         PressureAndVacuum = 3,
+        Both = PressureAndVacuum,
     }
 }

@@ -37,5 +37,9 @@ namespace CalraNo.evvera
         /// serialization.
         /// </summary>
         public DateTimeOffset ModifiedAt { get; set; }
+
+        /// <summary>Local file the preset was loaded from or saved to; not part of the JSON.</summary>
+        [JsonIgnore]
+        public string? FilePath { get; set; }
     }
 }
