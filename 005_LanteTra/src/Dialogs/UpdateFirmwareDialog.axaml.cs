@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using CalraNo.ah_artnet_net.RDM;
+using CalraNo.telrebex.RDM;
 using LanteTra.UserControls.UpdateFirmware;
 using LanteTra.ViewModels;
 namespace LanteTra.Dialogs;

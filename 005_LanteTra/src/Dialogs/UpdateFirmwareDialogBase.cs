@@ -1,4 +1,4 @@
-using CalraNo.ah_artnet_net.RDM;
+using CalraNo.telrebex.RDM;
 using Avalonia.Controls;
 using Avalonia.Data;
 using AvaloniaDialogs.Views;

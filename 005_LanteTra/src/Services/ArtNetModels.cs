@@ -1,6 +1,6 @@
 using System;
 using System.Net;
-using CalraNo.ah_artnet_net.RDM;
+using CalraNo.telrebex.RDM;
 
 namespace LanteTra.Services;
 

@@ -6,16 +6,16 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using CalraNo.ah_artnet_net;
-using CalraNo.ah_artnet_net.ArtNet;
-using CalraNo.ah_artnet_net.RDM;
+using CalraNo.telrebex;
+using CalraNo.telrebex.ArtNet;
+using CalraNo.telrebex.RDM;
 using LanteTra.Models;
 using LanteTra.Models.DeviceConfiguration;
 
 namespace LanteTra.Services;
 
 /// <summary>
-/// Singleton wrapper around the ah_artnet_net NuGet package. Owns the Art-Net runtime and
+/// Singleton wrapper around the CalraNo.telrebex library. Owns the Art-Net runtime and
 /// the RDM discovery operation, exposes the discovered ports and devices as display snapshots,
 /// provides RDM commands (identify, DMX patch, personality), and bridges the library's
 /// background threads to the UI through the <see cref="DiscoveryChanged"/> event.
@@ -81,7 +81,7 @@ public sealed partial class ArtNetService
 
     /// <summary>
     /// Raised when something background-related failed, including exceptions thrown by threads
-    /// the ah_artnet_net library owns itself.
+    /// the CalraNo.telrebex library owns itself.
     /// </summary>
     public event EventHandler<Exception>? BackgroundException;
 

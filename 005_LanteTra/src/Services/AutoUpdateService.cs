@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
-using CalraNo.ah_artnet_net.ArtNet;
-using CalraNo.ah_artnet_net.RDM;
+using CalraNo.telrebex.ArtNet;
+using CalraNo.telrebex.RDM;
 using CalraNo.evvera;
 using LanteTra.Models.AutoUpdate;
 using LanteTra.Models.Firmware;

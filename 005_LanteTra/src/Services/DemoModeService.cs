@@ -1,8 +1,8 @@
 using System.Diagnostics;
 using System.Net;
-using CalraNo.ah_artnet_net;
-using CalraNo.ah_artnet_net.RDM;
-using CalraNo.ah_artnet_net.RDM.Ftc;
+using CalraNo.telrebex;
+using CalraNo.telrebex.RDM;
+using CalraNo.telrebex.RDM.Ftc;
 using LanteTra.Models.DeviceConfiguration;
 using LanteTra.Models.Firmware;
 

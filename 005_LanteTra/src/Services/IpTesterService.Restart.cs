@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CalraNo.ah_iptester_net;
-using CalraNo.ah_iptester_net.Simulation;
+using CalraNo.solmelor;
+using CalraNo.solmelor.Simulation;
 
 namespace LanteTra.Services;
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using CalraNo.ah_iptester_net;
-using CalraNo.ah_iptester_net.Models;
+using CalraNo.solmelor;
+using CalraNo.solmelor.Models;
 using LanteTra.Models.IpTester;
 
 namespace LanteTra.Services;

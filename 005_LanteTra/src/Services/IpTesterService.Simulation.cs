@@ -1,4 +1,4 @@
-using CalraNo.ah_iptester_net.Simulation;
+using CalraNo.solmelor.Simulation;
 using LanteTra.Models.IpTester;
 
 namespace LanteTra.Services;

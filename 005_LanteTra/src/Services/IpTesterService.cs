@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CalraNo.ah_iptester_net;
-using CalraNo.ah_iptester_net.Models;
-using CalraNo.ah_iptester_net.Simulation;
+using CalraNo.solmelor;
+using CalraNo.solmelor.Models;
+using CalraNo.solmelor.Simulation;
 using LanteTra.Models.IpTester;
 
 namespace LanteTra.Services;

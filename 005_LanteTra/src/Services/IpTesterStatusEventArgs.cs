@@ -1,4 +1,4 @@
-using CalraNo.ah_iptester_net.Models;
+using CalraNo.solmelor.Models;
 
 namespace LanteTra.Services;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using CalraNo.ah_artnet_net;
+using CalraNo.telrebex;
 
 namespace LanteTra.Services;
 

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
-using CalraNo.ah_artnet_net;
+using CalraNo.telrebex;
 
 namespace LanteTra.Services;
 

@@ -136,7 +136,7 @@ public sealed partial class DebugViewModel : PageViewModelBase
         // others from being logged.
         try
         {
-            CalraNo.ah_artnet_net.NetworkInterfaceManager.LogNativeInterfaces();
+            CalraNo.telrebex.NetworkInterfaceManager.LogNativeInterfaces();
         }
         catch (Exception ex)
         {
@@ -145,10 +145,10 @@ public sealed partial class DebugViewModel : PageViewModelBase
 
         try
         {
-            IReadOnlyList<CalraNo.ah_artnet_net.NetworkInterface> selectable = ArtNetService.GetAvailableInterfaces();
+            IReadOnlyList<CalraNo.telrebex.NetworkInterface> selectable = ArtNetService.GetAvailableInterfaces();
             log.Info(LogSource, $"Selectable interfaces: {selectable.Count}");
 
-            foreach (CalraNo.ah_artnet_net.NetworkInterface ni in selectable)
+            foreach (CalraNo.telrebex.NetworkInterface ni in selectable)
             {
                 log.Info(LogSource, $"Selectable: {ni.Name} {ni.IPAddress} / {ni.Mask}");
             }

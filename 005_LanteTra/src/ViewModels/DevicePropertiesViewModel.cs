@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using CalraNo.ah_artnet_net.RDM;
+using CalraNo.telrebex.RDM;
 using LanteTra.Dialogs;
 using LanteTra.Models.DeviceConfiguration;
 using LanteTra.Services;

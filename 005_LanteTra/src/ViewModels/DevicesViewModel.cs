@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
-using CalraNo.ah_artnet_net;
-using CalraNo.ah_artnet_net.RDM;
-using CalraNo.ah_artnet_net.RDM.Ftc;
+using CalraNo.telrebex;
+using CalraNo.telrebex.RDM;
+using CalraNo.telrebex.RDM.Ftc;
 using Avalonia;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -8,8 +8,8 @@ using LanteTra.Services;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using CalraNo.ah_iptester_net;
-using CalraNo.ah_iptester_net.Models;
+using CalraNo.solmelor;
+using CalraNo.solmelor.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Threading;
 using System.Threading.Tasks;
 
-using CalraNo.ah_iptester_net.Models;
+using CalraNo.solmelor.Models;
 
 using Avalonia.Threading;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using CalraNo.ah_iptester_net.Models;
+using CalraNo.solmelor.Models;
 using Avalonia.Media.Imaging;
 using LanteTra.Models.IpTester;
 using LanteTra.Services;

@@ -7,7 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using CalraNo.ah_iptester_net.Models;
+using CalraNo.solmelor.Models;
 using Avalonia.Data;
 using Avalonia.Threading;
 using LanteTra.Dialogs;
@@ -719,7 +719,7 @@ namespace LanteTra.ViewModels
         }
 
         /// <summary>Writes a preset into a slot, or the next free one.</summary>
-        private async Task<bool> WriteAsync(CalraNo.ah_iptester_net.Models.Preset preset, byte? slot, CancellationToken token)
+        private async Task<bool> WriteAsync(CalraNo.solmelor.Models.Preset preset, byte? slot, CancellationToken token)
         {
             var status = slot is { } existing
                 ? await IpTesterService.Instance

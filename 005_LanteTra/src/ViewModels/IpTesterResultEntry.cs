@@ -1,4 +1,4 @@
-using CalraNo.ah_iptester_net.Models;
+using CalraNo.solmelor.Models;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 

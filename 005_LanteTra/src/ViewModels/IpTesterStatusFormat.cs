@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using CalraNo.ah_iptester_net.Models;
+using CalraNo.solmelor.Models;
 using Avalonia.Media;
 
 namespace LanteTra.ViewModels;

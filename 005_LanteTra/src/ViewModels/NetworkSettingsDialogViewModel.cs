@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CalraNo.ah_artnet_net;
+using CalraNo.telrebex;
 using Avalonia;
 using LanteTra.Services;
 using Avalonia.Controls;

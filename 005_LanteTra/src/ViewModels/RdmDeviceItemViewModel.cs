@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Data;
-using CalraNo.ah_artnet_net.RDM;
+using CalraNo.telrebex.RDM;
 using LanteTra.Dialogs;
 using LanteTra.Models.DeviceConfiguration;
 using LanteTra.Services;

@@ -7,7 +7,7 @@ using LanteTra.Dialogs;
 using LanteTra.Models;
 using LanteTra.Services;
 using LanteTra.UI.Pages;
-using CalraNo.ah_artnet_net;
+using CalraNo.telrebex;
 
 namespace LanteTra.ViewModels;
 

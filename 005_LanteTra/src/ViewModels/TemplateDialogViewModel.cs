@@ -2,7 +2,7 @@ using LanteTra.Models.DeviceConfiguration;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Channels;
-using CalraNo.ah_artnet_net;
+using CalraNo.telrebex;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Collections;

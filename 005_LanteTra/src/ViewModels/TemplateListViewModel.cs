@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using CalraNo.ah_artnet_net;
+using CalraNo.telrebex;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Collections;

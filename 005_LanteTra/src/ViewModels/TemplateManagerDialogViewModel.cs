@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CalraNo.ah_artnet_net;
+using CalraNo.telrebex;
 using LanteTra.Models.DeviceConfiguration;
 using LanteTra.Services;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Platform.Storage;
-using CalraNo.ah_artnet_net.RDM;
+using CalraNo.telrebex.RDM;
 using CalraNo.evvera;
 using LanteTra.Models.Firmware;
 using LanteTra.Services;
