@@ -16,6 +16,11 @@ namespace CalraNo.zalleria
         DMXRDMCommunicationError = 0x0002,
         NFCCommunicationError = 0x0003,
         LEDTemperatureReadError = 0x0004,
-        LEDTemperatureThresholdReached = 0x0005
+        LEDTemperatureThresholdReached = 0x0005,
+        ControllerUnknownProductId = 831,
+        ControllerPowerCycle = 832,
+        PremoteActive = 1001,
+        ConferoSecondaryWrite = 1002,
+        MasterRegionChange = 1003
     }
 }

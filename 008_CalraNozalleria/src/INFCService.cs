@@ -69,8 +69,9 @@ namespace CalraNo.zalleria
         /// <param name="commandCode">The custom command code.</param>
         /// <param name="commandData">The command data.</param>
         /// <param name="flags">Flags for the NFC command.</param>
+        /// <param name="minimumResponseLength">Fewest bytes the reply must hold, status word included; a shorter reply throws an IOException.</param>
         /// <returns>The response from the NFC tag.</returns>
-        public Task<byte[]> CustomCommand(byte commandCode, byte[] commandData, byte flags = 0x02);
+        public Task<byte[]> CustomCommand(byte commandCode, byte[] commandData, byte flags = 0x02, int minimumResponseLength = 0);
 
         /// <summary>
         /// Sends a raw command to the NFC tag.

@@ -254,9 +254,10 @@ namespace CalraNo.zalleria
         /// <summary>
         /// Transceives a command APDU over the shared card reader connection and returns the response
         /// payload after checking for the 9000 status word. The connection is kept open for the whole
-        /// session.
+        /// session. A reply shorter than <paramref name="minimumResponseLength"/> bytes (status word
+        /// included) throws an IOException.
         /// </summary>
-        private byte[] Transmit(byte[] command)
+        private byte[] Transmit(byte[] command, int minimumResponseLength = 2)
         {
             // This re-enumerates only once. If no PICC reader appears, the call fails at once with
             // an IOException.
@@ -302,7 +303,7 @@ namespace CalraNo.zalleria
             }
 
             // Any valid reply carries at least the two status bytes SW1 and SW2.
-            if (receivedLength < 2)
+            if (receivedLength < Math.Max(2, minimumResponseLength))
             {
                 throw new IOException($"Command failed: response too short ({receivedLength} byte(s)).");
             }
@@ -786,7 +787,7 @@ namespace CalraNo.zalleria
         /// Transmits a custom command in the same frame format as <see cref="Read"/>/<see cref="Write"/>
         /// (FF FB 00, flags, length, command code, data) and returns the response without the status word.
         /// </summary>
-        public async Task<byte[]> CustomCommand(byte commandCode, byte[] commandData, byte flags = 0x02)
+        public async Task<byte[]> CustomCommand(byte commandCode, byte[] commandData, byte flags = 0x02, int minimumResponseLength = 0)
         {
             InitReaderDevice();
 
@@ -799,7 +800,7 @@ namespace CalraNo.zalleria
             byte[] retrievedBytes;
             try
             {
-                retrievedBytes = await Task.Run(() => Transmit(cmd));
+                retrievedBytes = await Task.Run(() => Transmit(cmd, minimumResponseLength));
             }
             catch (Exception ex)
             {
