@@ -41,14 +41,14 @@ public sealed class IpTesterClient : IDisposable {
     public async Task<byte> GetPresetCountAsync( CancellationToken cancellationToken = default ) {
         var response = await SendCommandAsync( CommandId.PresetGetCount, default, cancellationToken ).ConfigureAwait( false );
         EnsurePayloadLength( response, 1 );
-        return response.Payload[0];
+        return response.Payload.Span[0];
     }
 
     /// <summary>
     /// Returns the preset with the specified preset ID.
     /// </summary>
     public async Task<Preset> GetPresetAsync( byte presetId, CancellationToken cancellationToken = default ) {
-        var response = await SendCommandAsync( CommandId.PresetGet, [presetId], cancellationToken ).ConfigureAwait( false );
+        var response = await SendCommandAsync( CommandId.PresetGet, new byte[] { presetId }, cancellationToken ).ConfigureAwait( false );
         EnsurePayloadLength( response, PresetPayloadLength );
         var reader = new PayloadReader( response.Payload.Span );
         return ReadPreset( ref reader );
@@ -58,7 +58,7 @@ public sealed class IpTesterClient : IDisposable {
     /// Deletes the preset with the specified preset ID.
     /// </summary>
     public Task<ReceiveStatus> DeletePresetAsync( byte presetId, CancellationToken cancellationToken = default )
-        => SendForReceiveStatusAsync( CommandId.PresetDelete, [presetId], cancellationToken );
+        => SendForReceiveStatusAsync( CommandId.PresetDelete, new byte[] { presetId }, cancellationToken );
 
     /// <summary>
     /// Adds a preset.
@@ -88,7 +88,7 @@ public sealed class IpTesterClient : IDisposable {
     /// Applies the preset with the specified preset ID (selects it and aborts any running test).
     /// </summary>
     public Task<ReceiveStatus> ApplyPresetAsync( byte presetId, CancellationToken cancellationToken = default )
-        => SendForReceiveStatusAsync( CommandId.PresetApply, [presetId], cancellationToken );
+        => SendForReceiveStatusAsync( CommandId.PresetApply, new byte[] { presetId }, cancellationToken );
 
     /// <summary>
     /// Returns the pressure test parameters.
@@ -160,7 +160,7 @@ public sealed class IpTesterClient : IDisposable {
     /// Returns the current device status snapshot.
     /// </summary>
     public async Task<DeviceStatusSnapshot> GetStatusAsync( CancellationToken cancellationToken = default ) {
-        var response = await SendCommandAsync( CommandId.StatusGet, default, cancellationToken ).ConfigureAwait( false );
+        var response = await SendCommandAsync( CommandId.ControlStatusGet, default, cancellationToken ).ConfigureAwait( false );
         // The status reply is 11 bytes: a state byte, two 4-byte floats and a 16-bit value.
         EnsurePayloadLength( response, 11 );
         var reader = new PayloadReader( response.Payload.Span );
@@ -175,13 +175,13 @@ public sealed class IpTesterClient : IDisposable {
     /// Injects keypad presses into the device to simulate operator input.
     /// </summary>
     public Task<ReceiveStatus> PressButtonAsync( ControlButton button, CancellationToken cancellationToken = default )
-        => SendForReceiveStatusAsync( CommandId.ControlPressButton, [(byte) button], cancellationToken );
+        => SendForReceiveStatusAsync( CommandId.ControlPressButton, new byte[] { (byte) button }, cancellationToken );
 
     /// <summary>
     /// Captures the current display content (takes a screenshot).
     /// </summary>
     public async Task<ScreenshotInfo> TakeScreenshotAsync( CancellationToken cancellationToken = default ) {
-        var response = await SendCommandAsync( CommandId.ScreenshotCapture, default, cancellationToken ).ConfigureAwait( false );
+        var response = await SendCommandAsync( CommandId.ControlTakeScreenshot, default, cancellationToken ).ConfigureAwait( false );
         // The capture reply is 9 bytes: status, 16-bit width and height, and a 32-bit encoded
         // length.
         EnsurePayloadLength( response, 9 );
@@ -208,7 +208,7 @@ public sealed class IpTesterClient : IDisposable {
         writer.WriteUInt32( byteOffset );
         writer.WriteUInt16( requestedByteCount );
 
-        var response = await SendCommandAsync( CommandId.ScreenshotGetData, buffer, cancellationToken ).ConfigureAwait( false );
+        var response = await SendCommandAsync( CommandId.ControlGetScreenshot, buffer, cancellationToken ).ConfigureAwait( false );
         // A chunk response needs at least a status byte and a 2-byte count; the data that follows
         // may be empty.
         if (response.PayloadLength < 1 + 2) {
@@ -230,7 +230,7 @@ public sealed class IpTesterClient : IDisposable {
     /// Triggers the device's "connect" screen.
     /// </summary>
     public async Task ShowConnectScreenAsync( CancellationToken cancellationToken = default ) {
-        var response = await SendCommandAsync( CommandId.DisplayConnect, default, cancellationToken ).ConfigureAwait( false );
+        var response = await SendCommandAsync( CommandId.ControlShowConnectScreen, default, cancellationToken ).ConfigureAwait( false );
         // This command must return an empty payload; anything else is a protocol error.
         EnsurePayloadLength( response, 0 );
     }
@@ -241,14 +241,14 @@ public sealed class IpTesterClient : IDisposable {
     public async Task<byte> GetResultCountAsync( CancellationToken cancellationToken = default ) {
         var response = await SendCommandAsync( CommandId.ResultGetCount, default, cancellationToken ).ConfigureAwait( false );
         EnsurePayloadLength( response, 1 );
-        return response.Payload[0];
+        return response.Payload.Span[0];
     }
 
     /// <summary>
     /// Returns metadata of the result with the specified result ID.
     /// </summary>
     public async Task<TestResultInfo> GetResultInfoAsync( byte resultId, CancellationToken cancellationToken = default ) {
-        var response = await SendCommandAsync( CommandId.ResultGetInfo, [resultId], cancellationToken ).ConfigureAwait( false );
+        var response = await SendCommandAsync( CommandId.ResultGetInfo, new byte[] { resultId }, cancellationToken ).ConfigureAwait( false );
         // The result info is 68 bytes: a 64-byte name, result and mode bytes, and a 16-bit sample
         // count.
         EnsurePayloadLength( response, 68 );
@@ -305,7 +305,7 @@ public sealed class IpTesterClient : IDisposable {
     /// Deletes the result with the specified result ID.
     /// </summary>
     public Task<ReceiveStatus> DeleteResultAsync( byte resultId, CancellationToken cancellationToken = default )
-        => SendForReceiveStatusAsync( CommandId.ResultDelete, [resultId], cancellationToken );
+        => SendForReceiveStatusAsync( CommandId.ResultDelete, new byte[] { resultId }, cancellationToken );
 
     /// <summary>
     /// Starts a firmware update session.
@@ -372,7 +372,7 @@ public sealed class IpTesterClient : IDisposable {
     /// Returns the current firmware update progress and status.
     /// </summary>
     public async Task<FirmwareUpdateStatusInfo> GetFirmwareUpdateStatusAsync( CancellationToken cancellationToken = default ) {
-        var response = await SendCommandAsync( CommandId.FirmwareUpdateGetStatus, default, cancellationToken ).ConfigureAwait( false );
+        var response = await SendCommandAsync( CommandId.FirmwareUpdateStatusGet, default, cancellationToken ).ConfigureAwait( false );
         // The status reply is 17 bytes: 1 + 1 + 2 + 4 + 4 + 4 + 1.
         EnsurePayloadLength( response, 1 + 1 + 2 + 4 + 4 + 4 + 1 );
         var reader = new PayloadReader( response.Payload.Span );
@@ -403,7 +403,7 @@ public sealed class IpTesterClient : IDisposable {
     /// Aborts a running firmware update session; the device switches back to inactive and continues with its old firmware.
     /// </summary>
     public Task<ReceiveStatus> AbortFirmwareUpdateAsync( byte sessionId, CancellationToken cancellationToken = default )
-        => SendForReceiveStatusAsync( CommandId.FirmwareUpdateAbort, [sessionId], cancellationToken );
+        => SendForReceiveStatusAsync( CommandId.FirmwareUpdateAbort, new byte[] { sessionId }, cancellationToken );
 
     /// <summary>
     /// Returns the number of stored error journal entries.
@@ -487,7 +487,7 @@ public sealed class IpTesterClient : IDisposable {
     private async Task<ReceiveStatus> SendForReceiveStatusAsync( CommandId commandId, ReadOnlyMemory<byte> payload, CancellationToken cancellationToken ) {
         var response = await SendCommandAsync( commandId, payload, cancellationToken ).ConfigureAwait( false );
         EnsurePayloadLength( response, 1 );
-        return (ReceiveStatus) response.Payload[0];
+        return (ReceiveStatus) response.Payload.Span[0];
     }
 
     /// <summary>

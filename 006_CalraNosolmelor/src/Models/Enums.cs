@@ -5,7 +5,9 @@ public enum TestMode : byte
     Pressure = 1,
     Vacuum = 2,
     PressureAndVacuum = 3,
-    Dehumidify = 4
+    Dehumidify = 4,
+    // Names the app uses: Auto runs pressure and vacuum; the other two have no protocol value.
+    Auto = PressureAndVacuum, AirLeakage = 0xF0, LaminarFlowReverse = 0xF1
 }
 
 public enum DeviceStatus : byte
@@ -15,20 +17,27 @@ public enum DeviceStatus : byte
     Vacuuming = 3,
     Hold = 4,
     Dehumidify = 5,
-    Stabilize = 6
+    Stabilize = 6,
+    // Names the app uses for the same states (its stage stepper keys the hold phase to Ok and dehumidifying to OverheatProtection).
+    Ready = Idle, Preparing = Pressuring, Pressure = Pressuring, Creating = Vacuuming, Vacuum = Vacuuming,
+    Holding = Hold, Ok = Hold, Dehumidifying = Dehumidify, OverheatProtection = Dehumidify, PressureHold = Stabilize, Stabilization = Stabilize
 }
 
 public enum TestResult : byte
 {
     Ok = 1,
     Ng = 2,
-    Ot = 3
+    Ot = 3,
+    NotLeaky = Ok, Leaky = Ng, Timeout = Ot
 }
 
 public enum ReceiveStatus : byte
 {
     Ok = 1,
-    Nok = 2
+    Nok = 2,
+    Success = Ok,
+    /// <summary>Not sent by the device: the app's value for a command that got no answer.</summary>
+    Timeout = 0xFF
 }
 
 public enum ControlButton : byte

@@ -36,7 +36,8 @@ public enum FirmwareUpdateError : byte
 public enum FirmwareApplyMode : byte
 {
     StagedOnly = 1,
-    ActivateImmediately = 2
+    ActivateImmediately = 2,
+    ApplyAndRestart = ActivateImmediately
 }
 
 /// <summary>
@@ -49,5 +50,7 @@ public enum FirmwareUpdatePhase
     Finishing,
     Completed,
     Aborting,
-    Aborted
+    Aborted,
+    OpeningSession = Starting,
+    Verifying = Finishing
 }

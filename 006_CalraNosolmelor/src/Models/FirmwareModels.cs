@@ -1,5 +1,6 @@
 namespace CalraNo.solmelor.Models;
 
+#if FIRMWARE_STAGE_PHASES // Another version of FirmwareUpdatePhase (Models/Firmware.cs holds the one the client reports); left out of the build.
 /// <summary>Identifies the stage of a typed firmware update.</summary>
 public enum FirmwareUpdatePhase
 {
@@ -18,6 +19,7 @@ public enum FirmwareUpdatePhase
     /// <summary>The firmware update completed.</summary>
     Completed,
 }
+#endif
 
 /// <summary>Describes a byte-transfer progress notification.</summary>
 /// <param name="Transferred">The number of bytes transferred so far.</param>

@@ -64,7 +64,7 @@ public static class FrameCodec
         }
 
         byte typeByte = frame[3];
-        if (typeByte != (byte)MessageType.Command && typeByte != (byte)MessageType.Response)
+        if (typeByte != (byte)MessageType.Request && typeByte != (byte)MessageType.Response)
         {
             throw new IpTesterProtocolException($"Invalid message type: 0x{typeByte:X2}.");
         }

@@ -147,10 +147,10 @@ public sealed class IpTesterSimulator
         _presets.Add(new Preset("Housing Small", TestMode.Pressure, new PressureParameters(10_000f, 500f, 30f, 10f), VacuumParameters.Zero, "Close all cable glands before starting."));
         _presets.Add(new Preset("Housing Large", TestMode.Pressure, new PressureParameters(15_000f, 1_000f, 60f, 20f), VacuumParameters.Zero, "Close all cable glands before starting."));
         _presets.Add(new Preset("Vacuum Check", TestMode.Vacuum, PressureParameters.Zero, new VacuumParameters(-10_000f, 1_000f, 45f, 15f), "Connect the vacuum hose to the test port."));
-        _presets.Add(new Preset("Full Test", TestMode.PressureVacuum, new PressureParameters(10_000f, 800f, 30f, 10f), new VacuumParameters(-10_000f, 800f, 30f, 10f), "Run pressure first, then vacuum."));
+        _presets.Add(new Preset("Full Test", TestMode.PressureAndVacuum, new PressureParameters(10_000f, 800f, 30f, 10f), new VacuumParameters(-10_000f, 800f, 30f, 10f), "Run pressure first, then vacuum."));
         _errors.Clear();
-        _errors.Add(new DeviceErrorEntry(IpTesterErrorCode.TestRun, 312, 0, "Pressure build timeout"));
-        _errors.Add(new DeviceErrorEntry(IpTesterErrorCode.Communication, 1180, 0, "No pressure change"));
+        _errors.Add(new DeviceErrorEntry(IpTesterErrorCode.PressureBuildTimeout, 312, 0, "Pressure build timeout"));
+        _errors.Add(new DeviceErrorEntry(IpTesterErrorCode.NoPressureChange, 1180, 0, "No pressure change"));
         _results.Clear();
 
         // The demo leak factors cover a failing, a borderline and a passing result.
@@ -324,11 +324,11 @@ public sealed class IpTesterSimulator
     /// Reader failures from a short or malformed payload become a single failure byte while keeping
     /// the command's processing time.
     /// </summary>
-    private static (byte[] Payload, int ProcessingMs) Execute(byte[] request, ExecuteHandler action, int processingMs)
+    private static (byte[] Payload, int ProcessingMs) Execute(ReadOnlyMemory<byte> request, ExecuteHandler action, int processingMs)
     {
         try
         {
-            PayloadReader reader = new(request);
+            PayloadReader reader = new(request.Span);
             return (action(ref reader), processingMs);
         }
         catch (Exception ex) when (ex is ArgumentException or IndexOutOfRangeException)
@@ -341,11 +341,11 @@ public sealed class IpTesterSimulator
     /// <summary>
     /// Handlers that only succeed or fail reply with one status byte: 1 for success, 2 for failure.
     /// </summary>
-    private static (byte[] Payload, int ProcessingMs) Status(byte[] request, StatusHandler action, int processingMs)
+    private static (byte[] Payload, int ProcessingMs) Status(ReadOnlyMemory<byte> request, StatusHandler action, int processingMs)
     {
         try
         {
-            PayloadReader reader = new(request);
+            PayloadReader reader = new(request.Span);
             return ([action(ref reader) ? StatusOk : StatusFailed], processingMs);
         }
         catch (Exception ex) when (ex is ArgumentException or IndexOutOfRangeException)
@@ -630,7 +630,7 @@ public sealed class IpTesterSimulator
                 double time = i * SampleIntervalSeconds;
                 // The final sample is taken just before the run's total time so it falls inside
                 // the run rather than at its end boundary.
-                samples[i] = new MeasurementSample((float)time, (float)run.At(Math.Min(time, run.Total - 0.001)).MeasuredValue);
+                samples[i] = new MeasurementSample((float)time, (float)run.At(Math.Min(time, run.Total - 0.001)).Pressure);
             }
             return new StoredResult(run.Name, run.Result, run.Mode, samples);
         }
