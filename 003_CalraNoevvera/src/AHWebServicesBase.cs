@@ -33,9 +33,9 @@ namespace CalraNo.evvera
         /// <summary>
         /// Always reflects the current BackendEnvironment. Switching environments after login
         /// redirects later calls, but the stored bearer token stays the one issued by the earlier
-        /// portal.
+        /// portal. The environment variable LANTETRA_PORTAL_URL, when set, replaces both roots.
         /// </summary>
-        protected string ApiBaseUrl => _apiBaseUrls[_backendEnvironment];
+        protected string ApiBaseUrl => Environment.GetEnvironmentVariable("LANTETRA_PORTAL_URL")?.TrimEnd('/') is { Length: > 0 } portalUrl ? portalUrl : _apiBaseUrls[_backendEnvironment];
         private BackendEnvironment _backendEnvironment = BackendEnvironment.Stage;
 
         public BackendEnvironment BackendEnvironment
@@ -282,6 +282,7 @@ namespace CalraNo.evvera
                         writer.WriteEndObject();
                     }
                     writer.WriteEndObject();
+                    writer.Flush();
                     filtersJson = Encoding.UTF8.GetString(filtersDoc.ToArray());
                 }
 
@@ -468,6 +469,7 @@ namespace CalraNo.evvera
                         writer.WriteEndObject();
                     }
                     writer.WriteEndObject();
+                    writer.Flush();
                     filtersJson = Encoding.UTF8.GetString(filtersDoc.ToArray());
                 }
 
