@@ -263,15 +263,16 @@ public sealed class ArtNetFtcUploadOperation : ArtNetOperation
 			return session.ToResult(Report(session, FtcUploadState.Failed, "No valid response to SET:FTC_INITIATE."));
 		}
 
-		// Warning counts as acceptance. Every other status, including InProgress or
-		// SwitchToBootloader that is still pending after the last attempt, fails the upload.
-		if (initiate.ResponseStatus is not FtcResponseStatus.Ok and not FtcResponseStatus.Warning)
+		// A device accepts an upload with InitOkUpload; Ok is tolerated as well. Every other status,
+		// including InProgress or SwitchToBootloader that is still pending after the last attempt,
+		// fails the upload.
+		if (initiate.ResponseStatus is not FtcResponseStatus.InitOkUpload and not FtcResponseStatus.Ok)
 		{
 			session.LastResponseStatus = initiate.ResponseStatus;
 			return session.ToResult(Report(session, FtcUploadState.Failed, $"SET:FTC_INITIATE rejected with {initiate.ResponseStatus}."));
 		}
 
-		// Give the responder time to prepare NV memory for the write, also after a warning.
+		// Give the responder time to prepare NV memory for the write, also after a plain Ok.
 		if (options.DelayAfterInitiate > TimeSpan.Zero)
 		{
 			await Task.Delay(options.DelayAfterInitiate, cancellationToken).ConfigureAwait(false);
@@ -331,7 +332,7 @@ public sealed class ArtNetFtcUploadOperation : ArtNetOperation
 		session.ExpectedUid = commit.ExpectedUid;
 		session.CommitTime = commit.CommitTime;
 
-		// Only Ok is accepted here, while initiate also accepts Warning.
+		// Only Ok is accepted here, while initiate also accepts InitOkUpload.
 		if (commit.ResponseStatus != FtcResponseStatus.Ok)
 		{
 			return session.ToResult(Report(session, FtcUploadState.Failed, $"SET:FTC_COMMIT rejected with {commit.ResponseStatus}."));
@@ -707,9 +708,9 @@ public sealed class ArtNetFtcUploadOperation : ArtNetOperation
 	{
 		ArtNetRuntime runtime = Runtime ?? throw new InvalidOperationException("The operation must be added to a running ArtNetRuntime.");
 
-		if (parameterData.Length > RdmDataPackages.MaxParameterDataLength)
+		if (parameterData.Length > RdmConstants.MaxParameterDataLength)
 		{
-			throw new ArgumentException($"Parameter data must not exceed {RdmDataPackages.MaxParameterDataLength} bytes.", nameof(parameterData));
+			throw new ArgumentException($"Parameter data must not exceed {RdmConstants.MaxParameterDataLength} bytes.", nameof(parameterData));
 		}
 
 		// Each attempt uses a new transaction number, so a late reply to an earlier attempt does
@@ -719,8 +720,8 @@ public sealed class ArtNetFtcUploadOperation : ArtNetOperation
 			byte transactionNumber = NextTransactionNumber();
 			byte[] bytes = RdmPacketParser.Serialize(new RdmPacket
 			{
-				StartCode = StartCodes.SC_RDM,
-				SubStartCode = StartCodes.SUB_SC_RDM,
+				StartCode = RdmConstants.ScRdm,
+				SubStartCode = RdmConstants.ScSubMessage,
 				DestinationUid = device.Uid,
 				SourceUid = ControllerUid,
 				TransactionNumber = transactionNumber,
@@ -809,7 +810,7 @@ public sealed class ArtNetFtcUploadOperation : ArtNetOperation
 			return ValueTask.CompletedTask;
 		}
 
-		ReadOnlySpan<byte> rdmData = artRdmPacket.RdmData[0] == StartCodes.SC_RDM ? artRdmPacket.RdmData.AsSpan(1) : artRdmPacket.RdmData;
+		ReadOnlySpan<byte> rdmData = artRdmPacket.RdmData[0] == RdmConstants.ScRdm ? artRdmPacket.RdmData.AsSpan(1) : artRdmPacket.RdmData;
 
 		if (!RdmPacketParser.TryParse(rdmData, out RdmPacket rdmPacket) || rdmPacket is null || !rdmPacket.IsResponse)
 		{

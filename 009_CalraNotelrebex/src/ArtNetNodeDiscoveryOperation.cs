@@ -131,7 +131,7 @@ public sealed class ArtNetNodeDiscoveryOperation : ArtNetOperation
             await runtime.EnqueueSendAsync(target, new ArtTodControlPacket
             {
                 Net = portAddress.Net,
-                Command = ArtTodControlPacket.CommandFlushAll,
+                Command = ArtTodControlPacket.CommandFlush,
                 Address = portAddress.SubUni
             }, cancellationToken).ConfigureAwait(false);
 

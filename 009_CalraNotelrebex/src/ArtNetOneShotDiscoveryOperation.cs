@@ -123,7 +123,7 @@ public sealed class ArtNetOneShotDiscoveryOperation : ArtNetOperation
             await runtime.EnqueueSendAsync(pollReply.NodeIP, new ArtTodControlPacket
             {
                 Net = portAddress.Net,
-                Command = ArtTodControlPacket.CommandFlushAll,
+                Command = ArtTodControlPacket.CommandFlush,
                 Address = portAddress.SubUni
             }, cancellationToken).ConfigureAwait(false);
 

@@ -44,6 +44,41 @@ public sealed class FtcUploadResult
 }
 
 /// <summary>
+/// One snapshot of an upload, reported whenever its state or progress changes.
+/// </summary>
+public sealed class FtcUploadProgress
+{
+    public RdmUid Uid { get; init; }
+
+    public byte SessionId { get; init; }
+
+    public byte FileId { get; init; }
+
+    public FtcUploadState State { get; init; }
+
+    public long BytesTransferred { get; init; }
+
+    public long TotalBytes { get; init; }
+
+    public TimeSpan Elapsed { get; init; }
+
+    public FtcResponseStatus? LastResponseStatus { get; init; }
+
+    public int RetryCount { get; init; }
+
+    public string Message { get; init; } = string.Empty;
+
+    public bool IsQueued => State == FtcUploadState.Queued;
+
+    public bool IsFinished => State is FtcUploadState.Completed or FtcUploadState.Failed or FtcUploadState.Cancelled;
+
+    /// <summary>
+    /// 0 to 100; 0 while TotalBytes is 0.
+    /// </summary>
+    public double PercentComplete => TotalBytes > 0 ? 100.0 * BytesTransferred / TotalBytes : 0;
+}
+
+/// <summary>
 /// Tuning knobs for a firmware upload; every property has a usable default, so an empty initializer
 /// is valid.
 /// </summary>

@@ -1,5 +1,7 @@
 #nullable enable
+using System.Buffers.Binary;
 using System.Net;
+using System.Text;
 using CalraNo.telrebex.ArtNet;
 using CalraNo.telrebex.RDM;
 
@@ -123,6 +125,90 @@ public sealed class ArtNetDeviceDiscoveryOperation(
 		}
 
 		return ValueTask.CompletedTask;
+	}
+}
+
+#endregion
+
+#region Typed requests
+
+/// <summary>
+/// Typed GET and SET requests over <see cref="ArtNetRdmOperation.GetAsync(ArtNetRdmDevice, RdmParameterId, byte[], ushort, CancellationToken)"/>
+/// and <see cref="ArtNetRdmOperation.SetAsync"/>. A GET returns null on a timeout, a NACK or data too
+/// short for its parameter.
+/// </summary>
+public static class ArtNetRdmOperationExtensions
+{
+	public static async ValueTask<RdmDeviceInfo?> GetDeviceInfoAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, int maxAttempts = 0, TimeSpan? timeout = null, CancellationToken cancellationToken = default)
+	{
+		RdmResponse response = await rdm.GetAsync(device, RdmParameterId.DEVICE_INFO, maxAttempts, timeout, cancellationToken).ConfigureAwait(false);
+		return response.IsAck && RdmDeviceInfo.TryParse(response.ParameterData, out RdmDeviceInfo? info) ? info : null;
+	}
+
+	/// <summary>
+	/// Big-endian, e.g. 0x01 0x2C gives 300.
+	/// </summary>
+	public static async ValueTask<ushort?> GetDmxStartAddressAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, int maxAttempts = 0, TimeSpan? timeout = null, CancellationToken cancellationToken = default)
+	{
+		RdmResponse response = await rdm.GetAsync(device, RdmParameterId.DMX_START_ADDRESS, maxAttempts, timeout, cancellationToken).ConfigureAwait(false);
+		return response.IsAck && response.ParameterData.Length >= 2 ? BinaryPrimitives.ReadUInt16BigEndian(response.ParameterData) : null;
+	}
+
+	public static ValueTask<string?> GetDeviceLabelAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, CancellationToken cancellationToken = default)
+		=> GetTextAsync(rdm, device, RdmParameterId.DEVICE_LABEL, cancellationToken);
+
+	public static ValueTask<string?> GetSoftwareVersionLabelAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, CancellationToken cancellationToken = default)
+		=> GetTextAsync(rdm, device, RdmParameterId.SOFTWARE_VERSION_LABEL, cancellationToken);
+
+	public static async ValueTask<RdmSupportedParameters?> GetSupportedParametersAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, CancellationToken cancellationToken = default)
+	{
+		RdmResponse response = await rdm.GetAsync(device, RdmParameterId.SUPPORTED_PARAMETERS, null, 0, cancellationToken).ConfigureAwait(false);
+		return response.IsAck && RdmSupportedParameters.TryParse(response.ParameterData, out RdmSupportedParameters? supported) ? supported : null;
+	}
+
+	/// <summary>
+	/// The reply is the personality number, its slot count (big-endian) and up to 32 ASCII characters.
+	/// </summary>
+	public static async ValueTask<RdmPersonalityDescription?> GetPersonalityDescriptionAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, byte personality, CancellationToken cancellationToken = default)
+	{
+		RdmResponse response = await rdm.GetAsync(device, RdmParameterId.DMX_PERSONALITY_DESCRIPTION, [personality], 0, cancellationToken).ConfigureAwait(false);
+		byte[] data = response.ParameterData;
+		if (!response.IsAck || data.Length < 3)
+			return null;
+
+		return new RdmPersonalityDescription
+		{
+			Personality = data[0],
+			SlotCount = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(1)),
+			Description = Encoding.ASCII.GetString(data, 3, data.Length - 3).TrimEnd('\0')
+		};
+	}
+
+	public static ValueTask<RdmResponse> SetIdentifyAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, bool identify, CancellationToken cancellationToken = default)
+		=> rdm.SetAsync(device, RdmParameterId.IDENTIFY_DEVICE, [identify ? (byte)1 : (byte)0], 0, cancellationToken);
+
+	public static ValueTask<RdmResponse> SetDmxStartAddressAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, ushort startAddress, CancellationToken cancellationToken = default)
+		=> rdm.SetAsync(device, RdmParameterId.DMX_START_ADDRESS, [(byte)(startAddress >> 8), (byte)startAddress], 0, cancellationToken);
+
+	public static ValueTask<RdmResponse> SetPersonalityAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, byte personality, CancellationToken cancellationToken = default)
+		=> rdm.SetAsync(device, RdmParameterId.DMX_PERSONALITY, [personality], 0, cancellationToken);
+
+	/// <summary>
+	/// Labels are ASCII and cut to 32 characters.
+	/// </summary>
+	public static ValueTask<RdmResponse> SetDeviceLabelAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, string label, CancellationToken cancellationToken = default)
+		=> rdm.SetAsync(device, RdmParameterId.DEVICE_LABEL, Encoding.ASCII.GetBytes(label.Length > 32 ? label[..32] : label), 0, cancellationToken);
+
+	public static ValueTask<RdmResponse> SetFactoryDefaultsAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, CancellationToken cancellationToken = default)
+		=> rdm.SetAsync(device, RdmParameterId.FACTORY_DEFAULTS, null, 0, cancellationToken);
+
+	/// <summary>
+	/// ASCII text with trailing NULs trimmed.
+	/// </summary>
+	private static async ValueTask<string?> GetTextAsync(ArtNetRdmOperation rdm, ArtNetRdmDevice device, RdmParameterId parameterId, CancellationToken cancellationToken)
+	{
+		RdmResponse response = await rdm.GetAsync(device, parameterId, null, 0, cancellationToken).ConfigureAwait(false);
+		return response.IsAck ? Encoding.ASCII.GetString(response.ParameterData).TrimEnd('\0') : null;
 	}
 }
 

@@ -5,6 +5,11 @@ namespace CalraNo.telrebex.ArtNet;
 /// </summary>
 public class ArtTodRequestPacket : ArtNetPacket
 {
+    /// <summary>
+    /// TodFull: send the entire table of devices.
+    /// </summary>
+    public const byte CommandNone = 0x00;
+
     public byte Net { get; init; }
     public byte Command { get; init; }
     public byte AddCount { get; init; }

@@ -250,5 +250,10 @@ public enum RdmParameterId : ushort
     WIRELESS_MODULE = 0x8421,
     RUNTIME_COUNTERS = 0x8441,
     SERIAL_NUMBER = 0x8451,
-    RDM_UID = 0x8471
+    RDM_UID = 0x8471,
+
+    // The names the app uses, joined to the IDs above.
+    DmxPersonality = DMX_PERSONALITY,
+    DmxPersonalityDescription = DMX_PERSONALITY_DESCRIPTION,
+    DmxStartAddress = DMX_START_ADDRESS
 }

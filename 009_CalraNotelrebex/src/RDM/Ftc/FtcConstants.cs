@@ -47,6 +47,7 @@ public enum FtcResponseStatus : byte
     /// status reads as success.
     /// </summary>
     StatusOk = 0,
+    Ok = StatusOk,
     InitOkUpload = 1,
     InitOkDownload = 2,
     InProgress = 3,
@@ -92,7 +93,18 @@ public enum FtcUploadState
     WaitingCommitTime,
     Completed,
     Failed,
-    Cancelled
+    Cancelled,
+
+    // The names the app uses, joined to the states above.
+    WaitingValidationDelay = Validating,
+    FlashingCompleted = Completed,
+    Preparing = Pending,
+    RequestingSession = Initiating,
+    SessionOpened = WaitingInitialDelay,
+    Erasing = WaitingInitialDelay,
+    Verifying = Validating,
+    Finalizing = Committing,
+    Installing = WaitingCommitTime
 }
 
 /// <summary>FTC transfer flags.</summary>
@@ -105,5 +117,9 @@ public enum FtcTransferFlags : ushort
     /// </summary>
     None = 0,
     TestMode = 1 << 0,
-    Download = 1 << 1
+    Download = 1 << 1,
+    /// <summary>
+    /// Host-side only: masked out before the flags go on the wire.
+    /// </summary>
+    Synchronous = 1 << 15
 }

@@ -4,6 +4,11 @@ using System.Collections.Generic;
 namespace CalraNo.telrebex.RDM.PidData;
 
 /// <summary>
+/// Creates the elements of one direction of a PID's parameter data.
+/// </summary>
+public delegate IReadOnlyList<PidDataElement> PidSchemaFactory();
+
+/// <summary>
 /// Describes the parameter data structure for a single RDM PID.
 ///
 /// GET support is determined by the presence of GetRequestElements or GetResponseElements,
@@ -39,6 +44,22 @@ public record RdmPidDescriptor(
     /// </summary>
     Func<IReadOnlyList<PidDataElement>>? GetRequestElements = null)
 {
+    /// <summary>
+    /// Takes the element factories by name, so a descriptor lists only the directions it has.
+    /// </summary>
+    public RdmPidDescriptor(
+        RdmParameterId parameterId,
+        string name,
+        PidSchemaFactory? getReqSchema = null,
+        PidSchemaFactory? getRespSchema = null,
+        PidSchemaFactory? setReqSchema = null,
+        PidSchemaFactory? setRespSchema = null)
+        : this(parameterId, name, AsFunc(getRespSchema)!, AsFunc(setReqSchema)!, AsFunc(setRespSchema), AsFunc(getReqSchema))
+    {
+    }
+
+    private static Func<IReadOnlyList<PidDataElement>>? AsFunc(PidSchemaFactory? factory) => factory is null ? null : factory.Invoke;
+
     /// <summary>
     /// Gets a value indicating whether this parameter supports Get operations.
     /// Derived from the presence of <see cref="GetRequestElements"/> or <see cref="GetResponseElements"/>.

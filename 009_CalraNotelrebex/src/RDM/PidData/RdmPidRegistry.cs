@@ -196,7 +196,7 @@ public sealed class RdmPidRegistry
 
         // IP V4 Static Address: UInt32 interface ID + UInt32 IP address + UInt8 subnet mask.
         r.Register(new RdmPidDescriptor(
-            RdmParameterId.IP_V4_STATIC_ADDRESS,
+            RdmParameterId.IPV4_STATIC_ADDRESS,
             "IPv4 Static Address",
             getRespSchema: () => [new PidUInt32("Interface Identifier"), new PidUInt32("IPv4 Address"), new PidByte("Subnet Mask")],
             setReqSchema: () => [new PidUInt32("Interface Identifier"), new PidUInt32("IPv4 Address"), new PidByte("Subnet Mask")]));
@@ -264,7 +264,7 @@ public sealed class RdmPidRegistry
         // The schemas are lambdas, and each call builds new element instances. The helper list is
         // therefore never shared between the GET and SET replies, or between two decodes.
         r.Register(new RdmPidDescriptor(
-            RdmParameterId.FTC_TRANSFER,
+            RdmParameterId.FTC_TRANSFER_UPLOAD,
             "FTC Transfer Upload",
             getRespSchema: () => FtcTransferUploadResponseElements(),
             setReqSchema: () =>
@@ -320,7 +320,7 @@ public sealed class RdmPidRegistry
 
         // FTC File List
         r.Register(new RdmPidDescriptor(
-            RdmParameterId.FTC_FILE_LIST,
+            RdmParameterId.FTC_FILELIST,
             "FTC File List",
             getRespSchema: () => [new PidFtcFileList("Files")]));
 
@@ -402,7 +402,7 @@ public sealed class RdmPidRegistry
         // Three separate bytes in red, green, blue order. The same layout is used for the GET
         // reply and the SET request.
         r.Register(new RdmPidDescriptor(
-            RdmParameterId.WIRELESS_UNIVERSE_META_COLOR_CODE,
+            RdmParameterId.WIRELESS_UNI_META_CCODE,
             "Wireless Universe Meta Color Code",
             getRespSchema: () => [new PidByte("Red"), new PidByte("Green"), new PidByte("Blue")],
             setReqSchema: () => [new PidByte("Red"), new PidByte("Green"), new PidByte("Blue")]));
@@ -410,7 +410,7 @@ public sealed class RdmPidRegistry
         // A single string field that fills the whole parameter data, in both the GET reply and the
         // SET request.
         r.Register(new RdmPidDescriptor(
-            RdmParameterId.WIRELESS_UNIVERSE_META_NAME,
+            RdmParameterId.WIRELESS_UNI_META_NAME,
             "Wireless Universe Meta Name",
             getRespSchema: () => [new PidString("Universe Name")],
             setReqSchema: () => [new PidString("Universe Name")]));
@@ -450,7 +450,7 @@ public sealed class RdmPidRegistry
 
         // Firmware Versions — GET response only
         r.Register(new RdmPidDescriptor(
-            RdmParameterId.ULTRON3_SW_VERSION,
+            RdmParameterId.FIRMWARE_VERSIONS,
             "Firmware Versions",
             getRespSchema: () => [new PidStringList16("Firmware Versions")]));
 
