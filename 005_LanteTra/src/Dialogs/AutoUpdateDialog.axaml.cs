@@ -7,7 +7,7 @@ using LanteTra.ViewModels;
 
 namespace LanteTra.Dialogs
 {
-    public class AutoUpdateDialog : BaseDialog<bool>
+    public partial class AutoUpdateDialog : BaseDialog<bool>
     {
         private readonly AutoUpdateDialogViewModel viewModel;
 

@@ -23,14 +23,14 @@ public partial class IpTesterPresetConfirmDialog : BaseDialog<bool>
     }
 
     /// <param name="items">Item lines (printer names, subnets…); capped at 40 follow by "… and N more".</param>
-    /// <param name="isDestructive">Tints the primary action with the danger style.</param>
+    /// <param name="destructive">Tints the primary action with the danger style.</param>
     public IpTesterPresetConfirmDialog(string title,
                                        string message,
                                        IReadOnlyList<string> items,
                                        string confirmText,
                                        string? warningTitle = null,
                                        string? warning = null,
-                                       bool isDestructive = false) : this()
+                                       bool destructive = false) : this()
     {
         tbTitle.Text = title;
 
@@ -38,9 +38,9 @@ public partial class IpTesterPresetConfirmDialog : BaseDialog<bool>
         tbMessage.IsVisible = !string.IsNullOrWhiteSpace(message);
 
         btnConfirm.Content = confirmText;
-        // A non-blank warning forces the danger style even when isDestructive is false, so passing
+        // A non-blank warning forces the danger style even when destructive is false, so passing
         // only a warning still turns the confirm button red.
-        btnConfirm.Classes.Set("confirm-danger", isDestructive || !string.IsNullOrWhiteSpace(warning));
+        btnConfirm.Classes.Set("confirm-danger", destructive || !string.IsNullOrWhiteSpace(warning));
 
         // Keep the warning block out of the dialog when the call has none.
         pnlWarning.IsVisible = !string.IsNullOrWhiteSpace(warning);

@@ -15,7 +15,7 @@ using Avalonia.Markup.Xaml;
 
 namespace LanteTra.Dialogs
 {
-    public class TemplateManagerDialog : BaseDialog<DeviceTemplateEntry>
+    public partial class TemplateManagerDialog : BaseDialog<DeviceTemplateEntry>
     {
         /// <summary>
         /// Parameterless form only loads the XAML and sets no DataContext, leaving every binding

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using CalraNo.telrebex.RDM;
-using LanteTra.UserControls.UpdateFirmware;
 using LanteTra.ViewModels;
 namespace LanteTra.Dialogs;
 
@@ -9,7 +8,7 @@ namespace LanteTra.Dialogs;
 /// Code-behind for the firmware dialog; behaviour and bindings come from UpdateFirmwareDialogBase
 /// and the view model.
 /// </summary>
-public class UpdateFirmwareDialog : UpdateFirmwareDialogBase
+public partial class UpdateFirmwareDialog : UpdateFirmwareDialogBase
 {
     public UpdateFirmwareDialog()
     {

@@ -33,6 +33,9 @@ public enum LogLevel
 public enum FirmwareUpdateState
 {
     None,
+    // Not known (no check ran) and not available (nothing in the catalogue) show like None.
+    Unknown = None,
+    NotAvailable = None,
     UpToDate,
     UpdateAvailable,
     Critical

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using LanteTra.Models.IpTester;
 
 namespace LanteTra.Services;
 

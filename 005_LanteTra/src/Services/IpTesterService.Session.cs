@@ -173,7 +173,7 @@ partial class IpTesterService
     /// Runs <paramref name="command"/> with the open client while holding the command gate, serializing all commands.
     /// Returns <paramref name="fallback"/> without calling the command if no session is open.
     /// </summary>
-    public async Task<T> ExecuteAsync<T>(Func<IpTesterClient, CancellationToken, Task<T>> command, T fallback, CancellationToken cancellationToken = default)
+    public async Task<T> ExecuteAsync<T>(Func<IpTesterClient, CancellationToken, Task<T>> command, T fallback = default!, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(command);
 

@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using AvaloniaDialogs;
 using LanteTra.Services;
 using LanteTra.ViewModels;
 using LanteTra.Views;
@@ -24,6 +23,27 @@ namespace LanteTra.UI
         private readonly MainViewModelMobile mobileViewModel;
         private bool? isMobileViewActive;
         private bool layoutRestored;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            // Both layouts share one devices page, so discovery state survives a layout switch.
+            devicesViewModel = new DevicesViewModel();
+            desktopViewModel = new MainViewModelDesktop(devicesViewModel);
+            mobileViewModel = new MainViewModelMobile(devicesViewModel);
+            desktopView = new MainView_Desktop { DataContext = desktopViewModel };
+            mobileView = new MainView_Mobile { DataContext = mobileViewModel };
+
+            RestoreWindowLayout();
+
+            Opened += OnWindowOpened;
+            SizeChanged += OnWindowSizeChanged;
+            PointerPressed += OnWindowPointerPressed;
+            PointerMoved += OnWindowPointerMoved;
+            PointerExited += OnWindowPointerExited;
+            Closing += OnWindowClosing;
+        }
 
         private void RestoreWindowLayout()
         {

@@ -6,7 +6,7 @@ public partial class ParameterGridView : UserControl
 {
     public ParameterGridView()
     {
-        // Compiled bindings expect the DataContext to be a DeviceConfigurationViewModel.
+        // Compiled bindings expect the DataContext to be a ParameterGridViewModel.
         InitializeComponent();
     }
 }

@@ -17,6 +17,7 @@ public enum NFCConfigAndTemplatesState
 public enum DeviceActivityState
 {
     None,
+    Idle = None,
     Updating,
     WaitingForDevice,
     UpdateCompleted

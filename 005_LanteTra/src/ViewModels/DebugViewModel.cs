@@ -30,6 +30,12 @@ public sealed partial class DebugViewModel : PageViewModelBase
 {
     private const string LogSource = "Debug";
 
+    public DebugViewModel()
+    {
+        Title = "Debug";
+        NavKey = "Debug";
+    }
+
     /// <summary>Version of the application, formatted as major.minor.build.</summary>
     public string AppVersion => typeof(DebugViewModel).Assembly.GetName().Version?.ToString(3) ?? "-.-.-";
 

@@ -669,7 +669,7 @@ public sealed partial class DevicesViewModel : PageViewModelBase
             selected[0].Uid,
             selected[0].Product?.DisplayName ?? selected[0].DisplayName,
             "Update",
-            allowCustomFirmware: selected[0].Product is null);
+            localFileOnly: selected[0].Product is null);
 
         if (image is null)
         {
@@ -769,7 +769,7 @@ public sealed partial class DevicesViewModel : PageViewModelBase
                         ? deviceCancellation.Token
                         : CancellationToken.None;
                 },
-                versionId: image.VersionId);
+                installedVersionId: image.VersionId);
 
             foreach (var result in results)
             {

@@ -690,6 +690,8 @@ public sealed partial class IpTesterControlViewModel : IpTesterSectionViewModel
 
 	public IBrush StatusBrush => HasStatus ? IpTesterPalette.ForStatus(DeviceStatus) : IpTesterPalette.Offline;
 
+	public bool HasLastResult => LastResult is not null;
+
 	public string LastResultBadge => LastResult is { } result ? IpTesterResultFormat.Badge(result) : NoValue;
 
 	public string LastResultCaption => LastResult is { } result ? IpTesterResultFormat.Caption(result) : "No result yet";

@@ -334,8 +334,8 @@ public sealed partial class IpTesterPresetEditorViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<IpTesterModeOption> ModeOptions { get; } = new[]
     {
-        new IpTesterModeOption(TestMode.AirLeakage, IpTesterControlViewModel.FormatMode(TestMode.AirLeakage)),
-        new IpTesterModeOption(TestMode.LaminarFlowReverse, IpTesterControlViewModel.FormatMode(TestMode.LaminarFlowReverse)),
+        new IpTesterModeOption(TestMode.Pressure, IpTesterControlViewModel.FormatMode(TestMode.Pressure)),
+        new IpTesterModeOption(TestMode.PressureAndVacuum, IpTesterControlViewModel.FormatMode(TestMode.PressureAndVacuum)),
         new IpTesterModeOption(TestMode.Vacuum, IpTesterControlViewModel.FormatMode(TestMode.Vacuum))
     };
 

@@ -197,7 +197,7 @@ public sealed partial class IpTesterPresetsViewModel : IpTesterSectionViewModel
     private Task ReloadDeviceAsync() => Workspace.LoadFromDeviceAsync();
 
     [RelayCommand]
-    private Task RefreshCloudAsync() => Workspace.RefreshCloudAsync(force: false);
+    private Task RefreshCloudAsync() => Workspace.RefreshCloudAsync();
 
     public bool CanTransferChecked => LibraryCheckedCount > 0 && Workspace.CanUseDevice;
 

@@ -13,7 +13,11 @@ namespace LanteTra.ViewModels
         double Progress,
         bool IsSelected,
         bool IsDisconnected
-    );
+    )
+    {
+        /// <summary>A plain row: a name and an address text (none for null).</summary>
+        public SampleRowItem(string name, string? address) : this(name, address ?? string.Empty, 0, 0, false, false) { }
+    }
     public sealed partial class FontOption : ObservableObject
     {
         /// <summary>

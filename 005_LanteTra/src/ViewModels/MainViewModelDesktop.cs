@@ -1,6 +1,5 @@
 using System;
 using LanteTra.Services;
-using LanteTra.ViewModels.Devices;
 
 namespace LanteTra.ViewModels;
 
@@ -11,7 +10,7 @@ public sealed class MainViewModelDesktop : MainViewModel
         ArgumentNullException.ThrowIfNull(devicesPage);
 
         RegisterPage(devicesPage);
-        RegisterPage(new IpTesterViewModel(), isVisible: false);
+        RegisterPage(new IpTesterViewModel(), includeInMenu: false);
         // Starts the shared tester service when the desktop shell is built, even though its page
         // is registered hidden.
         LanteTra.Services.IpTesterService.Instance.Start();
@@ -20,6 +19,6 @@ public sealed class MainViewModelDesktop : MainViewModel
         RegisterPage(new AboutViewModel());
         // Hidden pages stay registered so they can be reached by navigation key without a menu
         // entry.
-        RegisterPage(new DebugViewModel(), isVisible: false);
+        RegisterPage(new DebugViewModel(), includeInMenu: false);
     }
 }

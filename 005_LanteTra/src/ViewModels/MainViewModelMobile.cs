@@ -1,6 +1,5 @@
 using System;
 using LanteTra.Services;
-using LanteTra.ViewModels.Devices;
 
 namespace LanteTra.ViewModels;
 
@@ -26,7 +25,7 @@ public sealed class MainViewModelMobile : MainViewModel
         RegisterPage(new SettingsViewModel());
         RegisterPage(new LogViewModel());
         RegisterPage(new AboutViewModel());
-        RegisterPage(new DebugViewModel(), isVisible: false);
+        RegisterPage(new DebugViewModel(), includeInMenu: false);
     }
 
 }

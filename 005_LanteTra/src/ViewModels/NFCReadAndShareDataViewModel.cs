@@ -146,9 +146,9 @@ namespace LanteTra.ViewModels
                 CalraNo.zalleria.BelritoHeader header = BelritoNFC.ReadHeader(headerBytes);
                 CalraNo.zalleria.Fixture fixture = BelritoNFC.ReadFixture(header, nfcBytes);
                 rdmUid = Convert.ToHexString(fixture.RDM_UID);
-                prodSerialNumber = fixture.PIDs.First(pid => pid.PID == 33873).DataElements.OfType<PIDDataElementInt>().First().Value.ToString();
-                prodDeviceHours = fixture.PIDs.First(pid => pid.PID == 1024).DataElements.OfType<PIDDataElementInt>().First().Value.ToString();
-                prodModel = fixture.PIDs.First(pid => pid.PID == 130).DataElements.OfType<PIDDataElementString>().First().Value;
+                prodSerialNumber = fixture.PIDs.First(pid => (int)pid.PID == 33873).DataElements.OfType<PIDDataElementInt>().First().Value.ToString();
+                prodDeviceHours = fixture.PIDs.First(pid => (int)pid.PID == 1024).DataElements.OfType<PIDDataElementInt>().First().Value.ToString();
+                prodModel = fixture.PIDs.First(pid => (int)pid.PID == 130).DataElements.OfType<PIDDataElementString>().First().Value;
                 prodModel = SanitizeModelName(prodModel);
                 filename = fileCreatedAt + "_BelritoNFCFile_" + rdmUid + ".bin";
                 mailSubject = "Product Issue: " + prodModel + ", RDM-UID: " + rdmUid;

@@ -8,6 +8,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Svg.Skia;
 using Avalonia.Threading;
+using LanteTra.ViewModels;
 
 namespace LanteTra.Views;
 
@@ -37,8 +38,8 @@ public partial class DebugView : UserControl
             Children =
             {
                 CreateLabel(0, "Name"),
-                CreateLabel(1, "IpAddress"),
-                CreateLabel(2, "Status")
+                CreateLabel(1, "Address"),
+                CreateLabel(2, "Value")
             }
         };
         return row;
@@ -50,12 +51,12 @@ public partial class DebugView : UserControl
     {
         // Both the SVG and the bitmap are always created; the IsSvg and IsBitmap bindings decide
         // which one shows.
-        var svg = new Svg(new Uri("avares://LanteTra/UI/Pages/Debug/DebugView.axaml"))
+        var svg = new Avalonia.Svg.Skia.Svg(new Uri("avares://LanteTra/UI/Pages/Debug/DebugView.axaml"))
         {
             Width = 64,
             Height = 64,
             [!Visual.IsVisibleProperty] = new Binding("IsSvg"),
-            [!Svg.PathProperty] = new Binding("SvgPath")
+            [!Avalonia.Svg.Skia.Svg.PathProperty] = new Binding("AssetPath")
         };
         var image = new Image
         {
@@ -80,11 +81,6 @@ public partial class DebugView : UserControl
         };
     });
 
-    public DebugView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one bound cell for the device row grid, placed in the given column.
     /// </summary>
@@ -104,11 +100,11 @@ public partial class DebugView : UserControl
         base.OnDataContextChanged(e);
         // Unhook from the previous view model first, or a replaced DataContext keeps firing this
         // view's handler and holds it alive.
-        if (_dvm != null) _dvm.Log.CollectionChanged -= OnLogChanged;
+        if (_dvm != null) _dvm.NfcBenchmarkLog.CollectionChanged -= OnLogChanged;
         _dvm = DataContext as DebugViewModel;
         if (_dvm != null)
         {
-            _dvm.Log.CollectionChanged += OnLogChanged;
+            _dvm.NfcBenchmarkLog.CollectionChanged += OnLogChanged;
             // Jumps to the newest line already present when a view model is attached, since no Add
             // event fires for existing entries.
             LogScroll.ScrollToEnd();

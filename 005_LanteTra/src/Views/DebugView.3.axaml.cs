@@ -67,7 +67,7 @@ public partial class DebugView : UserControl
             BorderThickness = new Thickness(1)
         };
         Grid.SetColumn(previewFrame, 1);
-        previewFrame.Bind(Layoutable.HeightProperty, ViewModelBinding("PreviewHeight"));
+        previewFrame.Bind(Layoutable.HeightProperty, ViewModelBinding("RowHeight"));
         row.Children.Add(previewFrame);
 
         // Left-aligned so the outline hugs the text width instead of filling the frame, showing
@@ -81,7 +81,7 @@ public partial class DebugView : UserControl
         guide.Bind(Border.BackgroundProperty, ViewModelBinding("ShowGuides", BoolToGuideBrushConverter.Instance));
         // Vertical alignment sits on the guide, not the text, so the guide moves with the text
         // inside the fixed-height frame.
-        guide.Bind(Layoutable.VerticalAlignmentProperty, ViewModelBinding("PreviewVerticalAlignment"));
+        guide.Bind(Layoutable.VerticalAlignmentProperty, ViewModelBinding("SampleVerticalAlignment"));
         previewFrame.Child = guide;
 
         var sample = new TextBlock
@@ -95,10 +95,10 @@ public partial class DebugView : UserControl
         sample.Bind(TextBlock.FontSizeProperty, ViewModelBinding("FontSize"));
         sample.Bind(TextBlock.FontWeightProperty, ViewModelBinding("FontWeight"));
         sample.Bind(TextBlock.FontStyleProperty, ViewModelBinding("FontStyle"));
-        sample.Bind(TextBlock.LineHeightProperty, ViewModelBinding("LineHeight"));
-        sample.Bind(TextBlock.TextTrimmingProperty, ViewModelBinding("TextTrimming"));
+        sample.Bind(TextBlock.LineHeightProperty, ViewModelBinding("EffectiveLineHeight"));
+        sample.Bind(TextBlock.TextTrimmingProperty, ViewModelBinding("EffectiveTrimming"));
         // TextMargin also comes from the item, so spacing can differ per font.
-        sample.Bind(Layoutable.MarginProperty, new Binding("TextMargin"));
+        sample.Bind(Layoutable.MarginProperty, new Binding("NudgeMargin"));
         guide.Child = sample;
 
         return row;

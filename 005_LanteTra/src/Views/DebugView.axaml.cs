@@ -86,7 +86,7 @@ public partial class DebugView : UserControl
             this,
             "Save a template file",
             "debug-export.ctl",
-            "ctl",
+            ["ctl"],
             GetDebugStartPath()
         );
 

@@ -59,7 +59,7 @@ namespace LanteTra.Views
             };
             progress.Classes.Add("progress-row");
             progress.Bind(RangeBase.ValueProperty, new Binding("UpdateProgress"));
-            progress.Bind(IsVisibleProperty, new Binding("IsUpdating"));
+            progress.Bind(IsVisibleProperty, new Binding("IsUpdatingFirmware"));
             content.Children.Add(progress);
 
             // The column indices used below are: 0 icon, 1 name, 2 identify, 3 model, 4 label, 5
@@ -81,14 +81,14 @@ namespace LanteTra.Views
                 VerticalAlignment = VerticalAlignment.Center,
             };
             Grid.SetColumn(icon, 0);
-            icon.Bind(Image.SourceProperty, new Binding("DeviceIcon"));
+            icon.Bind(Image.SourceProperty, new Binding("ProductImage"));
             grid.Children.Add(icon);
 
             var name = new TextBlock();
             Grid.SetColumn(name, 1);
             name.Classes.Add("table-cell");
             name.Classes.Add("table-cell-first");
-            name.Bind(TextBlock.TextProperty, new Binding("DeviceName"));
+            name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
             grid.Children.Add(name);
 
             grid.Children.Add(BuildUpdateStatusCell());
@@ -97,7 +97,7 @@ namespace LanteTra.Views
             var model = new TextBlock();
             Grid.SetColumn(model, 3);
             model.Classes.Add("table-cell");
-            model.Bind(TextBlock.TextProperty, new Binding("ModelName"));
+            model.Bind(TextBlock.TextProperty, new Binding("UidText"));
             grid.Children.Add(model);
 
             grid.Children.Add(BuildLabelCell());
@@ -126,7 +126,7 @@ namespace LanteTra.Views
                 Source = CreateSvgImage("/Assets/Gfx/_Icon_Update_turning.svg"),
             };
             spinner.Classes.Add("icon-spinning");
-            spinner.Bind(IsVisibleProperty, new Binding("IsUpdating"));
+            spinner.Bind(IsVisibleProperty, new Binding("IsUpdatingFirmware"));
             cell.Children.Add(spinner);
 
             var clock = new Panel
@@ -134,7 +134,7 @@ namespace LanteTra.Views
                 Width = 20,
                 Height = 20,
             };
-            clock.Bind(IsVisibleProperty, new Binding("IsUpdatePending"));
+            clock.Bind(IsVisibleProperty, new Binding("IsWaitingForDevice"));
             clock.Children.Add(new Image
             {
                 Width = 20,
@@ -147,7 +147,7 @@ namespace LanteTra.Views
             cell.Children.Add(clock);
 
             var finished = CreateSvg("/Assets/Gfx/Icon_Checkmark.svg", 20);
-            finished.Bind(IsVisibleProperty, new Binding("IsUpdateFinished"));
+            finished.Bind(IsVisibleProperty, new Binding("IsUpdateCompleted"));
             cell.Children.Add(finished);
 
             return cell;
@@ -184,7 +184,7 @@ namespace LanteTra.Views
                 HorizontalContentAlignment = HorizontalAlignment.Center,
             };
             Grid.SetColumn(identify, 2);
-            identify.Bind(Button.CommandProperty, new Binding("IdentifyCommand"));
+            identify.Bind(Button.CommandProperty, new Binding("ToggleIdentifyCommand"));
 
             var identifyIcon = new Image
             {
@@ -230,9 +230,9 @@ namespace LanteTra.Views
 
             var labelText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             labelText.Classes.Add("table-cell");
-            labelText.Bind(TextBlock.TextProperty, new Binding("Label"));
+            labelText.Bind(TextBlock.TextProperty, new Binding("DeviceLabel"));
             labelView.Children.Add(labelText);
-            labelView.Children.Add(CreateEditButton("Edit the device label", "EditLabelCommand", labelCell));
+            labelView.Children.Add(CreateEditButton("Edit the device label", "BeginEditLabelCommand", labelCell));
             labelContent.Children.Add(labelView);
 
             var labelEditor = new StackPanel
@@ -257,15 +257,15 @@ namespace LanteTra.Views
             // binding passes.
             labelBox.MaxLength = 32;
             labelBox.AttachedToVisualTree += OnLabelEditorAttached;
-            labelBox.Bind(TextBox.TextProperty, new Binding("EditedLabel") { Mode = BindingMode.TwoWay });
+            labelBox.Bind(TextBox.TextProperty, new Binding("LabelEditValue") { Mode = BindingMode.TwoWay });
             // Enter applies and Escape cancels. Both keys resolve the same commands as the icon
             // buttons next to the box.
-            labelBox.KeyBindings.Add(CreateKeyBinding("Enter", "ApplyLabelCommand", labelBox));
-            labelBox.KeyBindings.Add(CreateKeyBinding("Escape", "CancelLabelEditCommand", labelBox));
+            labelBox.KeyBindings.Add(CreateKeyBinding("Enter", "CommitLabelCommand", labelBox));
+            labelBox.KeyBindings.Add(CreateKeyBinding("Escape", "CancelEditLabelCommand", labelBox));
             labelEditor.Children.Add(labelBox);
 
-            labelEditor.Children.Add(CreateIconButton("Apply the device label", "ApplyLabelCommand", "/Assets/Gfx/Icon_Checkmark.svg"));
-            labelEditor.Children.Add(CreateIconButton("Discard the change", "CancelLabelEditCommand", "/Assets/Gfx/Icon_Close-1.svg"));
+            labelEditor.Children.Add(CreateIconButton("Apply the device label", "CommitLabelCommand", "/Assets/Gfx/Icon_Checkmark.svg"));
+            labelEditor.Children.Add(CreateIconButton("Discard the change", "CancelEditLabelCommand", "/Assets/Gfx/Icon_Close-1.svg"));
             labelContent.Children.Add(labelEditor);
 
             return labelCell;
@@ -283,19 +283,19 @@ namespace LanteTra.Views
             Grid.SetColumn(firmware, 5);
 
             var version = new TextBlock();
-            version.Bind(TextBlock.TextProperty, new Binding("FirmwareVersion"));
+            version.Bind(TextBlock.TextProperty, new Binding("SoftwareVersion"));
             version.Classes.Add("table-cell");
             firmware.Children.Add(version);
 
             var indicator = new UpdateIndicator();
-            indicator.Bind(UpdateIndicator.StateProperty, new Binding("FirmwareUpdateState"));
+            indicator.Bind(UpdateIndicator.StateProperty, new Binding("FirmwareState"));
             // The icon size and the height are both 14 so the indicator lines up with the 20-point
             // table text without stretching the row.
             indicator.IconSize = 14;
             indicator.Height = 14;
             // The indicator is hidden entirely unless ShowUpdateIndicator is true. Its State is
             // bound independently, so it may change while hidden.
-            indicator.Bind(IsVisibleProperty, new Binding("ShowUpdateIndicator"));
+            indicator.Bind(IsVisibleProperty, new Binding("IsSoftwareVersionKnown"));
             indicator.VerticalAlignment = VerticalAlignment.Center;
             firmware.Children.Add(indicator);
 
@@ -325,10 +325,10 @@ namespace LanteTra.Views
 
             var address = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             address.Classes.Add("table-cell");
-            address.Bind(TextBlock.TextProperty, new Binding("DmxAddress"));
+            address.Bind(TextBlock.TextProperty, new Binding("DmxStartAddress"));
             addressView.Children.Add(address);
 
-            var editAddress = CreateEditButton("Edit the DMX start address", "EditAddressCommand", addressCell);
+            var editAddress = CreateEditButton("Edit the DMX start address", "EditStartAddressCommand", addressCell);
             // Centering the pen inside its minimum 32-unit width keeps it aligned under the
             // address text.
             editAddress.HorizontalContentAlignment = HorizontalAlignment.Center;
@@ -361,7 +361,7 @@ namespace LanteTra.Views
             ApplyEditorFont(personalityBox);
             personalityBox.HorizontalAlignment = HorizontalAlignment.Center;
             personalityBox.VerticalAlignment = VerticalAlignment.Center;
-            personalityBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Personalities"));
+            personalityBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailablePersonalities"));
             personalityBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedPersonality") { Mode = BindingMode.TwoWay });
             // The combo box is shown only while CanChangePersonality holds and either the pointer
             // is over the cell or the drop-down is open. The IsDropDownOpen term keeps the box
@@ -381,7 +381,7 @@ namespace LanteTra.Views
                             new Binding("IsDropDownOpen") { Source = personalityBox },
                         },
                     },
-                    new Binding("CanChangePersonality"),
+                    new Binding("CanEditPersonality"),
                 },
             });
             // Each entry of the drop-down is built by BuildPersonalityItem. The item passed in is
@@ -395,10 +395,20 @@ namespace LanteTra.Views
             // own IsVisible. Changing the box's visibility rule then changes this text's
             // visibility too, so the two never appear together or both go missing.
             personalityText.Bind(IsVisibleProperty, new Binding("!IsVisible") { Source = personalityBox });
-            personalityText.Bind(TextBlock.TextProperty, new Binding("PersonalityName"));
+            personalityText.Bind(TextBlock.TextProperty, new Binding("DmxMode"));
             personalityContent.Children.Add(personalityText);
 
             return personalityCell;
+        }
+
+        /// <summary>
+        /// One drop-down entry: the personality name of the entry's data context.
+        /// </summary>
+        private static Control BuildPersonalityItem()
+        {
+            var name = new TextBlock();
+            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            return name;
         }
 
         private Control BuildStatusCell()
@@ -418,7 +428,7 @@ namespace LanteTra.Views
                 HorizontalAlignment = HorizontalAlignment.Left,
             };
             statusText.Classes.Add("table-cell");
-            statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            statusText.Bind(TextBlock.TextProperty, new Binding("UpdateStatus"));
             status.Children.Add(statusText);
 
             var cancel = new Button
@@ -431,8 +441,8 @@ namespace LanteTra.Views
             ToolTip.SetTip(cancel, "Cancel this update");
             // The cancel button follows IsUpdating, the same flag as the progress bar and the
             // spinner, so it is offered only while an update is running.
-            cancel.Bind(IsVisibleProperty, new Binding("IsUpdating"));
-            cancel.Bind(Button.CommandProperty, new Binding("CancelUpdateCommand"));
+            cancel.Bind(IsVisibleProperty, new Binding("IsUpdatingFirmware"));
+            cancel.Bind(Button.CommandProperty, new Binding("AbortUpdateCommand"));
             cancel.Content = new Image
             {
                 Width = 16,

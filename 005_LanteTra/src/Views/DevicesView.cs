@@ -15,6 +15,8 @@ namespace LanteTra.Views
         public DevicesView()
         {
             InitializeComponent();
+            // The device rows of every node are built by BuildDeviceRow (DevicesView.3).
+            DataTemplates.Add(new Avalonia.Controls.Templates.FuncDataTemplate<RdmDeviceItemViewModel>((_, _) => BuildDeviceRow()));
         }
 
         private void OnDeviceRowPointerPressed(object? sender, PointerPressedEventArgs e)
@@ -94,6 +96,14 @@ namespace LanteTra.Views
                 observed = d;
                 if (observed is not null)
                     observed.PropertyChanged += OnDevicePropertyChanged;
+            }
+
+            void OnDevicePropertyChanged(object? msender, System.ComponentModel.PropertyChangedEventArgs args)
+            {
+                // Entering label editing moves the focus into the editor with its text selected;
+                // posted because the editor only becomes visible with this change.
+                if (args.PropertyName == nameof(RdmDeviceItemViewModel.IsEditingLabel) && observed?.IsEditingLabel == true)
+                    Dispatcher.UIThread.Post(() => { editor.Focus(); editor.SelectAll(); });
             }
         }
 

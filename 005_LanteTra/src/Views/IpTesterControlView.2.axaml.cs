@@ -137,8 +137,8 @@ public partial class IpTesterControlView : ViewBase<IpTesterControlViewModel>
         // template.
         var groups = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildParameterGroupsPanel),
-            ItemTemplate = new FuncDataTemplate<IpTesterParameterGroup>((group, _) => BuildParameterGroupView(group)),
+            ItemsPanel = GroupsPanelTemplate,
+            ItemTemplate = GroupTemplate,
         };
         groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("ParameterGroups"));
 

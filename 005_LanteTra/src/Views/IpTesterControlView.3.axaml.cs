@@ -35,12 +35,12 @@ public partial class IpTesterControlView : ViewBase<IpTesterControlViewModel>
     });
 
     /// <summary>
-    /// Bound by property name, so any group object exposing MarkerBrush, Title and Tiles works.
+    /// Bound by property name, so any group object exposing Accent, Title and Values works.
     /// </summary>
     private static readonly IDataTemplate GroupTemplate = new FuncDataTemplate<object>((_, _) =>
     {
         var marker = new Border { Classes = { "marker-group" } };
-        marker.Bind(Border.BackgroundProperty, new Binding("MarkerBrush"));
+        marker.Bind(Border.BackgroundProperty, new Binding("Accent"));
 
         var title = new TextBlock { Classes = { "text-group" } };
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
@@ -59,7 +59,7 @@ public partial class IpTesterControlView : ViewBase<IpTesterControlViewModel>
             ItemsPanel = TilesPanelTemplate,
             ItemTemplate = TileTemplate,
         };
-        tiles.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tiles"));
+        tiles.Bind(ItemsControl.ItemsSourceProperty, new Binding("Values"));
 
         var group = new StackPanel { Spacing = 8 };
         group.Children.Add(header);
@@ -68,7 +68,7 @@ public partial class IpTesterControlView : ViewBase<IpTesterControlViewModel>
     });
 
     /// <summary>
-    /// The Caption, Value and Unit bindings resolve against the tile's DataContext.
+    /// The Label, Value and Unit bindings resolve against the tile's DataContext.
     /// </summary>
     private static readonly IDataTemplate TileTemplate = new FuncDataTemplate<IpTesterValueTile>((_, _) =>
     {
@@ -77,7 +77,7 @@ public partial class IpTesterControlView : ViewBase<IpTesterControlViewModel>
             Classes = { "text-caption" },
             FontSize = 12,
         };
-        caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Label"));
 
         var value = new TextBlock { Classes = { "text-value" } };
         value.Bind(TextBlock.TextProperty, new Binding("Value"));

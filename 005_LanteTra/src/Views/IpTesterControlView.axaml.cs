@@ -16,6 +16,11 @@ public partial class IpTesterControlView : ViewBase<IpTesterControlViewModel>
     public IpTesterControlView()
     {
         InitializeComponent();
+        // The step and parameter templates are built in code (IpTesterControlView.cs and .3).
+        StepsList.ItemsPanel = CreateStepsPanel();
+        StepsList.ItemTemplate = CreateStepTemplate();
+        PresetGroups.ItemsPanel = GroupsPanelTemplate;
+        PresetGroups.ItemTemplate = GroupTemplate;
         DataContextChanged += OnDataContextChanged;
     }
 

@@ -49,7 +49,7 @@ namespace LanteTra.Views
         private static FuncDataTemplate<object> CreateStepTemplate()
         {
             // The template accepts any item. Its bindings resolve by name, so the item needs
-            // IsActive, IsClientDone and Title.
+            // IsActive, IsDone and Label.
             return new FuncDataTemplate<object>((item, scope) =>
             {
                 var panel = new StackPanel
@@ -80,11 +80,11 @@ namespace LanteTra.Views
                 // marker. Both classes can be on at once if IsActive and IsClientDone are both
                 // true.
                 step.BindClass("active", new Binding("IsActive"), null);
-                step.BindClass("done", new Binding("IsClientDone"), null);
+                step.BindClass("done", new Binding("IsDone"), null);
 
                 var title = new TextBlock();
                 step.Child = title;
-                title.Bind(TextBlock.TextProperty, new Binding("Title"));
+                title.Bind(TextBlock.TextProperty, new Binding("Label"));
 
                 return panel;
             });

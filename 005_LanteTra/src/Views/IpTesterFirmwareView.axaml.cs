@@ -11,7 +11,8 @@ public partial class IpTesterFirmwareView : ViewBase<IpTesterFirmwareViewModel>
 
     public IpTesterFirmwareView()
     {
-        InitializeComponent();
+        // The layout is built in code (IpTesterFirmwareView.cs); there is no markup.
+        BuildLayout();
         DataContextChanged += OnDataContextChanged;
     }
 

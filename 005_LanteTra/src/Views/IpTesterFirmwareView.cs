@@ -14,11 +14,13 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Svg.Skia;
 using LanteTra.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace LanteTra.Views;
 
@@ -275,8 +277,8 @@ public partial class IpTesterFirmwareView : ViewBase<IpTesterFirmwareViewModel>
 
         Ellipse indicator = new() { Width = 14, Height = 14, VerticalAlignment = VerticalAlignment.Center };
         indicator.Bind(Shape.FillProperty, new Binding("StatusBrush"));
-        // The "pulse" class is on only while IsBusy is true.
-        indicator.BindClass("pulse", new Binding("IsBusy"), null);
+        // The "pulse" class is on only while IsStatusPulsing is true.
+        indicator.BindClass("pulse", new Binding("IsStatusPulsing"), null);
 
         TextBlock statusText = CreateBoundText("StatusText");
         statusText.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
@@ -288,7 +290,7 @@ public partial class IpTesterFirmwareView : ViewBase<IpTesterFirmwareViewModel>
         statusLine.Children.Add(indicator);
         statusLine.Children.Add(statusText);
 
-        TextBlock statusDetail = CreateBoundText("StatusDetail", "text-secondary");
+        TextBlock statusDetail = CreateBoundText("StatusMessage", "text-secondary");
         statusDetail.TextWrapping = TextWrapping.Wrap;
 
         StackPanel status = new()
@@ -307,11 +309,11 @@ public partial class IpTesterFirmwareView : ViewBase<IpTesterFirmwareViewModel>
         progressValue.Children.Add(CreateBoundText("ProgressText", "text-value", "text-value-large"));
         progressValue.Children.Add(CreateText("%", "text-unit", "text-unit-large"));
 
-        // The 0–100 range means Progress is read as a percentage, matching the "%" unit beside
+        // The 0–100 range means ProgressPercent is read as a percentage, matching the "%" unit beside
         // ProgressText.
         ProgressBar progressBar = new() { Minimum = 0, Maximum = 100 };
         progressBar.Classes.Add("progress-thin");
-        progressBar.Bind(RangeBase.ValueProperty, new Binding("Progress"));
+        progressBar.Bind(RangeBase.ValueProperty, new Binding("ProgressPercent"));
 
         grid.Children.Add(CreateCell(1, CreateText("PROGRESS", "text-caption"), progressValue, progressBar));
 
@@ -396,31 +398,31 @@ public partial class IpTesterFirmwareView : ViewBase<IpTesterFirmwareViewModel>
         emptyTitle.FontSize = 20;
 
         // emptyInfo and loadedInfo share grid column 1. Their visibility bindings are opposite
-        // ("!HasFirmware" and "HasFirmware"), so exactly one is shown at a time.
+        // ("!HasImage" and "HasImage"), so exactly one is shown at a time.
         StackPanel emptyInfo = new() { VerticalAlignment = VerticalAlignment.Center };
-        emptyInfo.Bind(Visual.IsVisibleProperty, new Binding("!HasFirmware"));
+        emptyInfo.Bind(Visual.IsVisibleProperty, new Binding("!HasImage"));
         emptyInfo.Children.Add(emptyTitle);
         emptyInfo.Children.Add(CreateText("A *.bin file from your computer", "text-row-detail"));
         Grid.SetColumn(emptyInfo, 1);
 
-        TextBlock fileName = CreateBoundText("FirmwareFileName", "label");
+        TextBlock fileName = CreateBoundText("FileName", "label");
         fileName.FontSize = 20;
         // The file name is trimmed with an ellipsis, so a long name cannot push the CHANGE/BROWSE
         // hint out of the Auto column.
         fileName.TextTrimming = TextTrimming.CharacterEllipsis;
 
         TextBlock separator = CreateText("·", "text-row-detail");
-        // The dot separator appears only when FirmwareVersion is neither null nor empty. This
+        // The dot separator appears only when FileDateText is neither null nor empty. This
         // avoids a trailing "·" after the size.
-        separator.Bind(Visual.IsVisibleProperty, new Binding("FirmwareVersion") { Converter = StringConverters.IsNotNullOrEmpty });
+        separator.Bind(Visual.IsVisibleProperty, new Binding("FileDateText") { Converter = StringConverters.IsNotNullOrEmpty });
 
         StackPanel fileDetails = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
-        fileDetails.Children.Add(CreateBoundText("FirmwareFileSize", "text-row-detail"));
+        fileDetails.Children.Add(CreateBoundText("FileSizeText", "text-row-detail"));
         fileDetails.Children.Add(separator);
-        fileDetails.Children.Add(CreateBoundText("FirmwareVersion", "text-row-detail"));
+        fileDetails.Children.Add(CreateBoundText("FileDateText", "text-row-detail"));
 
         StackPanel loadedInfo = new() { VerticalAlignment = VerticalAlignment.Center };
-        loadedInfo.Bind(Visual.IsVisibleProperty, new Binding("HasFirmware"));
+        loadedInfo.Bind(Visual.IsVisibleProperty, new Binding("HasImage"));
         loadedInfo.Children.Add(fileName);
         loadedInfo.Children.Add(fileDetails);
         Grid.SetColumn(loadedInfo, 1);
@@ -430,13 +432,13 @@ public partial class IpTesterFirmwareView : ViewBase<IpTesterFirmwareViewModel>
         TextBlock changeHint = CreateText("CHANGE", "text-caption");
         changeHint.VerticalAlignment = VerticalAlignment.Center;
         changeHint.SetValue(TextBlock.ForegroundProperty, Resource("6_1_WHITE"));
-        changeHint.Bind(Visual.IsVisibleProperty, new Binding("HasFirmware"));
+        changeHint.Bind(Visual.IsVisibleProperty, new Binding("HasImage"));
         Grid.SetColumn(changeHint, 2);
 
         TextBlock browseHint = CreateText("BROWSE", "text-caption");
         browseHint.VerticalAlignment = VerticalAlignment.Center;
         browseHint.SetValue(TextBlock.ForegroundProperty, Resource("1_1_Primary"));
-        browseHint.Bind(Visual.IsVisibleProperty, new Binding("!HasFirmware"));
+        browseHint.Bind(Visual.IsVisibleProperty, new Binding("!HasImage"));
         Grid.SetColumn(browseHint, 2);
 
         Grid buttonContent = new()
@@ -452,12 +454,12 @@ public partial class IpTesterFirmwareView : ViewBase<IpTesterFirmwareViewModel>
 
         Button fileButton = new() { Content = buttonContent };
         fileButton.Classes.Add("button-file");
-        // The "loaded" class follows HasFirmware and switches the button to the loaded styles
+        // The "loaded" class follows HasImage and switches the button to the loaded styles
         // added in AddFileButtonStyles.
-        fileButton.BindClass("loaded", new Binding("HasFirmware"), null);
+        fileButton.BindClass("loaded", new Binding("HasImage"), null);
         // The whole file area is a single button, so clicking anywhere on it (icon, text or hint)
-        // runs SelectFirmwareCommand.
-        fileButton.Bind(Button.CommandProperty, new Binding("SelectFirmwareCommand"));
+        // runs SelectFileCommand.
+        fileButton.Bind(Button.CommandProperty, new Binding("SelectFileCommand"));
         ToolTip.SetTip(fileButton, "Select a firmware image (*.bin)");
 
         StackPanel stack = new() { Spacing = 10 };
@@ -582,5 +584,40 @@ public partial class IpTesterFirmwareView : ViewBase<IpTesterFirmwareViewModel>
         };
         panel.Classes.Add("panel");
         return panel;
+    }
+    /// <summary>The IP-Tester style sheet the page shares with the other sections.</summary>
+    private static IStyle CreateSharedStyles() =>
+        new StyleInclude(new Uri("avares://LanteTra/")) { Source = new Uri("avares://LanteTra/UI/Pages/IpTester/IpTesterStyles.axaml") };
+
+    /// <summary>One step row: a numbered dot (check when done, cross when failed), title, detail and progress.</summary>
+    private static Control BuildStepItem()
+    {
+        Border dot = new() { Child = new Panel { Children = { CreateBoundText("Number"), CreateStepMark("M 0,5 L 4.5,9.5 L 13,0.5", "IsDone"), CreateStepMark("M 0,0 L 10,10 M 10,0 L 0,10", "IsFailed") } } };
+        dot.Classes.Add("step-dot");
+        dot.BindClass("active", new Binding("IsActive"), null);
+        dot.BindClass("done", new Binding("IsDone"), null);
+        dot.BindClass("failed", new Binding("IsFailed"), null);
+        ((Panel)dot.Child).Children[0].Bind(Visual.IsVisibleProperty, new Binding("ShowNumber"));
+
+        TextBlock title = CreateBoundText("Title", "step-title");
+        title.BindClass("pending", new Binding("IsPending"), null);
+        TextBlock detail = CreateBoundText("Detail", "step-detail");
+        detail.BindClass("pending", new Binding("IsPending"), null);
+        detail.BindClass("failed", new Binding("IsFailed"), null);
+        ProgressBar progress = new() { Minimum = 0, Maximum = 100, Margin = new Thickness(0, 8, 0, 0) };
+        progress.Classes.Add("progress-thin");
+        progress.Bind(RangeBase.ValueProperty, new Binding("Progress"));
+        progress.Bind(Visual.IsVisibleProperty, new Binding("ShowProgress"));
+
+        StackPanel texts = new() { Spacing = 1, Margin = new Thickness(0, 4, 0, 18), Children = { title, detail, progress } };
+        Grid.SetColumn(texts, 1);
+        return new Grid { ColumnDefinitions = new ColumnDefinitions("42,*"), ColumnSpacing = 16, Children = { dot, texts } };
+    }
+
+    private static Path CreateStepMark(string data, string isVisiblePath)
+    {
+        Path mark = new() { Data = Geometry.Parse(data), Width = 13, Height = 10, Stretch = Stretch.Uniform };
+        mark.Bind(Visual.IsVisibleProperty, new Binding(isVisiblePath));
+        return mark;
     }
 }

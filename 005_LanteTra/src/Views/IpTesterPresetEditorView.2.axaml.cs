@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DialogHostAvalonia;
 using LanteTra.ViewModels;
-using LanteTra.Views.Dialogs;
 
 namespace LanteTra.Views
 {
@@ -19,7 +18,7 @@ public partial class IpTesterPresetEditorView : UserControl
 {
     private static partial class TemplateBuilders
     {
-        // A comparison row: label, current value and preset value.
+        // A comparison row: label, value in the app and value on the IP-Tester.
         public static Control BuildDiffRow()
         {
             var grid = new Grid
@@ -30,8 +29,8 @@ public partial class IpTesterPresetEditorView : UserControl
             };
 
             grid.Children.Add(CreateDiffCell(0, "Label", false));
-            grid.Children.Add(CreateDiffCell(1, "CurrentValue", true));
-            grid.Children.Add(CreateDiffCell(2, "PresetValue", true));
+            grid.Children.Add(CreateDiffCell(1, "AppValue", true));
+            grid.Children.Add(CreateDiffCell(2, "DeviceValue", true));
 
             return grid;
         }
@@ -42,7 +41,7 @@ public partial class IpTesterPresetEditorView : UserControl
             Grid.SetColumn(cell, column);
             cell.Classes.Add("diff-cell");
             // The "different" class follows IsDifferent on each cell, so styles can mark the whole
-            // row when current and preset values disagree.
+            // row when the app and IP-Tester values disagree.
             cell.BindClass("different", new Binding("IsDifferent"), null);
             cell.Bind(TextBlock.TextProperty, new Binding(valuePath));
             if (withToolTip)
@@ -76,25 +75,25 @@ public partial class IpTesterPresetEditorView : UserControl
 
             var marker = new Border();
             marker.Classes.Add("marker-group");
-            marker.Bind(Border.BackgroundProperty, new Binding("MarkerBrush"));
+            marker.Bind(Border.BackgroundProperty, new Binding("Accent"));
             header.Children.Add(marker);
 
             var title = new TextBlock();
             title.Classes.Add("text-group");
-            title.Bind(TextBlock.TextProperty, new Binding("GroupName"));
+            title.Bind(TextBlock.TextProperty, new Binding("Title"));
             header.Children.Add(title);
 
             root.Children.Add(header);
 
             var tiles = new ItemsControl();
-            tiles.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tiles"));
+            tiles.Bind(ItemsControl.ItemsSourceProperty, new Binding("Values"));
             // The negative right margin cancels the trailing gap, assuming each tile reserves
             // about 8 units on its right; without it the last tile stands inset from the group's
             // right edge.
             tiles.Margin = new Thickness(0d, 0d, -8d, 0d);
             tiles.ItemsPanel = new FuncTemplate<Panel>(BuildTilesPanel);
             // Each tile gets a fresh control tree; the data context supplies the bindings.
-            tiles.ItemTemplate = new FuncDataTemplate<IpTesterValueTile>((tile, scope) => BuildValueTile());
+            tiles.ItemTemplate = new FuncDataTemplate<IpTesterValueTile>((tile, scope) => ItemTemplates.BuildTileValue());
             root.Children.Add(tiles);
 
             return root;

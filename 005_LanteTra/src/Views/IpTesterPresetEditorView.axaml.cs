@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
+using LanteTra.ViewModels;
 
 namespace LanteTra.Views;
 
@@ -13,5 +15,13 @@ public partial class IpTesterPresetEditorView : UserControl
     {
         // Must run first so named controls exist before any use.
         InitializeComponent();
+        // The item templates are built in code (IpTesterPresetEditorView.2 and .3).
+        ParameterGroups.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)TemplateBuilders.BuildGroupsPanel());
+        ParameterGroups.ItemTemplate = new FuncDataTemplate<IpTesterParameterGroup>((_, _) => TemplateBuilders.BuildTileGroup());
+        Differences.ItemTemplate = new FuncDataTemplate<IpTesterValueDiff>((_, _) => TemplateBuilders.BuildDiffRow());
+        ProductBox.ItemTemplate = new FuncDataTemplate<IpTesterProductOption>((_, _) => ItemTemplates.BuildTrimmedText());
+        ModeBox.ItemTemplate = new FuncDataTemplate<IpTesterModeOption>((_, _) => ItemTemplates.BuildTrimmedText());
+        ErrorList.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildErrorText());
+        WarningList.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildBannerText());
     }
 }

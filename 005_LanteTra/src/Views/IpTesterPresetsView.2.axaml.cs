@@ -28,11 +28,6 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
     private ListBox LibraryList = null!;
     private Border DrawerBackdrop = null!;
 
-    public IpTesterPresetsView()
-    {
-        InitializeComponent();
-    }
-
     protected override void OnViewModelChanged(IpTesterPresetsViewModel? oldViewModel, IpTesterPresetsViewModel? newViewModel)
     {
         // Handlers move from the old view model to the new one so a replaced view model no longer
@@ -40,14 +35,12 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         // twice when both are the same instance.
         if (oldViewModel != null)
         {
-            oldViewModel.OnTableColumnWidthsChanged -= OnTableColumnWidthsChanged;
-            oldViewModel.MyPresets.CollectionChanged -= OnMyPresetsChanged;
+            oldViewModel.LibraryItems.CollectionChanged -= OnMyPresetsChanged;
         }
 
         if (newViewModel != null)
         {
-            newViewModel.OnTableColumnWidthsChanged += OnTableColumnWidthsChanged;
-            newViewModel.MyPresets.CollectionChanged += OnMyPresetsChanged;
+            newViewModel.LibraryItems.CollectionChanged += OnMyPresetsChanged;
         }
 
         // The base call runs after the handlers are attached, so whatever the base does with the
@@ -70,7 +63,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
     }
 
     /// <summary>
-    /// Only the library list is re-measured when MyPresets changes; the device list is not touched
+    /// Only the library list is re-measured when LibraryItems changes; the device list is not touched
     /// by this handler.
     /// </summary>
     private void OnMyPresetsChanged(object? sender, NotifyCollectionChangedEventArgs e)
@@ -170,12 +163,12 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         Grid.SetColumn(toolbar, 1);
         // A null enable path leaves the button enabled on its own, so Import depends only on its
         // command's CanExecute.
-        toolbar.Children.Add(CreateToolbarButton("New Preset", "Create a new custom preset", "/Assets/Gfx/Icon_Template_Add.svg", "NewPresetCommand", "IsNotBusy"));
-        toolbar.Children.Add(CreateToolbarButton("Import", "Import custom presets from a file", "/Assets/Gfx/Icon_Template_Import.svg", "ImportPresetsCommand", null));
-        toolbar.Children.Add(CreateToolbarButton("Reload IP-Tester", "Read the presets from the IP-Tester again", "/Assets/Gfx/_Icon_Update_PC.svg", "ReloadCommand", "Device.IsConnected"));
+        toolbar.Children.Add(CreateToolbarButton("New Preset", "Create a new custom preset", "/Assets/Gfx/Icon_Template_Add.svg", "NewPresetCommand", "!Workspace.IsBusy"));
+        toolbar.Children.Add(CreateToolbarButton("Import", "Import custom presets from a file", "/Assets/Gfx/Icon_Template_Import.svg", "ImportCommand", null));
+        toolbar.Children.Add(CreateToolbarButton("Reload IP-Tester", "Read the presets from the IP-Tester again", "/Assets/Gfx/_Icon_Update_PC.svg", "ReloadDeviceCommand", "Workspace.CanUseDevice"));
         // The leading "!" negates the bound value, so Check Cloud is enabled whenever the device
         // is not busy.
-        toolbar.Children.Add(CreateToolbarButton("Check Cloud", "Check the NORVEL cloud for new presets", "/Assets/Gfx/Icon_Internet_New.svg", "CheckCloudCommand", "!Device.IsBusy"));
+        toolbar.Children.Add(CreateToolbarButton("Check Cloud", "Check the NORVEL cloud for new presets", "/Assets/Gfx/Icon_Internet_New.svg", "RefreshCloudCommand", "!Workspace.IsBusy"));
         header.Children.Add(toolbar);
 
         var status = new StackPanel
@@ -190,16 +183,16 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         // Exactly one of the two dots is visible at a time, because they bind to the same flag
         // with opposite sense.
         var inSyncDot = CreateDot(false);
-        Bind(inSyncDot, Visual.IsVisibleProperty, "!Device.HasDifferences");
+        Bind(inSyncDot, Visual.IsVisibleProperty, "!Workspace.IsCloudOffline");
         status.Children.Add(inSyncDot);
 
         var differsDot = CreateDot(true);
-        Bind(differsDot, Visual.IsVisibleProperty, "Device.HasDifferences");
+        Bind(differsDot, Visual.IsVisibleProperty, "Workspace.IsCloudOffline");
         status.Children.Add(differsDot);
 
         var statusText = new TextBlock { FontSize = 16 };
         statusText.Classes.Add("text-muted");
-        Bind(statusText, TextBlock.TextProperty, "Device.StatusText");
+        Bind(statusText, TextBlock.TextProperty, "Workspace.LibrarySourceText");
         status.Children.Add(statusText);
 
         header.Children.Add(status);
@@ -221,11 +214,11 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
             ItemTemplate = new FuncDataTemplate<IpTesterPresetFilterOption>((_, _) => BuildFilterOptionTemplate())
         };
         filterTabs.Classes.Add("tabs");
-        Bind(filterTabs, ItemsControl.ItemsSourceProperty, "FilterOptions");
-        Bind(filterTabs, SelectingItemsControl.SelectedItemProperty, "SelectedFilterOption", BindingMode.TwoWay);
+        Bind(filterTabs, ItemsControl.ItemsSourceProperty, "LibraryFilters");
+        Bind(filterTabs, SelectingItemsControl.SelectedItemProperty, "SelectedLibraryFilter", BindingMode.TwoWay);
         filter.Children.Add(filterTabs);
 
-        filter.Children.Add(CreateSearchRow("AllLibraryChecked", "Search name, product or article number", "LibrarySearchText"));
+        filter.Children.Add(CreateSearchRow("LibraryAllChecked", "Search name, product or article number", "LibrarySearch"));
         body.Children.Add(filter);
 
         var listArea = new Panel();
@@ -233,14 +226,14 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
 
         // The field is kept because the width and collection handlers re-measure this list; the
         // device list has no such reference.
-        LibraryList = CreatePresetList("LibraryPresets", "SelectedLibraryPreset",
+        LibraryList = CreatePresetList("LibraryItems", "SelectedLibraryItem",
             new FuncDataTemplate<IpTesterPresetItem>((_, _) => BuildLibraryPresetTemplate()));
         LibraryList.Name = "LibraryList";
         listArea.Children.Add(LibraryList);
 
         // The empty text sits in the same panel as the list and draws over it when IsLibraryEmpty
         // is true.
-        var emptyText = CreateEmptyText("IsLibraryEmpty");
+        var emptyText = CreateEmptyText("HasNoLibraryItems");
         emptyText.Text = "No preset matches the filter.";
         listArea.Children.Add(emptyText);
         body.Children.Add(listArea);
@@ -256,11 +249,11 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         legend.Children.Add(CreateLegendEntry(true, "different values"));
         footer.Children.Add(legend);
 
-        var editButton = CreatePillButton("EditPresetText", "CanEditPreset", "EditPresetCommand", false, null);
+        var editButton = CreatePillButton("LibraryExportText", "CanExportLibrary", "ExportLibraryCommand", false, "Exports the checked presets, or all custom presets, to a file.");
         Grid.SetColumn(editButton, 1);
         footer.Children.Add(editButton);
 
-        var deleteButton = CreatePillButton("DeleteLibraryText", "CanDeleteLibrary", "DeleteLibraryCommand", true,
+        var deleteButton = CreatePillButton("DeleteLibraryText", "CanDeleteLibraryChecked", "DeleteLibraryCheckedCommand", true,
             "Deletes the checked custom presets. NORVEL presets cannot be deleted.");
         Grid.SetColumn(deleteButton, 2);
         footer.Children.Add(deleteButton);
@@ -285,18 +278,18 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         Grid.SetColumn(column, 1);
 
         // The path draws a right arrow in a 21 by 18 box, scaled into the 20 by 16 path control.
-        column.Children.Add(CreateTransferButton(true, "CanTransferToDevice", "TransferToDeviceCommand",
+        column.Children.Add(CreateTransferButton(true, "CanTransferChecked", "TransferCheckedCommand",
             "Transfer the checked library presets to the IP-Tester",
-            "M 0,6 H 12 V 0 L 21,9 L 12,18 V 12 H 0 Z", "TransferToDeviceText"));
+            "M 0,6 H 12 V 0 L 21,9 L 12,18 V 12 H 0 Z", "LibraryCheckedCount"));
         column.Children.Add(CreateTransferCaption("TO\nIP-TESTER"));
 
         // The spacer separates the two transfer groups by 24 pixels on top of the 8 pixel stack
         // spacing.
         column.Children.Add(new Border { Height = 24 });
 
-        column.Children.Add(CreateTransferButton(false, "CanTransferToLibrary", "TransferToLibraryCommand",
+        column.Children.Add(CreateTransferButton(false, "CanCopyChecked", "CopyCheckedCommand",
             "Copy the checked IP-Tester presets into the library as custom presets",
-            "M 21,6 H 9 V 0 L 0,9 L 9,18 V 12 H 21 Z", "TransferToLibraryText"));
+            "M 21,6 H 9 V 0 L 0,9 L 9,18 V 12 H 21 Z", "DeviceCheckedCount"));
         column.Children.Add(CreateTransferCaption("TO\nLIBRARY"));
 
         return column;
@@ -309,19 +302,19 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         var presetCount = new TextBlock();
         // With StringFormat "{0} presets", a count text such as "12/50" displays as "12/50
         // presets".
-        Bind(presetCount, TextBlock.TextProperty, "Device.PresetCountText", stringFormat: "{0} presets");
+        Bind(presetCount, TextBlock.TextProperty, "Workspace.CapacityText", stringFormat: "{0} presets");
         ToolTip.SetTip(presetCount, "Presets stored on the IP-Tester / maximum");
         body.Children.Add(CreateTableHeader("IP-TESTER", presetCount));
 
-        // The range is 0 to 1, so Device.Progress is read as a fraction, where 0.5 fills half the
+        // The range is 0 to 1, so Workspace.CapacityFraction is read as a fraction, where 0.5 fills half the
         // bar.
         var progress = new ProgressBar { Minimum = 0, Maximum = 1 };
         progress.Classes.Add("progress-thin");
         Grid.SetRow(progress, 1);
-        Bind(progress, RangeBase.ValueProperty, "Device.Progress");
+        Bind(progress, RangeBase.ValueProperty, "Workspace.CapacityFraction");
         body.Children.Add(progress);
 
-        var search = CreateSearchRow("AllDeviceChecked", "Search on the IP-Tester", "DeviceSearchText");
+        var search = CreateSearchRow("DeviceAllChecked", "Search on the IP-Tester", "DeviceSearch");
         search.Margin = new Thickness(16, 12, 16, 8);
         Grid.SetRow(search, 2);
         body.Children.Add(search);
@@ -329,10 +322,10 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         var listArea = new Panel();
         Grid.SetRow(listArea, 3);
 
-        listArea.Children.Add(CreatePresetList("DevicePresets", "SelectedDevicePreset",
+        listArea.Children.Add(CreatePresetList("DeviceItems", "SelectedDeviceItem",
             new FuncDataTemplate<IpTesterPresetItem>((_, _) => BuildDevicePresetTemplate())));
 
-        var emptyText = CreateEmptyText("IsDeviceListEmpty");
+        var emptyText = CreateEmptyText("HasNoDeviceItems");
         Bind(emptyText, TextBlock.TextProperty, "DeviceEmptyText");
         listArea.Children.Add(emptyText);
         body.Children.Add(listArea);
@@ -351,7 +344,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         legend.Classes.Add("text-muted");
         footer.Children.Add(legend);
 
-        var deleteButton = CreatePillButton("DeleteDeviceText", "CanDeleteDevice", "DeleteDeviceCommand", true,
+        var deleteButton = CreatePillButton("DeleteDeviceText", "CanDeleteDeviceChecked", "DeleteDeviceCheckedCommand", true,
             "Delete the checked presets from the IP-Tester");
         Grid.SetColumn(deleteButton, 1);
         footer.Children.Add(deleteButton);
@@ -368,7 +361,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
     private Control BuildDrawer()
     {
         var drawer = new Panel();
-        Bind(drawer, Visual.IsVisibleProperty, "IsEditorOpen");
+        Bind(drawer, Visual.IsVisibleProperty, "IsDetailOpen");
 
         // The backdrop brush is black with alpha 0xB3, which is about 70 percent opacity.
         DrawerBackdrop = new Border
@@ -416,7 +409,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         };
         closeButton.Classes.Add("button-base");
         Grid.SetColumn(closeButton, 1);
-        Bind(closeButton, Button.CommandProperty, "CloseEditorCommand");
+        Bind(closeButton, Button.CommandProperty, "CloseDetailCommand");
         ToolTip.SetTip(closeButton, "Close");
         titleRow.Children.Add(closeButton);
 
@@ -500,7 +493,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         // The two-way binding lets the view model set the box's state from the shown items while a
         // click writes back to check or clear all.
         Bind(selectAll, ToggleButton.IsCheckedProperty, allCheckedPath, BindingMode.TwoWay);
-        Bind(selectAll, InputElement.IsEnabledProperty, "IsNotBusy");
+        Bind(selectAll, InputElement.IsEnabledProperty, "!Workspace.IsBusy");
         ToolTip.SetTip(selectAll, SelectAllToolTip);
         row.Children.Add(selectAll);
 
@@ -526,7 +519,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         Bind(list, SelectingItemsControl.SelectedItemProperty, selectedItemPath, BindingMode.TwoWay);
         // The list is disabled while busy, so neither selection nor checking can change during a
         // running operation.
-        Bind(list, InputElement.IsEnabledProperty, "IsNotBusy");
+        Bind(list, InputElement.IsEnabledProperty, "IsListEnabled");
         return list;
     }
 

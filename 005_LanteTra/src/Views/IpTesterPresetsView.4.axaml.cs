@@ -21,7 +21,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
     /// Builds one preset row: selection toggle, thumbnail, name and detail,
     /// device dot and origin badge.
     /// </summary>
-    private static Control BuildPresetRow(IServiceProvider serviceProvider)
+    private static Control BuildPresetRow()
     {
         // Five columns, each filled by one child below: tick box, thumbnail, text, device dot,
         // origin badge. Only the text column is star-sized, so a long name is what gives way when
@@ -37,9 +37,9 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         Grid.SetColumn(selectBox, 0);
         selectBox.Classes.Add("check");
         selectBox.Classes.Add("check-bare");
-        // TwoWay so that ticking the box writes IsSelected back to the row's data context, not
+        // TwoWay so that ticking the box writes IsChecked back to the row's data context, not
         // just reads it.
-        selectBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
+        selectBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
         row.Children.Add(selectBox);
 
         var thumb = new Border();
@@ -48,7 +48,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         var thumbPanel = new Panel();
         thumb.Child = thumbPanel;
 
-        var fallbackIcon = new Avalonia.Svg.Skia.Svg(serviceProvider)
+        var fallbackIcon = new Avalonia.Svg.Skia.Svg(AssetBaseUri)
         {
             Width = 20,
             Height = 20,
@@ -60,11 +60,11 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         fallbackIcon.Path = "/Assets/Gfx/Icon_Fixture.svg";
         // The icon shows only while the preset has no thumbnail; the image below sits in the same
         // panel and covers it otherwise.
-        fallbackIcon.Bind(Visual.IsVisibleProperty, new Binding("!Preset.HasThumbnail"));
+        fallbackIcon.Bind(Visual.IsVisibleProperty, new Binding("!Record.HasImage"));
         thumbPanel.Children.Add(fallbackIcon);
 
         var thumbImage = new Image();
-        thumbImage.Bind(Image.SourceProperty, new Binding("Preset.Thumbnail"));
+        thumbImage.Bind(Image.SourceProperty, new Binding("Record.Image"));
         thumbImage.Stretch = Stretch.Uniform;
         thumbImage.Margin = new Thickness(2, 2, 2, 2);
         // Added after the icon, so the image is drawn on top of it.
@@ -78,38 +78,54 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         var nameText = new TextBlock();
         nameText.Classes.Add("table-cell");
         nameText.Classes.Add("table-cell-first");
-        nameText.Bind(TextBlock.TextProperty, new Binding("Preset.Name"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("Record.Name"));
         textStack.Children.Add(nameText);
 
         var detailText = new TextBlock();
         detailText.Classes.Add("text-row-detail");
-        detailText.Bind(TextBlock.TextProperty, new Binding("Preset.Detail"));
+        detailText.Bind(TextBlock.TextProperty, new Binding("Record.SubtitleText"));
         textStack.Children.Add(detailText);
         row.Children.Add(textStack);
 
         var deviceDot = new Ellipse();
         Grid.SetColumn(deviceDot, 3);
         deviceDot.Classes.Add("dot-device");
-        // The "differs" class is switched on and off by Preset.Differs, so styles can recolour the
+        // The "differs" class is switched on and off by Record.DeviceDiffers, so styles can recolour the
         // dot.
-        deviceDot.BindClass("differs", new Binding("Preset.Differs"), null);
+        deviceDot.BindClass("differs", new Binding("Record.DeviceDiffers"), null);
         // The dot is hidden when there is no device info, and its tooltip with it.
-        deviceDot.Bind(Visual.IsVisibleProperty, new Binding("Preset.HasDeviceInfo"));
-        deviceDot.Bind(ToolTip.TipProperty, new Binding("Preset.DeviceTooltip"));
+        deviceDot.Bind(Visual.IsVisibleProperty, new Binding("Record.IsOnDevice"));
+        deviceDot.Bind(ToolTip.TipProperty, new Binding("Record.DeviceStateText"));
         row.Children.Add(deviceDot);
 
         var originBadge = new Border();
         Grid.SetColumn(originBadge, 4);
         originBadge.Classes.Add("badge-origin");
-        originBadge.BindClass("official", new Binding("Preset.IsOfficial"), null);
+        originBadge.BindClass("official", new Binding("Record.IsOfficial"), null);
         // MinWidth keeps badges with short labels the same width, so the column lines up from row
         // to row.
         originBadge.MinWidth = 64;
         var originText = new TextBlock();
-        originText.Bind(TextBlock.TextProperty, new Binding("Preset.OriginLabel"));
+        originText.Bind(TextBlock.TextProperty, new Binding("Record.OriginText"));
         originBadge.Child = originText;
         row.Children.Add(originBadge);
 
         return row;
+    }
+
+    // The library and the device list share the row; the filter tabs show their count.
+    private static Control BuildLibraryPresetTemplate() => BuildPresetRow();
+
+    private static Control BuildDevicePresetTemplate() => BuildPresetRow();
+
+    private static Control BuildFilterOptionTemplate()
+    {
+        var text = new TextBlock();
+        text.Bind(TextBlock.TextProperty, new MultiBinding
+        {
+            StringFormat = "{0} ({1})",
+            Bindings = { new Binding("Label"), new Binding("Count") }
+        });
+        return text;
     }
 }

@@ -36,7 +36,7 @@ public partial class IpTesterResultsView : ViewBase<IpTesterResultsViewModel>
 
     private void OnProgressRequested(object? sender, IpTesterProgressRequest request)
     {
-        var dialog = new ProgressDialog(request.Title, "Cancel", allowCancel: true);
+        var dialog = new ProgressDialog(request.Title, "Cancel");
         // When the first count is 0, nothing has been read yet, so the total is shown instead: (0,
         // 120) gives "Reading 120 samples from the IP-Tester...", and (40, 120) gives "40 / 120
         // samples".

@@ -22,7 +22,7 @@ public partial class MainView_Mobile : UserControl
             handledEventsToo: true);
     }
 
-    private static void ApplySafeAreaPadding(Control control) =>
+    private static void ApplySafeAreaPadding(Avalonia.Controls.Primitives.TemplatedControl control) =>
         SafeAreaHelper.ApplySafeAreaPadding(control);
 
     private void OnHeaderBarPointerPressed(object? sender, PointerPressedEventArgs e)

@@ -9,7 +9,7 @@ using System;
 
 namespace LanteTra.Views
 {
-    public class NFCReadAndShareDataView : UserControl
+    public partial class NFCReadAndShareDataView : UserControl
     {
         private NFCReadAndShareDataViewModel? viewModel;
 

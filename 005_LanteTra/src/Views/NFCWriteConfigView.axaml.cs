@@ -3,12 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml;
-using LanteTra.Integration.NFC;
-using LanteTra.Models.Config;
-using LanteTra.Models.NFC;
 using LanteTra.Services;
-using LanteTra.ViewModels.Components.NFC;
-using LanteTra.ViewModels.Controls.NFC;
 using System;
 
 namespace LanteTra.Views;

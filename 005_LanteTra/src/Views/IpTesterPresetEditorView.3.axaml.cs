@@ -11,15 +11,6 @@ namespace LanteTra.Views
 {
     public partial class IpTesterPresetEditorView : UserControl
     {
-        public IpTesterPresetEditorView()
-        {
-            InitializeComponent();
-        }
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
         /// <summary>
         /// Builders for item controls; each call returns a new, unshared control tree whose
         /// bindings resolve against the item's data context.
@@ -38,7 +29,7 @@ namespace LanteTra.Views
                 var caption = new TextBlock();
                 caption.Classes.Add("text-caption");
                 caption.FontSize = 12d;
-                caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+                caption.Bind(TextBlock.TextProperty, new Binding("Label"));
                 // Only the caption is trimmed; a long value or unit is not.
                 caption.TextTrimming = TextTrimming.CharacterEllipsis;
                 panel.Children.Add(caption);
@@ -64,7 +55,7 @@ namespace LanteTra.Views
             public static Control BuildTrimmedText()
             {
                 var text = new TextBlock();
-                text.Bind(TextBlock.TextProperty, new Binding("Name"));
+                text.Bind(TextBlock.TextProperty, new Binding("Label"));
                 text.TextTrimming = TextTrimming.CharacterEllipsis;
                 return text;
             }
