@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.MicroCom;
 using Avalonia.VisualTree;
 using Core.Misc.DynamicData;
-using RDM.Displays;
 using RDM.FTC;
 using System.Reflection.Emit;
 

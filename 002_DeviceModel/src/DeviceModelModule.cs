@@ -1,5 +1,4 @@
 using Core;
-using Core.Network;
 using RDM;
 using RDM.Components;
 using RDM.Serialisation;

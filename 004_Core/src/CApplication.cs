@@ -4,7 +4,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using Core.Attributes;
 using Core.Misc;
-using Core.Network;
 using DynamicData;
 using Metalama.Patterns.Memoization;
 using Splat;
@@ -31,7 +30,7 @@ namespace Core
         /// </summary>
         [Memoize]
         public static CType Instance
-         => new CType();
+         => field ??= new CType();
 
         /// <summary>
         /// Settings are stored under this folder, so ShortName must be set before anything computes

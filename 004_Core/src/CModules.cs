@@ -93,18 +93,37 @@ public abstract class CModule<T> : CObject, ICModule where T : Settings, new()
     {
     }
 
+    /// <summary>
+    /// Unless a module sets or overrides it: the simple name of each type in the module's assembly
+    /// (the name PrettyName writes); of two types with one name the first is kept.
+    /// </summary>
     [PropertyIgnore]
     protected virtual Dictionary<string, Type> ShortNameCache
     {
-        get;
+        get => field ??= GetType().Assembly.GetTypes().Where(t => !t.Name.Contains('<'))
+            .DistinctBy(t => t.Name).ToDictionary(t => t.Name);
         set;
     }
 
     [PropertyIgnore]
     protected virtual Dictionary<Type, List<Type>> SubTypeMap
     {
-        get;
+        get => field ??= BuildSubTypeMap(GetType().Assembly);
         set;
+    }
+
+    /// <summary>
+    /// Maps each base class and each interface a type adds (and, for a constructed generic one, its
+    /// generic definition) to the types of the assembly directly below it.
+    /// </summary>
+    protected static Dictionary<Type, List<Type>> BuildSubTypeMap(System.Reflection.Assembly assembly)
+    {
+        var map = new Dictionary<Type, List<Type>>();
+        foreach (var t in assembly.GetTypes().Where(t => !t.Name.Contains('<')))
+            foreach (var p in t.GetInterfaces().Except(t.BaseType?.GetInterfaces() ?? []).Prepend(t.BaseType).OfType<Type>())
+                foreach (var key in p.IsConstructedGenericType ? [p, p.GetGenericTypeDefinition()] : new[] { p })
+                    (map.TryGetValue(key, out var list) ? list : map[key] = new List<Type>()).Add(t);
+        return map;
     }
 
     /// <summary>

@@ -7,7 +7,7 @@ using Core.Misc.DynamicData;
 using Core.Serializer.Json;
 using Newtonsoft.Json;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using MessageBus = Core.Misc.MessageBus;
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Reactive;

@@ -9,7 +9,7 @@ using System.Reactive.Linq;
 
 namespace Core
 {
-	public static class CObjectExt
+	public static partial class CObjectExt
 	{
 		/// <summary>
 		/// Yields ancestors from nearest to farthest, excluding the object itself; an object with

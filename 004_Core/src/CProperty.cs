@@ -1,4 +1,5 @@
 using Core.Attributes;
+using Core.Misc;
 using DynamicData;
 using ReactiveUI;
 using System.ComponentModel;

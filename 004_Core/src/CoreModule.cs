@@ -35,8 +35,8 @@ public class CoreModule : CModule<CoreSettings>
 	public CoreModule()
 		: base(string.Empty)
 	{
-		// Starts with an empty map, so lookups on a fresh module find no subtypes.
-		SubTypeMapProperty = AddCompileTimeProperty(nameof(SubTypeMap), new Dictionary<Type, List<Type>>());
+		// Starts with the map of this assembly's types, so lookups find Core's subtypes.
+		SubTypeMapProperty = AddCompileTimeProperty(nameof(SubTypeMap), BuildSubTypeMap(typeof(CoreModule).Assembly));
 	}
 
 	/// <summary>
@@ -112,7 +112,6 @@ public class CoreModule : CModule<CoreSettings>
 		["PropertyMeta"] = typeof(Core.PropertyMeta),
 		["UDPInterfaceBase"] = typeof(Core.Services.UDPInterfaceBase),
 		["BuildInheritanceMeta"] = typeof(Core.Generator.BuildInheritanceMeta),
-		["PropertyBagAccessor"] = typeof(Core.Avalonia.PropertyBagAccessor),
 		["MetaTable"] = typeof(Core.MetaTable),
 		["ActionAwaiter"] = typeof(Core.Ext.ActionAwaiter),
 		["DisposeAction"] = typeof(Core.Helpers.DisposeAction),
@@ -145,7 +144,6 @@ public class CoreModule : CModule<CoreSettings>
 		["CThreadTimer"] = typeof(Core.Misc.CThreadTimer),
 		["StatusType"] = typeof(Core.NewTest.StatusType),
 		["EnumHandler"] = typeof(Core.Serializer.Json.EnumHandler),
-		["PropertyBagAccessorPlugin"] = typeof(Core.Avalonia.PropertyBagAccessorPlugin),
 		["ResourceHandle"] = typeof(Core.Misc.ResourceHandle),
 		["UDPInterfaceDummy"] = typeof(Core.Services.UDPInterfaceDummy),
 		["JsonFrame"] = typeof(Core.Serializer.Json.JsonFrame),
@@ -166,7 +164,6 @@ public class CoreModule : CModule<CoreSettings>
 		["IconSet"] = typeof(Core.Avalonia.IconSet),
 		["PropertyAdapter"] = typeof(Core.PropertyAdapter),
 		["CTimer"] = typeof(Core.Misc.CTimer),
-		["PropertyChange"] = typeof(Core.Misc.PropertyChange),
 		["UDPSocketBase"] = typeof(Core.Services.UDPSocketBase),
 		["ToUpperConverter"] = typeof(Core.Avalonia.Converter.ToUpperConverter),
 		["NetworkReader"] = typeof(Core.Net.Misc.NetworkReader),

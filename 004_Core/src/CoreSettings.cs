@@ -1,4 +1,3 @@
-using Core.Paths;
 
 namespace Core;
 

@@ -1,6 +1,5 @@
 using DynamicData;
 using Core.Ext;
-using Core.Module;
 
 namespace Core
 {

@@ -115,7 +115,7 @@ public class MetaTable
     /// </summary>
     public static MetaTable Get(Type t)
     {
-        foreach (var parent in t.Parents(isInclusive: true))
+        foreach (var parent in t.Parents(includeThis: true))
         {
             if (MetaTables.TryGetValue(parent, out var meta))
             {
@@ -132,7 +132,7 @@ public class MetaTable
     /// </summary>
     public static PropertyMeta Get(Type t, string propertyName)
     {
-        foreach (var parent in t.Parents(isInclusive: true))
+        foreach (var parent in t.Parents(includeThis: true))
         {
             var table = MetaTables.Get(parent);
             if (table != null && table.TryGetByName(propertyName, out var meta))

@@ -18,7 +18,6 @@ using Attributes;
 using System.Text.RegularExpressions;
 using JetBrains.Annotations;
 using Metalama.Patterns.Memoization;
-using ReactiveUI.Fody.Helpers;
 
 /// A basic member of a PropertyBag.
 ///
@@ -38,7 +37,7 @@ using ReactiveUI.Fody.Helpers;
 /// meta-information about this property.
 public class Property<T> : CReactiveObject, IProperty<T>
 {
-    [Reactive] public String Name { get; set; } // The id of this property instance, set by the PropertyBags ctor.
+    public String Name { get; set => RaiseAndSetIfChanged(ref field, value); } // The id of this property instance, set by the PropertyBags ctor.
 
     // The pretty name (displayname) of the property.
     public string DisplayName =>

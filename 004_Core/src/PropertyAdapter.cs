@@ -1,7 +1,6 @@
 using System.Reactive.Subjects;
 using Core.Ext;
 using Core.Misc;
-using ReactiveUI.Fody.Helpers;
 
 namespace Core;
 

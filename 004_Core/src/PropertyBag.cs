@@ -18,7 +18,6 @@ using DynamicData;
 using DynamicData.Binding;
 using Metalama.Framework.Aspects;
 using Metalama.Patterns.Memoization;
-using ReactiveUI.Fody.Helpers;
 
 namespace Core;
 

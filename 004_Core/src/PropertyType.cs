@@ -1,4 +1,3 @@
-using Core.Binding;
 
 namespace Core;
 

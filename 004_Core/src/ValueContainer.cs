@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Core.Dynamics;
 using Core.Generator;
 using Core.Misc;
 using Core.Reflection;

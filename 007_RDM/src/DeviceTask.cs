@@ -1,5 +1,5 @@
+using Core;
 using Core.Ext;
-using Core.Jobs;
 using System;
 using System.Runtime;
 using System.Threading;

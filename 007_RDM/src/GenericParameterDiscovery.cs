@@ -1,6 +1,5 @@
 using Core;
 using Core.Ext;
-using Core.Jobs;
 using RDM.FTC;
 using RDM.PID;
 using RDM.PID.PD;

@@ -1,5 +1,4 @@
 using RDM.PID.PD;
-using RDM.PID.Value;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -13,9 +12,7 @@ using Core;
 using Core.Ext;
 using Core.Misc;
 using System.Reactive.Linq;
-using static Core.Misc.Func;
 using DynamicData;
-using Core.Jobs;
 
 namespace RDM
 {
@@ -58,18 +55,18 @@ namespace RDM
         /// be served.
         /// </summary>
         public static HashSet<ParameterId> FTC_Parameters = new HashSet<ParameterId> {
-                    PID.ID.FTC_FILESLOT_DESCRIPTION,
-                    PID.ID.FTC_FILESLOT_SIZE,
-                    PID.ID.FTC_FILESLOT_TYPE,
-                    PID.ID.FTC_DIRECTORY,
-                    PID.ID.FTC_DOWNLOAD,
-                    PID.ID.FTC_UPLOAD,
-                    PID.ID.FTC_FILESLOT_DESCRIPTION_LEGACY,
-                    PID.ID.FTC_FILESLOT_SIZE_LEGACY,
-                    PID.ID.FTC_FILESLOT_TYPE_LEGACY,
-                    PID.ID.FTC_DIRECTORY_LEGACY,
-                    PID.ID.FTC_DOWNLOAD_LEGACY,
-                    PID.ID.FTC_UPLOAD_LEGACY
+                    PID.ID.FTC_INITIATE,
+                    PID.ID.FTC_TRANSFER_UPLOAD,
+                    PID.ID.FTC_COMMIT,
+                    PID.ID.FTC_CANCEL,
+                    PID.ID.FTC_FILELIST,
+                    PID.ID.FTC_TRANSFER_DOWNLOAD,
+                    PID.ID.FTC_INITIATE_OLD,
+                    PID.ID.FTC_TRANSFER_UPLOAD_OLD,
+                    PID.ID.FTC_COMMIT_OLD,
+                    PID.ID.FTC_CANCEL_OLD,
+                    PID.ID.FTC_FILELIST_OLD,
+                    PID.ID.FTC_TRANSFER_DOWNLOAD_OLD
     };
 
         uint InterPacketDelay { get; set; }

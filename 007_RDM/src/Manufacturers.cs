@@ -1,3 +1,4 @@
+using Core;
 using Core.Ext;
 using Core.Misc;
 using Core.Serializer;

@@ -8,7 +8,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Runtime;
 using System.Security.Cryptography;
-using static Core.Misc.Func;
 
 namespace RDM
 {

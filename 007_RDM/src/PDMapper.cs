@@ -1,3 +1,4 @@
+using Core;
 using Core.Ext;
 using RDM.PID.PD;
 using System;
@@ -32,7 +33,7 @@ namespace RDM
         /// Returns false, leaving the device untouched, when no mapper accepts the reply's
         /// parameter id.
         /// </summary>
-        public static bool MapTo(IRDMDevice target, PDSection get_response, ChangedSource changedSource = ChangedSource.Network)
+        public static bool MapTo(IRDMDevice target, PDSection get_response, ChangedSource changedSource = ChangedSource.NETWORK)
         {
             var handler = Handlers.Where(h => h.AppliesTo(get_response.Pid)).FirstOrDefault();
 

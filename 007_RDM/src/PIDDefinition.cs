@@ -3,7 +3,6 @@ using RDM.PID.PD;
 using Core;
 using Core.Attributes;
 using Core.Ext;
-using Core.Exceptions;
 using Core.Serializer;
 
 using Metalama.Patterns.Memoization;
@@ -91,7 +90,7 @@ namespace RDM
 		{
 			// Runs once, before the first use of any static member, and registers an instance of
 			// every subtype; a later Load of the same Pid throws on the duplicate key.
-			typeof(PIDDefinition).Subtypes().Distinct().Instantiate().ForEach(delegate(PIDDefinition p)
+			typeof(PIDDefinition).Subtypes().Distinct().Instantiate<PIDDefinition>().ForEach(delegate(PIDDefinition p)
 			{
 				RegisterDefinition(p);
 			});

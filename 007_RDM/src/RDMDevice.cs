@@ -36,7 +36,7 @@ public class RDMDevice : CComponent, IDisposable
         // Only edits that did not come from the device are sent back, so values mapped in from a
         // poll are not echoed to the fixture. Bursts of edits are throttled to 400 ms before a set
         // request goes out.
-        RdmDevice.Changed.Where(p => p.ChangedSource != ChangedSource.Device).ThrottleProperties(TimeSpan.FromMilliseconds(400)).Select(async p => { await OnPropertyChanged(p); }).Subscribe().DisposeWith(Disposables);
+        RdmDevice.Changed.Where(p => p.ChangedSource != ChangedSource.NETWORK).ThrottleProperties(TimeSpan.FromMilliseconds(400)).Select(async p => { await OnPropertyChanged(p); }).Subscribe().DisposeWith(Disposables);
         RdmDevice.Properties.Connect().OnItemAdded(OnPropertyAdded).Subscribe().DisposeWith(Disposables);
         // A SynchronizeProperties message re-polls every discovery property in parallel, including
         // DEVICE_INFO.
@@ -179,8 +179,8 @@ public class RDMDevice : CComponent, IDisposable
     protected async Task OnActionTriggered(IProperty p)
     {
         var pid = p.Pid();
-        // OTHER marks properties with no RDM parameter behind them, so nothing is sent.
-        if (pid == ParameterId.OTHER) { return; }
+        // UNDEFINED marks properties with no RDM parameter behind them, so nothing is sent.
+        if (pid == ParameterId.UNDEFINED) { return; }
 
         var def = PIDDefinition.Get(pid);
         if (def.Category == PIDCategory.METHOD_CALL)
@@ -202,7 +202,7 @@ public class RDMDevice : CComponent, IDisposable
     protected async Task OnPropertyChanged(IProperty p)
     {
         var pid = p.Pid();
-        if (pid == ParameterId.OTHER) { return; }
+        if (pid == ParameterId.UNDEFINED) { return; }
 
         var def = PIDDefinition.Get(pid);
         if (def.Category == PIDCategory.PROPERTY)

@@ -3,8 +3,6 @@ using Core.Net;
 using Core.Net.Misc;
 using Core.Net.UDP;
 using Core.Serializer.Json;
-using Core.Serializer.Json.Read;
-using Core.Serializer.Json.Write;
 using RDM.Ext;
 using RDM.PID.PD;
 using ReactiveUI;
@@ -83,6 +81,7 @@ namespace RDM
         {
             try
             {
+                var start = r.BaseStream.Position;
                 var sub = r.ReadByte();
                 if (SC_SUB_MESSAGE != sub)
                 {
@@ -101,20 +100,26 @@ namespace RDM
 
                 // Anything other than ACK in the response-type byte aborts parsing before the
                 // parameter data is read.
-                if (PortId_Response != (byte)RdmResponseType.ACK)
+                if (PortId_Response != (byte)RdmResponseType.RESPONSE_TYPE_ACK)
                 {
                     throw new Exception($"Request not acknowledged. Reason: {(RdmResponseType)PortId_Response}");
                 }
 
                 var pdsize = r.ReadByte();
                 var pdsource = r.ReadBytes(pdsize);
+
+                // The checksum covers the bytes from the sub start code up to it; a packet whose
+                // checksum does not match is rejected before its parameter data is decoded.
+                var end = r.BaseStream.Position;
+                r.BaseStream.Position = start;
+                var expected = CalculateChecksum(r.ReadBytes((int)(end - start)), 0, end - start);
+                Checksum = r.ReadUInt16();
+                if (Checksum != expected)
+                    throw new Exception($"Checksum is {Checksum:X4}. Expected {expected:X4}. Rdm packet corrupted.");
+
                 // The PID and command class pick the section type. A pair that was never
                 // registered fails here and gets wrapped.
                 PDSection = PIDDefinition.Get(ParameterId).Create(CommandClass).FromBinary<PDSection>(pdsource);
-                
-                // The checksum is stored but not compared with one computed over the received
-                // bytes.
-                Checksum = r.ReadUInt16();
             }
             catch (Exception ex)
             {

@@ -106,7 +106,7 @@ namespace RDM
         public string ToStringWithManufacturer()
         {
             var sb = new StringBuilder();
-            var hasManu = Manufacturers.Get(ManufacturerId) is string s;
+            var s = Manufacturers.Get(ManufacturerId); var hasManu = s is not null;
             if (hasManu)
             {
                 sb.Append(s);

@@ -1,6 +1,5 @@
 using Core;
 using Core.Ext;
-using Core.Jobs;
 using RDM.FTC;
 using RDM.PID.PD;
 using System;
@@ -32,7 +31,7 @@ namespace RDM
             UpdateStateProperty = AddCompileTimeProperty("UpdateState", UpdateState.NONE);
 
             // Targets the slot named FIRMWARE in the device's file transfer directory.
-            var ftc_dir = device.GetProperty<FTC.FTC_Directory>(nameof(IRDMDevice.FTCDirectory)).Value;
+            var ftc_dir = device.GetProperty<FTC.FTC_Directory>("FTCDirectory").Value;
 
             Target = ftc_dir["FIRMWARE"];
             Firmware = firmware;
@@ -58,8 +57,8 @@ namespace RDM
                 await ScheduledGate.Task.WaitAsync(c);
 
                 var mode = Device.IsDummy
-                             ? UploadMode.Dummy
-                             : UploadMode.Regular;
+                             ? UploadMode.DUMMY
+                             : UploadMode.ASYNC;
 
                 var transfer = Target.CreateUploadSession(this, mode);
                 transfer.Run(progress, c);

@@ -7,7 +7,7 @@ using DeviceModel.Model;
 using Metalama.Patterns.Memoization;
 using Microsoft.VisualBasic;
 using RDM;
-using RDM.Packets;
+using Core.Ext;
 using Tasks = Core.Ext.TaskExt;
 
 using System.Net.NetworkInformation;

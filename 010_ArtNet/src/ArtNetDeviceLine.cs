@@ -6,11 +6,7 @@ using Metalama.Patterns.Memoization;
 using RDM;
 using RDM.PID;
 using RDM.PID.PD;
-using RDM.PID.PD.MessageFilterOptions;
-using RDM.PID.PD.Sensor;
-using Core.Ext.DataTypes;
 using Core.Misc;
-using Core.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -93,7 +89,7 @@ namespace ArtNet
         /// not reach this endpoint.
         /// </summary>
         [Internal] [Memoize]
-        public RdmEndpoint RdmEndpoint => new RdmEndpoint(Controller.IPEndPoint, Universe.Port.PortId, Universe.Port.UniAddress, Device.RdmUid);
+        public RdmEndpoint RdmEndpoint => field ??= new RdmEndpoint(Controller.IPEndPoint, Universe.Port.PortId, Universe.Port.UniAddress, Device.RdmUid);
 
         public uint InterPacketDelay { get => RDMSocket.InterPacketDelay; set => RDMSocket.InterPacketDelay = value; }
 

@@ -16,6 +16,7 @@ using Core.Ext;
 using Core.Misc;
 using Core.Net.UDP;
 using Core.Services;
+using DynamicData;
 using DeviceModel.Model;
 using NetworkInterface = DeviceModel.Model.NetworkInterface;
 
@@ -98,8 +99,7 @@ public class ArtNetDiscovery : CComponent
             await Dispatcher.UIThread.InvokeAsync(async () =>
             {
                 await ArtNetInteractions.NetworkSelectDialogInteraction
-                    .Handle(Settings.Interfaces)
-                    .ToTask();
+                    .Handle(Settings.Interfaces);
 
                 // After OK/Save, synchronize enabled flags into RDM model
                 SynchronizeInterfaceEnabled();

@@ -1,6 +1,5 @@
 using ArtNet.Packets;
 using Core.Ext;
-using Core.Ext.DataTypes;
 using Core.Net.UDP;
 using System;
 using System.Collections.Generic;

@@ -6,10 +6,8 @@ using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
 using ArtNet.Packets;
 using Core;
-using Core.Conversions;
 using Core.Ext;
 using Core.Misc;
-using Core.Model;
 using DeviceModel.Model;
 using DynamicData;
 using Metalama.Patterns.Memoization;
@@ -48,7 +46,7 @@ public class ArtNetUniverse : CComponent, ArtNetComponent
     public Universe Universe => Base<Universe>();
     
     [Memoize]
-    public QueuedRDMSocket RDMSocket => new(Interface);
+    public QueuedRDMSocket RDMSocket => field ??= new(Interface);
     public Port Port => Base<Universe>().Port;
 
     public bool DiscoveryActive
@@ -93,11 +91,10 @@ public class ArtNetUniverse : CComponent, ArtNetComponent
         // restarts the drop-back timer, so the flag falls to false only ART_TOD_BUS_LOCK_INTERVAL
         // ms after the last such packet. DistinctUntilChanged keeps bursts from re-firing the
         // change handler.
-        NewUidsReceived
+        Observable.Switch(NewUidsReceived
             .Select(_ => Observable
                 .Return(true)
-                .Concat(Observable.Return(false).Delay(TimeSpan.FromMilliseconds(ART_TOD_BUS_LOCK_INTERVAL))))
-            .Switch()
+                .Concat(Observable.Return(false).Delay(TimeSpan.FromMilliseconds(ART_TOD_BUS_LOCK_INTERVAL)))))
             .DistinctUntilChanged()
             .Subscribe(v => DiscoveryActive = v)
             .DisposeWith(Disposables);

@@ -211,7 +211,7 @@ namespace ArtNet
 		/// <param name="request"></param>
 		public async Task<PDSection> RDMRequest(RdmEndpoint dest, PDSection request, uint timeOut = 3000, uint retries = RdmRetries, CancellationToken c = default(CancellationToken))
 		{
-			return await RequestQueue.Enqueue(() => { return RDMRequestWithRetryTask(dest, request, timeOut, retries, c); }
+			return await RequestQueue.Enqueue(() => { return RDMRequestWithRetryTask(dest, request, timeOut, retries, c); }, 0
 			);
 		}
 
@@ -224,7 +224,7 @@ namespace ArtNet
 		public async Task<PDSection> RDMRequest(RdmEndpoint dest, PDSection request, CancellationToken c = default(CancellationToken))
 		{
 			// A single attempt with a fixed 1000 ms timeout and no retries.
-			return await RequestQueue.Enqueue(() => { return RDMRequestTask(dest, request, 1000u, c); });
+			return await RequestQueue.Enqueue(() => { return RDMRequestTask(dest, request, 1000u, c); }, 0);
 		}
 
 		protected async Task<PDSection> RDMRequestWithRetryTask(RdmEndpoint dest, PDSection request, uint timeOut = 3000, uint retries = RdmRetries, CancellationToken c = default(CancellationToken))
@@ -256,7 +256,7 @@ namespace ArtNet
 			ArtRdm requestPacket = null;
 			try
 			{
-				LogItem requestLog = new LogItem(LogType.Streaming, $"RDM Request {request.CommandClass}:{request.Pid}.");
+				LogItem requestLog = new LogItem(LogType.Request, $"RDM Request {request.CommandClass}:{request.Pid}.");
 				requestLog.AddRange(ILogItem.CreateItemsFrom(request));
 
 				// create packet
@@ -280,7 +280,7 @@ namespace ArtNet
 				// log responses that contain info (other than nack)
 				if (responsePacketData != null && responsePacketData.Count() > 0)
 				{
-					LogItem responseLog = new LogItem(LogType.Streaming, $"Received {responsePacket.CommandClass} for {request.Pid}");
+					LogItem responseLog = new LogItem(LogType.Response, $"Received {responsePacket.CommandClass} for {request.Pid}");
 					responseLog.AddRange(ILogItem.CreateItemsFrom(responsePacketData));
 					Log.Write(responseLog, dest.RdmUid.ToString());
 				}
@@ -393,7 +393,7 @@ namespace ArtNet
 						PDSection result = await RequestQueue.Enqueue(() =>
 						{
 							return RDMRequestTask(dest, request, (uint)retryInterval.TotalMilliseconds, cts.Token);
-						});
+						}, 0);
 
 						if (untilSuccess == true)
 							return result;

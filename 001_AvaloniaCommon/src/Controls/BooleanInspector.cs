@@ -22,10 +22,10 @@ public class BooleanInspector : LabelledPropertyInspector
     {
         if (compact) return CreateTintToggle(p);
         
-        // Edit shows an icon toggle button, CheckBox a check box, and any other hint a switch.
+        // ToggleButton shows an icon toggle button, Checkbox a check box, and any other hint a switch.
         ToggleButton booleanEditor = p.WidgetHint switch
         {
-            WidgetHint.Edit => new ToggleButton
+            WidgetHint.ToggleButton => new ToggleButton
             {
                 Classes = { "sidebar" },
                 Content = new IconLabel()
@@ -35,7 +35,7 @@ public class BooleanInspector : LabelledPropertyInspector
                     Text = compact ? null : p.DisplayName,
                 }
             },
-            WidgetHint.CheckBox => new CheckBox(),
+            WidgetHint.Checkbox => new CheckBox(),
             _ => new ToggleSwitch(),
         };
 

@@ -71,7 +71,7 @@ public partial class CollapsibleHeader : UserControl
 
         // Fires once with the current value on subscribe, so the margin is set at startup; level 2
         // gives a 60 pixel left margin.
-        GetObservable(IntendationProperty).Subscribe(v =>
+        this.GetObservable(IntendationProperty).Subscribe(v =>
         {
             // apply indentation to the whole control
             Margin = new Thickness(Intendation * INTENDATION_OFFSET, 0, 0, 0);

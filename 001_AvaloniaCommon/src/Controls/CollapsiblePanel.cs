@@ -10,7 +10,7 @@ using Avalonia.Media;
 
 namespace AvaloniaCommon.Controls
 {
-    public class CollapsiblePanel : UserControl
+    public partial class CollapsiblePanel : UserControl
     {
         public static readonly StyledProperty<object?> HeaderContentProperty =
             AvaloniaProperty.Register<CollapsiblePanel, object?>(nameof(HeaderContent));
@@ -115,24 +115,5 @@ namespace AvaloniaCommon.Controls
                 _ => false,
             };
         }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.8.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-            var nameScope = this.FindNameScope();
-            self = nameScope?.Find<UserControl>("self")!;
-            Header = nameScope?.Find<CollapsibleHeader>("Header")!;
-        }
-
-#pragma warning disable CS0169, CA1822, IDE0044
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.8.0")]
-        internal global::Avalonia.Controls.UserControl self;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.8.0")]
-        internal global::AvaloniaCommon.Controls.CollapsibleHeader Header;
     }
 }

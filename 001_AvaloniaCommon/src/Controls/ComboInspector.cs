@@ -10,7 +10,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Core;
-using Core.Internal;
 using Core.Misc;
 using ReactiveUI;
 

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Core;
 using Core.Avalonia;
+using Core.Misc;
 using RDM;
 using RDM.DeviceMapper;
 using System;
@@ -52,7 +53,7 @@ public class FirmwareVersionInspector : LabelledPropertyInspector
         // The label stays empty until Changed first emits; "<unknown>" is shown when the value's
         // ToString returns null.
         ap.Changed
-            .ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
+            .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(a => label.Text = a.ToString() ?? "<unknown>");
 
         Grid.SetColumn(label, 0);

@@ -6,9 +6,9 @@ using DynamicData;
 namespace AvaloniaCommon.Controls;
 
 /// <summary>
-/// Exposes the choices both as strings and as an IList.
+/// Exposes the choices as strings and the index of the chosen one.
 /// </summary>
-public interface IComboModel : IPropertyBag, IList
+public interface IComboModel : IPropertyBag
 {
     IEnumerable<string> Options { get; }
     int SelectedIndex { get; set; }

@@ -2,7 +2,7 @@ using Core;
 using Core.Misc;
 using System.Reactive.Linq;
 using System;
-using static RDM.Enums.Command;
+using Avalonia;
 using ReactiveUI;
 using Avalonia.Controls;
 using System.Reactive.Disposables.Fluent;

@@ -83,7 +83,7 @@ public class PropertyBagInspector : PropertyInspector
             collapsible.IsVisible = visibleList.Count > 0;
 
             countSub = visibleList.CountChanged
-                .ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
+                .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(count =>
                 {
                     collapsible.IsVisible = count > 0;
@@ -101,7 +101,7 @@ public class PropertyBagInspector : PropertyInspector
         if (inspector != null)
         {
             inspector.GetObservable(ObjectInspector.CategoryFilterProperty)
-                .ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
+                .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ => updateCollapsibleVisibility(child_inspector.ViewModel))
                 .DisposeWith(Disposables);
         }

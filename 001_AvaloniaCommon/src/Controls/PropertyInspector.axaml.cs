@@ -1,14 +1,11 @@
 using Avalonia.Collections;
 using Avalonia.Controls;
-using AvaloniaCommon.Language;
 using Core;
 using Core.Avalonia;
 using Core.Ext;
 using Core.Misc;
-using Messages;
 using ReactiveUI;
 using RDM;
-using RDM.Encodings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,7 +41,7 @@ public abstract class PropertyInspector
         TypeExt.Subtypes(typeof(PropertyInspector))
             .Where(t => !t.IsAbstract)
             .Distinct()
-            .Instantiate()
+            .Instantiate<PropertyInspector>()
             .ForEach(inspector =>
             {
                 inspector.GetType().GetAttribute<HandlesTypes>(true).Types.ForEach(t =>
@@ -73,7 +70,7 @@ public abstract class PropertyInspector
     public static IEnumerable<Control> Create(IProperty p, bool forceReadOnly = false, bool compact = false, uint level = 0, bool createCheckbox = false, ObjectInspector? inspector = null)
     {
         IProperty adapted = p;
-        PropertyInspector? inspector_widgetHint = Inspectors.GetFirstOrDefault(p.Attributes.GetFirstOrDefault<UIHandler>()?.Handler);
+        PropertyInspector? inspector_widgetHint = Inspectors.GetFirstOrDefault<PropertyInspector>(p.Attributes.GetFirstOrDefault<UIHandler>()?.Handler);
         PropertyInspector? result;
         if (inspector_widgetHint == null)
         {

@@ -27,7 +27,7 @@ public partial class Spinner : UserControl
     public Spinner()
     {
         this.InitializeComponent();
-        GetObservable(EnabledProperty).Subscribe(new Action<Boolean>(this.OnEnabledChanged));
+        this.GetObservable(EnabledProperty).Subscribe(new Action<Boolean>(this.OnEnabledChanged));
     }
 
     /// <summary>

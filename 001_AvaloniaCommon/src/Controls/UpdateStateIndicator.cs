@@ -93,11 +93,11 @@ namespace AvaloniaCommon.Controls
             // Any UpdateState value not listed falls through to the clock flipbook.
             VisualState? next = state switch
             {
-                UpdateState.None => new NoneState(this),
-                UpdateState.Scheduled => new IconState(this, ScheduledIcon),
-                UpdateState.Cancelled => new IconState(this, ErrorIcon),
-                UpdateState.Running => new RotatingIconState(this, UpdateIcon),
-                UpdateState.Done => new IconState(this, SuccessIcon),
+                UpdateState.NONE => new NoneState(this),
+                UpdateState.SCHEDULED => new IconState(this, ScheduledIcon),
+                UpdateState.ERROR => new IconState(this, ErrorIcon),
+                UpdateState.UPDATING => new RotatingIconState(this, UpdateIcon),
+                UpdateState.SUCCESS => new IconState(this, SuccessIcon),
                 _ => new FlipbookState(this, ClockFrames, FlipInterval)
             };
 

@@ -5,12 +5,6 @@ using AvaloniaDialogs.Views;
 
 namespace AvaloniaCommon.Dialogs;
 
-public enum MessageBoxType
-{
-    Ok,
-    YesNo
-}
-
 public partial class MessageBox : BaseDialog<MessageBoxResult>
 {
     /// <summary>

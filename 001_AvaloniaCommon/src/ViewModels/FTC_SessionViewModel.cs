@@ -74,10 +74,10 @@ namespace AvaloniaCommon.ViewModels
                 Observable.Return(true).ObserveOn(RxApp.MainThreadScheduler));
 
 
-            // Only Reversed, Info, Error and Debug entries get through. Moving to the main-thread
+            // Only Warning, Log, Error and Debug entries get through. Moving to the main-thread
             // scheduler first matters because OnLog adds to LogMessages, whose change
             // notifications reach bound UI controls.
-            Log.Stream.ObserveOn(RxApp.MainThreadScheduler).Where(i => (i.LogType == LogType.Reversed) || (i.LogType == LogType.Info) ||
+            Log.Stream.ObserveOn(RxApp.MainThreadScheduler).Where(i => (i.LogType == LogType.Warning) || (i.LogType == LogType.Log) ||
             (i.LogType == LogType.Error) || (i.LogType == LogType.Debug)).Subscribe(OnLog);
         }
 

@@ -13,7 +13,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using AvaloniaDialogs.Interfaces;
 using AvaloniaCommon.Windows;
 
 namespace AvaloniaCommon.ViewModels;
@@ -39,7 +38,7 @@ public class FileSlotViewModel : ViewModel
         set { DownloadProperty.Value = value; }
     }
 
-    [Out, Memoize]
+    [Memoize]
     public FileSlot FileSlot
     {
         get
@@ -50,7 +49,7 @@ public class FileSlotViewModel : ViewModel
 
     public FTC_Directory FileDirectory;
 
-    [Out, Memoize]
+    [Memoize]
     public Device Device
     {
         get => this.FindParent<Device>();
@@ -76,9 +75,9 @@ public class FileSlotViewModel : ViewModel
         var override_perm_changed = FileDirectory.OverridePermissionsProperty.Changed;
 
         // Override permission enables the command regardless of capabilities or an active session;
-        // otherwise the slot needs BackgroundUpload and the directory must be idle.
-        var up_can_execute = cap_changed.CombineLatest(override_perm_changed, (cap, overridePerm) => { return overridePerm.Value ? true : cap.Value.HasFlag(FTC_Responder_Capabilities.BackgroundUpload) && FileDirectory.ActiveSession == null; });
-        var down_can_execute = cap_changed.CombineLatest(override_perm_changed, (cap, overridePerm) => { return overridePerm.Value ? true : cap.Value.HasFlag(FTC_Responder_Capabilities.BackgroundDownload) && FileDirectory.ActiveSession == null; });
+        // otherwise the slot needs Accept_Upload and the directory must be idle.
+        var up_can_execute = cap_changed.CombineLatest(override_perm_changed, (cap, overridePerm) => { return overridePerm.Value ? true : cap.Value.HasFlag(FTC_Responder_Capabilities.Accept_Upload) && FileDirectory.ActiveSession == null; });
+        var down_can_execute = cap_changed.CombineLatest(override_perm_changed, (cap, overridePerm) => { return overridePerm.Value ? true : cap.Value.HasFlag(FTC_Responder_Capabilities.Accept_Download) && FileDirectory.ActiveSession == null; });
         
         // Commands are rebuilt on each non-null parent change; can-execute is observed on the UI
         // thread because ReactiveCommand updates bound buttons.
@@ -105,9 +104,9 @@ public class FileSlotViewModel : ViewModel
             // Dummy devices transfer immediately; real ones use background or reliable mode
             // depending on the directory's AsyncUpload setting.
             if (device.IsDummy)
-                mode = UploadMode.Immediate;
+                mode = UploadMode.DUMMY;
             else
-                mode = FileDirectory.AsyncUpload ? UploadMode.Background : UploadMode.Reliable;
+                mode = FileDirectory.AsyncUpload ? UploadMode.ASYNC : UploadMode.SYNC;
 
             UpdateTask upload = new UpdateTask(FileSlot, firmware);
             upload.Schedule();
@@ -137,7 +136,7 @@ public class FileSlotViewModel : ViewModel
 
         if (filePath == null) return;
 
-        DownloadMode mode = Device.IsDummy ? DownloadMode.Immediate : DownloadMode.Reliable;
+        DownloadMode mode = Device.IsDummy ? DownloadMode.DUMMY : DownloadMode.FTC;
 
         var session = FileSlot.CreateDownloadSession(filePath.AbsolutePath, mode);
 

@@ -26,10 +26,6 @@ public partial class FTCStatusWindow : Window
         // for them to show data.
         DataContext = this;
 
-        var LogViewer1 = new Controls.LogGridView();
-
-        var LogViewer2 = new Controls.LogGridView();
-
         var LogModel1 = new ObservableCollection<Core.ILogItem>() { };
 
         var LogModel2 = new ObservableCollection<Core.ILogItem>() { };

@@ -1,8 +1,6 @@
 using CalraNo.evvera;
 using DeviceModel.Model;
 using DeviceModel.Services;
-using ExtendedXmlSerializer.Configuration;
-using ExtendedXmlSerializer.Core.Parsing;
 using RDM;
 using RDM.FTC;
 using System.Collections.Concurrent;
@@ -12,8 +10,6 @@ using System.Reactive.Threading.Tasks;
 using System.Runtime;
 using System.Threading.Channels;
 using static System.Collections.Specialized.BitVector32;
-using static System.Runtime.InteropServices.JavaScript.JSType;
-using BF = Core.CompiledProperty.BF;
 
 namespace DeviceModel.Components
 {

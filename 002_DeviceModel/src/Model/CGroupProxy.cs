@@ -1,10 +1,8 @@
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using Core;
-using Core.Channel.Attributes;
 using Core.Ext;
 using Core.Reflection;
-using DeviceModel.Properties;
 using DynamicData;
 using RDM.FTC;
 
@@ -27,7 +25,7 @@ public class CGroupProxy : CObject
     /// The items property.
     /// </summary>
     [Internal]
-    public IProperty<SourceList<CObject>> ItemsProperty = AddCompileTimeProperty("Items", new SourceList<CObject>());
+    public IProperty<SourceList<CObject>> ItemsProperty;
 
     /// <summary>
     /// Gets or sets the grouped objects.
@@ -42,7 +40,7 @@ public class CGroupProxy : CObject
     /// <summary>
     /// The heterogenous models property.
     /// </summary>
-    public IProperty<bool> HeterogenousModelsProperty = AddCompileTimeProperty("HeterogenousModels", false);
+    public IProperty<bool> HeterogenousModelsProperty;
 
     private int RebuildRunning;
 
@@ -59,7 +57,7 @@ public class CGroupProxy : CObject
     /// The is locked property.
     /// </summary>
     [Internal]
-    public IProperty<bool> IsLockedProperty = AddCompileTimeProperty("IsLocked", false);
+    public IProperty<bool> IsLockedProperty;
 
     /// <summary>
     /// Gets or sets a value indicating whether this instance is locked.
@@ -77,6 +75,9 @@ public class CGroupProxy : CObject
     /// <param name = "name">The name.</param>
     public CGroupProxy(string name = "") : base(name)
     {
+        ItemsProperty = AddCompileTimeProperty("Items", new SourceList<CObject>());
+        HeterogenousModelsProperty = AddCompileTimeProperty("HeterogenousModels", false);
+        IsLockedProperty = AddCompileTimeProperty("IsLocked", false);
         // Pushes each proxy property edit to every grouped item under the same name. A property
         // marked IsVarious is skipped, so a mixed value is never written over the items' own
         // values.
@@ -295,7 +296,7 @@ public class CGroupProxy : CObject
 
                 if (HeterogenousModels)
                 {
-                    RemovePropertyByName(nameof(Update));
+                    RemovePropertyByName("Update");
                 }
 
                 // Walks the list in reverse so RemoveProperty does not shift items that have not

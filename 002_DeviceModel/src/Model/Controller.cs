@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using Core;
 using Core.Misc.DynamicData;
-using DeviceModel.Properties;
 using RDM;
 
 namespace DeviceModel.Model;
@@ -16,7 +15,7 @@ public class Controller : CObject, IController, ITypeEquatable<CObject>
     /// Whether or not DiscoveryDisable command is supported by this device.
     /// </summary>
     [ReadOnly]
-    public IProperty<bool> DiscoveryDisableSupportedProperty = AddCompileTimeProperty(nameof(DiscoveryDisableSupported), false);
+    public IProperty<bool> DiscoveryDisableSupportedProperty;
 
     /// <summary>
     /// The ip endpoint property.
@@ -24,63 +23,63 @@ public class Controller : CObject, IController, ITypeEquatable<CObject>
     [Internal]
 
 // ReSharper disable once DebuggerTypeProxy
-    public IProperty<IPEndPoint> IPEndPointProperty = AddCompileTimeProperty(nameof(IPEndPoint), (IPEndPoint?)null);
+    public IProperty<IPEndPoint> IPEndPointProperty;
 
     /// <summary>
     /// The ip address property.
     /// </summary>
-    public IProperty<IPAddress> IPAddressProperty = AddCompileTimeProperty(nameof(IPAddress), (IPAddress?)null);
+    public IProperty<IPAddress> IPAddressProperty;
 
     /// <summary>
     /// Whether or not our device is connected.
     /// </summary>
     [Internal]
-    public IProperty<bool> IsConnectedProperty = AddCompileTimeProperty(nameof(IsConnected), false);
+    public IProperty<bool> IsConnectedProperty;
 
 /// <summary>
 /// The is locked property.
 /// </summary>
     [Internal]
-    public IProperty<bool> IsLockedProperty = AddCompileTimeProperty(nameof(IsLocked), false);
+    public IProperty<bool> IsLockedProperty;
 
     /// <summary>
     /// The long name property.
     /// </summary>
     [Internal]
-    public IProperty<string?> LongNameProperty = AddCompileTimeProperty(nameof(LongName), (string?)null);
+    public IProperty<string?> LongNameProperty;
 
     /// <summary>
     /// The mac address property.
     /// </summary>
-    public IProperty<PhysicalAddress> MacProperty = AddCompileTimeProperty(nameof(Mac), (PhysicalAddress?)null);
+    public IProperty<PhysicalAddress> MacProperty;
 
     /// <summary>
     /// The manufacturer label property.
     /// </summary>
-    public IProperty<string?> ManufacturerLabelProperty = AddCompileTimeProperty(nameof(ManufacturerLabel), (string?)null);
+    public IProperty<string?> ManufacturerLabelProperty;
 
     /// <summary>
     /// The ports property.
     /// </summary>
-    public IProperty<int> PortsProperty = AddCompileTimeProperty(nameof(Ports), 0);
+    public IProperty<int> PortsProperty;
 
     /// <summary>
     /// The short name property.
     /// </summary>
     [Internal]
-    public IProperty<string?> ShortNameProperty = AddCompileTimeProperty(nameof(ShortName), (string?)null);
+    public IProperty<string?> ShortNameProperty;
 
     /// <summary>
     /// The software version property.
     /// </summary>
-    public IProperty<Version> SoftwareVersionProperty = AddCompileTimeProperty(nameof(SoftwareVersion), new Version(0, 0, 0));
+    public IProperty<Version> SoftwareVersionProperty;
 
     /// <summary>
     /// The universes property.
     /// </summary>
     [Aggregate]
     [Internal]
-    public IProperty<CSourceList<Universe>> UniversesProperty = AddCompileTimeProperty(nameof(Universes), new CSourceList<Universe>());
+    public IProperty<CSourceList<Universe>> UniversesProperty;
 
     /// <summary>
     /// The parameterless constructor chains to the named one with an empty name, so both
@@ -224,6 +223,18 @@ public class Controller : CObject, IController, ITypeEquatable<CObject>
     /// <param name="name">The name.</param>
     public Controller(string name) : base(name)
     {
+        DiscoveryDisableSupportedProperty = AddCompileTimeProperty(nameof(DiscoveryDisableSupported), false);
+        IPEndPointProperty = AddCompileTimeProperty(nameof(IPEndPoint), (IPEndPoint?)null);
+        IPAddressProperty = AddCompileTimeProperty(nameof(IPAddress), (IPAddress?)null);
+        IsConnectedProperty = AddCompileTimeProperty(nameof(IsConnected), false);
+        IsLockedProperty = AddCompileTimeProperty(nameof(IsLocked), false);
+        LongNameProperty = AddCompileTimeProperty(nameof(LongName), (string?)null);
+        MacProperty = AddCompileTimeProperty(nameof(Mac), (PhysicalAddress?)null);
+        ManufacturerLabelProperty = AddCompileTimeProperty(nameof(ManufacturerLabel), (string?)null);
+        PortsProperty = AddCompileTimeProperty(nameof(Ports), 0);
+        ShortNameProperty = AddCompileTimeProperty(nameof(ShortName), (string?)null);
+        SoftwareVersionProperty = AddCompileTimeProperty(nameof(SoftwareVersion), new Version(0, 0, 0));
+        UniversesProperty = AddCompileTimeProperty(nameof(Universes), new CSourceList<Universe>());
         // Any change to IPEndPoint also sets IPAddress to the endpoint's address. Setting
         // IPAddress directly does not update the endpoint.
         IPEndPointProperty.Changed.Subscribe(Changed);

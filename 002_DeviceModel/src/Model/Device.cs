@@ -27,7 +27,7 @@ namespace DeviceModel.Model
 	/// A fixture on the RDM network, exposed as a property bag whose typed properties are
 	/// registered in the constructor; at most one DeviceTask runs at a time.
 	/// </summary>
-	public class Device : CObject, IRDMDevice, ICObject, IPropertyBag, IReadOnlyObservableList<IProperty>, System.Collections.IList, System.Collections.ICollection, System.Collections.IEnumerable, IReadOnlyList<IProperty>, IEnumerable<IProperty>, IReadOnlyCollection<IProperty>, System.Collections.Specialized.INotifyCollectionChanged, Core.Misc.ICReactiveObject, System.ComponentModel.INotifyPropertyChanged, System.ComponentModel.INotifyPropertyChanging, System.IDisposable, IParentable, ITypeEquatable<CObject>
+	public class Device : CObject, IRDMDevice, ITypeEquatable<CObject>
 	{
 		protected static readonly Uri ProductAssetsUri = new Uri("avares://LanteTra/Assets/Products/");
 
@@ -190,7 +190,7 @@ namespace DeviceModel.Model
 		{
 			if (CachedSerial == null)
 			{
-				PDSection serialSection = await GetComponent<IRDMDeviceLine>().RDMRequest(PIDDefinition.Get(SerialNumberParameterId).CreateGetRequest());
+				PDSection serialSection = await GetComponent<IRDMDeviceLine>().RDMRequest(PIDDefinition.Get(SerialNumberParameterId).CreateGetRequest(), CancellationToken.None);
 				CachedSerial = serialSection.GetProperty<uint>("SerialNumber").Value;
 			}
 			return CachedSerial.Value;
@@ -412,7 +412,7 @@ namespace DeviceModel.Model
 			RdmUidProperty = AddCompileTimeProperty<RdmUid>("RdmUid", new RdmUid());
 			RdmVersionProperty = AddCompileTimeProperty<Version>("RdmVersion", (Version?)null);
 			DeviceModelIdProperty = AddCompileTimeProperty<ushort>("DeviceModelId", (ushort)0);
-			ProductCategoryProperty = AddCompileTimeProperty<ProductCategory>("ProductCategory", ProductCategory.NotDeclared);
+			ProductCategoryProperty = AddCompileTimeProperty<ProductCategory>("ProductCategory", ProductCategory.NOT_DECLARED);
 			SoftwareVersionProperty = AddCompileTimeProperty<FirmwareVersion>("SoftwareVersion", new FirmwareVersion
 			{
 				Version = new Version(0, 0, 0)
@@ -440,7 +440,7 @@ namespace DeviceModel.Model
 			RdmUidProperty = AddCompileTimeProperty<RdmUid>("RdmUid", new RdmUid());
 			RdmVersionProperty = AddCompileTimeProperty<Version>("RdmVersion", (Version?)null);
 			DeviceModelIdProperty = AddCompileTimeProperty<ushort>("DeviceModelId", (ushort)0);
-			ProductCategoryProperty = AddCompileTimeProperty<ProductCategory>("ProductCategory", ProductCategory.NotDeclared);
+			ProductCategoryProperty = AddCompileTimeProperty<ProductCategory>("ProductCategory", ProductCategory.NOT_DECLARED);
 			SoftwareVersionProperty = AddCompileTimeProperty<FirmwareVersion>("SoftwareVersion", new FirmwareVersion
 			{
 				Version = new Version(0, 0, 0)

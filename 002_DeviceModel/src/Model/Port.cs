@@ -1,6 +1,10 @@
+using System;
 using Core;
+using PropertyBag = Core.PropertyBag;
+using System.Text.Json.Serialization;
+using System.Reactive.Disposables;
+using System.Reactive.Concurrency;
 using RDM;
-using RDM.RootDevice;
 
 namespace DeviceModel.Model;
 
@@ -18,31 +22,31 @@ public class Port : CObject
     ///     Whether background discovery is enabled on this port.
     /// </summary>
     [ReadOnly]
-    public IProperty<bool> BackgroundDiscoveryProperty = AddCompileTimeProperty(nameof(BackgroundDiscovery), false);
+    public IProperty<bool> BackgroundDiscoveryProperty;
 
     /// <summary>
     ///     Whether this port outputs continuously.
     /// </summary>
     [ReadOnly]
-    public IProperty<bool> ContinuousOutputProperty = AddCompileTimeProperty(nameof(ContinuousOutput), false);
+    public IProperty<bool> ContinuousOutputProperty;
 
     /// <summary>
     ///     The numeric identifier (PortId) of this port.
     /// </summary>
     [ReadOnly]
-    public IProperty<ushort> PortIdProperty = AddCompileTimeProperty(nameof(PortId), (ushort)0);
+    public IProperty<ushort> PortIdProperty;
 
     /// <summary>
     ///     The <see cref="PortType" /> of this port.
     /// </summary>
     [ReadOnly]
-    public IProperty<PortType> PortTypeProperty = AddCompileTimeProperty(nameof(PortType), DeviceModel.Model.PortType.DMX);
+    public IProperty<PortType> PortTypeProperty;
 
     /// <summary>
     ///     Whether RDM is enabled on this port.
     /// </summary>
     [ReadOnly]
-    public IProperty<bool> RdmEnabledProperty = AddCompileTimeProperty(nameof(RdmEnabled), false);
+    public IProperty<bool> RdmEnabledProperty;
 
     /// <summary>
     ///     The Universe in which this port resides.
@@ -53,7 +57,17 @@ public class Port : CObject
     ///     The numeric identifier of the universe into which this port outputs.
     /// </summary>
     [ReadOnly]
-    public IProperty<ushort> UniAddressProperty = AddCompileTimeProperty(nameof(UniAddress), (ushort)0);
+    public IProperty<ushort> UniAddressProperty;
+
+    public Port()
+    {
+        BackgroundDiscoveryProperty = AddCompileTimeProperty(nameof(BackgroundDiscovery), false);
+        ContinuousOutputProperty = AddCompileTimeProperty(nameof(ContinuousOutput), false);
+        PortIdProperty = AddCompileTimeProperty(nameof(PortId), (ushort)0);
+        PortTypeProperty = AddCompileTimeProperty(nameof(PortType), DeviceModel.Model.PortType.DMX);
+        RdmEnabledProperty = AddCompileTimeProperty(nameof(RdmEnabled), false);
+        UniAddressProperty = AddCompileTimeProperty(nameof(UniAddress), (ushort)0);
+    }
 
     /// <summary>
     ///     The <see cref="PortType" /> of this port.
@@ -162,4 +176,27 @@ public class Port : CObject
     {
         return PortId.GetHashCode() ^ BindIndex.GetHashCode() ^ UniAddress.GetHashCode();
     }
+}
+
+// Interface defining when two objects are considered equal regarding the fundamental type (which determines physical layout and other functions).
+public interface ITypeEquatable<T>
+{
+    bool IsEquivalent(T other);
+}
+
+/// <summary>
+/// The low values are sequential, not single bits, so combining them with | is not meaningful.
+/// Only the two values shifted by 6 sit in separate higher bits.
+/// </summary>
+[Flags]
+public enum PortType
+{
+    DMX = 0,
+    MIDI = 1,
+    AVAB = 2,
+    COLORTRAN = 3,
+    ADB = 4,
+    ARTNET = 5,
+    ARTNET_INPUT = 1 << 6,
+    ARTNET_OUTPUT = 2 << 6
 }

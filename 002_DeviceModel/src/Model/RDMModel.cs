@@ -33,7 +33,7 @@ namespace DeviceModel.Model
         /// </summary>
         [Memoize]
         public IObservableList<NetworkInterface> EnabledInterfaces => 
-            Interfaces.Connect().AutoRefresh(ni => ni.Enabled).Filter(ni => ni.Enabled).AsObservableList();
+            field ??= Interfaces.Connect().AutoRefresh(ni => ni.Enabled).Filter(ni => ni.Enabled).AsObservableList();
 
         /// <summary>
         /// Flattens the controllers of every enabled interface into one list. Disabling an
@@ -41,7 +41,7 @@ namespace DeviceModel.Model
         /// </summary>
         [Memoize]
         public IObservableList<Controller> Controllers => 
-            EnabledInterfaces.Connect()
+            field ??= EnabledInterfaces.Connect()
                              .MergeManyChangeSets(i => i.Controllers.Connect()).AsObservableList();
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace DeviceModel.Model
         /// </summary>
         [Memoize]
         public IObservableList<CableStrand> CableStrands =>
-            Controllers
+            field ??= Controllers
                 .Connect()
                 .MergeManyChangeSets(c => c.Universes.Connect())
                 .Transform(u => Create<CableStrand>(u.FindParent<Controller>(), u))
@@ -68,13 +68,15 @@ namespace DeviceModel.Model
         {
             get
             {
+                if (field is not null)
+                    return field;
                 var collection = new ObservableCollectionExtended<CableStrand>();
 
                 CableStrands.Connect()
                             .Bind(collection, 25)
                             .Subscribe();
 
-                return collection;
+                return field = collection;
             }
         }
         #region Constructors

@@ -141,7 +141,7 @@ namespace DeviceModel.Model
         /// and releasing it clears IsLocked.
         /// </summary>
         [Memoize]
-        public SharedResource<IRDMUniverse> BusLock => new SharedResource<IRDMUniverse>(
+        public SharedResource<IRDMUniverse> BusLock => field ??= new SharedResource<IRDMUniverse>(
             this,
             (u) => {u.IsLocked = true; },
             (u) => {u.IsLocked = false;});

@@ -69,9 +69,8 @@ namespace DeviceModel.Services
             {
                 var json = new Core.Serializer.Json.JSerializer();
                 DirectoryHelper.EnsureExists(this.CacheDir);
-                // OpenOrCreate does not truncate, so a shorter new list can leave old bytes at the
-                // end of the file.
-                using var fs = new StreamWriter(new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read));
+                // Create truncates, so a shorter new list leaves no old bytes at the end of the file.
+                using var fs = new StreamWriter(new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read));
                 json.Write(fs, this.LocalArticles);
             }
             catch (Exception ex)

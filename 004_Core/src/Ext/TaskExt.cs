@@ -12,7 +12,7 @@ namespace Core.Ext
         public delegate void OnSuccess(Task task);
 
         public static async Task WhenAll(
-            IEnumerable<Func<Task>> tasks,
+            this IEnumerable<Func<Task>> tasks,
             bool executeParallel = false)
         {
             // Parallel mode starts all factories at once; sequential mode awaits each before
@@ -28,7 +28,7 @@ namespace Core.Ext
         /// The tasks may already be running; each is awaited in order and failures are collected,
         /// so every task is observed before one AggregateException is thrown.
         /// </summary>
-        public static async Task WhenSequence(IEnumerable<Task> sequence)
+        public static async Task WhenSequence(this IEnumerable<Task> sequence)
         {
             var exceptions = new List<Exception>();
             foreach (var task in sequence)

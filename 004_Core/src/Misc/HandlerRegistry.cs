@@ -76,7 +76,7 @@ namespace Core.Misc
 		public IEnumerable<T> GetHandlers(Type type, bool generic = true)
 		{
 			// handlers can be registered for a generic type, so we need to and take the most derived type first
-			foreach(var t in type.Parents())
+			foreach (var t in type.Parents(includeThis: true))
 			{
 				var pt = t;
 
@@ -101,7 +101,7 @@ namespace Core.Misc
 		/// </summary>
 		public IEnumerable<T> GetAllHandlers(Type type, bool generic = true)
 		{
-			foreach (var t in type.Parents())
+			foreach (var t in type.Parents(includeThis: true))
 			{
 				var pt = t;
 				if (t.IsGenericType && generic)

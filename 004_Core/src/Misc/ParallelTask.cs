@@ -5,8 +5,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
-using Core.Misc.MVVM;
-using ReactiveUI.Fody.Helpers;
 
 namespace Core.Misc
 {

@@ -1,5 +1,4 @@
 using System;
-using Core.Misc.MVVM;
 
 namespace Core.Misc
 {

@@ -35,7 +35,7 @@ namespace Core.Reflection
 
             // The first module that knows the name wins, so a name defined in two modules resolves
             // by module order.
-            foreach (var m in Core.CModules.CModules.Modules)
+            foreach (var m in Core.CModules.Modules)
             {
                 if (m.TryGetType(shortName, out Type t))
                 {
@@ -48,7 +48,7 @@ namespace Core.Reflection
 
         public static IList<Type> GetSubTypes(Type type)
         {
-            foreach (var m in Core.CModules.CModules.Modules)
+            foreach (var m in Core.CModules.Modules)
             {
                 if (m.TryGetSubTypes(type, out var types))
                     return types;
@@ -57,15 +57,18 @@ namespace Core.Reflection
             return new List<Type>();
         }
 
+        /// <summary>
+        /// Joins the answers of all modules, since subtypes of one type may live in several modules.
+        /// </summary>
         public static bool TryGetSubTypes(Type type, out List<Type> subTypes)
         {
-            foreach (var m in Core.CModules.CModules.Modules)
-            {
-                if (m.TryGetSubTypes(type, out subTypes))
-                    return true;
-            }
             subTypes = new List<Type>();
-            return false;
+            foreach (var m in Core.CModules.Modules)
+            {
+                if (m.TryGetSubTypes(type, out var moduleTypes))
+                    subTypes.AddRange(moduleTypes);
+            }
+            return subTypes.Count > 0;
         }
     }
 }

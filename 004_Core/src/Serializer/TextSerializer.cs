@@ -1,5 +1,3 @@
-using Core.Comm;
-using Core.Csv;
 using Core.Ext;
 using Core.Misc;
 using Core.Misc.DynamicData;

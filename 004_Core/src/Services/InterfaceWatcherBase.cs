@@ -28,7 +28,7 @@ public abstract class InterfaceWatcherBase : IInterfaceWatcher, IDisposable
 	/// </summary>
 	public virtual bool IsReachableIP(IPAddress address)
 	{
-		return ActiveInterfaces.Items.Any((IUDPInterface x) => x.IPAddress.IsInSubnet(address, x.Netmask));
+		return ActiveInterfaces.Items.Any((IUDPInterface x) => Core.Ext.IPAddressExtensions.IsInSubnet(x.IPAddress, address, x.Netmask));
 	}
 
 	public virtual void Dispose()

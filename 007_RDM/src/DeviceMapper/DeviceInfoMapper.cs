@@ -1,5 +1,4 @@
 using Core;
-using Core.Attributes.Validation;
 using Core.Ext;
 using DynamicData;
 using RDM.PID.PD;

@@ -1,5 +1,4 @@
 using Core;
-using Core.Attributes.Json;
 using System;
 
 namespace RDM.DeviceMapper;

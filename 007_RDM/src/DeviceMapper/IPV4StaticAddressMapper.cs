@@ -1,5 +1,4 @@
 using Core;
-using Core.Attributes.Validation;
 using Core.Net.Misc;
 using RDM.PID.PD;
 using System;

@@ -13,7 +13,7 @@ public static class CObjectExt
 {
 	public static void ToBinary ( this PropertyBag o, BinaryWriter writer_o )
 	{
-		using PDWriter a = new(new NetworkWriter(writer_o), closeBaseWriter: true);
+		using PDWriter a = new(new NetworkWriter(writer_o), leaveOpen: false);
 		a.Write(o);
 	}
 
@@ -52,7 +52,7 @@ public static class CObjectExt
 	{
 		using var ms = new MemoryStream(test_bytes);
 		using var reader = new BinaryReader(ms);
-		using PDReader d = new(new NetworkReader(reader, keepAlive: true));
+		using PDReader d = new(new NetworkReader(reader, leaveOpen: true));
 		// The whole array is treated as one property bag with no leading length byte, unlike
 		// FromPDBinary.
 		d.ReadPropertyBag(o, (byte)test_bytes.Length);
@@ -64,7 +64,7 @@ public static class CObjectExt
 		// Reads the one-byte length prefix written by ToBinaryWithLength, then decodes exactly
 		// that many bytes from the same reader.
 		byte length = new NetworkReader(b, true).ReadByte();
-		PDReader d = new(new(b, keepAlive: true));
+		PDReader d = new(new(b, leaveOpen: true));
 		d.ReadPropertyBag(o, length);
 		return o;
 	}

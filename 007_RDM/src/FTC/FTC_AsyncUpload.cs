@@ -311,9 +311,9 @@ public class FTC_AsyncUpload : FTC_Upload_Common
                 var            findOld  = PendingRequests.Lookup(receivePacket.TransactionNumber);
 
                 var logItem = findOld.HasValue 
-                                    ? new LogItem(LogType.Info,
+                                    ? new LogItem(LogType.Log,
                                                   $"Received {receivePacket.CommandClass} for {receivePacket.ParameterId} with transaction number {receivePacket.TransactionNumber}. Data offset: {(uint)d["DataOffset"]}.")
-                                    : new LogItem(LogType.Info,
+                                    : new LogItem(LogType.Log,
                                                   $"Dropped {receivePacket.CommandClass} for {receivePacket.ParameterId} with transaction number {receivePacket.TransactionNumber}. Request not found/canceled.");
                 logItem.AddRange(ILogItem.CreateItemsFrom(d));
                 Log.Write(logItem, Device.RdmUid.ToString());
@@ -354,7 +354,7 @@ public class FTC_AsyncUpload : FTC_Upload_Common
                             throw new Exception($"Received FTC_RS_TRANSFER_COMPLETE but current offset {Parameters.CurrentOffset} does not match file size {Parameters.FileSize}.");
                         }
                         Progress?.Report(Parameters.Progress);
-                        FinalizeUpload(LogType.Info, $"Upload completed successfully.");
+                        FinalizeUpload(LogType.Log, $"Upload completed successfully.");
                         return;
                     }
 

@@ -118,20 +118,20 @@ public class FTC_Directory : CObject
         IsLockedProperty.AddAttribute(new Internal());
         ActiveSessionProperty = AddCompileTimeProperty("ActiveSession", (FTC_Session)null!);
         ActiveSessionProperty.AddAttribute(new Internal());
-        UseLegacyAPIProperty = AddCompileTimeProperty("UseLegacyAPI");
+        UseLegacyAPIProperty = AddCompileTimeProperty<bool>("UseLegacyAPI");
         UseLegacyAPIProperty.AddAttribute(new UIHide());
         AsyncUploadProperty = AddCompileTimeProperty("AsyncUpload", true);
         AsyncUploadProperty.AddAttribute(new SerializerIgnore());
         InterPacketDelayOverrideProperty =
             AddCompileTimeProperty("InterPacketDelayOverride", new InterPacketDelayOverride());
         InterPacketDelayOverrideProperty.AddAttribute(new SerializerIgnore());
-        TestModeProperty = AddCompileTimeProperty("TestMode");
+        TestModeProperty = AddCompileTimeProperty<bool>("TestMode");
         TestModeProperty.AddAttribute(new SerializerIgnore());
-        ApplyUpdateProperty = AddCompileTimeProperty("ApplyUpdate");
+        ApplyUpdateProperty = AddCompileTimeProperty<bool>("ApplyUpdate");
         ApplyUpdateProperty.AddAttribute(new SerializerIgnore());
-        OverridePermissionsProperty = AddCompileTimeProperty("OverridePermissions");
+        OverridePermissionsProperty = AddCompileTimeProperty<bool>("OverridePermissions");
         OverridePermissionsProperty.AddAttribute(new SerializerIgnore());
-        EnforceAuthenticationProperty = AddCompileTimeProperty("EnforceAuthentication");
+        EnforceAuthenticationProperty = AddCompileTimeProperty<bool>("EnforceAuthentication");
         EnforceAuthenticationProperty.AddAttribute(new SerializerIgnore());
         TestsProperty = AddCompileTimeProperty("Tests", new Tests());
         TestsProperty.AddAttribute(new SerializerIgnore());

@@ -76,7 +76,7 @@ public class FTC_Download : FTC_Session
             {
                 var key = await CalculateKeySeed(c);
 
-                var keyBytes = key.ToBytes();
+                var keyBytes = NetConverter.ToBytes(key);
 
                 header[0] = keyBytes[0];
                 header[1] = keyBytes[1];

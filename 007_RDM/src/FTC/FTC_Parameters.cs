@@ -88,13 +88,13 @@ public class FTC_Parameters : PropertyBag
     public FTC_Parameters()
     {
         SessionIdProperty = AddCompileTimeProperty(nameof(SessionId), (byte)0);
-        TestModeProperty = AddCompileTimeProperty(nameof(TestMode));
-        FileSizeProperty = AddCompileTimeProperty(nameof(FileSize));
-        CurrentOffsetProperty = AddCompileTimeProperty(nameof(CurrentOffset));
+        TestModeProperty = AddCompileTimeProperty<bool>(nameof(TestMode));
+        FileSizeProperty = AddCompileTimeProperty<uint>(nameof(FileSize));
+        CurrentOffsetProperty = AddCompileTimeProperty<uint>(nameof(CurrentOffset));
         TransferBlockSizeProperty = AddCompileTimeProperty(nameof(TransferBlockSize), (byte)0);
-        InitialDelayTimeProperty = AddCompileTimeProperty(nameof(InitialDelayTime));
+        InitialDelayTimeProperty = AddCompileTimeProperty<uint>(nameof(InitialDelayTime));
         InterPacketDelayTimeProperty = AddCompileTimeProperty(nameof(InterPacketDelayTime), (ushort)0);
-        AccumulatedByteCountProperty = AddCompileTimeProperty(nameof(AccumulatedByteCount));
+        AccumulatedByteCountProperty = AddCompileTimeProperty<uint>(nameof(AccumulatedByteCount));
         AccumulatedByteDelayProperty = AddCompileTimeProperty(nameof(AccumulatedByteDelay), (ushort)0);
         ValidationDelayProperty = AddCompileTimeProperty(nameof(ValidationDelay), (ushort)0);
         MaxInterPacketDelayTimeProperty = AddCompileTimeProperty(nameof(MaxInterPacketDelayTime), (ushort)0);

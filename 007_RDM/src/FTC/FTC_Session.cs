@@ -1,6 +1,5 @@
 using Core;
 using Core.Ext;
-using Core.Mapper;
 using Core.Misc;
 using RDM.Ext;
 using System.Reactive.Linq;
@@ -146,14 +145,14 @@ public abstract class FTC_Session : CObject, IDisposable
     {
         var s = Statistics;
 
-        LogItem l = new LogItem(LogType.DEBUG3, "Session finished.");
-        l.Add(new LogItem(LogType.DEBUG3, $"AvgInterPacketDelay: {s.AvgInterPacketDelay}"));
-        l.Add(new LogItem(LogType.DEBUG3, $"MinInterPacketDelay: {s.MinInterPacketDelay}"));
-        l.Add(new LogItem(LogType.DEBUG3, $"MaxInterPacketDelay: {s.MaxInterPacketDelay}"));
-        l.Add(new LogItem(LogType.DEBUG3, $"PacketsSend: {s.PacketsSend}"));
-        l.Add(new LogItem(LogType.DEBUG3, $"PacketsAcknowledged: {s.PacketsAcknowledged}"));
-        l.Add(new LogItem(LogType.DEBUG3, $"Retries: {s.Retries}"));
-        l.Add(new LogItem(LogType.DEBUG3, $"TotalElapsedTime: {s.TotalElapsedTime}"));
+        LogItem l = new LogItem(LogType.Debug, "Session finished.");
+        l.Add(new LogItem(LogType.Debug, $"AvgInterPacketDelay: {s.AvgInterPacketDelay}"));
+        l.Add(new LogItem(LogType.Debug, $"MinInterPacketDelay: {s.MinInterPacketDelay}"));
+        l.Add(new LogItem(LogType.Debug, $"MaxInterPacketDelay: {s.MaxInterPacketDelay}"));
+        l.Add(new LogItem(LogType.Debug, $"PacketsSend: {s.PacketsSend}"));
+        l.Add(new LogItem(LogType.Debug, $"PacketsAcknowledged: {s.PacketsAcknowledged}"));
+        l.Add(new LogItem(LogType.Debug, $"Retries: {s.Retries}"));
+        l.Add(new LogItem(LogType.Debug, $"TotalElapsedTime: {s.TotalElapsedTime}"));
 
         return l;
     }

@@ -38,7 +38,7 @@ public abstract class FTC_Upload_Common : FTC_Upload
                 // resolved before a new one is initiated.
                 var existingSessionId = (FTC_SessionId)d["SessionId"];
 
-                if (existingSessionId != FTC_SessionId.None)
+                if (existingSessionId != FTC_SessionId.FTC_DEF_NO_SESSIONID_OFFERED)
                 {
                     Log.Warning($"Device has running FTC session with ID {existingSessionId}.", Device.RdmUid.ToString());
 
@@ -123,7 +123,7 @@ public abstract class FTC_Upload_Common : FTC_Upload
 
             var status = (FTC_ResponseStatus)response["ResponseStatus"];
 
-            if (status != FTC_ResponseStatus.FTC_RS_OK)
+            if (status != FTC_ResponseStatus.FTC_RS_STATUSOK)
             {
                 throw new Exception($"FTC Commit failed with status {status}.");
             }
@@ -187,10 +187,10 @@ public abstract class FTC_Upload_Common : FTC_Upload
 
             // The device-info answer is mapped onto the device so it reflects the version after
             // the reboot.
-            PDMapper.MapTo(Device, pollNameRequest, ChangedSource.FTC);
+            PDMapper.MapTo(Device, pollNameRequest, ChangedSource.NETWORK);
 
             Log.Write($"Wait for device reboot took {timeUntilAnswer.TotalSeconds} seconds.", Device.RdmUid.ToString());
-            await Device.GetComponent<RDMDevice>().PollProperties(withStandardPolling: false, withManuSpecificPolling: false, c);
+            await Device.GetComponent<RDMDevice>().PollProperties(pollParallel: false, includeDevInfo: false, c);
 
             Log.Write("Upload finished.", Device.RdmUid.ToString());
 

@@ -17,7 +17,7 @@ public class UploadRequest : IDisposable
 	/// Reads DataOffset from the packet section and casts to uint; the cast throws if that field is
 	/// missing or of another type.
 	/// </summary>
-	public uint Offset => (uint)RequestPacket.PDSection[nameof(FTC_AbstractUploadRequest.DataOffset)]!;
+	public uint Offset => (uint)RequestPacket.PDSection["DataOffset"]!;
 	public byte TransactionNumber => RequestPacket.TransactionNumber;
 
 	/// <summary>

@@ -1,7 +1,6 @@
 using Core;
 using Core.Serializer.Json;
 using Newtonsoft.Json;
-using Core.Types;
 using Core.Net;
 using Core.Net.Ext;
 using System.Runtime.CompilerServices;

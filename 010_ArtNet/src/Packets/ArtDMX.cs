@@ -5,12 +5,6 @@ namespace ArtNet.Packets
     [OpCode(ArtNetParser.OpCode.OpArtDMX)]
 	public class ArtDmx : ArtNetPacket
 	{
-		/// <summary>
-		/// Static and never changed, so every ArtDmx is sent with this value and SequenceNumber is
-		/// ignored.
-		/// </summary>
-		static byte Seq = 1;
-
 		public byte SequenceNumber;
 		public byte Physical;
 		public ushort Universe;
@@ -30,7 +24,7 @@ namespace ArtNet.Packets
 			base.Compile(w);
 
 			w.Write(ProtVer);
-			w.Write(Seq);
+			w.Write(SequenceNumber);
 			w.Write(Physical);
 			w.WriteLittleEndian(Universe);
 			// The length is written with the writer's default ushort byte order, while Universe is

@@ -80,7 +80,7 @@ namespace ArtNet.Packets
 			w.Write(Oem);
 			w.Write(UbeaVersion);
 			w.Write(Status1);
-			w.Write(EstaManufacturerId);
+			w.WriteLittleEndian(EstaManufacturerId);
 			// ShortName and LongName must be non-null; Truncate on null would fail. The buffers
 			// are fixed at 18/64/64 bytes, so the field offsets stay constant.
 			w.WriteStringBuffer(ShortName.Truncate(18), 18);
@@ -125,8 +125,7 @@ namespace ArtNet.Packets
 			Oem = r.ReadUInt16();
 			UbeaVersion = r.ReadByte();
 			Status1 = r.ReadByte();
-			// Only this field is read explicitly as little-endian; Compile writes it with the
-			// default Write, so a round trip may swap its bytes.
+			// Only this field is little-endian on the wire (EstaManLo first), in Compile as here.
 			EstaManufacturerId = r.ReadUInt16LittleEndian(); 
 
 			ShortName = r.ReadStringBuffer(18).Trim('\0'); 

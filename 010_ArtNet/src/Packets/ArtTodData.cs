@@ -1,4 +1,3 @@
-using ArtNet.IO;
 using Core;
 using Core.Net.Misc;
 using RDM;

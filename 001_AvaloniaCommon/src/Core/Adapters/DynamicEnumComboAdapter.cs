@@ -79,7 +79,7 @@ namespace Core.Adapters
             return ComboModel;
         }
 
-        public override void Set(object? value, ChangedSource changedSource = ChangedSource.Source, bool silent = false) 
+        public override void Set(object? value, ChangedSource changedSource = ChangedSource.UNSPECIFIED, bool silent = false) 
         {
             // Impossible to set anything...
         }

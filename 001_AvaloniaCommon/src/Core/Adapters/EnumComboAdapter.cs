@@ -53,7 +53,7 @@ namespace Core.Adapters
         /// <summary>
         /// The adapter only exposes its model; syncing runs through the subscriptions instead.
         /// </summary>
-        public override void Set(object? value, ChangedSource changedSource = ChangedSource.Source, bool silent = false)
+        public override void Set(object? value, ChangedSource changedSource = ChangedSource.UNSPECIFIED, bool silent = false)
         {
             // Impossible to set anything...
         }

@@ -14,7 +14,7 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using DeviceModel.Services;
 using Action = Core.CAction;
-using DeviceModel.Interactions;
+using static DeviceModel.Interactions;
 using CalraNo.evvera;
 using DynamicData;
 using RDM.FTC;
@@ -141,7 +141,7 @@ namespace RDM.Components
         {
             // Waits for the first response of the firmware selection interaction;
             // RequestedAction.None schedules nothing.
-            var r = await SelectFirmwareInteraction.Handle(Group).FirstAsync().ToTask();
+            var r = await SelectFirmwareInteraction.Handle(Group);
             var scheduler = CModules.Get<DeviceModelModule>().UpdateScheduler;
             FirmwareInfo f_info;
             byte[] firmware;

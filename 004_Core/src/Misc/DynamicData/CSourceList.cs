@@ -77,15 +77,16 @@ namespace Core.Misc.DynamicData
 		{
 			get
 			{
+				if (field != null) return field;
 				var collection = new ObservableCollectionExtended<T>();
 
 				Connect()
-					.ObserveOn(RxApp.MainThreadScheduler)
+					.ObserveOn(new System.Reactive.Concurrency.SynchronizationContextScheduler(new global::Avalonia.Threading.AvaloniaSynchronizationContext()))
 					.Bind(collection)
 					.Subscribe()
 					.DisposeWith(Disposables);
 
-				return collection;
+				return field = collection;
 			}
 		}
 

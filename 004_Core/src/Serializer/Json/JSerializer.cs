@@ -1,5 +1,4 @@
 using Core;
-using Core.CModules;
 using Core.Ext;
 using Core.Misc;
 using Newtonsoft.Json;

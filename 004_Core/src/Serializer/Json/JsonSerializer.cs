@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.NetworkInformation;
-using Core.Comm;
 using Core.Ext;
 using Core.Misc.DynamicData;
 using DynamicData;
@@ -321,7 +320,7 @@ class ObjectHandler : IJSerializerHandler
         try
         {
             actualType = ParseStartWithBaseType(s, declaredType);
-            o = actualType.CreateInstance();
+            o = actualType.CreateInstance<object>();
 
             var mt = actualType.GetMemberTable();
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using Core.CModules;
 using Core.Extensions;
 using Core.Misc.DynamicData;
 using Core.Ext;

@@ -61,10 +61,10 @@ namespace RDM.DeviceComponents.FTC
             {
                 // Reordering these calls changes the byte layout on the wire, since the reader
                 // walks properties in insertion order.
-                SessionIdProperty = AddCompileTimeProperty<FTC_SessionId>("SessionId", FTC_SessionId.Invalid);
+                SessionIdProperty = AddCompileTimeProperty<FTC_SessionId>("SessionId", FTC_SessionId.FTC_DEF_NO_SESSIONID_OFFERED);
                 FileIdProperty = AddCompileTimeProperty<byte>("FileId", 0);
                 FTCVersionProperty = AddCompileTimeProperty<ushort>("FTCVersion", 0);
-                TransferFlagsProperty = AddCompileTimeProperty<FTC_TransferFlags>("TransferFlags", FTC_TransferFlags.InitialPacket);
+                TransferFlagsProperty = AddCompileTimeProperty<FTC_TransferFlags>("TransferFlags", FTC_TransferFlags.FTC_TF_UPLOAD);
                 FileSizeProperty = AddCompileTimeProperty<uint>("FileSize", 0);
                 // Starts as a 16-byte buffer to match the length hint below.
                 FileDataProperty = AddCompileTimeProperty<ByteData>("FileData", new ByteData(16));
@@ -100,7 +100,7 @@ namespace RDM.DeviceComponents.FTC
 
             public GetRequest()
             {
-                SessionIdProperty = AddCompileTimeProperty<FTC_SessionId>("SessionId", FTC_SessionId.Invalid);
+                SessionIdProperty = AddCompileTimeProperty<FTC_SessionId>("SessionId", FTC_SessionId.FTC_DEF_NO_SESSIONID_OFFERED);
                 FileIdProperty = AddCompileTimeProperty<byte>("FileId", 0);
                 FTCVersionProperty = AddCompileTimeProperty<ushort>("FTCVersion", 0);
                 TransferFlagsProperty = AddCompileTimeProperty<ushort>("TransferFlags", 0);
@@ -163,15 +163,15 @@ namespace RDM.DeviceComponents.FTC
 
             public Response()
             {
-                // Defaults to NoResponse so an unparsed or partly parsed reply never reads as
+                // Defaults to UNRESOLVED_ERROR so an unparsed or partly parsed reply never reads as
                 // success.
-                ResponseStatusProperty = AddCompileTimeProperty<FTC_ResponseStatus>("ResponseStatus",  FTC_ResponseStatus.NoResponse);
+                ResponseStatusProperty = AddCompileTimeProperty<FTC_ResponseStatus>("ResponseStatus",  FTC_ResponseStatus.FTC_RS_UNRESOLVED_ERROR);
                 ResponseDataProperty = AddCompileTimeProperty<uint>("ResponseData", 0);
-                SessionIdProperty = AddCompileTimeProperty<FTC_SessionId>("SessionId",  FTC_SessionId.Invalid);
+                SessionIdProperty = AddCompileTimeProperty<FTC_SessionId>("SessionId",  FTC_SessionId.FTC_DEF_NO_SESSIONID_OFFERED);
                 FileIdProperty = AddCompileTimeProperty<byte>("FileId", 0);
                 FTCVersionProperty = AddCompileTimeProperty<ushort>("FTCVersion", 0);
                 FileSizeProperty = AddCompileTimeProperty<uint>("FileSize", 0);
-                CapabilitiesProperty = AddCompileTimeProperty<FTC_Responder_Capabilities>("Capabilities", FTC_Responder_Capabilities.NONE);
+                CapabilitiesProperty = AddCompileTimeProperty<FTC_Responder_Capabilities>("Capabilities", 0);
                 DataOffsetProperty = AddCompileTimeProperty<uint>("DataOffset", 0);
                 TransferBlockSizeProperty = AddCompileTimeProperty<byte>("TransferBlockSize", 0);
                 InitialDelayTimeProperty = AddCompileTimeProperty<uint>("InitialDelayTime", 0);
@@ -223,7 +223,7 @@ namespace RDM.DeviceComponents.FTC
             public GetRequest()
             {
                 SessionIdProperty = AddCompileTimeProperty<byte>("SessionId", 0);
-                CommandProperty = AddCompileTimeProperty<FTC_DownloadCommand>("Command", FTC_DownloadCommand.Response);
+                CommandProperty = AddCompileTimeProperty<FTC_DownloadCommand>("Command", FTC_DownloadCommand.RESERVED);
                 DataOffsetProperty = AddCompileTimeProperty<uint>("DataOffset", 0);
             }
         }
@@ -258,7 +258,7 @@ namespace RDM.DeviceComponents.FTC
             public ushort PacketCRC { get => PacketCRCProperty.Value; set => PacketCRCProperty.Value =value; }
             public GetResponse()
             {
-                ResponseStatusProperty = AddCompileTimeProperty<FTC_ResponseStatus>("ResponseStatus", FTC_ResponseStatus.NoResponse);
+                ResponseStatusProperty = AddCompileTimeProperty<FTC_ResponseStatus>("ResponseStatus", FTC_ResponseStatus.FTC_RS_UNRESOLVED_ERROR);
                 ResponseDataProperty = AddCompileTimeProperty<uint>("ResponseData", 0);
                 SessionIdProperty = AddCompileTimeProperty<byte>("SessionId", 0);
                 // Empty buffer as default; its real length is set when the response is parsed.
@@ -342,7 +342,7 @@ namespace RDM.DeviceComponents.FTC
 
             public SetResponse()
             {
-                ResponseStatusProperty = AddCompileTimeProperty<FTC_ResponseStatus>("ResponseStatus", FTC_ResponseStatus.NoResponse);
+                ResponseStatusProperty = AddCompileTimeProperty<FTC_ResponseStatus>("ResponseStatus", FTC_ResponseStatus.FTC_RS_UNRESOLVED_ERROR);
                 ResponseDataProperty = AddCompileTimeProperty<uint>("ResponseData", 0);
                 DataOffsetProperty = AddCompileTimeProperty<uint>("DataOffset", 0);
             }

@@ -27,7 +27,7 @@ namespace RDM.PID.PD
         /// marked Internal in both constructors.
         /// </summary>
         [Internal]
-         public IProperty<PIDDefinition> PIDDefinitionProperty = AddCompileTimeProperty( "PIDDefinition", ( PIDDefinition ) null );
+         public IProperty<PIDDefinition> PIDDefinitionProperty;
 
         [Internal]
         public PIDDefinition PIDDefinition
@@ -58,10 +58,12 @@ namespace RDM.PID.PD
         /// </summary>
         public PDSection() : base()
         {
+            PIDDefinitionProperty = AddCompileTimeProperty( "PIDDefinition", ( PIDDefinition ) null );
             this.PIDDefinitionProperty.AddAttribute( new Internal() );
         }
         public PDSection( IPropertyBag? prototype = null ) : base( prototype )
         {
+            PIDDefinitionProperty = AddCompileTimeProperty( "PIDDefinition", ( PIDDefinition ) null );
             this.PIDDefinitionProperty.AddAttribute( new Internal() );
         }
         /// <summary>

@@ -27,13 +27,18 @@ namespace RDM.PID.CompileTime.ESTA
         public class SetRequest : PD.PDSection
         {
             [Internal]
-            public IProperty<byte> DimmerCurveProperty = AddCompileTimeProperty( "DimmerCurve", ( byte ) 0 );
+            public IProperty<byte> DimmerCurveProperty;
 
 
             public byte DimmerCurve
             {
                 get => DimmerCurveProperty.Value;
                 set => DimmerCurveProperty.Value = value;
+            }
+
+            public SetRequest()
+            {
+                DimmerCurveProperty = AddCompileTimeProperty( "DimmerCurve", ( byte ) 0 );
             }
         }
 
@@ -43,9 +48,9 @@ namespace RDM.PID.CompileTime.ESTA
         public class GetResponse : PD.PDSection
         {
             [Internal]
-            public IProperty<byte> DimmerCurveProperty = AddCompileTimeProperty( "DimmerCurve", ( byte ) 0 );
+            public IProperty<byte> DimmerCurveProperty;
             [Internal]
-            public IProperty<byte> CurveCountProperty = AddCompileTimeProperty( "CurveCount", ( byte ) 0 );
+            public IProperty<byte> CurveCountProperty;
 
 
             public byte DimmerCurve
@@ -58,6 +63,12 @@ namespace RDM.PID.CompileTime.ESTA
             {
                 get => CurveCountProperty.Value;
                 set => CurveCountProperty.Value = value;
+            }
+
+            public GetResponse()
+            {
+                DimmerCurveProperty = AddCompileTimeProperty( "DimmerCurve", ( byte ) 0 );
+                CurveCountProperty = AddCompileTimeProperty( "CurveCount", ( byte ) 0 );
             }
         }
     }

@@ -25,13 +25,18 @@ namespace RDM.PID.CompileTime.ESTA
         public class GetRequest : PD.PDSection
         {
             [Internal]
-            public IProperty<byte> CurveIndexProperty = AddCompileTimeProperty( "CurveIndex", ( byte ) 0 );
+            public IProperty<byte> CurveIndexProperty;
 
 
             public byte CurveIndex
             {
                 get => CurveIndexProperty.Value;
                 set => CurveIndexProperty.Value = value;
+            }
+
+            public GetRequest()
+            {
+                CurveIndexProperty = AddCompileTimeProperty( "CurveIndex", ( byte ) 0 );
             }
         }
 
@@ -41,9 +46,9 @@ namespace RDM.PID.CompileTime.ESTA
         public class GetResponse : PD.PDSection
         {
             [Internal]
-            public IProperty<byte> CurveIndexProperty = AddCompileTimeProperty( "CurveIndex", ( byte ) 0 );
+            public IProperty<byte> CurveIndexProperty;
             [Internal]
-            public IProperty<string?> CurveDescriptionProperty = AddCompileTimeProperty( "CurveDescription", ( string? ) null );
+            public IProperty<string?> CurveDescriptionProperty;
 
 
             public byte CurveIndex
@@ -66,6 +71,12 @@ namespace RDM.PID.CompileTime.ESTA
             {
                 Name = this.CurveDescription
             };
+
+            public GetResponse()
+            {
+                CurveIndexProperty = AddCompileTimeProperty( "CurveIndex", ( byte ) 0 );
+                CurveDescriptionProperty = AddCompileTimeProperty( "CurveDescription", ( string? ) null );
+            }
         }
     }
 }

@@ -23,13 +23,18 @@ namespace RDM.PID.CompileTime.ESTA
             /// Hours are held as an unsigned 32-bit value.
             /// </summary>
             [Internal]
-            public IProperty<uint> DeviceHoursProperty = AddCompileTimeProperty( "DeviceHours", ( uint ) 0 );
+            public IProperty<uint> DeviceHoursProperty;
 
 
             public uint DeviceHours
             {
                 get => DeviceHoursProperty.Value;
                 set => DeviceHoursProperty.Value = value;
+            }
+
+            public GetResponse()
+            {
+                DeviceHoursProperty = AddCompileTimeProperty( "DeviceHours", ( uint ) 0 );
             }
         }
     }

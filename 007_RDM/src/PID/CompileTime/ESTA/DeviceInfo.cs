@@ -34,40 +34,40 @@ namespace RDM.PID.CompileTime.ESTA
         public class GetResponse : PD.PDSection
         {
             [Internal]
-            public IProperty<byte> ProtocolMajorProperty = AddCompileTimeProperty( "ProtocolMajor", ( byte ) 0 );
+            public IProperty<byte> ProtocolMajorProperty;
             [Internal]
-            public IProperty<byte> ProtocolMinorProperty = AddCompileTimeProperty( "ProtocolMinor", ( byte ) 0 );
+            public IProperty<byte> ProtocolMinorProperty;
             [Internal]
-            public IProperty<ushort> DeviceModelIdProperty = AddCompileTimeProperty( "DeviceModelId", ( ushort ) 0 );
+            public IProperty<ushort> DeviceModelIdProperty;
             /// <summary>
             /// ProductCategory is an enum, so it is written as its underlying integer type.
             /// </summary>
             [Internal]
-            public IProperty<ProductCategory> ProductCategoryProperty = AddCompileTimeProperty( "ProductCategory", ( ProductCategory ) 0 );
+            public IProperty<ProductCategory> ProductCategoryProperty;
             /// <summary>
             /// Software version is a 32-bit value.
             /// </summary>
             [Internal]
-            public IProperty<uint> SoftwareVersionIdProperty = AddCompileTimeProperty( "SoftwareVersionId", ( uint ) 0 );
+            public IProperty<uint> SoftwareVersionIdProperty;
             /// <summary>
             /// Footprint and start address are 16-bit values, personality and personality count one
             /// byte each.
             /// </summary>
             [Internal]
-            public IProperty<ushort> DmxFootprintProperty = AddCompileTimeProperty( "DmxFootprint", ( ushort ) 0 );
+            public IProperty<ushort> DmxFootprintProperty;
             [Internal]
-            public IProperty<byte> DmxPersonalityProperty = AddCompileTimeProperty( "DmxPersonality", ( byte ) 0 );
+            public IProperty<byte> DmxPersonalityProperty;
             [Internal]
-            public IProperty<byte> PersonalityCountProperty = AddCompileTimeProperty( "PersonalityCount", ( byte ) 0 );
+            public IProperty<byte> PersonalityCountProperty;
             [Internal]
-            public IProperty<ushort> DmxStartAddressProperty = AddCompileTimeProperty( "DmxStartAddress", ( ushort ) 0 );
+            public IProperty<ushort> DmxStartAddressProperty;
             [Internal]
-            public IProperty<ushort> SubDeviceCountProperty = AddCompileTimeProperty( "SubDeviceCount", ( ushort ) 0 );
+            public IProperty<ushort> SubDeviceCountProperty;
             /// <summary>
             /// Sensor count is the last field and takes one byte.
             /// </summary>
             [Internal]
-            public IProperty<byte> SensorCountProperty = AddCompileTimeProperty( "SensorCount", ( byte ) 0 );
+            public IProperty<byte> SensorCountProperty;
 
             
             public byte ProtocolMajor
@@ -134,6 +134,21 @@ namespace RDM.PID.CompileTime.ESTA
             {
                 get => SensorCountProperty.Value;
                 set => SensorCountProperty.Value = value;
+            }
+
+            public GetResponse()
+            {
+                ProtocolMajorProperty = AddCompileTimeProperty( "ProtocolMajor", ( byte ) 0 );
+                ProtocolMinorProperty = AddCompileTimeProperty( "ProtocolMinor", ( byte ) 0 );
+                DeviceModelIdProperty = AddCompileTimeProperty( "DeviceModelId", ( ushort ) 0 );
+                ProductCategoryProperty = AddCompileTimeProperty( "ProductCategory", ( ProductCategory ) 0 );
+                SoftwareVersionIdProperty = AddCompileTimeProperty( "SoftwareVersionId", ( uint ) 0 );
+                DmxFootprintProperty = AddCompileTimeProperty( "DmxFootprint", ( ushort ) 0 );
+                DmxPersonalityProperty = AddCompileTimeProperty( "DmxPersonality", ( byte ) 0 );
+                PersonalityCountProperty = AddCompileTimeProperty( "PersonalityCount", ( byte ) 0 );
+                DmxStartAddressProperty = AddCompileTimeProperty( "DmxStartAddress", ( ushort ) 0 );
+                SubDeviceCountProperty = AddCompileTimeProperty( "SubDeviceCount", ( ushort ) 0 );
+                SensorCountProperty = AddCompileTimeProperty( "SensorCount", ( byte ) 0 );
             }
         }
     }

@@ -23,13 +23,18 @@ namespace RDM.PID.CompileTime.ESTA
         public class SetRequest : PD.PDSection
         {
             [Internal]
-            public IProperty<string?> DeviceLabelProperty = AddCompileTimeProperty( "DeviceLabel", ( string? ) null );
+            public IProperty<string?> DeviceLabelProperty;
 
 
             public string? DeviceLabel
             {
                 get => DeviceLabelProperty.Value;
                 set => DeviceLabelProperty.Value = value;
+            }
+
+            public SetRequest()
+            {
+                DeviceLabelProperty = AddCompileTimeProperty( "DeviceLabel", ( string? ) null );
             }
         }
 
@@ -39,13 +44,18 @@ namespace RDM.PID.CompileTime.ESTA
         public class GetResponse : PD.PDSection
         {
             [Internal]
-            public IProperty<string?> DeviceLabelProperty = AddCompileTimeProperty( "DeviceLabel", ( string? ) null );
+            public IProperty<string?> DeviceLabelProperty;
 
 
             public string? DeviceLabel
             {
                 get => DeviceLabelProperty.Value;
                 set => DeviceLabelProperty.Value = value;
+            }
+
+            public GetResponse()
+            {
+                DeviceLabelProperty = AddCompileTimeProperty( "DeviceLabel", ( string? ) null );
             }
         }
     }

@@ -20,7 +20,7 @@ namespace RDM.PID.CompileTime.ESTA
         public class GetResponse : PD.PDSection
         {
             [Internal]
-            public IProperty<string?> DeviceModelDescriptionProperty = AddCompileTimeProperty( "DeviceModelDescription", ( string? ) null );
+            public IProperty<string?> DeviceModelDescriptionProperty;
 
 
             /// <summary>
@@ -36,6 +36,7 @@ namespace RDM.PID.CompileTime.ESTA
 
             public GetResponse()
             {
+                DeviceModelDescriptionProperty = AddCompileTimeProperty( "DeviceModelDescription", ( string? ) null );
                 // Adds the hint to the bag property itself, which the attribute on the wrapper
                 // above does not do.
                 this.DeviceModelDescriptionProperty.AddAttribute( new LengthHint( 32 ) );

@@ -21,13 +21,18 @@ namespace RDM.PID.CompileTime.ESTA
         public class SetRequest : PD.PDSection
         {
             [Internal]
-            public IProperty<DisplayInvertMode> DisplayInvertProperty = AddCompileTimeProperty( "DisplayInvert", ( DisplayInvertMode ) 0 );
+            public IProperty<DisplayInvertMode> DisplayInvertProperty;
 
 
             public DisplayInvertMode DisplayInvert
             {
                 get => DisplayInvertProperty.Value;
                 set => DisplayInvertProperty.Value = value;
+            }
+
+            public SetRequest()
+            {
+                DisplayInvertProperty = AddCompileTimeProperty( "DisplayInvert", ( DisplayInvertMode ) 0 );
             }
         }
 
@@ -37,13 +42,18 @@ namespace RDM.PID.CompileTime.ESTA
         public class GetResponse : PD.PDSection
         {
             [Internal]
-            public IProperty<DisplayInvertMode> DisplayInvertProperty = AddCompileTimeProperty( "DisplayInvert", ( DisplayInvertMode ) 0 );
+            public IProperty<DisplayInvertMode> DisplayInvertProperty;
 
 
             public DisplayInvertMode DisplayInvert
             {
                 get => DisplayInvertProperty.Value;
                 set => DisplayInvertProperty.Value = value;
+            }
+
+            public GetResponse()
+            {
+                DisplayInvertProperty = AddCompileTimeProperty( "DisplayInvert", ( DisplayInvertMode ) 0 );
             }
         }
     }

@@ -27,13 +27,18 @@ namespace RDM.PID.CompileTime.ESTA
         public class SetRequest : PD.PDSection
         {
             [Internal]
-            public IProperty<byte> DmxPersonalityProperty = AddCompileTimeProperty( "DmxPersonality", ( byte ) 0 );
+            public IProperty<byte> DmxPersonalityProperty;
 
 
             public byte DmxPersonality
             {
                 get => DmxPersonalityProperty.Value;
                 set => DmxPersonalityProperty.Value = value;
+            }
+
+            public SetRequest()
+            {
+                DmxPersonalityProperty = AddCompileTimeProperty( "DmxPersonality", ( byte ) 0 );
             }
         }
 
@@ -43,12 +48,12 @@ namespace RDM.PID.CompileTime.ESTA
         public class GetResponse : PD.PDSection
         {
             [Internal]
-            public IProperty<byte> DmxPersonalityProperty = AddCompileTimeProperty( "DmxPersonality", ( byte ) 0 );
+            public IProperty<byte> DmxPersonalityProperty;
             /// <summary>
             /// The count is one byte, which limits it to 0 through 255.
             /// </summary>
             [Internal]
-            public IProperty<byte> PersonalityCountProperty = AddCompileTimeProperty( "PersonalityCount", ( byte ) 0 );
+            public IProperty<byte> PersonalityCountProperty;
 
 
             public byte DmxPersonality
@@ -61,6 +66,12 @@ namespace RDM.PID.CompileTime.ESTA
             {
                 get => PersonalityCountProperty.Value;
                 set => PersonalityCountProperty.Value = value;
+            }
+
+            public GetResponse()
+            {
+                DmxPersonalityProperty = AddCompileTimeProperty( "DmxPersonality", ( byte ) 0 );
+                PersonalityCountProperty = AddCompileTimeProperty( "PersonalityCount", ( byte ) 0 );
             }
         }
     }

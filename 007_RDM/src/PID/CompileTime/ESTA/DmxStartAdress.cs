@@ -1,4 +1,4 @@
-using RDM.Core;
+using Core;
 using RDM.PID.PD;
 
 namespace RDM.PID.CompileTime.ESTA;

@@ -1,12 +1,11 @@
-using System.ComponentModel;
-using RDM.Core;
+using Description = System.ComponentModel.DescriptionAttribute;
+using Core;
 using RDM.PID.PD;
 
 namespace RDM.PID.CompileTime.ESTA;
 
 /// <summary>
-/// Byte backed so each member maps to one byte; members without a value follow on from zero, 0 to
-/// 3.
+/// Byte backed so each member maps to one byte; the values are the ESTA E1.20 lamp on modes.
 /// </summary>
 public enum LampMode : byte
 {
@@ -16,11 +15,11 @@ public enum LampMode : byte
     [Description("Off")]
     LampOnModeOff = 0,
     [Description("On")]
-    LampOnModeOn,
+    LampOnModeOn = 2,
     [Description("DMX")]
-    LampOnModeDmx,
+    LampOnModeDmx = 1,
     [Description("On at Max")]
-    LampOnModeOnAtMax,
+    LampOnModeOnAtMax = 3,
 }
 
 /// <summary>

@@ -1,11 +1,11 @@
-using System.ComponentModel;
-using RDM.Core;
+using Description = System.ComponentModel.DescriptionAttribute;
+using Core;
 using RDM.PID.PD;
 
 namespace RDM.PID.CompileTime.ESTA;
 
 /// <summary>
-/// Byte backed with explicit values 0 to 3 so the order of members cannot shift them.
+/// Byte backed with explicit values (ESTA E1.20) so the order of members cannot shift them.
 /// </summary>
 public enum ELampState : byte
 {
@@ -16,7 +16,11 @@ public enum ELampState : byte
     [Description("Strike")]
     Strike = 2,
     [Description("Standby")]
-    Standby = 3
+    Standby = 3,
+    [Description("Not present")]
+    NotPresent = 4,
+    [Description("Error")]
+    Error = 0x7F
 }
 /// <summary>
 /// Lamp state; SET and GET_RESPONSE both carry one ELampState byte.

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using RDM.Core;
+using Core;
 using RDM.PID.PD;
 
 namespace RDM.PID.CompileTime.ESTA;

@@ -27,9 +27,9 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class SetRequest : PD.PDSection
 		{
             [Internal]
-			public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+			public IProperty<uint> InterfaceIdentifierProperty;
             [Internal]
-			public IProperty<byte> StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
+			public IProperty<byte> StatusProperty;
 
 
 			public uint InterfaceIdentifier
@@ -42,6 +42,12 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 			{
 				get => StatusProperty.Value;
 				set => StatusProperty.Value = value;
+			}
+
+			public SetRequest()
+			{
+				InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+				StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
 			}
 		}
 
@@ -51,7 +57,7 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class GetRequest : PD.PDSection
 		{
 			[Internal]
-            public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+            public IProperty<uint> InterfaceIdentifierProperty;
 
 
 			public uint InterfaceIdentifier
@@ -59,6 +65,11 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 				get => InterfaceIdentifierProperty.Value;
 				set => InterfaceIdentifierProperty.Value = value;
 			}
+
+            public GetRequest()
+            {
+                InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+            }
 		}
 
 		/// <summary>
@@ -68,9 +79,9 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class GetResponse : PD.PDSection
 		{
 			[Internal]
-			public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+			public IProperty<uint> InterfaceIdentifierProperty;
 			[Internal]
-			public IProperty<byte> StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
+			public IProperty<byte> StatusProperty;
 
 
 			public uint InterfaceIdentifier
@@ -83,6 +94,12 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 			{
 				get => StatusProperty.Value;
 				set => StatusProperty.Value = value;
+			}
+
+			public GetResponse()
+			{
+				InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+				StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
 			}
 		}
 	}

@@ -27,11 +27,11 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class SetRequest : PD.PDSection
 		{
             [Internal]
-			public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+			public IProperty<uint> InterfaceIdentifierProperty;
             [Internal]
-			public IProperty<uint> IPv4AddressProperty = AddCompileTimeProperty( "IPv4Address", ( uint ) 0 );
+			public IProperty<uint> IPv4AddressProperty;
             [Internal]
-			public IProperty<byte> NetmaskProperty = AddCompileTimeProperty( "Netmask", ( byte )0 );
+			public IProperty<byte> NetmaskProperty;
 
 
 			public uint InterfaceIdentifier
@@ -50,6 +50,13 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 			{
 				get => NetmaskProperty.Value;
 				set => NetmaskProperty.Value = value;
+			}
+
+			public SetRequest()
+			{
+				InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+				IPv4AddressProperty = AddCompileTimeProperty( "IPv4Address", ( uint ) 0 );
+				NetmaskProperty = AddCompileTimeProperty( "Netmask", ( byte )0 );
 			}
 		}
 
@@ -59,7 +66,7 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class GetRequest : PD.PDSection
 		{
 			[Internal]
-            public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+            public IProperty<uint> InterfaceIdentifierProperty;
 
 
 			public uint InterfaceIdentifier
@@ -67,6 +74,11 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 				get => InterfaceIdentifierProperty.Value;
 				set => InterfaceIdentifierProperty.Value = value;
 			}
+
+            public GetRequest()
+            {
+                InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+            }
 		}
 
 		/// <summary>
@@ -75,11 +87,11 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class GetResponse : PD.PDSection
 		{
 			[Internal]
-			public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+			public IProperty<uint> InterfaceIdentifierProperty;
 			[Internal]
-			public IProperty<uint> IPv4AddressProperty = AddCompileTimeProperty( "IPv4Address", ( uint ) 0 );
+			public IProperty<uint> IPv4AddressProperty;
 			[Internal]
-			public IProperty<byte> NetmaskProperty = AddCompileTimeProperty( "Netmask", ( byte ) 0 );
+			public IProperty<byte> NetmaskProperty;
 
 
 			public uint InterfaceIdentifier
@@ -98,6 +110,13 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 			{
 				get => NetmaskProperty.Value;
 				set => NetmaskProperty.Value = value;
+			}
+
+			public GetResponse()
+			{
+				InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+				IPv4AddressProperty = AddCompileTimeProperty( "IPv4Address", ( uint ) 0 );
+				NetmaskProperty = AddCompileTimeProperty( "Netmask", ( byte ) 0 );
 			}
 		}
 	}

@@ -24,9 +24,9 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class SetRequest : PD.PDSection
 		{
             [Internal]
-			public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+			public IProperty<uint> InterfaceIdentifierProperty;
             [Internal]
-			public IProperty<byte> StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
+			public IProperty<byte> StatusProperty;
 
 
 			public uint InterfaceIdentifier
@@ -39,6 +39,12 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 			{
 				get => StatusProperty.Value;
 				set => StatusProperty.Value = value;
+			}
+
+			public SetRequest()
+			{
+				InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+				StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
 			}
 		}
 
@@ -48,7 +54,7 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class GetRequest : PD.PDSection
 		{
 			[Internal]
-            public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+            public IProperty<uint> InterfaceIdentifierProperty;
 
 
 			public uint InterfaceIdentifier
@@ -56,6 +62,11 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 				get => InterfaceIdentifierProperty.Value;
 				set => InterfaceIdentifierProperty.Value = value;
 			}
+
+            public GetRequest()
+            {
+                InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+            }
 		}
 
 		/// <summary>
@@ -65,9 +76,9 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class GetResponse : PD.PDSection
 		{
 			[Internal]
-			public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+			public IProperty<uint> InterfaceIdentifierProperty;
 			[Internal]
-			public IProperty<byte> StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
+			public IProperty<byte> StatusProperty;
 
 
 			public uint InterfaceIdentifier
@@ -80,6 +91,12 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 			{
 				get => StatusProperty.Value;
 				set => StatusProperty.Value = value;
+			}
+
+			public GetResponse()
+			{
+				InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+				StatusProperty = AddCompileTimeProperty( "Status", ( byte ) 0 );
 			}
 		}
 	}

@@ -26,9 +26,9 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 		public class InterfaceDescriptor : PD.PDSection
 		{
 			[Internal]
-			public IProperty<uint> InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+			public IProperty<uint> InterfaceIdentifierProperty;
 			[Internal]
-			public IProperty<ushort> InterfaceHardwareTypeProperty = AddCompileTimeProperty( "InterfaceHardwareType", ( ushort ) 0 );
+			public IProperty<ushort> InterfaceHardwareTypeProperty;
 
 
 			public uint InterfaceIdentifier
@@ -42,6 +42,12 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 				get => InterfaceHardwareTypeProperty.Value;
 				set => InterfaceHardwareTypeProperty.Value = value;
 			}
+
+			public InterfaceDescriptor()
+			{
+				InterfaceIdentifierProperty = AddCompileTimeProperty( "InterfaceIdentifier", ( uint ) 0 );
+				InterfaceHardwareTypeProperty = AddCompileTimeProperty( "InterfaceHardwareType", ( ushort ) 0 );
+			}
 		}
 
 		public class GetResponse : PD.PDSection
@@ -50,13 +56,18 @@ namespace RDM.PID.CompileTime.ESTA_IPV4
 			/// Starts as an empty list, so an empty response has no entries.
 			/// </summary>
 			[Internal]
-			public IProperty<List<InterfaceDescriptor>> InterfacesProperty = AddCompileTimeProperty( "Interfaces", new List<InterfaceDescriptor>() );
+			public IProperty<List<InterfaceDescriptor>> InterfacesProperty;
 
 
 			public List<InterfaceDescriptor> Interfaces
 			{
 				get => InterfacesProperty.Value;
 				set => InterfacesProperty.Value = value;
+			}
+
+			public GetResponse()
+			{
+				InterfacesProperty = AddCompileTimeProperty( "Interfaces", new List<InterfaceDescriptor>() );
 			}
 		}
 	}

@@ -1,7 +1,6 @@
 using Core;
 using RDM.DeviceMapper;
 using RDM.PID.PD;
-using RDM.PID.PD.ValueDefinitions;
 
 namespace RDM.PID.CompileTime.VelvoVan;
 
