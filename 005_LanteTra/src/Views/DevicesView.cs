@@ -16,7 +16,7 @@ namespace LanteTra.Views
         {
             InitializeComponent();
             // The device rows of every node are built by BuildDeviceRow (DevicesView.3).
-            DataTemplates.Add(new Avalonia.Controls.Templates.FuncDataTemplate<RdmDeviceItemViewModel>((_, _) => BuildDeviceRow()));
+            DataTemplates.Add(new Avalonia.Controls.Templates.FuncDataTemplate(typeof(RdmDeviceItemViewModel), (_, _) => BuildDeviceRow()));
         }
 
         private void OnDeviceRowPointerPressed(object? sender, PointerPressedEventArgs e)

@@ -6,8 +6,8 @@ public enum TestMode : byte
     Vacuum = 2,
     PressureAndVacuum = 3,
     Dehumidify = 4,
-    // Names the app uses: Auto runs pressure and vacuum; the other two have no protocol value.
-    Auto = PressureAndVacuum, AirLeakage = 0xF0, LaminarFlowReverse = 0xF1
+    // The name the app uses: Auto runs pressure and vacuum.
+    Auto = PressureAndVacuum
 }
 
 public enum DeviceStatus : byte
