@@ -34,6 +34,15 @@ public sealed partial class DebugViewModel : PageViewModelBase
     {
         Title = "Debug";
         NavKey = "Debug";
+        // The font preview starts on the first font at a readable size.
+        selectedFont = FontOptions.FirstOrDefault();
+        fontSize = 16;
+        fontWeight = FontWeight.Normal;
+        fontStyle = FontStyle.Normal;
+        sampleVerticalAlignment = VerticalAlignment.Center;
+        sampleText = "Sample Ag";
+        rowHeight = 32;
+        nudgeStrength = 1;
     }
 
     /// <summary>Version of the application, formatted as major.minor.build.</summary>

@@ -1,0 +1,106 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Logging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using LanteTra.Services;
+using LanteTra.UI;
+using LanteTra.Views;
+using Xunit;
+
+namespace LanteTra.UI.Tests;
+
+/// <summary>
+/// Opens each page the way a user reaches it: in the main window, by its navigation key, in the
+/// desktop layout and in the mobile preview layout (a portrait window). A page fails when its
+/// view cannot be built or laid out, when no view is registered for its view model, or when one
+/// of its bindings names a member that is not there.
+/// </summary>
+public sealed class PageTests
+{
+    private static readonly HeadlessUnitTestSession Session = StartSession();
+    private static readonly List<string> BindingErrors = new();
+
+    private static HeadlessUnitTestSession StartSession()
+    {
+        // The app keeps its files in a fresh folder, plays devices in demo mode (no Art-Net on
+        // the network) and points the portal at a closed loopback port.
+        var folder = Directory.CreateTempSubdirectory("lantetra-ui-").FullName;
+        File.WriteAllText(Path.Combine(folder, "settings.json"), "{ \"DemoModeEnabled\": true }");
+        Environment.SetEnvironmentVariable("LANTETRA_DATA_DIR", folder);
+        Environment.SetEnvironmentVariable("LANTETRA_PORTAL_URL", "http://127.0.0.1:9/");
+        Logger.Sink = new BindingErrorSink();
+        var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+        session.Dispatch(AcceptEulaAsync, CancellationToken.None).GetAwaiter().GetResult();
+        return session;
+    }
+
+    /// <summary>The user first accepts the EULA in its dialog over the main window, as at every first start.</summary>
+    private static async Task AcceptEulaAsync()
+    {
+        var window = new MainWindow();
+        window.Show();
+        var check = EulaService.Instance.EnsureAcceptedAsync();
+        Dispatcher.UIThread.RunJobs();
+        var accept = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "btnAccept");
+        accept.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await check;
+        Assert.True(EulaService.Instance.IsAccepted);
+        window.Close();
+    }
+
+    [Theory]
+    [InlineData(false, "Devices", typeof(DevicesView))]
+    [InlineData(false, "Settings", typeof(SettingsView))]
+    [InlineData(false, "Log", typeof(LogView))]
+    [InlineData(false, "About", typeof(AboutView))]
+    [InlineData(false, "Debug", typeof(DebugView))]
+    [InlineData(true, "Home", typeof(HomeView))]
+    [InlineData(true, "Devices", typeof(DevicesView))]
+    [InlineData(true, "NFC_Config_and_Templates", typeof(NFCConfigAndTemplatesSelectionView))]
+    [InlineData(true, "NFC_Read_and_Share_Data", typeof(NFCReadAndShareDataView))]
+    [InlineData(true, "NFC_Factory_reset", typeof(NFCFactoryResetView))]
+    public void PageOpensWithoutErrors(bool mobile, string navKey, Type viewType)
+    {
+        Session.Dispatch(() =>
+        {
+            lock (BindingErrors) BindingErrors.Clear();
+            var window = new MainWindow { Width = mobile ? 420 : 1400, Height = mobile ? 860 : 900 };
+            window.Show();
+            NavigationService.Shared.RequestNavigation(navKey);
+            Dispatcher.UIThread.RunJobs();
+
+            var controls = window.GetVisualDescendants().ToList();
+            Assert.Equal(mobile, controls.OfType<MainView_Mobile>().Any());
+            Assert.Contains(controls, c => c.GetType() == viewType);
+            Assert.DoesNotContain(controls.OfType<TextBlock>(), t => t.Text?.StartsWith("No View registered") == true);
+            lock (BindingErrors) Assert.True(BindingErrors.Count == 0, string.Join("\n", BindingErrors));
+            window.Close();
+        }, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    public static class TestApp
+    {
+        public static AppBuilder BuildAvaloniaApp() =>
+            AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>
+    /// Collects the binding errors Avalonia logs, such as a path member that is not there. A null
+    /// link in a path (a data context not set yet) is no error of the page.
+    /// </summary>
+    private sealed class BindingErrorSink : ILogSink
+    {
+        public bool IsEnabled(LogEventLevel level, string area) => area == LogArea.Binding && level >= LogEventLevel.Warning;
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, Array.Empty<object?>());
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            if (IsEnabled(level, area) && !propertyValues.Contains("Value is null."))
+                lock (BindingErrors) BindingErrors.Add($"{source}: {messageTemplate} {string.Join(", ", propertyValues)}");
+        }
+    }
+}
