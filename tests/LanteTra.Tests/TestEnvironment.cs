@@ -11,6 +11,8 @@ internal static class TestEnvironment
         string folder = Path.Combine(Path.GetTempPath(), "LanteTra.Tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("LANTETRA_DATA_DIR", folder);
+        // The PC/SC stand-in keeps its tag memory here, never in a file named outside the tests.
+        Environment.SetEnvironmentVariable("PCSC_STUB_TAG_FILE", Path.Combine(folder, "tag.bin"));
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
