@@ -146,9 +146,10 @@ public static class ArtNetRdmOperationExtensions
 	}
 
 	/// <summary>
-	/// Big-endian, e.g. 0x01 0x2C gives 300.
+	/// Big-endian, e.g. 0x01 0x2C gives 300. One attempt unless told otherwise: this read is the
+	/// keep-alive's single ping, whose failure threshold does the retrying.
 	/// </summary>
-	public static async ValueTask<ushort?> GetDmxStartAddressAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, int maxAttempts = 0, TimeSpan? timeout = null, CancellationToken cancellationToken = default)
+	public static async ValueTask<ushort?> GetDmxStartAddressAsync(this ArtNetRdmOperation rdm, ArtNetRdmDevice device, int maxAttempts = 1, TimeSpan? timeout = null, CancellationToken cancellationToken = default)
 	{
 		RdmResponse response = await rdm.GetAsync(device, RdmParameterId.DMX_START_ADDRESS, maxAttempts, timeout, cancellationToken).ConfigureAwait(false);
 		return response.IsAck && response.ParameterData.Length >= 2 ? BinaryPrimitives.ReadUInt16BigEndian(response.ParameterData) : null;

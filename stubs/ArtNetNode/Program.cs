@@ -47,7 +47,9 @@ while (true)
 
     if (reply is not null)
     {
-        await socket.SendToAsync(reply, SocketFlags.None, sender);
+        // A sender the node has no route back to (a controller changing its address) stays
+        // unanswered, as on a real line; the node keeps running.
+        try { await socket.SendToAsync(reply, SocketFlags.None, sender); } catch (SocketException) { }
     }
 }
 

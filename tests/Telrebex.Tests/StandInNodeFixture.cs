@@ -13,6 +13,13 @@ namespace Telrebex.Tests;
 public sealed class StandInNodeFixture : IAsyncLifetime
 {
     private static readonly string StubDirectory = FindStubDirectory();
+
+    /// <summary>
+    /// Telrebex.Tests and LanteTra.Tests both run the node in the one namespace on UDP 6454, and
+    /// dotnet test may run the two at once: this file lock gives the namespace to one at a time.
+    /// </summary>
+    private static readonly string LockFile = Path.Combine(Path.GetTempPath(), "lantetra-artnet.lock");
+    private FileStream? _lock;
     private Process? _node;
 
     public ArtNetRuntime Runtime { get; private set; } = null!;
@@ -25,6 +32,12 @@ public sealed class StandInNodeFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        while (_lock is null)
+        {
+            try { _lock = new FileStream(LockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) { await Task.Delay(200); }
+        }
+
         await RunScriptAsync("up");
 
         // The node's build output sits beside the tests' one: bin/<configuration>/<framework>.
@@ -72,6 +85,7 @@ public sealed class StandInNodeFixture : IAsyncLifetime
         }
 
         await RunScriptAsync("down");
+        _lock?.Dispose();
     }
 
     /// <summary>
