@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -6,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LanteTra.Services;
 using LanteTra.UI;
+using LanteTra.ViewModels;
 using LanteTra.Views;
 using Xunit;
 
@@ -77,6 +79,33 @@ public sealed class PageTests
             Assert.DoesNotContain(controls.OfType<TextBlock>(), t => t.Text?.StartsWith("No View registered") == true);
             lock (BindingErrors) Assert.True(BindingErrors.Count == 0, string.Join("\n", BindingErrors));
             window.Close();
+        }, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// The Devices page in demo mode, where each of the three nodes has a Zenit W300 G2: the
+    /// properties panel of one shows the product picture and name, and two are one product, not mixed.
+    /// </summary>
+    [Fact]
+    public void PropertiesShowTheProductOfTheSelectedW300G2()
+    {
+        Session.Dispatch(() =>
+        {
+            var page = new DevicesViewModel();
+            page.OnNavigatedTo();
+            for (var waited = Stopwatch.StartNew(); page.Devices.Count(d => d.DeviceModelId == 0x0134) < 2; Thread.Sleep(20))
+            {
+                Assert.True(waited.Elapsed < TimeSpan.FromSeconds(10), "The demo devices did not appear.");
+                Dispatcher.UIThread.RunJobs();
+            }
+
+            var w300 = page.Devices.Where(d => d.DeviceModelId == 0x0134).ToList();
+            page.SelectDevice(w300[0], extend: false);
+            Assert.Equal("Zenit W300 G2", page.SelectedProperties.ProductName);
+            Assert.NotNull(page.SelectedProperties.ProductImage);
+            page.SelectDevice(w300[1], extend: true);
+            Assert.Equal((2, false), (page.SelectedProperties.DeviceCount, page.SelectedProperties.HasMixedProducts));
+            page.OnNavigatedFrom();
         }, CancellationToken.None).GetAwaiter().GetResult();
     }
 
