@@ -39,9 +39,18 @@ public class FirmwareCatalogServiceTests : IClassFixture<PortalFixture>
     {
         Assert.True(FirmwareCatalogService.TryParseProductUid("08A4:0134", out RdmUid product));
         var firmware = Assert.Single(await FirmwareCatalogService.Instance.GetFirmwaresAsync(product, false, CancellationToken.None));
-        var image = LanteTra.Models.Firmware.FirmwareInfoExtensions.ToImage(firmware, await FirmwareCatalogService.Instance.RetrieveFirmwareAsync(firmware, null));
+        // The update dialog's view model shows the progress it is handed on a bar that runs to 100.
+        LastProgress progress = new();
+        var image = LanteTra.Models.Firmware.FirmwareInfoExtensions.ToImage(firmware, await FirmwareCatalogService.Instance.RetrieveFirmwareAsync(firmware, progress));
 
         Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "firmware", "ZW300G2", "ZW300G2_V1.4.3.bin")), image.Data);
-        Assert.Equal(("V1.4.3", 0x010403u), (image.Name, image.VersionId));
+        Assert.Equal(("V1.4.3", 0x010403u, 100.0), (image.Name, image.VersionId, progress.Value));
+    }
+
+    private sealed class LastProgress : IProgress<double>
+    {
+        public double Value { get; private set; }
+
+        public void Report(double value) => Value = value;
     }
 }

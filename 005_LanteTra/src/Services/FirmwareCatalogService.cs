@@ -142,18 +142,18 @@ public sealed class FirmwareCatalogService
             : FirmwareUpdateState.UpdateAvailable;
     }
 
-    /// <summary>Returns the firmware file, from the download cache or downloaded and then cached.</summary>
+    /// <summary>Returns the firmware file, from the download cache or downloaded and then cached; progress in percent.</summary>
     public async Task<byte[]> RetrieveFirmwareAsync(FirmwareInfo firmware, IProgress<double>? progress, CancellationToken cancellationToken = default)
     {
         var article = articles.FirstOrDefault(candidate => candidate.Firmwares.Contains(firmware));
         var fileName = GetCacheFileName(article, firmware);
         if (File.Exists(fileName))
         {
-            progress?.Report(1.0);
+            progress?.Report(100);
             return await File.ReadAllBytesAsync(fileName, cancellationToken).ConfigureAwait(false);
         }
 
-        var data = await WebServiceClient.Instance.Api.DownloadFileAsync(firmware.DownloadLink, progress, cancellationToken).ConfigureAwait(false);
+        var data = await WebServiceClient.Instance.Api.DownloadFileAsync(firmware.DownloadLink, progress is null ? null : new PercentProgress(progress), cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
         // The library answers every failure with an empty array.
         if (data.Length == 0)
@@ -263,5 +263,11 @@ public sealed class FirmwareCatalogService
         {
             LogService.Instance.Warning(LogSource, $"The firmware catalogue cache could not be written: {ex.Message}");
         }
+    }
+
+    /// <summary>Hands the library's fraction done (0 to 1) on as percent, on the reporting thread.</summary>
+    private sealed class PercentProgress(IProgress<double> percent) : IProgress<double>
+    {
+        public void Report(double value) => percent.Report(value * 100);
     }
 }
