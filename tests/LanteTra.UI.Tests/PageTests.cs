@@ -34,7 +34,8 @@ public sealed class PageTests
         Environment.SetEnvironmentVariable("LANTETRA_PORTAL_URL", "http://127.0.0.1:9/");
         Logger.Sink = new BindingErrorSink();
         var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
-        session.Dispatch(AcceptEulaAsync, CancellationToken.None).GetAwaiter().GetResult();
+        // Dispatch hands back the dialog's task once it started: the test waits for it too.
+        session.Dispatch(AcceptEulaAsync, CancellationToken.None).GetAwaiter().GetResult().GetAwaiter().GetResult();
         return session;
     }
 
