@@ -849,7 +849,7 @@ public sealed partial class IpTesterControlViewModel : IpTesterSectionViewModel
 		}
 		StartCommand.NotifyCanExecuteChanged();
 
-		if (!awaitingResult)
+		if (!awaitingResult || stopRequested)
 		{
 			StatusMessage = stopRequested
 				? "Stopped."
