@@ -121,7 +121,7 @@ public sealed partial class IpTesterPresetsViewModel : IpTesterSectionViewModel
 
     public IpTesterPresetEditorViewModel Editor { get; }
 
-    public bool IsListEnabled => !Editor.IsEditing;
+    public bool IsListEnabled => !Editor.IsEditing && !Workspace.IsBusy;
 
     public event EventHandler<IpTesterNotification>? NotificationRequested;
 
@@ -454,7 +454,7 @@ public sealed partial class IpTesterPresetsViewModel : IpTesterSectionViewModel
             nameof(CanTransferChecked), nameof(CanCopyChecked), nameof(CanDeleteDeviceChecked),
             nameof(CheckedCustomCount), nameof(CanDeleteLibraryChecked), nameof(DeleteLibraryText),
             nameof(DeleteDeviceText), nameof(LibraryExportText), nameof(CanExportLibrary),
-            nameof(DeviceEmptyText)
+            nameof(DeviceEmptyText), nameof(IsListEnabled)
         })
         {
             OnPropertyChanged(name);
