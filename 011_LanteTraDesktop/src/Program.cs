@@ -71,6 +71,9 @@ static class Program
                 LogService.Instance.Warning("NFC", $"NFC reader not available: {ex.Message}");
             }
 
+            // The desktop shares by saving the attachment and opening the mail program.
+            ShareService.Instance.Register(new ShareServiceDesktop());
+
             // This call blocks until the last window closes, so the mutex stays held for the app's
             // lifetime.
             BuildAvaloniaApp()

@@ -4,7 +4,7 @@ namespace LanteTra.Services;
 
 /// <summary>
 /// Hands text and e-mails to the platform's share sheet. The platform delivers its implementation
-/// through <see cref="Register"/>; without one (the desktop) every call is a logged no-op.
+/// through <see cref="Register"/>; without one every call is a logged no-op.
 /// </summary>
 public sealed class ShareService
 {
