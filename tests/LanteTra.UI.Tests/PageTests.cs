@@ -4,8 +4,10 @@ using Avalonia.Headless;
 using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using LanteTra.Dialogs;
 using LanteTra.Services;
 using LanteTra.UI;
+using LanteTra.ViewModels;
 using LanteTra.Views;
 using Xunit;
 
@@ -76,6 +78,36 @@ public sealed class PageTests
             Assert.Contains(controls, c => c.GetType() == viewType);
             Assert.DoesNotContain(controls.OfType<TextBlock>(), t => t.Text?.StartsWith("No View registered") == true);
             lock (BindingErrors) Assert.True(BindingErrors.Count == 0, string.Join("\n", BindingErrors));
+            window.Close();
+        }, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// The About page's hidden button asks for a code: the debug code opens the Debug page, any
+    /// other code leaves the About page shown.
+    /// </summary>
+    [Theory]
+    [InlineData("61267", typeof(DebugView))]
+    [InlineData("12345", typeof(AboutView))]
+    public void AboutCodeOpensTheDebugPage(string code, Type viewType)
+    {
+        Session.Dispatch(() =>
+        {
+            var window = new MainWindow { Width = 1400, Height = 900 };
+            window.Show();
+            NavigationService.Shared.RequestNavigation("About");
+            Dispatcher.UIThread.RunJobs();
+
+            var about = (AboutViewModel)window.GetVisualDescendants().OfType<AboutView>().Single().DataContext!;
+            about.ShowDebugCommand.Execute(null);
+            var dialog = window.GetVisualDescendants().OfType<EditStringDialog>().Single();
+            dialog.FindControl<TextBox>("txtValue")!.Text = code;
+            dialog.FindControl<Button>("btnOk")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+
+            var controls = window.GetVisualDescendants().ToList();
+            Assert.Contains(controls, c => c.GetType() == viewType);
+            Assert.DoesNotContain(controls, c => c is AboutView or DebugView && c.GetType() != viewType);
             window.Close();
         }, CancellationToken.None).GetAwaiter().GetResult();
     }
