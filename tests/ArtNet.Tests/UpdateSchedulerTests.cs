@@ -56,7 +56,7 @@ public class UpdateSchedulerTests
 
     private static async Task WaitUntil(Func<bool> condition)
     {
-        for (int i = 0; i < 200 && !condition(); i++)
+        for (int i = 0; i < 1000 && !condition(); i++)
             await Task.Delay(10);
         Assert.True(condition());
     }

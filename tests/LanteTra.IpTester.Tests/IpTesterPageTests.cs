@@ -140,7 +140,8 @@ public sealed class IpTesterPageTests(IpTesterPageFixture fixture) : IClassFixtu
     {
         var presets = OpenSection<IpTesterPresetsViewModel>(page);
         var workspace = page.Workspace;
-        await IpTesterPageFixture.Until(() => !workspace.IsCloudRefreshing && workspace.OfficialCount > 0);
+        // The cloud's presets replace the bundled ones once the page's first refresh has ended.
+        await IpTesterPageFixture.Until(() => !workspace.IsCloudRefreshing && presets.LibraryItems.Any(item => item.Record.Name == "Zenit W300 G2 pressure test"));
         var onDevice = workspace.DeviceCount;
         Assert.Equal(onDevice, page.Control.Presets.Count);
         Assert.Contains(presets.DeviceItems, item => item.Record.Name == "Housing Small");
