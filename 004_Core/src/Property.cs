@@ -35,7 +35,7 @@ using Metalama.Patterns.Memoization;
 ///
 /// In addition to the value, the Property member also has various internal properties for
 /// meta-information about this property.
-public class Property<T> : CReactiveObject, IProperty<T>
+public class Property<T> : CReactiveObject, IProperty<T>, ICustomCloneable
 {
     public String Name { get; set => RaiseAndSetIfChanged(ref field, value); } // The id of this property instance, set by the PropertyBags ctor.
 

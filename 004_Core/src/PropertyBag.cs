@@ -28,7 +28,7 @@ namespace Core;
 /// </summary>
 [PropertyBag]
 [Inheritable]
-public class PropertyBag : CReactiveObject, IPropertyBag
+public class PropertyBag : CReactiveObject, IPropertyBag, ICustomCloneable
 {
     private ReadOnlyObservableCollection<IProperty>? CommandsCollection;
 

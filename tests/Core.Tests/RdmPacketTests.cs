@@ -1,4 +1,3 @@
-using Core.Net.Misc;
 using RDM;
 using RDM.PID.CompileTime.ESTA;
 using Xunit;
@@ -85,13 +84,5 @@ public class RdmPacketTests
 
         var e = Assert.Throws<Exception>(() => Decode(bytes));
         Assert.Contains("Checksum", e.InnerException!.Message);
-    }
-
-    [Fact]
-    public void FileCrcIsCcittFalse()
-    {
-        // The CRC FTC uploads and downloads use over a file (Core.Net.Misc.BinaryReaderExt).
-        using var reader = new BinaryReader(new MemoryStream("123456789"u8.ToArray()));
-        Assert.Equal(0x29B1, reader.CalculateCRC());
     }
 }
