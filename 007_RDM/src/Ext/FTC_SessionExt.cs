@@ -92,7 +92,7 @@ public static class FTC_SessionExt
 		// The stream is rewound and the first 16 bytes go into the initiate packet; a shorter file
 		// sends what it has.
 		ftc_initiate[ "FileData" ] = new ByteData( headerReader.ReadBytes( 16 ) );
-		if ( tflags == FTC_TransferFlags.FTC_TF_UPLOAD )
+		if ( !tflags.HasFlag( FTC_TransferFlags.FTC_TF_DOWNLOAD ) )
 		{
 			// Size and CRC cover the whole file and are sent only for normal uploads; downloads
 			// send zero for both.
@@ -127,7 +127,7 @@ public static class FTC_SessionExt
 		var ftc_response = await session.Device.GetComponent<IRDMDeviceLine>().RDMRequest( ftc_initiate, TransferUploadTimeout, FTC_RETRIES, c );
 		FTC_ResponseStatus responseStatus = (FTC_ResponseStatus)ftc_response[ "ResponseStatus" ];
 
-		if ( ( tflags == FTC_TransferFlags.FTC_TF_UPLOAD && responseStatus != FTC_ResponseStatus.FTC_RS_INITOK_UL ) ||
+		if ( ( !tflags.HasFlag( FTC_TransferFlags.FTC_TF_DOWNLOAD ) && responseStatus != FTC_ResponseStatus.FTC_RS_INITOK_UL ) ||
 			( tflags == FTC_TransferFlags.FTC_TF_DOWNLOAD && responseStatus != FTC_ResponseStatus.FTC_RS_INITOK_DL ) )
 		{
 			// A plain STATUSOK is accepted with a warning instead of the specific INITOK for the
