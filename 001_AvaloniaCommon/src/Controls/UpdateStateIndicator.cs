@@ -41,7 +41,7 @@ namespace AvaloniaCommon.Controls
         /// frame of the clock flipbook.
         /// </summary>
         private static readonly IImage ScheduledIcon = ClockFrames[0];
-        private static readonly IImage UpdateIcon = ImageHelper.LoadFromResource(new Uri("avares://LanteTra/Assets/Icons/_Icon_Update_turning.svg"));
+        private static readonly IImage UpdateIcon = ImageHelper.LoadFromResource(new Uri("avares://AvaloniaCommon/Assets/Icons/_Icon_Update_turning.svg"));
         private static readonly IImage SuccessIcon = ImageHelper.Get("Indicator","green");
         private static readonly IImage ErrorIcon = ImageHelper.Get("Indicator","red");
 
