@@ -59,6 +59,13 @@ namespace AvaloniaCommon.ViewModels
             }
         }
      
+        public FTC_SessionViewModel()
+        {
+            LogMessagesProperty = AddCompileTimeProperty(nameof(LogMessages), new ObservableCollection<ILogItem>());
+            CancelProperty = AddCompileTimeProperty<ICommand>(nameof(Cancel), null);
+            CloseProperty = AddCompileTimeProperty<ICommand>(nameof(Close), null);
+        }
+
         public override void Initialize()
         {
             base.Initialize();

@@ -55,6 +55,12 @@ public class FileSlotViewModel : ViewModel
         get => this.FindParent<Device>();
     }
 
+    public FileSlotViewModel()
+    {
+        UploadProperty = AddCompileTimeProperty<ICommand>(nameof(Upload), null);
+        DownloadProperty = AddCompileTimeProperty<ICommand>(nameof(Download), null);
+    }
+
     public override void Initialize()
     {
         base.Initialize();
@@ -116,7 +122,7 @@ public class FileSlotViewModel : ViewModel
             //Show transfer progress...
             new FTCStatusWindow() { Title = "Upload " + filename + " to " + FileSlot.FullName, FTCSession = session, Width = 1024, Height = 768 }.Show();
 
-            await device.RunTask(upload);
+            await FileDirectory.StartSession(session);
         }
         catch (Exception ex)
         {
