@@ -34,8 +34,14 @@ public sealed class IpTesterPageFixture : IDisposable
         Environment.SetEnvironmentVariable("LANTETRA_DATA_DIR", Directory.CreateTempSubdirectory("lantetra-iptester-").FullName);
         portal.Start();
         Environment.SetEnvironmentVariable("LANTETRA_PORTAL_URL", portal.Urls.First());
-        session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
-        IpTesterSimulator.Instance.SetEnabled(true);
+        // The session's UI loop holds a pool thread for good: a few more keep the tester's answers
+        // from waiting for new threads (and timing out) on a two-core machine.
+        ThreadPool.GetMinThreads(out var workers, out var ports);
+        ThreadPool.SetMinThreads(workers + 4, ports);
+        // One app and one dispatcher for all tests, as in the program: the service's work outlives a test.
+        session = HeadlessUnitTestSession.StartNew(typeof(TestApp), AvaloniaTestIsolationLevel.PerAssembly);
+        // The simulator's events go to the app's UI thread, which is set up first.
+        session.Dispatch(() => IpTesterSimulator.Instance.SetEnabled(true), CancellationToken.None).Wait();
     }
 
     /// <summary>Shows the page with a session and the device presets read, runs the test, then leaves the page.</summary>
@@ -60,6 +66,9 @@ public sealed class IpTesterPageFixture : IDisposable
             window.Close();
         }
     }, CancellationToken.None);
+
+    /// <summary>Runs a test body on the app's UI thread, without the page.</summary>
+    public Task OnUiThread(Action body) => session.Dispatch(body, CancellationToken.None);
 
     public static async Task Until(Func<bool> condition, int seconds = 15)
     {
@@ -91,7 +100,15 @@ public sealed class IpTesterPageFixture : IDisposable
     }
 }
 
-public sealed class IpTesterPageTests(IpTesterPageFixture fixture) : IClassFixture<IpTesterPageFixture>
+/// <summary>The tests that share the fixture's UI thread.</summary>
+[CollectionDefinition(Name)]
+public sealed class IpTesterPageCollection : ICollectionFixture<IpTesterPageFixture>
+{
+    public const string Name = "IP tester page";
+}
+
+[Collection(IpTesterPageCollection.Name)]
+public sealed class IpTesterPageTests(IpTesterPageFixture fixture)
 {
     [Fact]
     public Task PageConnectsAndShowsTheStatusOfTheTester() => fixture.RunAsync(async page =>

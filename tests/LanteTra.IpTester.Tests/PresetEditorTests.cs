@@ -5,14 +5,15 @@ using Xunit;
 
 namespace LanteTra.IpTester.Tests;
 
-public sealed class PresetEditorTests
+[Collection(IpTesterPageCollection.Name)]
+public sealed class PresetEditorTests(IpTesterPageFixture fixture)
 {
     /// <summary>
     /// A custom preset with a pressure and a vacuum stage keeps both through saving and editing
     /// again: the editor offers every mode a library preset can have.
     /// </summary>
     [Fact]
-    public void PressureAndVacuumPresetKeepsBothStagesWhenEdited()
+    public Task PressureAndVacuumPresetKeepsBothStagesWhenEdited() => fixture.OnUiThread(() =>
     {
         Environment.SetEnvironmentVariable("LANTETRA_DATA_DIR", Directory.CreateTempSubdirectory("lantetra-iptester-").FullName);
         var service = IpTesterPresetService.Instance;
@@ -34,5 +35,5 @@ public sealed class PresetEditorTests
         Assert.Equal(TestMode.PressureAndVacuum, saved.Mode);
         Assert.Equal(-15000f, saved.Vacuum.TargetValuePa);
         Assert.Equal(10f, saved.Vacuum.HoldTimeSeconds);
-    }
+    });
 }

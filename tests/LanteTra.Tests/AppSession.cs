@@ -5,11 +5,21 @@ namespace LanteTra.Tests;
 
 /// <summary>
 /// The app's UI thread for the pages' view models, whose timers and posts run on Avalonia's
-/// dispatcher: the app (its resources, for dialogs) on the headless platform, one for the process.
+/// dispatcher: the app (its resources, for dialogs) on the headless platform, one app and one
+/// dispatcher for the process as in the program, since the services' requests outlive a test.
 /// </summary>
 internal static class AppSession
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+    private static readonly HeadlessUnitTestSession Session = StartSession();
+
+    private static HeadlessUnitTestSession StartSession()
+    {
+        // The session's UI loop holds a pool thread for good: a few more keep the app's own work
+        // from waiting for new threads on a two-core machine.
+        ThreadPool.GetMinThreads(out var workers, out var ports);
+        ThreadPool.SetMinThreads(workers + 4, ports);
+        return HeadlessUnitTestSession.StartNew(typeof(TestApp), AvaloniaTestIsolationLevel.PerAssembly);
+    }
 
     /// <summary>Runs the test body on the UI thread until its task ends.</summary>
     public static Task RunAsync(Func<Task> body) => Session.Dispatch(async () =>

@@ -20,6 +20,7 @@ public sealed class PortalFixture : IDisposable
     public void Dispose() => App.DisposeAsync().AsTask().Wait();
 }
 
+/// <summary>On the app's UI thread, as the pages ask: the catalogue's one request is shared with theirs.</summary>
 public class FirmwareCatalogServiceTests : IClassFixture<PortalFixture>
 {
     // The stand-in catalogue has article ZW300G2 (manufacturer 08A4, model 0134) with V1.4.3 and
@@ -29,13 +30,13 @@ public class FirmwareCatalogServiceTests : IClassFixture<PortalFixture>
     [InlineData(0x08A4, 0x0134_0005u, 0x010402u, FirmwareUpdateState.Critical)]
     [InlineData(0x08A4, 0x0133_0005u, 0x010402u, FirmwareUpdateState.None)]
     [InlineData(0x08A4, 0x0134_0005u, 0u, FirmwareUpdateState.None)]
-    public async Task EvaluateStateAsync_compares_the_installed_version_with_the_catalogue(int manufacturer, uint deviceId, uint installed, FirmwareUpdateState expected)
+    public Task EvaluateStateAsync_compares_the_installed_version_with_the_catalogue(int manufacturer, uint deviceId, uint installed, FirmwareUpdateState expected) => AppSession.RunAsync(async () =>
     {
         Assert.Equal(expected, await FirmwareCatalogService.Instance.EvaluateStateAsync(new RdmUid((ushort)manufacturer, deviceId), installed));
-    }
+    });
 
     [Fact]
-    public async Task The_offered_firmware_downloads_and_carries_its_version()
+    public Task The_offered_firmware_downloads_and_carries_its_version() => AppSession.RunAsync(async () =>
     {
         Assert.True(FirmwareCatalogService.TryParseProductUid("08A4:0134", out RdmUid product));
         var firmware = Assert.Single(await FirmwareCatalogService.Instance.GetFirmwaresAsync(product, false, CancellationToken.None));
@@ -45,7 +46,7 @@ public class FirmwareCatalogServiceTests : IClassFixture<PortalFixture>
 
         Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "firmware", "ZW300G2", "ZW300G2_V1.4.3.bin")), image.Data);
         Assert.Equal(("V1.4.3", 0x010403u, 100.0), (image.Name, image.VersionId, progress.Value));
-    }
+    });
 
     private sealed class LastProgress : IProgress<double>
     {
