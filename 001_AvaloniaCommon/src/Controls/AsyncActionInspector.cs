@@ -39,9 +39,19 @@ public class AsyncActionInspector : LabelledPropertyInspector
             if (propertyAsAction!.Value is not null)
             {
                 actionTrigger.IsEnabled = false;
-                // If the action throws, re-enabling is skipped and the button stays disabled.
-                await propertyAsAction.Value();
-                actionTrigger.IsEnabled = true;
+                // If the action throws, the error is logged and the button is re-enabled.
+                try
+                {
+                    await propertyAsAction.Value();
+                }
+                catch (Exception e)
+                {
+                    Log.Write($"{propertyAsAction.Name} failed: {e}");
+                }
+                finally
+                {
+                    actionTrigger.IsEnabled = true;
+                }
             }
         };
 
