@@ -45,7 +45,7 @@ public class CActionInspector : LabelledPropertyInspector
         // The tooltip goes on the wrapping border rather than the button, so the reason can still
         // be shown while the button is disabled.
         Border actionTriggerBorder = new Border() { HorizontalAlignment = HorizontalAlignment.Stretch, Child = actionTrigger };
-        ap.Value.CanExecuteReasonProperty.Changed.Subscribe(e => ToolTip.SetTip(actionTriggerBorder, e.Value));
+        ap.Value?.CanExecuteReasonProperty.Changed.Subscribe(e => ToolTip.SetTip(actionTriggerBorder, e.Value));
         
         actionTrigger.Click += async (_, _) =>
         {
@@ -55,8 +55,18 @@ public class CActionInspector : LabelledPropertyInspector
                 // Disabling the button until Execute completes stops a second click from starting
                 // the action again while it is still running.
                 actionTrigger.IsEnabled = false;
-                await ap.Value.Execute();
-                actionTrigger.IsEnabled = true;
+                try
+                {
+                    await ap.Value.Execute();
+                }
+                catch (System.Exception ex)
+                {
+                    Core.Log.Write(ap.Name + " failed: " + ex);
+                }
+                finally
+                {
+                    actionTrigger.IsEnabled = true;
+                }
             }
         };
 
