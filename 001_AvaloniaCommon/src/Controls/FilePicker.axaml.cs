@@ -17,7 +17,7 @@ namespace AvaloniaCommon.Controls;
 public partial class FilePicker : UserControl
 {
     public static readonly StyledProperty<object> SelectedFileProperty =
-        AvaloniaProperty.Register<FilePicker, object>(nameof(SelectedFile), default, false, BindingMode.OneWay);
+        AvaloniaProperty.Register<FilePicker, object>(nameof(SelectedFile), default, false, BindingMode.TwoWay);
 
     public static readonly StyledProperty<object> WatermarkProperty =
         AvaloniaProperty.Register<FilePicker, object>(nameof(Watermark), default, false, BindingMode.OneWay);
