@@ -41,11 +41,12 @@ public class NumericInspector : LabelledPropertyInspector
                 p.Value = v;
             }).DisposeWith(Disposables);
 
-        // Also runs on every change, after the handler above, so its c.As<decimal>() result is
-        // what the box ends up showing.
+        // Also runs on every change, after the handler above, so for non-mixed values its
+        // c.As<decimal>() result is what the box ends up showing.
         p.Changed.ObserveOn(RxApp.MainThreadScheduler).Subscribe(c =>
         {
-            numericEditor.Value = c.As<decimal>();
+            if (!c.IsVarious)
+                numericEditor.Value = c.As<decimal>();
         }).DisposeWith(Disposables);
 
         return numericEditor;
