@@ -31,7 +31,19 @@ public class TextColumnFactory : IColumnFactory<CObject>
                 var property = ((PropertyBag)o)?.GetProperty(propertyName);
                 // The Changed notification may come from any thread, so it is marshalled to the UI
                 // thread before it touches the TextBlock. Upper-casing uses the current culture.
-                property?.Changed.ObserveOn(RxApp.MainThreadScheduler).Subscribe(p => tb.Text = p.ToString()?.ToUpper());
+                IDisposable subscription = null;
+                void Connect() => subscription = property?.Changed.ObserveOn(RxApp.MainThreadScheduler).Subscribe(p => tb.Text = p.ToString()?.ToUpper());
+                Connect();
+                tb.AttachedToVisualTree += (_, _) =>
+                {
+                    if (subscription == null)
+                        Connect();
+                };
+                tb.DetachedFromVisualTree += (_, _) =>
+                {
+                    subscription?.Dispose();
+                    subscription = null;
+                };
                 return tb;
             }),
             cellEditingTemplate: null,
