@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media;
 using System.Reactive.Linq;
+using System.Reactive.Disposables;
 using System.Reflection;
 using ReactiveUI;
 
@@ -55,6 +56,7 @@ namespace AvaloniaCommon.Controls
         public Control CreateInspector(IProperty p)
         {
             var master_panel = new StackPanel { Orientation = Orientation.Vertical, HorizontalAlignment = HorizontalAlignment.Left };
+            var subscribers = new List<Func<IDisposable>>();
 
             // Wireless Module
             ManualPropertyGrid overall_mode_box = new();
@@ -96,7 +98,7 @@ namespace AvaloniaCommon.Controls
             // The whole wireless section shows only for a module type value of 1 or more. An
             // S_Link module is limited to SingleRoom, and selecting index 0 forces that choice
             // instead of leaving a stale one.
-            wirelessModule.Changed.Subscribe(a =>
+            subscribers.Add(() => wirelessModule.Changed.Subscribe(a =>
             {
                 wirelessStateBorder.IsVisible = (byte)a.Value >= 1;
                 if ((EWirelessModuleType)a.Value == EWirelessModuleType.S_Link)
@@ -106,13 +108,13 @@ namespace AvaloniaCommon.Controls
                 }
                 else
                     combo.ItemsSource = full_model;
-            });
+            }));
             // Turning the wireless state off hides every operation parameter below it, while the
             // state toggle itself stays visible.
-            wirelessState.Changed.Subscribe((cs) =>
+            subscribers.Add(() => wirelessState.Changed.Subscribe((cs) =>
             {
                 wireless_inspector.IsVisible = (bool)cs.Value;
-            });
+            }));
 
             var wirelessReceiveReset = WDmxModule.GetProperty("WirelessReceiveReset");
             // Each optional property is looked up separately and its row is added only if the
@@ -121,7 +123,7 @@ namespace AvaloniaCommon.Controls
             {
                 var wireless_rec_reset_view = Create(wirelessReceiveReset);
                 wireless_inspector.AddRow(wireless_rec_reset_view);
-                wirelessOperationMode.Changed.Subscribe((@do) => { SetVisible(wireless_rec_reset_view, (EWirelessOperationMode)@do.Value == EWirelessOperationMode.SingleRoom); });
+                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe((@do) => { SetVisible(wireless_rec_reset_view, (EWirelessOperationMode)@do.Value == EWirelessOperationMode.SingleRoom); }));
             }
 
             var wireless_link_p = WDmxModule.GetProperty("WirelessLink");
@@ -131,7 +133,7 @@ namespace AvaloniaCommon.Controls
                 wireless_inspector.AddRow(wireless_link_p_view);
                 // Link and unlink show for any operation mode other than the one whose value is
                 // zero.
-                wirelessOperationMode.Changed.Subscribe(@if => { SetVisible(wireless_link_p_view, (uint)(EWirelessOperationMode)@if.Value != 0); });
+                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(@if => { SetVisible(wireless_link_p_view, (uint)(EWirelessOperationMode)@if.Value != 0); }));
             }
                 
             var wireless_unlink_p = WDmxModule.GetProperty("WirelessUnlink");
@@ -139,7 +141,7 @@ namespace AvaloniaCommon.Controls
             {
                 var wireless_unlink_p_view = Create(wireless_unlink_p);
                 wireless_inspector.AddRow(wireless_unlink_p_view);
-                wirelessOperationMode.Changed.Subscribe(@in => { SetVisible(wireless_unlink_p_view, (uint)(EWirelessOperationMode)@in.Value != 0); });
+                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(@in => { SetVisible(wireless_unlink_p_view, (uint)(EWirelessOperationMode)@in.Value != 0); }));
             }
 
             var wireless_linking_key_p = WDmxModule.GetProperty("WirelessLinkingKey");
@@ -150,7 +152,7 @@ namespace AvaloniaCommon.Controls
                 // CombineLatest stays silent until both streams have produced at least one value,
                 // so the row keeps its default visibility until then.
                 var combined_state = wirelessOperationMode.Changed.CombineLatest(wirelessModule.Changed);
-                combined_state.Subscribe((change) =>
+                subscribers.Add(() => combined_state.Subscribe((change) =>
                 {
                     var a_mode = (EWirelessOperationMode)change.Item1.Value;
                     var m_type = (EWirelessModuleType)change.Item2.Value;
@@ -158,7 +160,7 @@ namespace AvaloniaCommon.Controls
                     // Wireless_V1_Embedded module.
                     var on = (a_mode == EWirelessOperationMode.SingleRoom || (a_mode == EWirelessOperationMode.B_Universal && m_type == EWirelessModuleType.Wireless_V1_Embedded));
                     SetVisible(wireless_linking_key_p_view, on);
-                });
+                }));
             }
 
             var wireless_linking_key_mode_p = WDmxModule.GetProperty("WirelessLinkingKeyMode");
@@ -166,7 +168,7 @@ namespace AvaloniaCommon.Controls
             {
                 var wireless_linking_key_mode_p_view = Create(wireless_linking_key_mode_p);
                 wireless_inspector.AddRow(wireless_linking_key_mode_p_view);
-                wirelessOperationMode.Changed.Subscribe(@or => { SetVisible(wireless_linking_key_mode_p_view, (EWirelessOperationMode)@or.Value == EWirelessOperationMode.SingleRoom); });
+                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(@or => { SetVisible(wireless_linking_key_mode_p_view, (EWirelessOperationMode)@or.Value == EWirelessOperationMode.SingleRoom); }));
             }
 
             var uni_crmx_p = WDmxModule.GetProperty("UniversumCRMX");
@@ -177,7 +179,7 @@ namespace AvaloniaCommon.Controls
                 // This uses the key-mode property directly without a null check, so a module that
                 // has UniversumCRMX must also define WirelessLinkingKeyMode.
                 var combined_state = wirelessOperationMode.Changed.CombineLatest(wireless_linking_key_mode_p.Changed);
-                combined_state.Subscribe((change) =>
+                subscribers.Add(() => combined_state.Subscribe((change) =>
                 {
                     var a_mode = (EWirelessOperationMode)change.Item1.Value;
                     var a_key_mode = (EWirelessLinkingKeyMode)change.Item2.Value;
@@ -186,7 +188,7 @@ namespace AvaloniaCommon.Controls
                     // rows are never visible together.
                     var on = a_mode == EWirelessOperationMode.SingleRoom && a_key_mode == EWirelessLinkingKeyMode.AutomaticKey;
                     SetVisible(uni_crmx_p_view, on);
-                });
+                }));
             }
 
             var uni_crmx_p_2 = WDmxModule.GetProperty("UniversumCRMX2");
@@ -195,14 +197,20 @@ namespace AvaloniaCommon.Controls
                 var uni_crmx2_p_view = Create(uni_crmx_p_2);
                 wireless_inspector.AddRow(uni_crmx2_p_view);
                 var combined_state = wirelessOperationMode.Changed.CombineLatest(wireless_linking_key_mode_p.Changed);
-                combined_state.Subscribe((change) =>
+                subscribers.Add(() => combined_state.Subscribe((change) =>
                 {
                     var a_mode = (EWirelessOperationMode)change.Item1.Value;
                     var a_key_mode = (EWirelessLinkingKeyMode)change.Item2.Value;
                     var on = a_mode == EWirelessOperationMode.SingleRoom && a_key_mode == EWirelessLinkingKeyMode.UniversumCRMX_Key;
                     SetVisible(uni_crmx2_p_view, on); 
-                });
+                }));
             }
+
+            CompositeDisposable subscriptions = null;
+            void SubscribeAll() => subscriptions = new CompositeDisposable(subscribers.Select(s => s()));
+            SubscribeAll();
+            master_panel.AttachedToVisualTree += (s, e) => { if (subscriptions == null) SubscribeAll(); };
+            master_panel.DetachedFromVisualTree += (s, e) => { subscriptions?.Dispose(); subscriptions = null; };
 
             return master_panel;
         }
