@@ -144,10 +144,10 @@ public class FileSlotViewModel : ViewModel
 
         DownloadMode mode = Device.IsDummy ? DownloadMode.DUMMY : DownloadMode.FTC;
 
-        var session = FileSlot.CreateDownloadSession(filePath.AbsolutePath, mode);
+        var session = FileSlot.CreateDownloadSession(filePath.LocalPath, mode);
 
         //Show transfer progress...
-        new FTCStatusWindow() { Title = "Download " + FileSlot.FullName + " to " + filePath.AbsolutePath, FTCSession = session, Width = 1024, Height = 768 }.Show();
+        new FTCStatusWindow() { Title = "Download " + FileSlot.FullName + " to " + filePath.LocalPath, FTCSession = session, Width = 1024, Height = 768 }.Show();
 
         //Start transfer...
         await FileSlot.FTCDirectory!.StartSession(session);
