@@ -228,6 +228,9 @@ public class CGroupProxy : CObject
 
         c.Add(Disposable.Create(() => base.Clear()));
         var i = 0;
+        HeterogenousModels = false;
+        foreach (var p in Properties.Items)
+            p.IsVarious = false;
         foreach (var o in Items.Items)
         {
             // The first item defines the starting property set, type and name. Each later item can
@@ -313,7 +316,7 @@ public class CGroupProxy : CObject
 
                     // A null proxy value is never marked various here, because the comparison then
                     // gives null rather than false.
-                    p.IsVarious = p.Value?.Equals(o[p.Name]) == false;
+                    p.IsVarious = p.IsVarious || p.Value?.Equals(o[p.Name]) == false;
                 }
             }
         }
