@@ -40,11 +40,10 @@ namespace DeviceModel.Model
         #region Constructors
 
         /// <summary>
-        /// The empty name goes to the named constructor, which already registers every property and
-        /// runs Setup. The properties are then registered a second time here, so the fields end up
-        /// pointing at the later set.
+        /// The empty name goes to the base constructor. The properties are registered once here and
+        /// Setup then runs on them.
         /// </summary>
-        public Universe() : this("")
+        public Universe() : base("")
         {
             this.IsLockedProperty = AddCompileTimeProperty("IsLocked", false);
             this.PortProperty = AddCompileTimeProperty<Port>("Port", null);
@@ -55,6 +54,8 @@ namespace DeviceModel.Model
             this.DevicesProperty.AddAttribute(new Internal());
             this.DevicesReportedProperty = AddCompileTimeProperty<uint>("DevicesReported", 0);
             this.DevicesFoundProperty = AddCompileTimeProperty<uint>("DevicesFound", 0);
+
+            this.Setup();
         }
         /// <summary>
         /// The port and universe are linked both ways. The port must be non-null because the name
