@@ -41,6 +41,7 @@ namespace RDM.Components
             // Only properties added after this subscription get handlers; each added action
             // property gets one more handler, so a property added twice would forward twice.
             Group.Properties.Connect().OnItemAdded(OnPropertyAdded).Subscribe().DisposeWith(Disposables);
+            Group.Items.Connect().SubscribeMany(SubscribeToLocked).Subscribe().DisposeWith(Disposables);
         }
 
         protected IDisposable SubscribeToLocked(CObject o)
