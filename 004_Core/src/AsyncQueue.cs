@@ -60,7 +60,8 @@ public class AsyncQueue<T>
             PendingRequests.Enqueue(request);
             // Cancelling after the request has been served has no effect, because TrySetCanceled
             // fails on an already completed task.
-            c.Register(() => CancelRequest(request));
+            var registration = c.Register(() => CancelRequest(request));
+            request.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
             return request.Task;
         }
     }
