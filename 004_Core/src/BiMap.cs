@@ -120,10 +120,16 @@ public class BiMap<TForwardKey, TReverseKey> : IDictionary,
 
     public void Add(TForwardKey t1, TReverseKey t2)
     {
-        // If the reverse key already exists, the forward entry has been added before the throw,
-        // leaving the two maps out of step.
+        // If the reverse key already exists, the forward entry is removed again before the
+        // exception propagates, so the two maps stay in step.
         Forward.Add(t1, t2);
-        Reverse.Add(t2, t1);
+        try {
+            Reverse.Add(t2, t1);
+        }
+        catch {
+            Forward.Remove(t1);
+            throw;
+        }
     }
 
     /// <summary>
@@ -132,10 +138,21 @@ public class BiMap<TForwardKey, TReverseKey> : IDictionary,
     /// </summary>
     public void UpdateValue(TForwardKey t1, TReverseKey t2)
     {
+        var hadOld = Forward.TryGetValue(t1, out var old);
         Forward.UpdateValue(t1, t2);
 
         // Throws if the new value is already mapped from another key.
-        var secondDictionary = Forward.ToDictionary(kvp => kvp.Value, kvp => kvp.Key);
+        Dictionary<TReverseKey, TForwardKey> secondDictionary;
+        try {
+            secondDictionary = Forward.ToDictionary(kvp => kvp.Value, kvp => kvp.Key);
+        }
+        catch {
+            if (hadOld)
+                Forward.UpdateValue(t1, old);
+            else
+                Forward.Remove(t1);
+            throw;
+        }
         Reverse = new Indexer<TReverseKey, TForwardKey>(secondDictionary);
     }
 
@@ -229,7 +246,7 @@ public class BiMap<TForwardKey, TReverseKey> : IDictionary,
     // ICollection
 
     public void CopyTo(Array array, int index) {
-        ((IDictionary)Forward).CopyTo(array, index);
+        ((IDictionary)Forward.Dictionary).CopyTo(array, index);
     }
 
     ICollection IDictionary.Keys => ((IDictionary)Forward.Dictionary).Keys;
@@ -240,15 +257,15 @@ public class BiMap<TForwardKey, TReverseKey> : IDictionary,
 
     int ICollection<KeyValuePair<TForwardKey, TReverseKey>>.Count => Forward.Keys.Count;
 
-    public bool IsSynchronized => ((IDictionary)Forward).IsSynchronized;
+    public bool IsSynchronized => ((IDictionary)Forward.Dictionary).IsSynchronized;
 
-    public object SyncRoot => ((IDictionary)Forward).SyncRoot;
+    public object SyncRoot => ((IDictionary)Forward.Dictionary).SyncRoot;
 
-    public bool IsFixedSize => ((IDictionary)Forward).IsFixedSize;
+    public bool IsFixedSize => ((IDictionary)Forward.Dictionary).IsFixedSize;
 
-    public bool IsReadOnly => ((IDictionary)Forward).IsReadOnly;
+    public bool IsReadOnly => ((IDictionary)Forward.Dictionary).IsReadOnly;
 
-    public object this[object key] { get => ((IDictionary)Forward)[key];
-        set => ((IDictionary)Forward)[key] = value;
+    public object this[object key] { get => ((IDictionary)Forward.Dictionary)[key];
+        set => UpdateValue((TForwardKey)key, (TReverseKey)value);
     }
 }
