@@ -93,9 +93,15 @@ public class CAction : PropertyBag, System.Windows.Input.ICommand
     public async Task Execute()
     {
         if (Invoked == null) return;
-        // If Invoked throws, Running stays true and the command remains blocked.
+        // Running is reset even if Invoked throws.
         Running = true;
-        await Invoked();
-        Running = false;
+        try
+        {
+            await Invoked();
+        }
+        finally
+        {
+            Running = false;
+        }
     }
 }
