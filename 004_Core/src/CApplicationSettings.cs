@@ -135,6 +135,11 @@ public class CApplicationSettings : CObject
 
     public void Save()
     {
+        var directory = Path.GetDirectoryName(FilePath);
+        if (!string.IsNullOrEmpty(directory))
+        {
+            Directory.CreateDirectory(directory);
+        }
         // FileMode.Create truncates the file, so each save rewrites the whole document.
         using (var fileStream = new FileStream(FilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
         using (var writer = new StreamWriter(fileStream, Encoding.UTF8) { AutoFlush = true })
