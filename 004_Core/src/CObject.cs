@@ -71,11 +71,11 @@ namespace Core
 
 
 		/// <summary>
-		/// Chains to the prototype constructor, which already adds these five properties, so the
-		/// same names are added a second time here.
+		/// Calls the base constructor directly and adds the same five properties as the prototype
+		/// constructor, so each name is added once.
 		/// </summary>
 		public CObject()
-			: this(null, "")
+			: base((IPropertyBag)null, "")
 		{
 			ArchetypeProperty = this.AddCompileTimeProperty<CObject>("Archetype", null);
 			ArchetypeProperty.AddAttribute(new Internal());
@@ -95,7 +95,7 @@ namespace Core
 		}
 
 		public CObject(string name)
-			: this(null, name)
+			: base((IPropertyBag)null, name)
 		{
 			ArchetypeProperty = this.AddCompileTimeProperty<CObject>("Archetype", null);
 			ArchetypeProperty.AddAttribute(new Internal());
