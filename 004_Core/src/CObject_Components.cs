@@ -61,7 +61,8 @@ namespace Core
 			{
 				// Created lazily, so an object that never touches Components never allocates a
 				// registry.
-				_Components ??= new Registry<ICComponent>();
+				if (_Components is null)
+					Components = new Registry<ICComponent>();
 
 				return _Components;
 			} set
