@@ -118,6 +118,10 @@ public class ReflectionCloner : ICloner
             return CloneClassObject(o, target, deepClone);
         }
 
+        // Other structs are values and are returned as they are.
+        if (type.IsValueType)
+            return o;
+
         throw new Exception($"No handler found to clone object of type {type.Name}.");
     }
 
