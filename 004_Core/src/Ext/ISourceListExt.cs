@@ -28,7 +28,7 @@ public static class ISourceListExt
     public static ReadOnlyObservableCollection<T> AsReadOnlyObservableCollection<T>(this IObservable<IChangeSet<T>> o)
     {
         // Bind creates the collection and subscribes; the subscription is not kept.
-        o.Bind(out var result);
+        o.Bind(out var result).Subscribe();
         return result;
     }
 
