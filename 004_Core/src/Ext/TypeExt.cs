@@ -81,9 +81,11 @@ namespace Core.Ext {
                 return Enum.ToObject(type, Activator.CreateInstance(underlyingType));
             }
             if (!m_defaultValues.TryGetValue(type, out var value)) {
-                // CreateInstance goes through GetDefaultConstructor, which throws when the type
-                // has no suitable public constructor.
-                value = CreateInstance<object>(type);
+                // CreateInstance goes through GetDefaultConstructor when the type has a suitable
+                // public constructor; otherwise Activator yields the zeroed value or null.
+                value = type.GetConstructors(BindingFlags.Instance | BindingFlags.Public).Any(c => c.GetParameters().All(p => p.HasDefaultValue))
+                    ? CreateInstance<object>(type)
+                    : Activator.CreateInstance(type);
             }
             return value;
         }
@@ -95,13 +97,13 @@ namespace Core.Ext {
         }
 
         /// <summary>
-        /// The second check compares an open generic definition, so only a type that is exactly
-        /// ICollection&lt;&gt; itself matches it; generic collections are otherwise recognised only
-        /// when they also implement the non-generic ICollection.
+        /// A type counts as a collection when it implements the non-generic ICollection, is
+        /// ICollection&lt;T&gt; itself, or implements ICollection&lt;T&gt;.
         /// </summary>
         public static bool IsCollection(this Type type) {
             return typeof(ICollection).IsAssignableFrom(type)
-                   || (type.IsGenericType && typeof(ICollection<>).IsAssignableFrom(type.GetGenericTypeDefinition()));
+                   || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(ICollection<>))
+                   || type.FindGenericInterface(typeof(ICollection<>)) != null;
         }
 
         public static bool IsGenericType(this Type t, Type baseType) {
