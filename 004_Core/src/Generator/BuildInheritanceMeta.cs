@@ -31,7 +31,7 @@ public class BuildInheritanceMeta : TypeAspect
                 var tg = child.BelongsToGeneric();
                 if (tg != null)
                 {
-                    invar = tg?.BaseType.GenericArguments[0] as INamedType;
+                    invar = tg?.BaseType.GenericArguments[0] as INamedType ?? child;
                 }
             }
         }
@@ -98,7 +98,7 @@ public class BuildInheritanceMeta : TypeAspect
                             // TypeExt.Compare.
                             if (parentType.BaseType.IsGeneric == true)
                             {
-                                if (derivsT?.BaseType?.GenericArguments[0] != null)
+                                if (derivsT?.BaseType?.GenericArguments.Count > 0 && derivsT.BaseType.GenericArguments[0] != null)
                                 {
                                     if (derivsT.BaseType.GenericArguments[0].Equals(baseT))
                                     {
