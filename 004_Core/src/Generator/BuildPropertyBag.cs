@@ -29,7 +29,8 @@ public class PropertyBagAttribute : TypeAspect
         // alone.
         foreach (var constructor in builder.Target.Constructors.Where(c => !c.IsStatic).ToList())
         {
-            builder.Advice.Override(constructor, nameof(OverrideConstructorTemplate));
+            builder.Advice.Override(constructor, nameof(OverrideConstructorTemplate),
+                args: new { properties = FilterProperties(builder.Target.Properties).ToList() });
         }
 
         // Properties marked PropertyIgnore keep their own accessors.
