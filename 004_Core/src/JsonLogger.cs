@@ -71,7 +71,14 @@ public static class JsonLogger
 		{
 			c.ThrowIfCancellationRequested();
 			var buffer = await JsonLogQueue.ReceiveAsync();
-			await WriteToDisk(buffer);
+			try
+			{
+				await WriteToDisk(buffer);
+			}
+			catch (Exception)
+			{
+				// Already reported to stderr by WriteToDisk; keep writing later batches.
+			}
 		}
 	}
 	private static string ToJson(ILogItem item)
@@ -97,8 +104,8 @@ public static class JsonLogger
 		{
 			// Fallback to stderr if disk write fails
 			Console.Error.WriteLine($"Error writing to log file: {ex}");
-			// Rethrowing ends WriteConsumer, so later batches stay in the queue and are not
-			// written.
+			// Rethrowing passes the error to WriteConsumer, which drops this batch and goes on
+			// with later ones.
 			throw;
 		}
 	}
