@@ -70,14 +70,14 @@ namespace Core.Misc
                 delta = milliSeconds.Subtract(lastTime);
                 lastTime = milliSeconds;
                 
-                // Reports only the milliseconds part of delta, so a delta of 1.2 s is sent as 200.
-                this.IntervalElapsed.OnNext(delta.Milliseconds);
+                // Reports the whole delta in milliseconds, so a delta of 1.2 s is sent as 1200.
+                this.IntervalElapsed.OnNext((long)delta.TotalMilliseconds);
 
                 delay = this.StopWatch.Elapsed.Subtract(milliSeconds);
 
-                // The time spent in subscribers is taken off the wait. A negative result other
-                // than -1 ms throws, and cancellation throws, which skips OnCompleted.
-                await Task.Delay(this.Interval.Subtract(delay), token);
+                // The time spent in subscribers is taken off the wait. A negative result is
+                // treated as zero, and cancellation throws, which skips OnCompleted.
+                await Task.Delay(delay < this.Interval ? this.Interval.Subtract(delay) : TimeSpan.Zero, token);
             }
             
             this.IntervalElapsed.OnCompleted();
@@ -88,7 +88,7 @@ namespace Core.Misc
         {
             try
             {
-                var i = 0L;
+                var i = this.StopWatch.Elapsed.Ticks / this.Interval.Ticks;
                 var timeMs = 0L;
                 while (!token.IsCancellationRequested)
                 {
@@ -112,7 +112,8 @@ namespace Core.Misc
             }
             finally
             {
-                this.IntervalElapsed.OnCompleted();
+                if (!token.IsCancellationRequested)
+                    this.IntervalElapsed.OnCompleted();
             }
         }
     }
