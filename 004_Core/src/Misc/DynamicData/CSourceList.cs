@@ -103,10 +103,10 @@ namespace Core.Misc.DynamicData
 		public void Edit(Action<IExtendedList<T>> updateAction) => SourceList.Edit(updateAction);
 
 		/// <summary>
-		/// Children are disposed last-added first; the cast throws if an item does not implement
-		/// IDisposable.
+		/// Children are disposed last-added first; items that do not implement IDisposable are
+		/// skipped.
 		/// </summary>
-		public void DisposeChildren() => Items.Cast<IDisposable>().Reverse().ForEach(d => d.Dispose());
+		public void DisposeChildren() => Items.OfType<IDisposable>().Reverse().ForEach(d => d.Dispose());
 
 		public void Dispose()
 		{
@@ -167,11 +167,11 @@ namespace Core.Misc.DynamicData
 
 		#region List<T>
 		/// <summary>
-		/// Both setters insert at index rather than replace, so assigning through the indexer grows
-		/// the list by one.
+		/// Both setters replace the item at index, so assigning through the indexer keeps the
+		/// list size.
 		/// </summary>
-		public T this[int index] { get => SourceList.Items[index]; set => Insert(index, value); }
-		object IList.this[int index] { get => (object)SourceList.Items[index]; set => Insert(index, (T)value); }
+		public T this[int index] { get => SourceList.Items[index]; set { SetParent(value); SourceList.Edit(l => l[index] = value); } }
+		object IList.this[int index] { get => (object)SourceList.Items[index]; set => this[index] = (T)value; }
 
 		public bool IsReadOnly => false;
 		public bool IsFixedSize => false;
