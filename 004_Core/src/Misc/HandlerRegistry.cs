@@ -111,7 +111,9 @@ namespace Core.Misc
 
 				if (Handlers.TryGetValue(pt, out var handlers))
 				{
-					foreach (var handler in handlers)
+					T[] snapshot;
+					lock (handlers) snapshot = handlers.ToArray();
+					foreach (var handler in snapshot)
 					{
 						yield return handler;
 					}
