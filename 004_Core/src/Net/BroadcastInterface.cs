@@ -57,6 +57,7 @@ namespace Core.Net
                 }
                 else
                 {
+                    SendSocket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
                     BroadcastSocket = SendSocket;
                     ReceiveSocket = SendSocket;
                 }
@@ -76,9 +77,24 @@ namespace Core.Net
 
             // EndReceive fills this endpoint with the sender's address.
             IPEndPoint any = new IPEndPoint(IPAddress.Any, 0);
-            // Once the socket is disposed, EndReceive throws inside the callback, and the loop
-            // ends there.
-            byte[] message = ReceiveSocket.EndReceive(ar, ref any!);
+            // Once the socket is disposed, EndReceive throws inside the callback; the exception
+            // is caught and the loop ends there.
+            byte[] message;
+            try
+            {
+                message = ReceiveSocket.EndReceive(ar, ref any!);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            catch (SocketException)
+            {
+                // A reset or aborted receive drops this datagram; re-arm unless the socket is gone.
+                try { ReceiveSocket?.BeginReceive(new AsyncCallback(OnUdpReceived), null!); }
+                catch (ObjectDisposedException) { }
+                return;
+            }
 
             // Empty datagrams are dropped and never published.
             if (message.Count() > 0)
@@ -88,7 +104,8 @@ namespace Core.Net
                 packet.Data = message;
                 PacketStream?.OnNext(packet);
             }
-            ReceiveSocket.BeginReceive(new AsyncCallback(OnUdpReceived), null!);
+            try { ReceiveSocket?.BeginReceive(new AsyncCallback(OnUdpReceived), null!); }
+            catch (ObjectDisposedException) { }
         }
 
         public void Send(byte[] data, IPEndPoint endpoint)
