@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using System.Text;
 using Core.Ext;
 using Core.Net.Misc;
@@ -13,7 +14,7 @@ public static class NetExt
     public static long MacToUid(Byte[] macAddress)
     {
         var str = String.Join(":", macAddress.Select(x => x.ToString("X2")));
-        return 0x100000000 + (uint)str.GetHashCode();
+        return 0x100000000 + BitConverter.ToUInt32(SHA256.HashData(Encoding.ASCII.GetBytes(str)), 0);
     }
 
     public static uint ToBigEndian(this IPAddress ip)
