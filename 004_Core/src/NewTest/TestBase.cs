@@ -29,10 +29,14 @@ namespace Core.NewTest
         /// A ReplaySubject, so late subscribers still receive every test started so far.
         /// </summary>
         public static System.Reactive.Subjects.ReplaySubject<TestBase> Stream = new();
-        public string Name { get; set; }
-        public DateTime? StartTime { get; set; }
-        public DateTime? EndTime { get; set; }
-        public StatusType Status { get; set; }
+        private string _name;
+        public string Name { get => _name; set => this.RaiseAndSetIfChanged(ref _name, value); }
+        private DateTime? _startTime;
+        public DateTime? StartTime { get => _startTime; set => this.RaiseAndSetIfChanged(ref _startTime, value); }
+        private DateTime? _endTime;
+        public DateTime? EndTime { get => _endTime; set => this.RaiseAndSetIfChanged(ref _endTime, value); }
+        private StatusType _status;
+        public StatusType Status { get => _status; set => this.RaiseAndSetIfChanged(ref _status, value); }
         public string? FailureMessage => TestFailedException?.Message;
 
         public virtual ObservableCollection<TestBase> Tests { get; set; } = new();
