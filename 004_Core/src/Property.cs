@@ -400,9 +400,9 @@ public class Property<T> : CReactiveObject, IProperty<T>, ICustomCloneable
     /// </summary>
     public void Set(T value, ChangedSource changedSource = ChangedSource.UNSPECIFIED, bool silent = false)
     {
+        if (_IsLocked) return;
         try
         {
-            if (_IsLocked) return;
             _IsLocked = true;
 
             IsUndefined = false;
@@ -561,6 +561,8 @@ public class Property<T> : CReactiveObject, IProperty<T>, ICustomCloneable
         if (typeof(CAction).IsAssignableFrom(typeof(T)))
         {
             ((IProperty)clone).Value = new CAction();
+            clone.IsUndefined = this.IsUndefined;
+            clone.BaseObject = BaseObject;
 
             return clone;
         }
