@@ -57,13 +57,10 @@ public class PropertyBag : CReactiveObject, IPropertyBag, ICustomCloneable
     }
 
     /// <summary>
-    /// Chains to the parameterless constructor, then adds Name a second time; the key-based cache
-    /// ends up with one entry under "Name", the later one.
+    /// Chains to the parameterless constructor, which adds Name.
     /// </summary>
     public PropertyBag(IPropertyBag? prototype = null, string? name = null) : this()
     {
-        NameProperty = AddCompileTimeProperty<string>( "Name" );
-        NameProperty.AddAttribute( new Internal() );
         Prototype = prototype;
         // A null name is stored as is; the null-forgiving operator only silences the warning.
         Name      = name!;
@@ -85,7 +82,7 @@ public class PropertyBag : CReactiveObject, IPropertyBag, ICustomCloneable
     [SerializerIgnore]
     public IObservableCache<IProperty, string> AllProperties => field ??=
         CompileTimeProperties.Connect( null, true )
-            .Merge( DynamicProperties.Connect() )
+            .Or( DynamicProperties.Connect() )
             .AsObservableCache();
 
     /// <summary>
@@ -113,7 +110,16 @@ public class PropertyBag : CReactiveObject, IPropertyBag, ICustomCloneable
         .Sort( SortExpressionComparer<PropertyGroup>.Ascending(g=>g.Order) )
         .AsObservableList();
 
-    public event NotifyCollectionChangedEventHandler? CollectionChanged;
+    private NotifyCollectionChangedEventHandler? _CollectionChanged;
+
+    /// <summary>
+    /// The first subscriber creates the adapter collection that forwards the changes.
+    /// </summary>
+    public event NotifyCollectionChangedEventHandler? CollectionChanged
+    {
+        add { _ = NotifyAdapterCollection; _CollectionChanged += value; }
+        remove => _CollectionChanged -= value;
+    }
 
     IObservable<IProperty> IPropertyBag.Changed => Changed;
     public Subject<IProperty> Changed = new();
@@ -136,7 +142,7 @@ public class PropertyBag : CReactiveObject, IPropertyBag, ICustomCloneable
     private ReadOnlyObservableCollection<IProperty> CreateNotifyAdapterCollection()
     {
         Properties.Connect().Bind( out var collection ).Subscribe();
-        ((INotifyCollectionChanged)collection).CollectionChanged += ( x, y ) => { CollectionChanged?.Invoke( x, y ); };
+        ((INotifyCollectionChanged)collection).CollectionChanged += ( x, y ) => { _CollectionChanged?.Invoke( x, y ); };
 
         return collection;
     }
