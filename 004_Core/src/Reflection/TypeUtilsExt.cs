@@ -68,13 +68,14 @@ namespace Core.Reflection
             string name = tokenizer.Current;
 
             // consume name token
-            if (!tokenizer.MoveNext() || tokenizer.Current == ",")
+            if (!tokenizer.MoveNext() || tokenizer.Current == "," || tokenizer.Current == ">")
             {
                 return TypeUtils.FromShortName(name);
             }
 
             if (tokenizer.Current == "[]")
             {
+                tokenizer.MoveNext();
                 return TypeUtils.FromShortName(name).MakeArrayType();
             }
 
