@@ -264,7 +264,7 @@ namespace Core.Serializer.Json
         {
             object v;
             bool result = TryReadProperty(typeof(T), propertyName, out v);
-            value = (T)v;
+            value = v == null ? default(T) : (T)v;
             return result;
         }
 
