@@ -222,7 +222,7 @@ class IListHandler : IJSerializerHandler
         s.ExpectToken(JsonToken.StartArray);
         s.Read();
 
-        if (declaredType.IsGenericType && declaredType.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+        if (declaredType.IsGenericType && declaredType.IsInterface)
         {
             var elemType = declaredType.GetGenericElementType()!;
             declaredType = typeof(List<>).MakeGenericType(elemType);
@@ -259,6 +259,13 @@ class DictionaryHandler : IJSerializerHandler
     public object? Read(JSerializer s, Type declaredType)
     {
         s.ExpectToken(JsonToken.StartObject);
+        if (declaredType.IsInterface)
+        {
+            declaredType = declaredType.IsGenericType
+                ? typeof(Dictionary<,>).MakeGenericType(declaredType.GetGenericArguments())
+                : typeof(Dictionary<string, object>);
+        }
+
         var t = declaredType.GetGenericArguments();
         var keyType = t[0]!;
         var valueType = t[1];
