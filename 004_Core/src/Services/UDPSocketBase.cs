@@ -45,12 +45,22 @@ public class UDPSocketBase : IUDPSocket, IDisposable
 	/// </summary>
 	protected async void StartReceiving()
 	{
-		CancelReceive = new CancellationTokenSource();
+		CancellationTokenSource cts = new CancellationTokenSource();
+		CancelReceive = cts;
+		UdpClient? socket = Socket;
 		try
 		{
-			while (!CancelReceive.Token.IsCancellationRequested)
+			while (!cts.Token.IsCancellationRequested)
 			{
-				UdpReceiveResult result = await Socket.ReceiveAsync(CancelReceive.Token);
+				UdpReceiveResult result;
+				try
+				{
+					result = await socket!.ReceiveAsync(cts.Token);
+				}
+				catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+				{
+					continue;
+				}
 				// Zero-length datagrams are dropped and never published.
 				if (result.Buffer.Length != 0)
 				{
@@ -68,8 +78,9 @@ public class UDPSocketBase : IUDPSocket, IDisposable
 		catch (ObjectDisposedException)
 		{
 		}
-		catch (SocketException)
+		catch (SocketException ex)
 		{
+			Log.Exception(new Exception($"Receive failed (errno {ex.NativeErrorCode}, {ex.SocketErrorCode}).", ex));
 		}
 	}
 
