@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Threading;
 
@@ -7,10 +8,14 @@ namespace Core;
 public class TaskQueue
 {
     private AsyncQueue<Func<Task>> AsyncQueue = new AsyncQueue<Func<Task>>();
+    // Items still in the queue, each with the action that cancels its caller's task.
+    private readonly Dictionary<Func<Task>, Action> PendingCancels = new Dictionary<Func<Task>, Action>();
 
     public async Task<Func<Task>> Dequeue(CancellationToken c = default)
     {
-        return await AsyncQueue.Dequeue(c);
+        var job = await AsyncQueue.Dequeue(c);
+        lock (PendingCancels) PendingCancels.Remove(job);
+        return job;
     }
 
     public Task Enqueue(Func<Task> taskGenerator, string id = "", bool replace = false)
@@ -18,7 +23,12 @@ public class TaskQueue
         var result = new TaskCompletionSource<bool>();
         // The wrapper never throws; failures from the generator surface only on the returned task,
         // so a consumer loop survives them.
-        AsyncQueue.Enqueue(async () => { try { await taskGenerator(); result.SetResult(true); } catch (Exception e) { result.SetException(e); } }, id, replace);
+        Func<Task> job = async () => { try { await taskGenerator(); result.TrySetResult(true); } catch (Exception e) { result.TrySetException(e); } };
+        lock (PendingCancels)
+        {
+            PendingCancels[job] = () => result.TrySetCanceled();
+            AsyncQueue.Enqueue(job, id, replace);
+        }
         return result.Task;
     }
 
@@ -26,12 +36,29 @@ public class TaskQueue
     {
         var result = new TaskCompletionSource<R>();
         // This overload has no id, so it is always queued and never replaced.
-        AsyncQueue.Enqueue(async () => { try {var r = await taskGenerator(); result.SetResult(r); } catch (Exception e) { result.SetException(e); } });
+        Func<Task> job = async () => { try {var r = await taskGenerator(); result.TrySetResult(r); } catch (Exception e) { result.TrySetException(e); } };
+        lock (PendingCancels)
+        {
+            PendingCancels[job] = () => result.TrySetCanceled();
+            AsyncQueue.Enqueue(job);
+        }
         return result.Task;
     }
 
+    /// <summary>
+    /// Drops the queued items and cancels the tasks their callers await; an item already dequeued
+    /// still runs.
+    /// </summary>
     public void Clear()
     {
-        AsyncQueue.Clear();
+        List<Action> cancels;
+        lock (PendingCancels)
+        {
+            AsyncQueue.Clear();
+            cancels = new List<Action>(PendingCancels.Values);
+            PendingCancels.Clear();
+        }
+        foreach (var cancel in cancels)
+            cancel();
     }
 }
