@@ -371,6 +371,15 @@ public sealed partial class ArtNetService
                 return true;
             }
 
+            // With no explicit selection, a second adapter makes the resolution ambiguous; keep
+            // the interface the runtime is already bound to while it is still available.
+            if (resolved is null && !HasInterfaceSelection && bound is not null)
+            {
+                var available = GetAvailableInterfaces();
+                resolved = available.FirstOrDefault(i => i.Name == bound.Name && i.IPAddress.Equals(bound.IPAddress))
+                    ?? available.FirstOrDefault(i => i.Name == bound.Name);
+            }
+
             if (resolved is null)
             {
                 LogService.Instance.Info("ArtNetService", $"Interface '{bound?.Name}' disappeared, stopping discovery.");
