@@ -664,11 +664,11 @@ public sealed class IpTesterPresetService
         continue;
 
       var renamed = MakeUniqueName(name, "custom");
-      // The old entry and its file are removed before the renamed one is written, so its file path
-      // can be reused.
-      RemoveCustom(name);
+      // The renamed preset is written before the old entry and its file are removed, so a failed
+      // write leaves the old preset in place.
       if (WriteCustom(entry.Preset.With(renamed, entry.Preset.ArticleNumber, entry.Preset.RdmUidPrefix)))
       {
+        RemoveCustom(name);
         renames.Add(new(name, renamed));
         LogService.Instance.Info(LogSource, $"Custom preset '{name}' was renamed to '{renamed}', BELRITO released a preset of that name.");
       }
@@ -688,19 +688,21 @@ public sealed class IpTesterPresetService
     try
     {
       Directory.CreateDirectory(UserPresetFolder);
-      // Removing the stored preset of the same name first frees its own file path, so an overwrite
-      // reuses its file instead of getting a numbered one. It also keeps the old entry from
-      // counting as a clash in the loop below.
-      RemoveCustom(preset.Name);
+      // The stored preset of the same name is kept until the new file is in place, so a failed
+      // write leaves it intact. An overwrite reuses its file instead of getting a numbered one.
+      custom.TryGetValue(preset.Name.Trim(), out var previous);
 
-      var filePath = Path.Combine(UserPresetFolder, ToFileName(preset.Name));
+      var filePath = previous.FilePath ?? Path.Combine(UserPresetFolder, ToFileName(preset.Name));
       // Two preset names can map to the same file name, for example "A/B" and "A_B" both become
       // "A_B.json" where '/' is invalid. The next free numbered name is then taken ("A_B_2.json",
       // "A_B_3.json", ...), compared without case to match case-insensitive file systems.
-      for (var counter = 2; custom.Values.Any(entry => string.Equals(entry.FilePath, filePath, StringComparison.OrdinalIgnoreCase)); counter++)
+      for (var counter = 2; (previous.FilePath == null) && custom.Values.Any(entry => string.Equals(entry.FilePath, filePath, StringComparison.OrdinalIgnoreCase)); counter++)
         filePath = Path.Combine(UserPresetFolder, $"{Path.GetFileNameWithoutExtension(ToFileName(preset.Name))}_{counter}.json");
 
-      File.WriteAllText(filePath, JsonSerializer.Serialize(preset, writeOptions));
+      var tempPath = filePath + ".tmp";
+      File.WriteAllText(tempPath, JsonSerializer.Serialize(preset, writeOptions));
+      File.Move(tempPath, filePath, true);
+      custom.Remove(preset.Name.Trim());
       custom[preset.Name] = (preset, filePath);
       return true;
     }
