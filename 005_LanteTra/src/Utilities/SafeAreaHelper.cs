@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Platform;
@@ -35,10 +36,20 @@ namespace LanteTra.Utilities
 
                 // Later changes to the safe area, such as rotation or the status bar showing,
                 // update the padding again.
-                insetsManager.SafeAreaChanged += (_, e) =>
+                System.EventHandler<SafeAreaChangedArgs> onSafeAreaChanged = (_, e) =>
                 {
                     host.Padding = e.SafeAreaPadding;
                 };
+                insetsManager.SafeAreaChanged += onSafeAreaChanged;
+
+                // The subscription ends when the host leaves the visual tree; the next attach subscribes again.
+                System.EventHandler<VisualTreeAttachmentEventArgs>? onDetached = null;
+                onDetached = (_, _) =>
+                {
+                    insetsManager.SafeAreaChanged -= onSafeAreaChanged;
+                    host.DetachedFromVisualTree -= onDetached;
+                };
+                host.DetachedFromVisualTree += onDetached;
 
                 // The current value is applied at once, because the event above only reports later
                 // changes.
