@@ -593,12 +593,12 @@ public sealed partial class DevicePropertiesViewModel : ViewModelBase
         {
             foreach (var target in targets)
             {
-                // Devices are reset one at a time. Afterwards the panel reloads from the copied
-                // targets, even if the selection has changed since.
+                // Devices are reset one at a time. Afterwards the panel reloads from the current
+                // selection, which may have changed since.
                 await target.ResetToFactoryDefaultsAsync();
             }
 
-            Update(targets);
+            Update(devices);
         }
     }
 
