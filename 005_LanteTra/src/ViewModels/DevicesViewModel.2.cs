@@ -36,7 +36,7 @@ namespace LanteTra.ViewModels
         [ObservableProperty] private double _downloadProgress;
         [ObservableProperty] private string? _errorMessage;
         [ObservableProperty] public string? _filterDevice;
-        private string _lastFilterDevice;
+        private string _lastFilterDevice = string.Empty;
         
         #region Binding Properties
 
