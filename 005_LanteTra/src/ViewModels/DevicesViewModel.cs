@@ -542,7 +542,7 @@ public sealed partial class DevicesViewModel : PageViewModelBase
     {
         // The device reboots into its application firmware once the image is flashed. It stops
         // answering pings and reports its previous version until it came back up, so keep polling
-        // until it reports a new version or the wait is cancelled.
+        // until it reports a new version, RebootTimeout passes or the wait is cancelled.
         var startedAt = DateTimeOffset.UtcNow;
         var previousVersion = device.SoftwareVersion;
         device.UpdateStatus = FormatRebootStatus(TimeSpan.Zero);
@@ -554,10 +554,10 @@ public sealed partial class DevicesViewModel : PageViewModelBase
 
         await Task.Delay(RebootPollInterval, cancellationToken);
 
-        while (true)
+        while (DateTimeOffset.UtcNow - startedAt < RebootTimeout)
         {
-            // The loop has no deadline of its own. It ends only when the device reports a changed
-            // version, on cancellation, or on an exception.
+            // The loop ends when the device reports a changed version, when RebootTimeout has
+            // passed, on cancellation, or on an exception.
             cancellationToken.ThrowIfCancellationRequested();
 
             var elapsed = DateTimeOffset.UtcNow - startedAt;
@@ -601,6 +601,11 @@ public sealed partial class DevicesViewModel : PageViewModelBase
 
             await Task.Delay(RebootPollInterval, cancellationToken);
         }
+
+        LogService.Instance.Warning(FtcUpdateLogSource, $"Device {device.UidText} did not report a new version within {RebootTimeout.TotalSeconds:F0} s (was '{previousVersion}').");
+        device.ActivityState = DeviceActivityState.None;
+        device.UpdateStatus = "No response after reboot";
+        UpdateDevices();
     }
 
     /// <summary>
@@ -1028,11 +1033,12 @@ public sealed partial class DevicesViewModel : PageViewModelBase
         for (var i = Devices.Count - 1; i >= 0; i--)
         {
             var device = Devices[i];
-            // Devices that are still updating are kept even while they are missing from the
-            // snapshot. A flashing device stops answering discovery, and dropping it would lose
-            // its progress row.
+            // Devices that are still updating or waiting are kept even while they are missing from
+            // the snapshot. A flashing or rebooting device stops answering discovery, and dropping
+            // it would lose its progress row.
             if (!currentUids.Contains(device.UidText) &&
-                device.ActivityState != DeviceActivityState.Updating)
+                device.ActivityState != DeviceActivityState.Updating &&
+                device.ActivityState != DeviceActivityState.WaitingForDevice)
             {
                 device.PropertyChanged -= OnDevicePropertyChanged;
                 Devices.RemoveAt(i);
@@ -1463,9 +1469,9 @@ public sealed partial class DevicesViewModel : PageViewModelBase
 
         foreach (var device in node.Devices.ToList())
         {
-            // A device that is being flashed stays attached, so its update keeps reporting into a
-            // visible row.
-            if (device.ActivityState == DeviceActivityState.Updating)
+            // A device that is being flashed or is rebooting stays attached, so its update keeps
+            // reporting into a visible row.
+            if (device.ActivityState is DeviceActivityState.Updating or DeviceActivityState.WaitingForDevice)
             {
                 continue;
             }
