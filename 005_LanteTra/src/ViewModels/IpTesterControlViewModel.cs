@@ -252,6 +252,8 @@ public sealed partial class IpTesterControlViewModel : IpTesterSectionViewModel
 
 	private bool stopRequested;
 
+	private bool evaluatingResult;
+
 	private int consecutiveIdlePolls;
 
 	/// <summary>
@@ -739,7 +741,7 @@ public sealed partial class IpTesterControlViewModel : IpTesterSectionViewModel
 		Dispatcher.UIThread.Post(() =>
 		{
 			// A null snapshot means no status is available: the view shows no values and Ready, so
-			// starting is allowed again by the status alone.
+			// the status alone no longer blocks starting.
 			if (snapshot is null)
 			{
 				HasStatus = false;
@@ -831,6 +833,7 @@ public sealed partial class IpTesterControlViewModel : IpTesterSectionViewModel
 	/// <summary>The device is idle again after a run, evaluate it.</summary>
 	private void FinishRun()
 	{
+		evaluatingResult = awaitingResult && !stopRequested;
 		runInProgress = false;
 		runObservedRunning = false;
 		activeRun = null;
@@ -859,7 +862,21 @@ public sealed partial class IpTesterControlViewModel : IpTesterSectionViewModel
 
 		awaitingResult = false;
 		LogService.Instance.Info(LogSource, "The run finished; evaluating the stored result.");
-		_ = EvaluateResultAsync();
+		_ = EvaluateResultAndReleaseStartAsync();
+	}
+
+	/// <summary>Evaluates the result and allows starting again afterwards.</summary>
+	private async Task EvaluateResultAndReleaseStartAsync()
+	{
+		try
+		{
+			await EvaluateResultAsync().ConfigureAwait(true);
+		}
+		finally
+		{
+			evaluatingResult = false;
+			StartCommand.NotifyCanExecuteChanged();
+		}
 	}
 
 	private void AppendLivePoint(DeviceStatusSnapshot snapshot)
@@ -1034,7 +1051,8 @@ public sealed partial class IpTesterControlViewModel : IpTesterSectionViewModel
 	private bool CanStart()
 	{
 		// A bad name only blocks modes that send a name.
-		return !IsTestRunning && GetSelectedConfiguration() is not null && (!ShowResultName || !HasResultNameError);
+		return !IsTestRunning && !(runInProgress && runObservedRunning) && !evaluatingResult
+			&& GetSelectedConfiguration() is not null && (!ShowResultName || !HasResultNameError);
 	}
 
 	[RelayCommand(CanExecute = nameof(CanStart))]
