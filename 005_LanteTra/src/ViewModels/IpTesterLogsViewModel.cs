@@ -105,11 +105,21 @@ public sealed partial class IpTesterLogsViewModel : IpTesterSectionViewModel
         IsLoading   = true;
         LoadingText = "Reading the error log...";
 
-        // An empty log ends the load here without creating a token source, so there is nothing for
-        // a later CancelLoad to cancel.
+        // A fresh source for every load, so cancelling an older load never stops the new one,
+        // because each loop checks only its own token.
+        var cancellationSource = new CancellationTokenSource();
+        CancellationToken loadToken = cancellationSource.Token;
+        _loadCancellation = cancellationSource;
+
+        // An empty log ends the load here; a reload started while the count is read cancels this one.
         ushort count = await IpTesterService.Instance.ExecuteAsync(
             static (device, cancellationToken)
                 => device.GetErrorCountAsync(cancellationToken)).ConfigureAwait(true);
+
+        if (loadToken.IsCancellationRequested)
+        {
+            return;
+        }
 
         if (count is 0)
         {
@@ -119,12 +129,7 @@ public sealed partial class IpTesterLogsViewModel : IpTesterSectionViewModel
             return;
         }
 
-        // A fresh source for every load, so cancelling an older load never stops the new one,
-        // because each loop checks only its own token.
-        var cancellationSource = new CancellationTokenSource();
-        _loadCancellation = cancellationSource;
-
-        await LoadEntriesAsync(count, cancellationSource.Token).ConfigureAwait(true);
+        await LoadEntriesAsync(count, loadToken).ConfigureAwait(true);
     }
 
     /// <summary>
@@ -212,7 +217,7 @@ public sealed partial class IpTesterLogsViewModel : IpTesterSectionViewModel
         }
 
         // IndexOf runs before Remove, so position is the removed slot; entries from there on move
-        // up one place and get their index as their new Id.
+        // up one place and their Id drops by one.
         int position = Entries.IndexOf(entry);
         Entries.Remove(entry);
 
@@ -221,7 +226,7 @@ public sealed partial class IpTesterLogsViewModel : IpTesterSectionViewModel
         {
             // After deleting the second of four entries, the old ids 2 and 3 become 1 and 2, shown
             // as 2 and 3.
-            Entries[index].Id = (ushort)index;
+            Entries[index].Id = (ushort)(Entries[index].Id - 1);
         }
 
         NotifyListChanged();
