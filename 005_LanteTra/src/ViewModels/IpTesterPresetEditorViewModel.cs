@@ -175,7 +175,7 @@ public sealed partial class IpTesterPresetEditorViewModel : ObservableObject
         // After deleting from the device, the view is only closed when the preset is gone from the
         // device. If it is still in the library, it stays on screen with its updated state.
         var found = this.workspace.Find(current.Name);
-        if (found is null || !found.IsOnDevice)
+        if (found is null || (!found.IsInLibrary && !found.IsOnDevice))
         {
             PresetDeleted?.Invoke(this, EventArgs.Empty);
         }
