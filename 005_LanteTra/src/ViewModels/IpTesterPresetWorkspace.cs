@@ -553,6 +553,7 @@ namespace LanteTra.ViewModels
             }
 
             // Editing changes the library already; the device is only written by an explicit transfer.
+            Rebuild();
             var onDevice = Find(preset.Name);
             var stale = onDevice is { IsOnDevice: true, DeviceDiffers: true } ? " The IP-Tester still holds the old values." : string.Empty;
 
