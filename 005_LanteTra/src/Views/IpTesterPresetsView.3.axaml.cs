@@ -29,7 +29,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         parent0.Children.Add(parent8);
         // The "count" class lets styles target this text block and not the label.
         parent8.Classes.Add("count");
-        parent8.Bind(TextBlock.TextProperty, new Binding("FilteredSets"));
+        parent8.Bind(TextBlock.TextProperty, new Binding("FilteredSets.Count"));
 
         return parent0;
     }
