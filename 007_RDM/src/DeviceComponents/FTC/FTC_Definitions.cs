@@ -320,6 +320,7 @@ namespace RDM.DeviceComponents.FTC
                 // FileData has no default value, so it has to be assigned before this section is
                 // written.
                 FileDataProperty = AddCompileTimeProperty<ByteData>("FileData", null);
+                FileDataProperty.AddAttribute(new PDFlexibleSizeHint());
                 PacketCRCProperty = AddCompileTimeProperty<ushort>("PacketCRC", 0);
             }
         }
