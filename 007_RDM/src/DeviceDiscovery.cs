@@ -74,7 +74,7 @@ public static class DeviceDiscovery
                 await tasks.WhenSequence();
             }
         }
-        catch (AggregateException e)
+        catch (Exception e) when (e is not OperationCanceledException)
         {
             Log.Exception(e);
         }
