@@ -1,5 +1,6 @@
 using Core.Net.Misc;
 using System.Net.Security;
+using System.Runtime.CompilerServices;
 
 namespace RDM.Ext;
 
@@ -9,23 +10,23 @@ public static class BinaryReaderExt
     /// Cached per reader instance; the value is never recomputed, so a reader's stream must not
     /// change after the first call.
     /// </summary>
-    private static Dictionary<BinaryReader, ushort> Crcs = new Dictionary<BinaryReader, ushort>();
+    private static ConditionalWeakTable<BinaryReader, StrongBox<ushort>> CrcCache = new ConditionalWeakTable<BinaryReader, StrongBox<ushort>>();
 
     public static ushort GetCRC(this BinaryReader r)
     {
-        if (Crcs.TryGetValue(r, out var crc))
-            return crc;
+        if (CrcCache.TryGetValue(r, out var cached))
+            return cached.Value;
 
         // The position is saved and restored so a caller in the middle of reading is not
         // disturbed.
         var pos = r.BaseStream.Position;
         r.BaseStream.Seek(0, SeekOrigin.Begin);
 
-        crc = CRC16.Calculate(r);
+        var crc = CRC16.Calculate(r);
 
         r.BaseStream.Seek(pos, SeekOrigin.Begin);
 
-        Crcs.Add(r, crc);
+        CrcCache.Add(r, new StrongBox<ushort>(crc));
 
         return crc;
     }
