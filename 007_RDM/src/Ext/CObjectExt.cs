@@ -33,8 +33,9 @@ public static class CObjectExt
 
 		// The length is written as one byte, so the packed bag must fit in 255 bytes; a longer one
 		// wraps the length and the reader would take too few bytes.
-		writer_o.Write((byte)ms.Length);
-		writer_o.Write(ms.ToArray());
+		byte[] packed = ms.ToArray();
+		writer_o.Write((byte)packed.Length);
+		writer_o.Write(packed);
 	}
 
 	public static byte[] ToBinaryWithLength ( this PropertyBag o )
