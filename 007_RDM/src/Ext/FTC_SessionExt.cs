@@ -301,6 +301,10 @@ public static class FTC_SessionExt
 				throw new FatalException( $"FTC_TransferDownload: Giving up after {retry} retries due to fatal error.", f );
 
 			}
+			catch ( OperationCanceledException )
+			{
+				throw;
+			}
 			catch ( Exception e )
 			{
 				Log.Exception( new Exception( $"FTC_TransferDownload: Exception during download retry {retry}.", e ) );
