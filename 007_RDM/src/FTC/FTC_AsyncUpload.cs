@@ -78,6 +78,7 @@ public class FTC_AsyncUpload : FTC_Upload_Common
     /// </summary>
     protected void OnSendNextPacket(TimeSpan delta)
     {
+        lock (PendingRequests)
         try
         {
             ScheduledSendRequests.TryDequeue(out var p);
@@ -209,9 +210,8 @@ public class FTC_AsyncUpload : FTC_Upload_Common
         while (PendingRequests.Count + ScheduledSendRequests.Count < MAX_PENDING_REQUESTS)
         {
             var offset = GetNextOffset();
-            // Stops at the end of the data; the minus one also keeps a final single-byte block
-            // from being scheduled.
-            if (offset >= Source.BaseStream.Length - 1)
+            // Stops at the end of the data.
+            if (offset >= Source.BaseStream.Length)
             {
                 return;
             }
