@@ -137,5 +137,7 @@ public class FTC_Download : FTC_Session
         var crcCalc = reader.CalculateCRC();
 
         Log.Write($"Received crc: {crcReceive}. Calculated crc: {crcCalc}", Device.RdmUid.ToString());
+
+        (crcReceive == crcCalc).ThrowIfFalse($"CRC mismatch. Received crc: {crcReceive}. Calculated crc: {crcCalc}.");
     }
 }
