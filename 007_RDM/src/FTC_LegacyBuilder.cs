@@ -11,7 +11,7 @@ public class FTC_LegacyBuilder : IDiscoveryModule
     public bool AppliesTo(IRDMDeviceLine device)
     {
         return device.DiscoveryParameters.ContainsRange(new[] { ParameterId.FTC_FILELIST_OLD, ParameterId.FTC_INITIATE_OLD,
-            ParameterId.FTC_TRANSFER_UPLOAD,
+            ParameterId.FTC_TRANSFER_UPLOAD_OLD,
             ParameterId.FTC_COMMIT_OLD, ParameterId.FTC_CANCEL_OLD });
     }
 
