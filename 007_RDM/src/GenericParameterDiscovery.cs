@@ -36,9 +36,9 @@ namespace RDM
 
             var tasks = new List<Func<Task>>();
 
-            // The loop starts at 1 and stops before the count, so a count of 4 requests indexes 1,
-            // 2 and 3, and a count of 0 or 1 requests nothing.
-            for (uint supported_idx = 1; supported_idx < supportedCount; supported_idx++)
+            // The loop runs from 1 through the count, so a count of 4 requests indexes 1, 2, 3
+            // and 4, and a count of 0 requests nothing.
+            for (uint supported_idx = 1; supported_idx <= supportedCount; supported_idx++)
             {
                 // Copied per iteration so each deferred request captures its own index, not the
                 // loop variable.
