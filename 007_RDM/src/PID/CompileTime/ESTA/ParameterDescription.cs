@@ -49,8 +49,8 @@ public class ParameterDescription : PIDDefinition
     }
 
     /// <summary>
-    /// Fields are added in the constructor in this order: PID, size, type, class, unit, prefix,
-    /// min, max, text.
+    /// Fields are added in the constructor in this order: PID, size, data type, class, reserved type,
+    /// unit, prefix, min, max, default, text.
     /// </summary>
     public class GetResponse : PDSection
     {
@@ -127,10 +127,12 @@ public class ParameterDescription : PIDDefinition
             DatatypeProperty = AddCompileTimeProperty(nameof(Datatype), (Datatype)0);
             // Zero is a starting value with no flag set, neither Get nor Set.
             ParameterCommandClassProperty = AddCompileTimeProperty(nameof(ParameterCommandClass), (CommandClass)0);
+            AddCompileTimeProperty("Type", (byte)0);
             UnitProperty = AddCompileTimeProperty(nameof(Unit), (Unit)0);
             UnitPrefixProperty = AddCompileTimeProperty(nameof(UnitPrefix), (UnitPrefix)0);
             MinValueProperty = AddCompileTimeProperty(nameof(MinValue), 0u);
             MaxValueProperty = AddCompileTimeProperty(nameof(MaxValue), 0u);
+            AddCompileTimeProperty("DefaultValue", 0u);
             // Description is null until a reply sets it.
             DescriptionProperty = AddCompileTimeProperty(nameof(Description), (string)null!);
         }
