@@ -134,7 +134,16 @@ namespace CalraNo.zalleria
             {
                 context = PCSC.ContextFactory.Instance.Establish(PCSC.SCardScope.System);
 
-                string[] readers = context.GetReaders();
+                string[] readers;
+                try
+                {
+                    readers = context.GetReaders();
+                }
+                catch
+                {
+                    ResetContext();
+                    throw;
+                }
 
                 if (readers == null || !readers.Any())
                 {
