@@ -107,7 +107,7 @@ public static class ArtNetPacketParser
         var subSwitch = data.Length > 19 ? data[19] : (byte)0;
         var oemCode = data.Length >= 22 ? (ushort)((data[20] << 8) | data[21]) : (ushort)0;
         // This status value is exposed as ManufacturerCode.
-        var statusCode = data.Length >= 26 ? (ushort)((data[24] << 8) | data[25]) : (ushort)0;
+        var statusCode = data.Length >= 26 ? (ushort)(data[24] | (data[25] << 8)) : (ushort)0;
         // Null padding is trimmed. Any NUL before the end of the text is kept, along with the text
         // that follows it.
         var shortName = data.Length >= 44 ? Encoding.ASCII.GetString(data, 26, 18).TrimEnd('\0') : string.Empty;
