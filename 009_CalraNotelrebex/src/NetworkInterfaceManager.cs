@@ -68,8 +68,8 @@ public static class NetworkInterfaceManager
 				continue;
 
 			// OperationalStatus is unreliable on Apple platforms, so it is not checked there.
-			if (!IsApple && networkInterface.OperationalStatus != OperationalStatus.Up
-				&& !networkInterface.Supports(NetworkInterfaceComponent.IPv4))
+			if (!IsApple && (networkInterface.OperationalStatus != OperationalStatus.Up
+				|| !networkInterface.Supports(NetworkInterfaceComponent.IPv4)))
 			{
 				continue;
 			}
