@@ -29,7 +29,7 @@ public sealed class PidByteArray(string name) : PidDataElement(name)
         this.Value.CopyTo(bytes);
     }
 
-    public override string ValueToString() => Convert.ToHexString(this.Value);
+    public override string ValueToString() => BitConverter.ToString(this.Value).Replace('-', ':');
 
     /// <summary>
     /// Parses colon-separated hex bytes such as "AA:BB:CC" into { 0xAA, 0xBB, 0xCC }. An empty
