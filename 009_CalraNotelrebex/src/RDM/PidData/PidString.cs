@@ -12,10 +12,20 @@ public sealed class PidString(string name) : PidDataElement(name)
 {
     byte _length;
 
+    string _value = string.Empty;
+
     /// <summary>
     /// Gets or sets the string value. Set this to a non-empty string to serialize it.
     /// </summary>
-    public string Value { get; set; } = string.Empty;
+    public string Value
+    {
+        get => this._value;
+        set
+        {
+            this._value = value;
+            this._length = (byte)(string.IsNullOrEmpty(value) ? 0 : Encoding.ASCII.GetByteCount(value));
+        }
+    }
 
     /// <inheritdoc />
     public override byte Length => this._length;
