@@ -30,12 +30,12 @@ public static class RdmPacketParser
 
 		// Check packet length: start code is not included, checksum is
 		int expectedTotalLength = messageLength + 1;
-		if (data.Length < expectedTotalLength)
+		if (messageLength < 1 || data.Length < expectedTotalLength)
 			return false;
 
 		// Verify checksum
-		ushort calculatedChecksum = CalculateChecksum(data[..^2]);
-		ushort actualChecksum = BinaryPrimitives.ReadUInt16BigEndian(data[^2..]);
+		ushort calculatedChecksum = CalculateChecksum(data[..(messageLength - 1)]);
+		ushort actualChecksum = BinaryPrimitives.ReadUInt16BigEndian(data[(messageLength - 1)..]);
 
 		if (calculatedChecksum != actualChecksum)
 			return false;
