@@ -249,7 +249,7 @@ public class ArtNetController : CComponent, ArtNetComponent, IDisposable
         Log.Write(discoveredEntry);
 
         // Find port with same universe address.
-        var port = Ports.Where(x => x.BindIndex != 0 ? x.BindIndex == tod.BindIndex : x.UniAddress == tod.UniAddress).FirstOrDefault();
+        var port = Ports.Where(x => x.BindIndex != 0 ? x.BindIndex == tod.BindIndex && x.UniAddress == tod.UniAddress : x.UniAddress == tod.UniAddress).FirstOrDefault();
         // A reply for an unknown port throws, so the caller has to handle unmatched ToD data.
         if (port == null)
             throw new Exception($"ArtNetController {Name}::ReceiveArtTod: Could not find port with bind index {tod.BindIndex} and uni address {tod.UniAddress}.");
