@@ -210,7 +210,7 @@ public class ArtNetUniverse : CComponent, ArtNetComponent
     {
         RdmEndpoint rdmEndpoint = new(Controller.IPEndPoint, Port.PortId, Port.UniAddress, rdmUid);
 
-        while (true)
+        while (!c.IsCancellationRequested)
         {
             // Pinging pauses while the universe is locked and resumes once PingSuppressed is false
             // again.
