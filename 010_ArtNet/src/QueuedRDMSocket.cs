@@ -403,10 +403,15 @@ namespace ArtNet
 						// this was the user cancelling - propagate
 						throw;
 					}
+					catch (OperationCanceledException) when (cts.IsCancellationRequested)
+					{
+						// cts expired while an attempt was waiting: report a timeout.
+						break;
+					}
 					catch when (!cts.IsCancellationRequested)
 					{
 						// This filter also catches cancellation caused by our own per-attempt
-						// timeout; only the expiry of cts falls through to the delay below.
+						// timeout; the expiry of cts is handled by the catch above.
 						if (!untilSuccess)
 							return null;
 					}
