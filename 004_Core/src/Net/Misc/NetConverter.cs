@@ -11,13 +11,12 @@ public static class NetConverter
 {
     /// <summary>
     /// The result is always at least 0x100000000, so it never collides with a value that fits in 32
-    /// bits. String hashes are randomised per process in .NET, so the value is only stable within
-    /// one run.
+    /// bits. The value is the same in every run and on every machine.
     /// </summary>
     public static long MacToUid(Byte[] macAddress)
     {
         var str = String.Join(":", macAddress.Select(x => x.ToString("X2")));
-        return 0x100000000 + (uint)str.GetHashCode();
+        return 0x100000000 + BitConverter.ToUInt32(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(str)), 0);
     }
     
     /// <summary>
