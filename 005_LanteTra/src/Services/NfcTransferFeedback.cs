@@ -35,7 +35,8 @@ public static class NfcTransferFeedback
 
     /// <summary>
     /// Shows the final message first, waits, then finishes the NFC session —
-    /// so iOS no longer closes the session too early.
+    /// so iOS no longer closes the session too early. The transfer is complete by then, so a tag
+    /// that fails to take the last command is only logged.
     /// </summary>
     public static async Task FinishAsync(INFCService tag, string message)
     {
@@ -46,6 +47,13 @@ public static class NfcTransferFeedback
             await Task.Delay(FinalMessageDelayMs);
         }
 
-        tag.LastCommand();
+        try
+        {
+            tag.LastCommand();
+        }
+        catch (Exception feedback)
+        {
+            LogService.Instance.Debug("NFC", "Completion feedback to the tag failed: " + feedback.Message);
+        }
     }
 }
