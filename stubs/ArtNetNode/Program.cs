@@ -70,7 +70,7 @@ byte[] PollReply()
     BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(14), ArtNetPort);
     BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(16), 0x0100);
     data[18] = Net;
-    BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(24), 0x08A4);
+    BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(24), 0x08A4);
     Encoding.ASCII.GetBytes("LanteTra Node").CopyTo(data, 26);
     Encoding.ASCII.GetBytes("LanteTra stand-in Art-Net node").CopyTo(data, 44);
     BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(172), 1);
