@@ -17,7 +17,17 @@ namespace CalraNo.zalleria
         /// <summary>
         /// Gets or sets the value of the PID data element as a string.
         /// </summary>
-        public string Value { get; set; } = string.Empty;
+        public string Value
+        {
+            get => _Value;
+            set
+            {
+                _Value = value;
+                _Length = (byte)(string.IsNullOrEmpty(value) ? 0 : Encoding.ASCII.GetByteCount(value));
+            }
+        }
+
+        private string _Value = string.Empty;
 
         /// <summary>
         /// private field to store the length of the string.
