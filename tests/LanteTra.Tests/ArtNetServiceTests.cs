@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using CalraNo.telrebex;
 using CalraNo.telrebex.RDM;
 using LanteTra.Services;
 using Telrebex.Tests;
@@ -42,6 +44,36 @@ public sealed class ArtNetServiceTests(StandInNodeFixture node) : IClassFixture<
         finally
         {
             await service.StopAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Running_without_a_choice_keeps_its_interface_when_a_second_adapter_appears()
+    {
+        await node.Runtime.DisposeAsync();
+        ArtNetService service = ArtNetService.Instance;
+        AppSettings settings = SettingsService.Instance.Settings;
+        (string?, string?, bool) saved = (settings.NetworkInterfaceName, settings.NetworkInterfaceAddress, settings.NetworkInterfaceSelectionMade);
+        Func<IEnumerable<NetworkInterface>>? provider = NetworkInterfaceManager.PlatformInterfaceProvider;
+        try
+        {
+            await service.SelectInterfaceAsync(ArtNetService.GetAvailableInterfaces().Single(i => i.Name == "lt-artnet"));
+            await service.StartAsync();
+            // As after an auto-start on the only adapter: bound, but no interface chosen by the user.
+            settings.NetworkInterfaceSelectionMade = false;
+            NetworkInterfaceManager.PlatformInterfaceProvider = () => [new NetworkInterface { Name = "lt-second", IPAddress = IPAddress.Parse("10.98.0.1"), Mask = IPAddress.Parse("255.255.255.0") }];
+
+            // The bound interface is still there, so discovery keeps running on it.
+            await service.ReevaluateInterfaceAsync();
+            Assert.True(service.IsRunning);
+            Assert.Equal("lt-artnet", service.SelectedInterface?.Name);
+        }
+        finally
+        {
+            NetworkInterfaceManager.PlatformInterfaceProvider = provider;
+            await service.StopAsync();
+            (settings.NetworkInterfaceName, settings.NetworkInterfaceAddress, settings.NetworkInterfaceSelectionMade) = saved;
+            SettingsService.Instance.Save();
         }
     }
 }

@@ -26,6 +26,8 @@ public sealed class ArtNetRuntimeTests(StandInNodeFixture node) : IClassFixture<
 
         ArtNetNode found = Assert.Single(node.Runtime.Nodes);
         Assert.Equal(NodeIp, found.NodeIP);
+        // ArtPollReply carries the ESTA manufacturer code low byte first.
+        Assert.Equal((ushort)0x08A4, found.ManufacturerCode);
         Assert.Equal(new ArtNetPortAddress(0, 0), Assert.Single(found.OutputPorts).Address);
         Assert.All(node.Runtime.Devices, d => Assert.Equal(NodeIp, d.NodeIP));
         Assert.Equal(3, node.Runtime.Devices.Count());
@@ -43,6 +45,26 @@ public sealed class ArtNetRuntimeTests(StandInNodeFixture node) : IClassFixture<
         Assert.Equal((ushort)5, await node.Rdm.GetDmxStartAddressAsync(device));
         Assert.True((await node.Rdm.SetDmxStartAddressAsync(device, 300)).IsAck);
         Assert.Equal((ushort)300, await node.Rdm.GetDmxStartAddressAsync(device));
+    }
+
+    [Fact]
+    public void Rdm_ResponseWithPaddingAfterTheChecksum_IsParsed()
+    {
+        byte[] label = "Truss left"u8.ToArray();
+        byte[] wire = RdmPacketParser.Serialize(new RdmPacket
+        {
+            DestinationUid = node.ControllerUid,
+            SourceUid = W600,
+            TransactionNumber = 7,
+            CommandClass = RdmCommandClass.GetCommandResponse,
+            ParameterId = RdmParameterId.DEVICE_LABEL,
+            ParameterDataLength = (byte)label.Length,
+            ParameterData = label,
+        });
+
+        // As an ArtRdm payload: without the start code, padded past the checksum.
+        Assert.True(RdmPacketParser.TryParse([.. wire[1..], 0, 0], out RdmPacket? parsed));
+        Assert.Equal(label, parsed!.ParameterData);
     }
 
     [Fact]
