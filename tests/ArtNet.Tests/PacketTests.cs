@@ -2,14 +2,16 @@ using System.Net;
 using System.Net.NetworkInformation;
 using ArtNet;
 using ArtNet.Packets;
+using Core;
 using Core.Services;
+using NetworkInterface = DeviceModel.Model.NetworkInterface;
 using RDM;
 using RDM.PID.CompileTime.ESTA;
 using Xunit;
 
 namespace ArtNet.Tests;
 
-/// <summary>Art-Net packets as the node discovery and RDM transport build and parse them.</summary>
+/// <summary>Art-Net packets as the node discovery and RDM transport build and parse them, and the RDM transport's requests.</summary>
 public class PacketTests
 {
     static PacketTests() => Modules.Register();
@@ -79,5 +81,20 @@ public class PacketTests
         Assert.Equal((new RdmUid(0x08A4, 0x0134, 5), (byte)9, RDMCommandClass.GET_RESPONSE, ParameterId.DMX_START_ADDRESS),
             (rdm.SourceId, rdm.TransactionNumber, rdm.CommandClass, rdm.ParameterId));
         Assert.Equal((ushort)42, Assert.IsType<DmxStartAdress.GetResponse>(rdm.PDSection).DmxStartAddress);
+    }
+
+    [Fact]
+    public async Task RDM_request_with_a_total_timeout_to_a_device_that_never_answers_times_out()
+    {
+        // An interface without a socket: its requests go nowhere and nothing answers.
+        NetworkInterface ni = CObject.Create<NetworkInterface>(new UDPInterfaceDummy("eth0", "Demo", IPAddress.Loopback, IPAddress.Parse("255.0.0.0")));
+        ni.Enabled = false;
+        ArtNetInterface artNet = ni.GetOrCreateComponent<ArtNetInterface>();
+        ni.Initialize();
+        var socket = new QueuedRDMSocket(artNet) { IsRunning = true };
+        var device = new RdmEndpoint(new IPEndPoint(IPAddress.Loopback, ArtNetInterface.ArtNetPort), 1, 0, new RdmUid(0x08A4, 0x0134, 1));
+
+        // The total timeout runs out while the first attempt still waits for its answer.
+        await Assert.ThrowsAsync<TimeoutException>(() => socket.RDMRequest(device, PIDDefinition.Get(ParameterId.DEVICE_INFO).CreateGetRequest(), TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(5)));
     }
 }
