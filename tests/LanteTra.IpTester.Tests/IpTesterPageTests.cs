@@ -130,10 +130,15 @@ public sealed class IpTesterPageTests(IpTesterPageFixture fixture)
         var notifications = Notifications(control);
 
         await control.StartCommand.ExecuteAsync(null);
+        await IpTesterPageFixture.Until(() => control.IsTestRunning);
+        // Once the tester is Ready again, starting stays blocked until the stored result was evaluated.
+        await IpTesterPageFixture.Until(() => !control.IsTestRunning, 30);
+        Assert.False(control.StartCommand.CanExecute(null));
         await IpTesterPageFixture.Until(() => control.PlotCaption == "STORED MEASUREMENT", 30);
 
         Assert.Equal((TestResult.Ok, "Run to result"), (control.LastResult, control.LastResultName));
         Assert.Equal(IpTesterNotificationKind.Success, Assert.Single(notifications).Kind);
+        await IpTesterPageFixture.Until(() => control.StartCommand.CanExecute(null));
     });
 
     [Fact]
@@ -150,6 +155,8 @@ public sealed class IpTesterPageTests(IpTesterPageFixture fixture)
         Assert.Equal("Stopped.", control.StatusMessage);
         Assert.Null(control.LastResult);
         Assert.Empty(notifications);
+        // A stopped run has no result to wait for, so a new test can be started at once.
+        Assert.True(control.StartCommand.CanExecute(null));
     });
 
     [Fact]
@@ -223,7 +230,9 @@ public sealed class IpTesterPageTests(IpTesterPageFixture fixture)
     [Fact]
     public Task ErrorLogIsReadAndOneEntryDeleted() => fixture.RunAsync(async page =>
     {
+        // Opening the section starts a load; a reload right away replaces it instead of adding the entries twice.
         var logs = OpenSection<IpTesterLogsViewModel>(page);
+        await logs.ReloadCommand.ExecuteAsync(null);
         await IpTesterPageFixture.Until(() => logs.HasEntries);
         Assert.Equal(["Pressure build timeout", "No pressure change"], logs.Entries.Select(entry => entry.DescriptionText));
 

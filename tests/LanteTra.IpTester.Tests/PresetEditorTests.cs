@@ -36,4 +36,34 @@ public sealed class PresetEditorTests(IpTesterPageFixture fixture)
         Assert.Equal(-15000f, saved.Vacuum.TargetValuePa);
         Assert.Equal(10f, saved.Vacuum.HoldTimeSeconds);
     });
+
+    /// <summary>
+    /// Saving over a custom preset fails when its file cannot be written (a folder is in its
+    /// place): the stored preset is kept instead of being removed.
+    /// </summary>
+    [Fact]
+    public Task FailedOverwriteKeepsTheStoredPreset() => fixture.OnUiThread(() =>
+    {
+        var service = IpTesterPresetService.Instance;
+        var editor = new IpTesterPresetEditorViewModel(new IpTesterPresetWorkspace());
+
+        editor.StartNew();
+        editor.EditName = "Blocked file";
+        editor.EditMode = editor.ModeOptions.Single(option => option.Mode == TestMode.Pressure);
+        editor.PressureTarget = "150"; editor.PressureLeakage = "3"; editor.PressureHold = "8"; editor.PressureTimeout = "45";
+        editor.SaveCommand.Execute(null);
+        var file = Path.Combine(IpTesterPresetService.UserPresetFolder, "Blocked file.json");
+        File.Delete(file);
+        Directory.CreateDirectory(file);
+
+        editor.Record = new IpTesterPresetRecord("Blocked file", null, service.FindCustom("Blocked file"), null);
+        editor.EditCommand.Execute(null);
+        editor.PressureHold = "10";
+        editor.SaveCommand.Execute(null);
+
+        Assert.True(editor.IsEditing);
+        var kept = service.FindCustom("Blocked file");
+        Assert.NotNull(kept);
+        Assert.Equal(8f, kept.ToPreset().Pressure.HoldTimeSeconds);
+    });
 }
