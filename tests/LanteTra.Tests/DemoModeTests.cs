@@ -20,6 +20,9 @@ public class DemoModeTests
             Assert.Equal(["Zenit W300 G2", "Zenit W600 G2", "Zenit W1200 G2", "Unknown FTC Fixture"], page.Nodes[0].Devices.Select(d => d.DisplayName));
             Assert.All(page.Nodes.Skip(1), node => Assert.Equal(["Zenit W300 G2", "Zenit W600 G2", "Zenit W1200 G2"], node.Devices.Select(d => d.DisplayName)));
             Assert.Equal("Demo mode active. Showing simulated devices.", page.StatusMessage);
+            // The fixtures' firmware lookups share one catalogue request, which fails here (no portal):
+            // it ends within this test, so its error is not logged while a later test runs.
+            await FirmwareCatalogService.Instance.EvaluateStateAsync(page.Devices[0].Uid, 1);
         }
         finally
         {
