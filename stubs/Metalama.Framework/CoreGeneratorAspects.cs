@@ -1,4 +1,4 @@
-// Stands in for Core's own Metalama aspects (004_Core/src/Generator/*.cs, left out of the build: they run only
+// Stands in for Core's own Metalama aspects (Core/src/Generator/*.cs, left out of the build: they run only
 // inside the Metalama compiler). Callers only place these attributes; without the weaver they mark and do nothing.
 namespace Core.Generator;
 
