@@ -15,7 +15,7 @@ namespace LanteTra.Views
         public DevicesView()
         {
             InitializeComponent();
-            // The device rows of every node are built by BuildDeviceRow (DevicesView.3).
+            // The device rows of every node are built by BuildDeviceRow (DevicesView.DeviceRow).
             DataTemplates.Add(new Avalonia.Controls.Templates.FuncDataTemplate(typeof(RdmDeviceItemViewModel), (_, _) => BuildDeviceRow()));
         }
 

@@ -16,7 +16,7 @@ public partial class IpTesterControlView : ViewBase<IpTesterControlViewModel>
     public IpTesterControlView()
     {
         InitializeComponent();
-        // The step and parameter templates are built in code (IpTesterControlView.cs and .3).
+        // The step and parameter templates are built in code (IpTesterControlView.cs and .GroupTemplates).
         StepsList.ItemsPanel = CreateStepsPanel();
         StepsList.ItemTemplate = CreateStepTemplate();
         PresetGroups.ItemsPanel = GroupsPanelTemplate;

@@ -15,7 +15,7 @@ public partial class IpTesterPresetEditorView : UserControl
     {
         // Must run first so named controls exist before any use.
         InitializeComponent();
-        // The item templates are built in code (IpTesterPresetEditorView.2 and .3).
+        // The item templates are built in code (IpTesterPresetEditorView.TemplateBuilders and .ItemTemplates).
         ParameterGroups.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)TemplateBuilders.BuildGroupsPanel());
         ParameterGroups.ItemTemplate = new FuncDataTemplate<IpTesterParameterGroup>((_, _) => TemplateBuilders.BuildTileGroup());
         Differences.ItemTemplate = new FuncDataTemplate<IpTesterValueDiff>((_, _) => TemplateBuilders.BuildDiffRow());

@@ -13,7 +13,7 @@ using LanteTra.ViewModels;
 namespace LanteTra.Views;
 
 /// <summary>
-/// Code-behind for IpTesterPresetsView.axaml.
+/// The preset rows and the filter-option template of IpTesterPresetsView, whose layout is built in code.
 /// </summary>
 public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
 {
