@@ -135,9 +135,9 @@ public class ReflectionCloner : ICloner
 
         // Returning the existing clone stops cycles from recursing forever and keeps shared
         // references shared.
-        if (CloneMapper.TryGetValue(o, out var value1))
+        if (CloneMapper.TryGetValue(o, out var existingClone))
         {
-            return value1;
+            return existingClone;
         }
 
         var type = o.GetType();
@@ -149,12 +149,12 @@ public class ReflectionCloner : ICloner
         {
             // Only members marked Aggregate are cloned deeply; other reference members keep the
             // source reference.
-            var cloneObject = m.Attributes.OfType<Aggregate>().Any();
+            var deepCloneMember = m.Attributes.OfType<Aggregate>().Any();
             var value = m.Get(o);
             // The member's current value on the new object is passed as the target, so an existing
             // list or object is filled in place.
-            var target_ = m.Get(newObject);
-            m.Set(newObject, CloneObject(value, target_, cloneObject));
+            var currentValue = m.Get(newObject);
+            m.Set(newObject, CloneObject(value, currentValue, deepCloneMember));
         }
 
         return newObject;

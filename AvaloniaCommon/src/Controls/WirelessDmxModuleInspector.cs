@@ -123,7 +123,7 @@ namespace AvaloniaCommon.Controls
             {
                 var wireless_rec_reset_view = Create(wirelessReceiveReset);
                 wireless_inspector.AddRow(wireless_rec_reset_view);
-                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe((@do) => { SetVisible(wireless_rec_reset_view, (EWirelessOperationMode)@do.Value == EWirelessOperationMode.SingleRoom); }));
+                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(mode => { SetVisible(wireless_rec_reset_view, (EWirelessOperationMode)mode.Value == EWirelessOperationMode.SingleRoom); }));
             }
 
             var wireless_link_p = WDmxModule.GetProperty("WirelessLink");
@@ -133,7 +133,7 @@ namespace AvaloniaCommon.Controls
                 wireless_inspector.AddRow(wireless_link_p_view);
                 // Link and unlink show for any operation mode other than the one whose value is
                 // zero.
-                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(@if => { SetVisible(wireless_link_p_view, (uint)(EWirelessOperationMode)@if.Value != 0); }));
+                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(mode => { SetVisible(wireless_link_p_view, (uint)(EWirelessOperationMode)mode.Value != 0); }));
             }
                 
             var wireless_unlink_p = WDmxModule.GetProperty("WirelessUnlink");
@@ -141,7 +141,7 @@ namespace AvaloniaCommon.Controls
             {
                 var wireless_unlink_p_view = Create(wireless_unlink_p);
                 wireless_inspector.AddRow(wireless_unlink_p_view);
-                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(@in => { SetVisible(wireless_unlink_p_view, (uint)(EWirelessOperationMode)@in.Value != 0); }));
+                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(mode => { SetVisible(wireless_unlink_p_view, (uint)(EWirelessOperationMode)mode.Value != 0); }));
             }
 
             var wireless_linking_key_p = WDmxModule.GetProperty("WirelessLinkingKey");
@@ -168,7 +168,7 @@ namespace AvaloniaCommon.Controls
             {
                 var wireless_linking_key_mode_p_view = Create(wireless_linking_key_mode_p);
                 wireless_inspector.AddRow(wireless_linking_key_mode_p_view);
-                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(@or => { SetVisible(wireless_linking_key_mode_p_view, (EWirelessOperationMode)@or.Value == EWirelessOperationMode.SingleRoom); }));
+                subscribers.Add(() => wirelessOperationMode.Changed.Subscribe(mode => { SetVisible(wireless_linking_key_mode_p_view, (EWirelessOperationMode)mode.Value == EWirelessOperationMode.SingleRoom); }));
             }
 
             var uni_crmx_p = WDmxModule.GetProperty("UniversumCRMX");

@@ -106,8 +106,8 @@ public static class ArtNetPacketParser
         var netSwitch = data.Length > 18 ? data[18] : (byte)0;
         var subSwitch = data.Length > 19 ? data[19] : (byte)0;
         var oemCode = data.Length >= 22 ? (ushort)((data[20] << 8) | data[21]) : (ushort)0;
-        // This status value is exposed as ManufacturerCode.
-        var statusCode = data.Length >= 26 ? (ushort)(data[24] | (data[25] << 8)) : (ushort)0;
+        // The ESTA manufacturer code, low byte first.
+        var estaManufacturerCode = data.Length >= 26 ? (ushort)(data[24] | (data[25] << 8)) : (ushort)0;
         // Null padding is trimmed. Any NUL before the end of the text is kept, along with the text
         // that follows it.
         var shortName = data.Length >= 44 ? Encoding.ASCII.GetString(data, 26, 18).TrimEnd('\0') : string.Empty;
@@ -128,7 +128,7 @@ public static class ArtNetPacketParser
             NetSwitch = netSwitch,
             SubSwitch = subSwitch,
             OemCode = oemCode,
-            ManufacturerCode = statusCode,
+            ManufacturerCode = estaManufacturerCode,
             ShortName = shortName,
             LongName = longName,
             PortCount = portCount,

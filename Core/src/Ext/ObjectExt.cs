@@ -89,19 +89,19 @@ public static class ObjectExt
         {
             var key = m.Key;
             //find the corresponding key in the second object
-            if (!table2.TryGetValue(key, out var value))
+            if (!table2.TryGetValue(key, out var member2))
                 return false;
 
-            var lm = m.Value;
-            var o1Prop = lm.Get(obj1);
-            var o2Prop = value.Get(obj2);
+            var member1 = m.Value;
+            var value1 = member1.Get(obj1);
+            var value2 = member2.Get(obj2);
 
             //done compare values
-            if (!SafeEquals(o1Prop, o2Prop))
+            if (!SafeEquals(value1, value2))
             {
                 // Differing atomic members fail at once; others recurse, which does not stop on
                 // reference cycles.
-                if (lm.ValueType.IsAtomic() || !DeepCompare(o1Prop, o2Prop))
+                if (member1.ValueType.IsAtomic() || !DeepCompare(value1, value2))
                     return false;
             }
         };

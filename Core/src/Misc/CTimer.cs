@@ -65,15 +65,15 @@ namespace Core.Misc
             
             while (!token.IsCancellationRequested)
             {
-                var milliSeconds = this.StopWatch.Elapsed;
+                var elapsed = this.StopWatch.Elapsed;
                 
-                delta = milliSeconds.Subtract(lastTime);
-                lastTime = milliSeconds;
+                delta = elapsed.Subtract(lastTime);
+                lastTime = elapsed;
                 
                 // Reports the whole delta in milliseconds, so a delta of 1.2 s is sent as 1200.
                 this.IntervalElapsed.OnNext((long)delta.TotalMilliseconds);
 
-                delay = this.StopWatch.Elapsed.Subtract(milliSeconds);
+                delay = this.StopWatch.Elapsed.Subtract(elapsed);
 
                 // The time spent in subscribers is taken off the wait. A negative result is
                 // treated as zero, and cancellation throws, which skips OnCompleted.

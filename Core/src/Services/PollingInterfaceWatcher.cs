@@ -54,13 +54,13 @@ public class PollingInterfaceWatcher<T> : InterfaceWatcherBase where T : class, 
 						u.Remove(item);
 					}
 				}
-				foreach (var item2 in discovered)
+				foreach (var entry in discovered)
 				{
 					// Existing entries are left alone, so a changed netmask or adapter on the same
 					// address is not picked up.
-					if (!u.Lookup(item2.Item1).HasValue)
+					if (!u.Lookup(entry.Key).HasValue)
 					{
-						u.AddOrUpdate(typeof(T).CreateInstance<T>(item2.Item2, item2.Item3.Address, (IPAddress?)item2.Item3.IPv4Mask, BindToInterfaceIP));
+						u.AddOrUpdate(typeof(T).CreateInstance<T>(entry.Nic, entry.Ip.Address, (IPAddress?)entry.Ip.IPv4Mask, BindToInterfaceIP));
 					}
 				}
 			});

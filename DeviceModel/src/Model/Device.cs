@@ -482,13 +482,13 @@ namespace DeviceModel.Model
 			// The service page action is only offered for fixtures from this manufacturer.
 			if (RdmUid.ManufacturerId == RdmUid.VelvoVan)
 			{
-				CAction value = new CAction();
+				CAction servicePageAction = new CAction();
 				// This action is wired to a handler but not registered as a property, so it cannot
 				// be invoked from outside.
-				CAction value2 = new CAction();
-				this.GetOrCreateProperty<CAction>("ServicePageAction", value);
-				value.Invoked += OnServicePageClicked;
-				value2.Invoked += OnCreateTickedClicked;
+				CAction createTicketAction = new CAction();
+				this.GetOrCreateProperty<CAction>("ServicePageAction", servicePageAction);
+				servicePageAction.Invoked += OnServicePageClicked;
+				createTicketAction.Invoked += OnCreateTickedClicked;
 			}
 		}
 
@@ -532,9 +532,9 @@ namespace DeviceModel.Model
 					// discovery is not aborted.
 					RegisterAsArchetype((CObject)Cloner.Clone(this));
 				}
-				catch (Exception value)
+				catch (Exception ex)
 				{
-					Core.Log.Exception(value);
+					Core.Log.Exception(ex);
 				}
 			}
 		}
@@ -596,13 +596,13 @@ namespace DeviceModel.Model
 
 		protected async Task StartUpdate(IProgress<float> p)
 		{
-			float num = 100f;
+			float total = 100f;
 			// Steps of 0.1 up to 100 make about 1000 reports, one every 100 ms, so roughly 100
 			// seconds; float rounding may shift the last step.
-			for (float num2 = 0f; !(num2 >= num); num2 += 0.1f)
+			for (float step = 0f; !(step >= total); step += 0.1f)
 			{
-				float value = num2 / num;
-				p.Report(value);
+				float fraction = step / total;
+				p.Report(fraction);
 				await Task.Delay(100);
 			}
 		}

@@ -33,10 +33,10 @@ namespace DeviceModel.Model
 			DeviceType = new PropertyType("Device", typeof(Device));
 			try
 			{
-				string value = TextSerializer.WriteToString<IJson, IEnumerable<PropertyType>>(PropertyTypes);
+				string json = TextSerializer.WriteToString<IJson, IEnumerable<PropertyType>>(PropertyTypes);
 				// The dump is best effort; any write failure is only logged, so static
 				// initialisation still completes.
-				File.WriteAllText("D:\\PropertyTypes.json", value);
+				File.WriteAllText("D:\\PropertyTypes.json", json);
 			}
 			catch (System.Exception e)
 			{

@@ -14,7 +14,7 @@ namespace LanteTra.Views;
 
 public partial class DebugView : UserControl
 {
-    private DebugViewModel? _dvm;
+    private DebugViewModel? _viewModel;
 
     public static readonly FuncDataTemplate<object> LogLineTemplate = new((_, _) =>
         new TextBlock
@@ -100,11 +100,11 @@ public partial class DebugView : UserControl
         base.OnDataContextChanged(e);
         // Unhook from the previous view model first, or a replaced DataContext keeps firing this
         // view's handler and holds it alive.
-        if (_dvm != null) _dvm.NfcBenchmarkLog.CollectionChanged -= OnLogChanged;
-        _dvm = DataContext as DebugViewModel;
-        if (_dvm != null)
+        if (_viewModel != null) _viewModel.NfcBenchmarkLog.CollectionChanged -= OnLogChanged;
+        _viewModel = DataContext as DebugViewModel;
+        if (_viewModel != null)
         {
-            _dvm.NfcBenchmarkLog.CollectionChanged += OnLogChanged;
+            _viewModel.NfcBenchmarkLog.CollectionChanged += OnLogChanged;
             // Jumps to the newest line already present when a view model is attached, since no Add
             // event fires for existing entries.
             LogScroll.ScrollToEnd();

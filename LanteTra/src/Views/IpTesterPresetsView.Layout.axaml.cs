@@ -35,12 +35,12 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
         // twice when both are the same instance.
         if (oldViewModel != null)
         {
-            oldViewModel.LibraryItems.CollectionChanged -= OnMyPresetsChanged;
+            oldViewModel.LibraryItems.CollectionChanged -= OnLibraryItemsChanged;
         }
 
         if (newViewModel != null)
         {
-            newViewModel.LibraryItems.CollectionChanged += OnMyPresetsChanged;
+            newViewModel.LibraryItems.CollectionChanged += OnLibraryItemsChanged;
         }
 
         // The base call runs after the handlers are attached, so whatever the base does with the
@@ -66,7 +66,7 @@ public partial class IpTesterPresetsView : ViewBase<IpTesterPresetsViewModel>
     /// Only the library list is re-measured when LibraryItems changes; the device list is not touched
     /// by this handler.
     /// </summary>
-    private void OnMyPresetsChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    private void OnLibraryItemsChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         if (LibraryList != null)
         {

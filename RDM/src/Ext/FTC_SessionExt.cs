@@ -170,14 +170,14 @@ public static class FTC_SessionExt
 	}
 	public static async Task<PDSection> Transfer_Upload ( this FTC_Session session, int sessionId, uint currentOffset, byte[] data, CancellationToken c = default, uint retries = FTC_RETRIES, bool SendWrongCrc = false)
 	{
-		int @try = 0;
-		while ( @try < retries )
+		int attempt = 0;
+		while ( attempt < retries )
 		{
 			try
 			{
 				// Only the first attempt carries the bad CRC, so a retry can then succeed with a
 				// correct packet.
-				bool IntroduceCrcError = SendWrongCrc && @try == 0;
+				bool IntroduceCrcError = SendWrongCrc && attempt == 0;
 
 				var ftc_transfer_upload = session.CreateSetTransferUpload( sessionId, currentOffset, data, IntroduceCrcError );
 
@@ -221,9 +221,9 @@ public static class FTC_SessionExt
 			}
 			catch ( Exception e ) when ( e is not FatalException )
 			{
-				Log.Warning( $"Error encountered: {e.Message}. Retry attempt {@try}." );
+				Log.Warning( $"Error encountered: {e.Message}. Retry attempt {attempt}." );
 			}
-			@try++;
+			attempt++;
 		}
 		throw new Exception( $"FTC_Transfer_Upload finally failed after {retries} tries." );
 
@@ -239,8 +239,8 @@ public static class FTC_SessionExt
 
 		var TransferDownloadTimeout = CModules.Get<RDMModule>().Settings.FTCTimeoutInterval;
 
-		int @try = 0;
-		while ( @try < FTC_RETRIES )
+		int attempt = 0;
+		while ( attempt < FTC_RETRIES )
 		{
 			// One retry per request here; the outer loop counts busy replies instead.
 			var ftc_transfer_download_response = await session.Device.GetComponent<IRDMDeviceLine>().RDMRequest( ftc_transfer_download, TransferDownloadTimeout, 1, c: c );
@@ -255,7 +255,7 @@ public static class FTC_SessionExt
 
 				// Each busy reply uses one of the FTC_RETRIES attempts; after three the download
 				// is given up as fatal.
-				@try++;
+				attempt++;
 				continue;
 			}
 			else if ( cmd == FTC_DownloadCommand.FTC_TD_GET_FILE_CRC && responseStatus != FTC_ResponseStatus.FTC_RS_DOWNLOAD_FILE_CRC )

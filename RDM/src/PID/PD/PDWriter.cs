@@ -44,7 +44,7 @@ namespace RDM.PID.PD
             if ( v is bool b ) { w.Write( b ); return; }
             if ( v is byte b2 ) { w.Write( b2 ); return; }
             if ( v is ushort s2 ) { w.Write( s2 ); return; }
-            if ( v is uint i16 ) { w.Write( i16 ); return; }
+            if ( v is uint u ) { w.Write( u ); return; }
             if ( v is short s ) { w.Write( s ); return; }
             if ( v is int i ) { w.Write( i ); return; }
 
