@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace LanteTra.ViewModels;
 
 /// <summary>
-/// Une étape du stepper (Refs/IP-TESTER-UX.md §3.2) : l'étape est préfixée d'un chiffre,
+/// Une étape du stepper : l'étape est préfixée d'un chiffre,
 /// le spinner et la coche prennent sa place une fois l'étape lancée/terminée.
 /// </summary>
 public sealed partial class IpTesterFirmwareStep : ObservableObject
@@ -54,7 +54,7 @@ public sealed partial class IpTesterFirmwareStep : ObservableObject
 
     /// <summary>
     /// true pour toutes les étapes sauf la dernière (sert à dessiner la ligne verticale entre
-    /// le marqueur d'une étape et celui de la suivante, Refs/IP-TESTER-UX.md §3.5).
+    /// le marqueur d'une étape et celui de la suivante).
     /// </summary>
     public bool HasNext { get; init; }
 
