@@ -994,7 +994,7 @@ public sealed partial class DebugViewModel : PageViewModelBase
             {
                 StopNfcBenchmarkSession();
                 NfcBenchmarkStatus = $"Complete after {scanNumber} scan(s)";
-                AddNfcBenchmarkLog("All 8192 bytes collected");
+                AddNfcBenchmarkLog($"All {NfcBenchmarkMemorySize} bytes collected");
                 return;
             }
 

@@ -370,12 +370,12 @@ public sealed partial class IpTesterPresetEditorViewModel : ObservableObject
     /// <summary>
     /// Wie viele Zeichen der Name verwendet.
     /// </summary>
-    public string NameCounter => $"{this.EditName.Trim().Length} / 32";
+    public string NameCounter => $"{this.EditName.Trim().Length} / {IpTesterPresetService.NameMaxLength}";
 
     /// <summary>
     /// Wie viele Zeichen die Hinweise zur Ausführung verwenden.
     /// </summary>
-    public string ExecutionInfoCounter => $"{this.EditExecutionInfo.Trim().Length} / 128";
+    public string ExecutionInfoCounter => $"{this.EditExecutionInfo.Trim().Length} / {IpTesterPresetService.ExecutionInfoMaxLength}";
 
     /// <summary>
     /// False for the option without a product, which has a null Product.
@@ -594,9 +594,9 @@ public sealed partial class IpTesterPresetEditorViewModel : ObservableObject
         // The limit counts characters after trimming, which matches ExecutionInfoCounter. The
         // ASCII check is only reached when the length is within the limit, so at most one of these
         // two errors is shown.
-        if (info.Length > 128)
+        if (info.Length > IpTesterPresetService.ExecutionInfoMaxLength)
         {
-            errors.Add("The execution info may have at most 128 characters.");
+            errors.Add($"The execution info may have at most {IpTesterPresetService.ExecutionInfoMaxLength} characters.");
         }
         else if (info.Any(character => character > 127))
         {

@@ -127,7 +127,7 @@ namespace LanteTra.ViewModels
         private static async Task ShareMemoryDumpAsync(byte[] nfcBytes)
         {
             // Only a full 8192-byte image is shared; any other length skips the e-mail entirely.
-            if (nfcBytes.Length != 8192)
+            if (nfcBytes.Length != NfcResumableRead.MemorySize)
                 return;
 
             string mailSubject = "Product Issue";
