@@ -22,8 +22,8 @@ public sealed class IpTesterClient : IDisposable {
 
     // =====================  private members  ========================================
 
-    private const int PresetPayloadLength = 32 /*name*/ + 1 /*mode*/ + 16 /*pressure*/ + 16 /*vacuum*/
-        + 128 /*execution info*/;
+    private const int PresetPayloadLength = ProtocolConstants.PresetNameLength + 1 /*mode*/ + 16 /*pressure*/ + 16 /*vacuum*/
+        + ProtocolConstants.ExecutionInfoLength;
 
     internal const int PollingReadTimeoutMs = 100;
 
@@ -143,10 +143,10 @@ public sealed class IpTesterClient : IDisposable {
     /// </summary>
     public Task<ReceiveStatus> StartTestAsync( TestMode mode, string? fileName = null, CancellationToken cancellationToken = default ) {
         // The file name takes a fixed 64-byte field. A null name is still written into that field.
-        var buffer = new byte[1 + 64];
+        var buffer = new byte[1 + ProtocolConstants.TestFileNameLength];
         var writer = new PayloadWriter( buffer );
         writer.WriteByte( (byte) mode );
-        writer.WriteAsciiField( fileName, 64 );
+        writer.WriteAsciiField( fileName, ProtocolConstants.TestFileNameLength );
         return SendForReceiveStatusAsync( CommandId.ControlStart, buffer, cancellationToken );
     }
 
@@ -198,10 +198,10 @@ public sealed class IpTesterClient : IDisposable {
     /// </summary>
     /// <param name="byteOffset">Byte offset within the encoded image.</param>
     /// <param name="requestedByteCount">Requested chunk size (max. 1024 bytes).</param>
-    public async Task<ScreenshotChunk> GetScreenshotChunkAsync( uint byteOffset, ushort requestedByteCount = 1024, CancellationToken cancellationToken = default ) {
+    public async Task<ScreenshotChunk> GetScreenshotChunkAsync( uint byteOffset, ushort requestedByteCount = ProtocolConstants.MaxScreenshotChunkBytes, CancellationToken cancellationToken = default ) {
         // Requests are limited to 1 to 1024 bytes per chunk.
         ArgumentOutOfRangeException.ThrowIfZero( requestedByteCount );
-        ArgumentOutOfRangeException.ThrowIfGreaterThan( requestedByteCount, (ushort) 1024 );
+        ArgumentOutOfRangeException.ThrowIfGreaterThan( requestedByteCount, ProtocolConstants.MaxScreenshotChunkBytes );
 
         var buffer = new byte[6];
         var writer = new PayloadWriter( buffer );
@@ -254,7 +254,7 @@ public sealed class IpTesterClient : IDisposable {
         EnsurePayloadLength( response, 68 );
         var reader = new PayloadReader( response.Payload.Span );
         return new TestResultInfo(
-            reader.ReadAsciiField( 64 ),
+            reader.ReadAsciiField( ProtocolConstants.ResultNameLength ),
             (TestResult) reader.ReadByte(),
             (TestMode) reader.ReadByte(),
             reader.ReadUInt16() );
@@ -264,10 +264,10 @@ public sealed class IpTesterClient : IDisposable {
     /// Reads measurement data of a stored result in chunks.
     /// </summary>
     public async Task<IReadOnlyList<MeasurementSample>> GetResultDataAsync(
-        byte resultId, ushort sampleOffset = 0, ushort requestedSampleCount = 1024, CancellationToken cancellationToken = default ) {
+        byte resultId, ushort sampleOffset = 0, ushort requestedSampleCount = ProtocolConstants.MaxResultSampleChunk, CancellationToken cancellationToken = default ) {
         // Requests are limited to 1 to 1024 samples per block.
         ArgumentOutOfRangeException.ThrowIfZero( requestedSampleCount );
-        ArgumentOutOfRangeException.ThrowIfGreaterThan( requestedSampleCount, (ushort) 1024 );
+        ArgumentOutOfRangeException.ThrowIfGreaterThan( requestedSampleCount, ProtocolConstants.MaxResultSampleChunk );
 
         var buffer = new byte[5];
         var writer = new PayloadWriter( buffer );
@@ -315,16 +315,16 @@ public sealed class IpTesterClient : IDisposable {
     /// <param name="firmwarePreview">Optional first bytes of the firmware image (at most 16).</param>
     /// <param name="requestedChunkSize">Requested chunk size in bytes (at least 1).</param>
     public async Task<FirmwareUpdateSession> StartFirmwareUpdateAsync(
-        uint imageSize, uint imageCrc32, ReadOnlyMemory<byte> firmwarePreview, ushort requestedChunkSize = 1024, CancellationToken cancellationToken = default ) {
+        uint imageSize, uint imageCrc32, ReadOnlyMemory<byte> firmwarePreview, ushort requestedChunkSize = ProtocolConstants.DefaultFirmwareChunkSize, CancellationToken cancellationToken = default ) {
         ArgumentOutOfRangeException.ThrowIfZero( requestedChunkSize );
         // The preview field is fixed at 16 bytes, so anything longer cannot be encoded.
-        if (firmwarePreview.Length > 16) {
-            throw new ArgumentException( "The firmware preview must not exceed 16 bytes.", nameof( firmwarePreview ) );
+        if (firmwarePreview.Length > ProtocolConstants.FirmwarePreviewLength) {
+            throw new ArgumentException( $"The firmware preview must not exceed {ProtocolConstants.FirmwarePreviewLength} bytes.", nameof( firmwarePreview ) );
         }
 
         // The request is 26 bytes: size, CRC-32, chunk size and a fixed 16-byte preview. A shorter
         // preview leaves its tail zero.
-        var buffer = new byte[4 + 4 + 2 + 16];
+        var buffer = new byte[4 + 4 + 2 + ProtocolConstants.FirmwarePreviewLength];
         var writer = new PayloadWriter( buffer );
         writer.WriteUInt32( imageSize );
         writer.WriteUInt32( imageCrc32 );
@@ -424,13 +424,13 @@ public sealed class IpTesterClient : IDisposable {
         writer.WriteUInt16( errorId );
         var response = await SendCommandAsync( CommandId.ErrorGet, buffer, cancellationToken ).ConfigureAwait( false );
         // An error entry is 37 bytes: a code byte, two 16-bit values and a 32-byte text field.
-        EnsurePayloadLength( response, 1 + 2 + 2 + 32 );
+        EnsurePayloadLength( response, 1 + 2 + 2 + ProtocolConstants.ErrorDescriptionLength );
         var reader = new PayloadReader( response.Payload.Span );
         return new DeviceErrorEntry(
             (IpTesterErrorCode) reader.ReadByte(),
             reader.ReadUInt16(),
             reader.ReadUInt16(),
-            reader.ReadAsciiField( 32 ) );
+            reader.ReadAsciiField( ProtocolConstants.ErrorDescriptionLength ) );
     }
 
     /// <summary>
@@ -459,16 +459,16 @@ public sealed class IpTesterClient : IDisposable {
     }
 
     private static Preset ReadPreset( ref PayloadReader reader ) {
-        var name = reader.ReadAsciiField( 32 );
+        var name = reader.ReadAsciiField( ProtocolConstants.PresetNameLength );
         var mode = (TestMode) reader.ReadByte();
         var pressure = new PressureParameters( reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle() );
         var vacuum = new VacuumParameters( reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle() );
-        var info = reader.ReadAsciiField( 128 );
+        var info = reader.ReadAsciiField( ProtocolConstants.ExecutionInfoLength );
         return new Preset( name, mode, pressure, vacuum, info );
     }
 
     private static void WritePreset( ref PayloadWriter writer, Preset preset ) {
-        writer.WriteAsciiField( preset.Name, 32 );
+        writer.WriteAsciiField( preset.Name, ProtocolConstants.PresetNameLength );
         writer.WriteByte( (byte) preset.Mode );
         writer.WriteSingle( preset.Pressure.TargetValuePa );
         writer.WriteSingle( preset.Pressure.MaxLeakagePa );
@@ -478,7 +478,7 @@ public sealed class IpTesterClient : IDisposable {
         writer.WriteSingle( preset.Vacuum.MaxLeakagePa );
         writer.WriteSingle( preset.Vacuum.HoldTimeSeconds );
         writer.WriteSingle( preset.Vacuum.TimeoutSeconds );
-        writer.WriteAsciiField( preset.ExecutionInfo, 128 );
+        writer.WriteAsciiField( preset.ExecutionInfo, ProtocolConstants.ExecutionInfoLength );
     }
 
     /// <summary>
@@ -510,7 +510,7 @@ public sealed class IpTesterClient : IDisposable {
     /// </summary>
     /// <param name="portName">Name of the serial port, e.g. <c>COM3</c>.</param>
     /// <param name="baudRate">Baud rate; must be 250,000 baud for the IP Tester.</param>
-    public IpTesterClient( string portName, int baudRate = 250000, ILogger<IpTesterClient>? logger = null )
+    public IpTesterClient( string portName, int baudRate = ProtocolConstants.DefaultBaudRate, ILogger<IpTesterClient>? logger = null )
         : this( new IpTesterConnectionOptions { PortName = portName, BaudRate = baudRate }, logger ) { }
 
     /// <summary>
@@ -905,7 +905,7 @@ public sealed class IpTesterClient : IDisposable {
         while (offset < info.EncodedLength) {
             // Each request asks for at most 1024 bytes. For example, an encoded length of 2500 is
             // fetched as 1024, 1024 and 452 bytes.
-            var count = (ushort) Math.Min( 1024u, info.EncodedLength - offset );
+            var count = (ushort) Math.Min( ProtocolConstants.MaxScreenshotChunkBytes, info.EncodedLength - offset );
             var chunk = await GetScreenshotChunkAsync( offset, count, cancellationToken ).ConfigureAwait( false );
             if (chunk.Status != ReceiveStatus.Ok) {
                 throw new IpTesterOperationFailedException( $"The device rejected the screenshot chunk at offset {offset}." );
@@ -933,7 +933,7 @@ public sealed class IpTesterClient : IDisposable {
         // Samples are fetched in blocks of up to 1024, with the count received so far as the next
         // offset. For example, 2500 samples are read at offsets 0, 1024 and 2048.
         while (samples.Count < info.TotalSampleCount) {
-            var count = (ushort) Math.Min( 1024, info.TotalSampleCount - samples.Count );
+            var count = (ushort) Math.Min( ProtocolConstants.MaxResultSampleChunk, info.TotalSampleCount - samples.Count );
             var chunk = await GetResultDataAsync( resultId, (ushort) samples.Count, count, cancellationToken ).ConfigureAwait( false );
             // An empty block would not advance the offset, so it stops the loop with an error.
             if (chunk.Count == 0) {
@@ -959,7 +959,7 @@ public sealed class IpTesterClient : IDisposable {
     /// <exception cref="IpTesterFirmwareUpdateUnconfirmedException">The device did not confirm the finish request; it may have activated the image.</exception>
     public async Task<FirmwareUpdateResult> UpdateFirmwareAsync(
         ReadOnlyMemory<byte> image, FirmwareApplyMode applyMode = FirmwareApplyMode.ActivateImmediately,
-        ushort requestedChunkSize = 1024, IProgress<FirmwareUpdateProgress>? progress = null, CancellationToken cancellationToken = default ) {
+        ushort requestedChunkSize = ProtocolConstants.DefaultFirmwareChunkSize, IProgress<FirmwareUpdateProgress>? progress = null, CancellationToken cancellationToken = default ) {
         if (image.IsEmpty) {
             throw new ArgumentException( "The firmware image must not be empty.", nameof( image ) );
         }
@@ -968,8 +968,8 @@ public sealed class IpTesterClient : IDisposable {
         var crc32 = Crc32.Compute( image.Span );
         // The preview is always sent as 16 bytes. An image shorter than 16 bytes leaves the
         // remaining bytes zero.
-        var firstBytes = new byte[16];
-        var previewSource = image.Span[..Math.Min( 16, image.Length )];
+        var firstBytes = new byte[ProtocolConstants.FirmwarePreviewLength];
+        var previewSource = image.Span[..Math.Min( ProtocolConstants.FirmwarePreviewLength, image.Length )];
         previewSource.CopyTo( firstBytes );
 
         var session = await StartFirmwareUpdateAsync( (uint) image.Length, crc32, firstBytes, requestedChunkSize, cancellationToken ).ConfigureAwait( false );
@@ -1041,7 +1041,7 @@ public sealed class IpTesterClient : IDisposable {
     /// <inheritdoc cref="UpdateFirmwareAsync"/>
     public async Task<FirmwareUpdateResult> UpdateFirmwareFromFileAsync(
         string imagePath, FirmwareApplyMode applyMode = FirmwareApplyMode.ActivateImmediately,
-        ushort requestedChunkSize = 1024, IProgress<FirmwareUpdateProgress>? progress = null, CancellationToken cancellationToken = default ) {
+        ushort requestedChunkSize = ProtocolConstants.DefaultFirmwareChunkSize, IProgress<FirmwareUpdateProgress>? progress = null, CancellationToken cancellationToken = default ) {
         ArgumentException.ThrowIfNullOrWhiteSpace( imagePath );
         var image = await File.ReadAllBytesAsync( imagePath, cancellationToken ).ConfigureAwait( false );
         return await UpdateFirmwareAsync( image, applyMode, requestedChunkSize, progress, cancellationToken ).ConfigureAwait( false );

@@ -247,7 +247,7 @@ public sealed class ArtNetFtcUploadOperation : ArtNetOperation
 			Report(session, FtcUploadState.Cancelling, "Cancelling previous sessions.");
 			// Session ID 0xFF is sent in place of any particular session's ID, so a session left
 			// behind from an earlier upload is cancelled too.
-			await TryCancelSessionAsync(session.Device, 0xFF).ConfigureAwait(false);
+			await TryCancelSessionAsync(session.Device, FtcConstants.SessionIdAll).ConfigureAwait(false);
 
 			if (options.DelayAfterCancel > TimeSpan.Zero)
 			{
@@ -281,7 +281,7 @@ public sealed class ArtNetFtcUploadOperation : ArtNetOperation
 		session.LastResponseStatus = initiate.ResponseStatus;
 		// Zero or values above 0xE0 from the responder fall back to 0xE0, which keeps every block
 		// within the 0xE0 bytes assumed elsewhere.
-		session.BlockSize = initiate.TransferBlockSize is > 0 and <= 0xE0 ? initiate.TransferBlockSize : (byte)0xE0;
+		session.BlockSize = initiate.TransferBlockSize is > 0 and <= FtcConstants.MaxTransferBlockSize ? initiate.TransferBlockSize : (byte)FtcConstants.MaxTransferBlockSize;
 		// Zero or more overrides the responder's value. A negative override selects the
 		// responder's normal or maximum delay.
 		int interPacketDelayMilliseconds = options.OverwriteInterPacketDelay >= 0
@@ -843,7 +843,7 @@ public sealed class ArtNetFtcUploadOperation : ArtNetOperation
 			Options = options;
 			TotalBytes = totalBytes;
 			Progress = progress;
-			BlockSize = 0xE0;
+			BlockSize = FtcConstants.MaxTransferBlockSize;
 		}
 
 		public ArtNetRdmDevice Device { get; }

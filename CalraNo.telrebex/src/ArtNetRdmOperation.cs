@@ -78,9 +78,9 @@ public sealed class ArtNetRdmOperation : ArtNetOperation
 
 		// RDM parameter data length is one byte, and 231 is the limit enforced before building the
 		// packet.
-		if (payload.Length > 231)
+		if (payload.Length > RdmConstants.MaxParameterDataLength)
 		{
-			throw new ArgumentException("Parameter data must not exceed 231 bytes.", nameof(parameterData));
+			throw new ArgumentException($"Parameter data must not exceed {RdmConstants.MaxParameterDataLength} bytes.", nameof(parameterData));
 		}
 
 		for (var attempt = 0; attempt < attempts; attempt++)
@@ -97,8 +97,8 @@ public sealed class ArtNetRdmOperation : ArtNetOperation
 			var transactionNumber = NextTransactionNumber();
 			var packet = new RdmPacket
 			{
-				StartCode = 0xCC,
-				SubStartCode = 0x01,
+				StartCode = RdmConstants.ScRdm,
+				SubStartCode = RdmConstants.ScSubMessage,
 				DestinationUid = device.Uid,
 				SourceUid = ControllerUid,
 				TransactionNumber = transactionNumber,
@@ -219,7 +219,7 @@ public sealed class ArtNetRdmOperation : ArtNetOperation
 		}
 
 		// ArtRdm payload is [SubStartCode, ...bytes] (start code 0xCC omitted).
-		var slice = rdmUdp.RdmData[0] == 0xCC
+		var slice = rdmUdp.RdmData[0] == RdmConstants.ScRdm
 			? rdmUdp.RdmData.AsSpan(1)
 			: rdmUdp.RdmData.AsSpan();
 

@@ -132,7 +132,7 @@ public sealed class IpTesterSimulator
             // Wire time assumes 10 bits per byte at 250,000 baud: a 20-byte request and 30-byte
             // reply give 50 * 10 * 1000 / 250000 = 2 ms, so the reply is delayed 3 + 2 +
             // processingMs.
-            double wireMs = (requestLength + response.Length) * 10.0 * 1000.0 / 250_000.0;
+            double wireMs = (requestLength + response.Length) * 10.0 * 1000.0 / ProtocolConstants.DefaultBaudRate;
             await Task.Delay(TimeSpan.FromMilliseconds(3 + wireMs + processingMs)).ConfigureAwait(false);
             stream.Enqueue(response);
         }
@@ -238,7 +238,7 @@ public sealed class IpTesterSimulator
                 case CommandId.ControlStart: return Status(request.Payload, (ref PayloadReader reader) =>
                     {
                         TestMode mode = (TestMode)reader.ReadByte();
-                        string name = reader.ReadAsciiField(64);
+                        string name = reader.ReadAsciiField(ProtocolConstants.TestFileNameLength);
                         // Mode and name are always read first, so a short payload fails in the
                         // reader before any check runs; a start is refused during a run, for an
                         // unknown mode, or while a firmware upload is active.
@@ -404,8 +404,8 @@ public sealed class IpTesterSimulator
         writer.WriteByte(StatusOk);
         // Reports a fixed 320 x 240 image and its encoded length so the client knows how many
         // bytes to fetch in chunks.
-        writer.WriteUInt16(320);
-        writer.WriteUInt16(240);
+        writer.WriteUInt16(ProtocolConstants.ScreenWidth);
+        writer.WriteUInt16(ProtocolConstants.ScreenHeight);
         writer.WriteUInt32((uint)_screenshot.Length);
         return payload;
     }
@@ -449,9 +449,9 @@ public sealed class IpTesterSimulator
 
     private static byte[] WriteResultInfo(StoredResult result)
     {
-        byte[] payload = new byte[64 + 1 + 1 + 2];
+        byte[] payload = new byte[ProtocolConstants.ResultNameLength + 1 + 1 + 2];
         PayloadWriter writer = new(payload);
-        writer.WriteAsciiField(result.Name, 64);
+        writer.WriteAsciiField(result.Name, ProtocolConstants.ResultNameLength);
         writer.WriteByte((byte)result.Result);
         writer.WriteByte((byte)result.Mode);
         writer.WriteUInt16((ushort)result.Samples.Length);
@@ -460,7 +460,7 @@ public sealed class IpTesterSimulator
 
     private byte[] WriteError(ushort id)
     {
-        byte[] payload = new byte[1 + sizeof(ushort) * 2 + 32];
+        byte[] payload = new byte[1 + sizeof(ushort) * 2 + ProtocolConstants.ErrorDescriptionLength];
         // An unknown id returns an all-zero record of full length.
         if (id >= _errors.Count) return payload;
         DeviceErrorEntry error = _errors[id];
@@ -468,7 +468,7 @@ public sealed class IpTesterSimulator
         writer.WriteByte((byte)error.Code);
         writer.WriteUInt16(error.TimestampSeconds);
         writer.WriteUInt16(error.SessionId);
-        writer.WriteAsciiField(error.Description, 32);
+        writer.WriteAsciiField(error.Description, ProtocolConstants.ErrorDescriptionLength);
         return payload;
     }
 
@@ -587,9 +587,9 @@ public sealed class IpTesterSimulator
     {
         // Fixed layout: 32-byte name, mode byte, eight floats, 128-byte execution info, 193 bytes
         // in all.
-        byte[] payload = new byte[32 + 1 + sizeof(float) * 8 + 128];
+        byte[] payload = new byte[ProtocolConstants.PresetNameLength + 1 + sizeof(float) * 8 + ProtocolConstants.ExecutionInfoLength];
         PayloadWriter writer = new(payload);
-        writer.WriteAsciiField(preset.Name, 32);
+        writer.WriteAsciiField(preset.Name, ProtocolConstants.PresetNameLength);
         writer.WriteByte((byte)preset.Mode);
         writer.WriteSingle(preset.Pressure.TargetValuePa);
         writer.WriteSingle(preset.Pressure.MaxLeakagePa);
@@ -599,17 +599,17 @@ public sealed class IpTesterSimulator
         writer.WriteSingle(preset.Vacuum.MaxLeakagePa);
         writer.WriteSingle(preset.Vacuum.HoldTimeSeconds);
         writer.WriteSingle(preset.Vacuum.TimeoutSeconds);
-        writer.WriteAsciiField(preset.ExecutionInfo, 128);
+        writer.WriteAsciiField(preset.ExecutionInfo, ProtocolConstants.ExecutionInfoLength);
         return payload;
     }
 
     private static Preset ReadPreset(ref PayloadReader reader)
     {
-        string name = reader.ReadAsciiField(32);
+        string name = reader.ReadAsciiField(ProtocolConstants.PresetNameLength);
         TestMode mode = (TestMode)reader.ReadByte();
         PressureParameters pressure = new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
         VacuumParameters vacuum = new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-        string executionInfo = reader.ReadAsciiField(128);
+        string executionInfo = reader.ReadAsciiField(ProtocolConstants.ExecutionInfoLength);
         return new Preset(name, mode, pressure, vacuum, executionInfo);
     }
 

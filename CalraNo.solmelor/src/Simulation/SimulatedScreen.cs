@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Globalization;
+using CalraNo.solmelor.Protocol;
 
 namespace CalraNo.solmelor.Simulation;
 
@@ -35,8 +36,8 @@ internal static class SimulatedScreen
     /// <returns>PackBits-encoded 320×240 1-bit image.</returns>
     public static byte[] RenderEncoded(double pressureMillibar, double fraction)
     {
-        const int width = 320;
-        const int height = 240;
+        const int width = ProtocolConstants.ScreenWidth;
+        const int height = ProtocolConstants.ScreenHeight;
         // One bit per pixel, each row padded to whole bytes: 320 px gives 40 bytes per row.
         int stride = (width + 7) / 8;
         byte[] pixels = new byte[stride * height];

@@ -25,7 +25,7 @@ public static class RdmPacketParser
 		byte subStartCode = data[0];
 		byte messageLength = data[1];
 
-		if (subStartCode != 0x01)
+		if (subStartCode != RdmConstants.ScSubMessage)
 			return false;
 
 		// Check packet length: start code is not included, checksum is
@@ -58,7 +58,7 @@ public static class RdmPacketParser
 
 		packet = new RdmPacket
 		{
-			StartCode = 0xCC,
+			StartCode = RdmConstants.ScRdm,
 			SubStartCode = subStartCode,
 			MessageLength = messageLength,
 			DestinationUid = destinationUid,
@@ -84,7 +84,7 @@ public static class RdmPacketParser
 	{
 		// The sum starts at 0xCC because the start code counts toward the checksum but is not in
 		// the data.
-		int sum = 0xCC;
+		int sum = RdmConstants.ScRdm;
 		for (int i = 0; i < data.Length; i++)
 		{
 			sum += data[i];
@@ -103,8 +103,8 @@ public static class RdmPacketParser
 		int messageLength = 24 + packet.ParameterDataLength;
 		byte[] data = new byte[messageLength + 2]; // +2 for checksum
 
-		data[0] = 0xCC;
-		data[1] = 0x01;
+		data[0] = RdmConstants.ScRdm;
+		data[1] = RdmConstants.ScSubMessage;
 		// Lengths above 255 (PDL over 231) would be truncated by this cast.
 		data[2] = (byte)messageLength;
 		packet.DestinationUid.WriteTo(data.AsSpan(3));

@@ -20,7 +20,7 @@ public static class FtcRequestBuilder
         BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(2), ftcVersion);
         BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(4), (ushort)transferFlags);
         BinaryPrimitives.WriteUInt32BigEndian(buffer.AsSpan(6), (uint)fileData.Length);
-        int initialCrcDataLength = Math.Min(16, fileData.Length);
+        int initialCrcDataLength = Math.Min(FtcConstants.InitiateFilePreviewLength, fileData.Length);
         fileData[..initialCrcDataLength].CopyTo(buffer.AsSpan(10));
         // The CRC covers the whole file, not only the 16 bytes copied above. ToArray copies the
         // full file once more.
@@ -44,8 +44,8 @@ public static class FtcRequestBuilder
     public static byte[] BuildTransferUploadSet(byte sessionId, uint dataOffset, ReadOnlySpan<byte> data)
     {
         // A longer block is rejected here rather than cut short. Exactly 224 bytes is allowed.
-        if (data.Length > 224)
-            throw new ArgumentException($"A transfer block must not exceed {224} bytes.", nameof(data));
+        if (data.Length > FtcConstants.MaxTransferBlockSize)
+            throw new ArgumentException($"A transfer block must not exceed {FtcConstants.MaxTransferBlockSize} bytes.", nameof(data));
         // 1 byte session plus 4 bytes offset plus data plus 2 bytes CRC. A 100-byte block gives
         // 107 bytes.
         var buffer = new byte[7 + data.Length];
