@@ -154,7 +154,7 @@ public sealed class ArtNetNodeDiscoveryOperation : ArtNetOperation
         // Bounded by PortCount and both array lengths, so a short or inconsistent reply cannot
         // index past either array. With PortCount 4, PortTypes of length 4 and OutputUniverses of
         // length 2, only 2 ports are read.
-        var portCount = (ushort)Math.Min(pollReply.PortCount,
+        var portCount = Math.Min(pollReply.PortCount,
             (ushort)Math.Min(pollReply.PortTypes.Length, pollReply.OutputUniverses.Length));
 
         if (portCount == 0)

@@ -161,7 +161,7 @@ public sealed class ArtNetOneShotDiscoveryOperation : ArtNetOperation
     /// </summary>
     private static ArtNetPortAddress[] GetOutputPortAddresses(ArtPollReplyPacket pollReply)
     {
-        var portCount = (ushort)Math.Min(pollReply.PortCount,
+        var portCount = Math.Min(pollReply.PortCount,
             (ushort)Math.Min(pollReply.PortTypes.Length, pollReply.OutputUniverses.Length));
 
         if (portCount == 0)

@@ -154,8 +154,7 @@ public static class BelritoNFC
 
         // Read requested bytes plus possible padding to make length multiple of 4
         var configBytesToRead = (ushort)NextMultipleOfFour(belritoHeader.AreaConfigLength);
-        var belritoConfigBytes = new byte[0];
-        belritoConfigBytes = await nfcTag.Read(belritoHeader.AreaConfigStart, configBytesToRead);
+        var belritoConfigBytes = await nfcTag.Read(belritoHeader.AreaConfigStart, configBytesToRead);
         if (belritoConfigBytes == null)
         {
             throw new ArgumentException("BELRITO/CONFIG bytes are null");

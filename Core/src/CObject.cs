@@ -75,7 +75,7 @@ namespace Core
 		/// constructor, so each name is added once.
 		/// </summary>
 		public CObject()
-			: base((IPropertyBag)null, "")
+			: base(null, "")
 		{
 			ArchetypeProperty = this.AddCompileTimeProperty<CObject>("Archetype", null);
 			ArchetypeProperty.AddAttribute(new Internal());
@@ -95,7 +95,7 @@ namespace Core
 		}
 
 		public CObject(string name)
-			: base((IPropertyBag)null, name)
+			: base(null, name)
 		{
 			ArchetypeProperty = this.AddCompileTimeProperty<CObject>("Archetype", null);
 			ArchetypeProperty.AddAttribute(new Internal());

@@ -66,13 +66,13 @@ public class Semantic : Attribute, ISerializeAsValue<Dictionary<UInt32, Semantic
 
     public bool ContainsKey(uint key)
     {
-        return Entries.ContainsKey((uint)key);
+        return Entries.ContainsKey(key);
     }
 
     public SemanticDescription this[uint key]
     {
-        get => Entries[(uint)key];
-        set => Entries[(uint)key] = value;
+        get => Entries[key];
+        set => Entries[key] = value;
     }
 
     public bool TryGetValue(uint key, out SemanticDescription value)

@@ -25,7 +25,7 @@ public class RDMDummyDevice : CComponent, IDisposable
             // property value is still null.
             case var ftcDir when ftcDir == typeof(FTC.FTC_Directory):
                 // The dummy gets an "Update" property without a real action behind it.
-                RdmDevice.GetOrCreateProperty<CAction>("Update", (CAction)null);
+                RdmDevice.GetOrCreateProperty<CAction>("Update", null);
                 return;
         }
     }

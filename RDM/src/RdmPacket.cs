@@ -35,7 +35,7 @@ namespace RDM
             // Both the length and the checksum are measured from this position, which is where the
             // sub start code is written.
             var MessageLengthPos = w.BaseStream.Position;
-            w.Write((byte)SC_SUB_MESSAGE);
+            w.Write(SC_SUB_MESSAGE);
             var MessageLengthPos2 = w.BaseStream.Position;
             // Placeholder for the message length, patched once the end position is known.
             w.Write((byte)0x00);

@@ -18,9 +18,7 @@ namespace ArtNet.Ext
         /// <returns>Size of the value in bytes.</returns>
         public static int SizeOf(this IProperty p)
         {
-            // The cast assumes Attributes is a Registry of Attribute; any other implementation
-            // throws InvalidCastException.
-            var hintSize = ((Registry<Attribute>)p.Attributes).GetFirstOrDefault<LengthHint>();
+            var hintSize = p.Attributes.GetFirstOrDefault<LengthHint>();
             if (hintSize != null)
             {
                 // A length hint always overrides the size implied by the value type.

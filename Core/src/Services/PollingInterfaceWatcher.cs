@@ -41,7 +41,7 @@ public class PollingInterfaceWatcher<T> : InterfaceWatcherBase where T : class, 
 				where ni.OperationalStatus == OperationalStatus.Up && (ni.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 || ni.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
 				from ip in ni.GetIPProperties().UnicastAddresses
 				where ip.Address.AddressFamily == AddressFamily.InterNetwork && ip.Address.IsLocal()
-				select ((uint)ip.Address.ToInt(), ni, ip)).ToList();
+				select (ip.Address.ToInt(), ni, ip)).ToList();
 			HashSet<uint> currentKeys = discovered.Select(((uint Key, NetworkInterface, UnicastIPAddressInformation) d) => d.Key).ToHashSet();
 			ActiveInterfaces.Edit(delegate(ISourceUpdater<IUDPInterface, uint> u)
 			{

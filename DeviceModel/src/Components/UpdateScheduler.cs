@@ -154,7 +154,7 @@ public class UpdateScheduler
             foreach (var t in PendingTasks)
             {
                 var info = GetControllerInfo(t);
-                var port = ((DeviceTask)t).Universe.PortId;
+                var port = t.Universe.PortId;
 
                 if(info.TotalUpdateCount < settings.MaxUpdatesPerNode && info.GetUpdatesOnPort(port) < settings.MaxUpdatesPerPort)
                 {

@@ -400,17 +400,17 @@ namespace DeviceModel.Model
 		public Device() : this("")
 		{
 			IsDummyProperty = AddCompileTimeProperty<bool>("IsDummy", false);
-			((IProperty)IsDummyProperty).AddAttribute(new Core.Internal());
+			IsDummyProperty.AddAttribute(new Core.Internal());
 			IsLockedProperty = AddCompileTimeProperty<bool>("IsLocked", false);
-			((IProperty)IsLockedProperty).AddAttribute(new Core.Internal());
+			IsLockedProperty.AddAttribute(new Core.Internal());
 			IsCancelableProperty = AddCompileTimeProperty<bool>("IsCancelable", false);
-			((IProperty)IsCancelableProperty).AddAttribute(new Core.Internal());
+			IsCancelableProperty.AddAttribute(new Core.Internal());
 			IsTimedOutProperty = AddCompileTimeProperty<bool>("IsTimedOut", false);
-			((IProperty)IsTimedOutProperty).AddAttribute(new Core.Internal());
-			ActiveTaskProperty = AddCompileTimeProperty<DeviceTask>("ActiveTask", (DeviceTask?)null);
-			((IProperty)ActiveTaskProperty).AddAttribute(new Core.Internal());
+			IsTimedOutProperty.AddAttribute(new Core.Internal());
+			ActiveTaskProperty = AddCompileTimeProperty<DeviceTask>("ActiveTask", null);
+			ActiveTaskProperty.AddAttribute(new Core.Internal());
 			RdmUidProperty = AddCompileTimeProperty<RdmUid>("RdmUid", new RdmUid());
-			RdmVersionProperty = AddCompileTimeProperty<Version>("RdmVersion", (Version?)null);
+			RdmVersionProperty = AddCompileTimeProperty<Version>("RdmVersion", null);
 			DeviceModelIdProperty = AddCompileTimeProperty<ushort>("DeviceModelId", (ushort)0);
 			ProductCategoryProperty = AddCompileTimeProperty<ProductCategory>("ProductCategory", ProductCategory.NOT_DECLARED);
 			SoftwareVersionProperty = AddCompileTimeProperty<FirmwareVersion>("SoftwareVersion", new FirmwareVersion
@@ -420,25 +420,25 @@ namespace DeviceModel.Model
 			DmxStartAddressProperty = AddCompileTimeProperty<ushort>("DmxStartAddress", (ushort)0);
 			IdentifyProperty = AddCompileTimeProperty<bool>("Identify", false);
 			SensorCountProperty = AddCompileTimeProperty<byte>("SensorCount", (byte)0);
-			((IProperty)SensorCountProperty).AddAttribute(new Core.Internal());
+			SensorCountProperty.AddAttribute(new Core.Internal());
 			SubDeviceCountProperty = AddCompileTimeProperty<ushort>("SubDeviceCount", (ushort)0);
-			((IProperty)SubDeviceCountProperty).AddAttribute(new Core.Internal());
+			SubDeviceCountProperty.AddAttribute(new Core.Internal());
 		}
 
 		public Device(string name = "") : base(name)
 		{
 			IsDummyProperty = AddCompileTimeProperty<bool>("IsDummy", false);
-			((IProperty)IsDummyProperty).AddAttribute(new Core.Internal());
+			IsDummyProperty.AddAttribute(new Core.Internal());
 			IsLockedProperty = AddCompileTimeProperty<bool>("IsLocked", false);
-			((IProperty)IsLockedProperty).AddAttribute(new Core.Internal());
+			IsLockedProperty.AddAttribute(new Core.Internal());
 			IsCancelableProperty = AddCompileTimeProperty<bool>("IsCancelable", false);
-			((IProperty)IsCancelableProperty).AddAttribute(new Core.Internal());
+			IsCancelableProperty.AddAttribute(new Core.Internal());
 			IsTimedOutProperty = AddCompileTimeProperty<bool>("IsTimedOut", false);
-			((IProperty)IsTimedOutProperty).AddAttribute(new Core.Internal());
-			ActiveTaskProperty = AddCompileTimeProperty<DeviceTask>("ActiveTask", (DeviceTask?)null);
-			((IProperty)ActiveTaskProperty).AddAttribute(new Core.Internal());
+			IsTimedOutProperty.AddAttribute(new Core.Internal());
+			ActiveTaskProperty = AddCompileTimeProperty<DeviceTask>("ActiveTask", null);
+			ActiveTaskProperty.AddAttribute(new Core.Internal());
 			RdmUidProperty = AddCompileTimeProperty<RdmUid>("RdmUid", new RdmUid());
-			RdmVersionProperty = AddCompileTimeProperty<Version>("RdmVersion", (Version?)null);
+			RdmVersionProperty = AddCompileTimeProperty<Version>("RdmVersion", null);
 			DeviceModelIdProperty = AddCompileTimeProperty<ushort>("DeviceModelId", (ushort)0);
 			ProductCategoryProperty = AddCompileTimeProperty<ProductCategory>("ProductCategory", ProductCategory.NOT_DECLARED);
 			SoftwareVersionProperty = AddCompileTimeProperty<FirmwareVersion>("SoftwareVersion", new FirmwareVersion
@@ -448,12 +448,12 @@ namespace DeviceModel.Model
 			DmxStartAddressProperty = AddCompileTimeProperty<ushort>("DmxStartAddress", (ushort)0);
 			IdentifyProperty = AddCompileTimeProperty<bool>("Identify", false);
 			SensorCountProperty = AddCompileTimeProperty<byte>("SensorCount", (byte)0);
-			((IProperty)SensorCountProperty).AddAttribute(new Core.Internal());
+			SensorCountProperty.AddAttribute(new Core.Internal());
 			SubDeviceCountProperty = AddCompileTimeProperty<ushort>("SubDeviceCount", (ushort)0);
-			((IProperty)SubDeviceCountProperty).AddAttribute(new Core.Internal());
+			SubDeviceCountProperty.AddAttribute(new Core.Internal());
 			// The handler that saves an archetype runs whenever DiscoveryCompleted is invoked.
 			DiscoveryCompleted += new Action(DiscoveryComplete);
-			((IConnectableCache<IProperty, string>)base.Properties).Connect()
+			base.Properties.Connect()
 				.OnItemAdded(new Action<IProperty>(OnPropertyAdded))
 				.Subscribe()
 				.DisposeWith(Disposables);
@@ -503,13 +503,13 @@ namespace DeviceModel.Model
 
 		protected async Task OnCreateTickedClicked()
 		{
-			Core.Log.Debug($"Create ticket action triggered for device {((PropertyBag)this).Name} ({RdmUid}).");
+			Core.Log.Debug($"Create ticket action triggered for device {Name} ({RdmUid}).");
 		}
 
 		protected void OnPropertyAdded(IProperty p)
 		{
 			// Only a non-null FTCDirectory property is tied to the visibility setting.
-			if (!(p.Name == "FTCDirectory") || (object)p.Value == null)
+			if (!(p.Name == "FTCDirectory") || p.Value == null)
 			{
 				return;
 			}
@@ -530,7 +530,7 @@ namespace DeviceModel.Model
 				{
 					// A clone is registered rather than the live device; failures are logged so
 					// discovery is not aborted.
-					RegisterAsArchetype((CObject)Cloner.Clone(this));
+					RegisterAsArchetype(Cloner.Clone(this));
 				}
 				catch (Exception ex)
 				{
@@ -565,7 +565,7 @@ namespace DeviceModel.Model
 			}
 			catch (TaskCanceledException)
 			{
-				Core.Log.Write("Device " + ((PropertyBag)this).Name + ": active task was cancelled.", ((object)RdmUid).ToString());
+				Core.Log.Write("Device " + Name + ": active task was cancelled.", RdmUid.ToString());
 				// ActiveTask is cleared on failure or cancellation but kept after success, so a
 				// finished task can still be inspected.
 				ActiveTask = null;
@@ -574,7 +574,7 @@ namespace DeviceModel.Model
 			catch (Exception innerException)
 			{
 				ActiveTask = null;
-				throw new Exception("Active task on device " + ((PropertyBag)this).Name + " threw an exception.", innerException);
+				throw new Exception("Active task on device " + Name + " threw an exception.", innerException);
 			}
 			finally
 			{
@@ -586,7 +586,7 @@ namespace DeviceModel.Model
 		{
 			if (ActiveTask == null)
 			{
-				Core.Log.Write("Device " + ((PropertyBag)this).Name + ": no active task to cancel.");
+				Core.Log.Write("Device " + Name + ": no active task to cancel.");
 				return;
 			}
 			// Only signals the task; RunTask observes the cancellation and clears state.

@@ -108,7 +108,7 @@ namespace DeviceModel.Model
         protected void Setup()
         {
             this.Devices.Connect()
-                .QueryWhenChanged(query => (uint)(DevicesFound = (uint)Devices.Items.Count()))
+                .QueryWhenChanged(query => DevicesFound = (uint)Devices.Items.Count())
                 .Subscribe()
                 .DisposeWith(Disposables);
 

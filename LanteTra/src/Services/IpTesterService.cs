@@ -327,7 +327,7 @@ public sealed partial class IpTesterService
         port.LooksLikeIpTester
         || (port.VendorId.HasValue
             && port.ProductId.HasValue
-            && IpTesterDiscovery.KnownUsbIds.Contains(((ushort VendorId, ushort ProductId))(port.VendorId.Value, port.ProductId.Value)));
+            && IpTesterDiscovery.KnownUsbIds.Contains((port.VendorId.Value, port.ProductId.Value)));
 
     void SetConnected(string? portName)
     {

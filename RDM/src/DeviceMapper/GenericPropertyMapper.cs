@@ -29,7 +29,7 @@ public class GenericPropertyMapper : IPDMapper, IDescriptionMapper
         if (get_response.PIDDefinition.HasDescription)
         {
             // have the property request a description later.
-            var s = clone.Attributes.GetOrCreate<Semantic>();
+            clone.Attributes.GetOrCreate<Semantic>();
         }
 
         target.SetOrAddProperty( clone,changedSource );

@@ -15,7 +15,7 @@ public class ModelDescriptionMapper : IPDMapper
     {
         var desc =(string) get_response[ "DeviceModelDescription" ];
 
-        (( IPropertyBag ) target).Name = desc;
+        target.Name = desc;
     }
     public void MapFrom(IRDMDevice source, PDSection set_request)
     {

@@ -44,8 +44,7 @@ public static class CObjectExt
 		using MemoryStream memoryStream = new();
 		using BinaryWriter b = new(memoryStream);
 		o.ToBinaryWithLength(b);
-		var a = memoryStream.ToArray();
-		return a;
+		return memoryStream.ToArray();
 	}
 
 	public static T FromBinary<T> ( this T o, byte[] test_bytes )

@@ -104,11 +104,11 @@ public static class FTC_SessionExt
 			{
 				ushort wrongcrc = Misc.Scramble( crc );
 				Log.Warning( $"Altering whole file crc from {crc} to {wrongcrc}." );
-				ftc_initiate[ "FileCRC" ] = ( ushort ) wrongcrc;
+				ftc_initiate[ "FileCRC" ] = wrongcrc;
 			}
 			else
 			{
-				ftc_initiate[ "FileCRC" ] = ( ushort ) crc;
+				ftc_initiate[ "FileCRC" ] = crc;
 
 			}
 		}
@@ -153,7 +153,7 @@ public static class FTC_SessionExt
 	public static PDSection CreateSetTransferUpload ( this FTC_Session session, int sessionId, uint currentOffset, byte[] data, bool sendWrongCrc = false)
 	{
 		var ftc_transfer_upload = PIDDefinition.Get( session.FTCDirectory.API.FTC_TRANSFER_UPLOAD ).CreateSetRequest();
-		ftc_transfer_upload[ "SessionId" ] = ( int ) sessionId;
+		ftc_transfer_upload[ "SessionId" ] = sessionId;
 		ftc_transfer_upload[ "DataOffset" ] = currentOffset;
 		ftc_transfer_upload[ "FileData" ] = new ByteData( data );
 		ushort packet_crc = ftc_transfer_upload.CalculateCRC();
@@ -270,7 +270,7 @@ public static class FTC_SessionExt
 	}
 
 
-	public static async Task<PDSection> Transfer_Download ( this FTC_Session session, byte sessionId, int max_retries = (int)FTC_RETRIES, CancellationToken c = default )
+	public static async Task<PDSection> Transfer_Download ( this FTC_Session session, byte sessionId, int max_retries = FTC_RETRIES, CancellationToken c = default )
 	{
 		FTC_DownloadCommand cmd = FTC_DownloadCommand.FTC_TD_GET_NEXT_PACKET;
 		int retry = 0;
@@ -357,7 +357,7 @@ public static class FTC_SessionExt
 		var ftc_cancel = PIDDefinition.Get( session.FTCDirectory.API.FTC_CANCEL ).CreateSetRequest();
 		ftc_cancel[ "SessionId" ] = sessionId;
 		var TransferUploadTimeout = CModules.Get<RDMModule>().Settings.FTCTimeoutInterval;
-		var ftc_cancel_response = await session.Device.GetComponent< IRDMDeviceLine>().RDMRequest( ftc_cancel, TransferUploadTimeout, FTC_RETRIES, c );
+		await session.Device.GetComponent< IRDMDeviceLine>().RDMRequest( ftc_cancel, TransferUploadTimeout, FTC_RETRIES, c );
 		// we don't care about the response status of the cancel request. We just execute it.
 	}
 }

@@ -68,7 +68,7 @@ public class FTC_AsyncUpload : FTC_Upload_Common
 
     public FTC_AsyncUpload(UpdateTask ut, bool applyUpdate) : base(ut, applyUpdate)
     {
-        UPLOAD_TIMEOUT    = (uint)CModules.Get<RDMModule>().Settings.FTCTimeoutInterval;
+        UPLOAD_TIMEOUT    = CModules.Get<RDMModule>().Settings.FTCTimeoutInterval;
         MAX_RETRY_COUNT   = CModules.Get<RDMModule>().Settings.AsyncFTCRetryCount;
     }
 

@@ -27,7 +27,7 @@ public class FTC_SyncUpload : FTC_Upload_Common
 
             // The test fault hits only the block whose index equals InvalidPacketCrcIndex, e.g.
             // with 512-byte blocks index 3 is the block at offset 1536.
-            bool breakPacketCrc = FTCDirectory.Tests.InvalidPacketCrcTest && (uint)(uploadOffset / Parameters.TransferBlockSize) == FTCDirectory.Tests.InvalidPacketCrcIndex;
+            bool breakPacketCrc = FTCDirectory.Tests.InvalidPacketCrcTest && uploadOffset / Parameters.TransferBlockSize == FTCDirectory.Tests.InvalidPacketCrcIndex;
 
             // The 3 is passed through to Transfer_Upload along with the token; the loop only moves
             // on once this await completes.

@@ -171,7 +171,7 @@ namespace Core.Misc.DynamicData
 		/// list size.
 		/// </summary>
 		public T this[int index] { get => SourceList.Items[index]; set { SetParent(value); SourceList.Edit(l => l[index] = value); } }
-		object IList.this[int index] { get => (object)SourceList.Items[index]; set => this[index] = (T)value; }
+		object IList.this[int index] { get => SourceList.Items[index]; set => this[index] = (T)value; }
 
 		public bool IsReadOnly => false;
 		public bool IsFixedSize => false;

@@ -44,7 +44,7 @@ namespace Core.Serializer.Json
 
                 // CObject types are built through CObject.Create instead of a plain constructor.
                 if (typeof(CObject).IsAssignableFrom(t))
-                    o = (IPropertyBag)CObject.Create(t);
+                    o = CObject.Create(t);
                 else
                     o = TypeExt.CreateInstance<IPropertyBag>(t);
 

@@ -11,7 +11,7 @@ public static class PDSectionExt
     {
         var crc16 = new CRC16();
 
-        var data = ((PropertyBag)m).ToBinary();
+        var data = m.ToBinary();
         // The last two bytes are left out of the checksum, since they are presumably the CRC field
         // itself.
         for (int i = 0; i < data.Length - 2; i++)

@@ -36,7 +36,7 @@ public class SoftwareVersionLabel : PIDDefinition
         {
             // Null until a reply sets it.
             SoftwareVersionLabelProperty = AddCompileTimeProperty(nameof(SoftwareVersionLabel), (string)null!);
-            ((IProperty)SoftwareVersionLabelProperty).AddAttribute(new LengthHint(32));
+            SoftwareVersionLabelProperty.AddAttribute(new LengthHint(32));
         }
     }
 }

@@ -63,7 +63,7 @@ public class WirelessBlePinState : PIDDefinition
             // The MapTo attribute is also attached to the property object at runtime, so code that
             // reads the property's own attributes sees the mapping too.
             WirelessBlePinStateProperty = AddCompileTimeProperty<ToggleState>("WirelessBlePinState", default(ToggleState));
-            ((Core.IProperty)WirelessBlePinStateProperty).AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
+            WirelessBlePinStateProperty.AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
         }
     }
 }

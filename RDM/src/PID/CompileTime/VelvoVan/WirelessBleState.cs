@@ -63,7 +63,7 @@ public class WirelessBleState : PIDDefinition
             // The mapping is attached to the property object as well as to the accessor; the
             // SetRequest side carries no mapping.
             WirelessBleStateProperty = AddCompileTimeProperty<ToggleState>("WirelessBleState", default(ToggleState));
-            ((Core.IProperty)WirelessBleStateProperty).AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
+            WirelessBleStateProperty.AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
         }
     }
 }

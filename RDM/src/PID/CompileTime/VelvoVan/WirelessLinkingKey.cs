@@ -61,7 +61,7 @@ public class WirelessLinkingKey : PIDDefinition
         public GetResponse()
         {
             WirelessLinkingKeyProperty = AddCompileTimeProperty<uint>("WirelessLinkingKey", 0u);
-            ((Core.IProperty)WirelessLinkingKeyProperty).AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
+            WirelessLinkingKeyProperty.AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
         }
     }
 }

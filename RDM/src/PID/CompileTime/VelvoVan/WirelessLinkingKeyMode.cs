@@ -63,7 +63,7 @@ public class WirelessLinkingKeyMode : PIDDefinition
         public GetResponse()
         {
             WirelessLinkingKeyModeProperty = AddCompileTimeProperty<EWirelessLinkingKeyMode>("WirelessLinkingKeyMode", default(EWirelessLinkingKeyMode));
-            ((Core.IProperty)WirelessLinkingKeyModeProperty).AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
+            WirelessLinkingKeyModeProperty.AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
         }
     }
 }

@@ -64,7 +64,7 @@ public class WirelessLinkingKeyUniCRMX : PIDDefinition
         public GetResponse()
         {
             UniversumCRMXProperty = AddCompileTimeProperty<EWirelessLinkingKeyUniCRMX>("UniversumCRMX", default(EWirelessLinkingKeyUniCRMX));
-            ((Core.IProperty)UniversumCRMXProperty).AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
+            UniversumCRMXProperty.AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
         }
     }
 }

@@ -64,7 +64,7 @@ public class WirelessLinkingKeyUniCRMX2 : PIDDefinition
         public GetResponse()
         {
             UniversumCRMX2Property = AddCompileTimeProperty<EWirelessLinkingKeyUniCRMX2>("UniversumCRMX2", default(EWirelessLinkingKeyUniCRMX2));
-            ((Core.IProperty)UniversumCRMX2Property).AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
+            UniversumCRMX2Property.AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
         }
     }
 }

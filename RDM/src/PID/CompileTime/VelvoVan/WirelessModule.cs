@@ -63,7 +63,7 @@ public class WirelessModule : PIDDefinition
         public GetResponse()
         {
             WirelessModuleProperty = AddCompileTimeProperty<EWirelessModuleType>("WirelessModule", default(EWirelessModuleType));
-            ((Core.IProperty)WirelessModuleProperty).AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
+            WirelessModuleProperty.AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
         }
     }
 }

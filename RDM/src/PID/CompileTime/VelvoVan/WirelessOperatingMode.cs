@@ -64,7 +64,7 @@ public class WirelessOperatingMode : PIDDefinition
         public GetResponse()
         {
             WirelessOperationModeProperty = AddCompileTimeProperty<EWirelessOperationMode>("WirelessOperationMode", default(EWirelessOperationMode));
-            ((Core.IProperty)WirelessOperationModeProperty).AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
+            WirelessOperationModeProperty.AddAttribute(new MapToAttribute("WirelessModule", typeof(DeviceMapper.WirelessDmxModule)));
         }
     }
 }
