@@ -37,7 +37,7 @@ public readonly struct RdmUid(ushort manufacturerId, uint deviceId) : IEquatable
 		// Only the first 6 bytes are read; longer spans are accepted.
 		if (data.Length < Size)
 		{
-			throw new ArgumentException("Data must be at least 6 bytes.", nameof(data));
+			throw new ArgumentException($"Data must be at least {Size} bytes.", nameof(data));
 		}
 
 		// Manufacturer in the first two bytes, device in the next four, all big-endian; e.g. 00 01
@@ -55,7 +55,7 @@ public readonly struct RdmUid(ushort manufacturerId, uint deviceId) : IEquatable
 	{
 		if (destination.Length < Size)
 		{
-			throw new ArgumentException("Destination must be at least 6 bytes.", nameof(destination));
+			throw new ArgumentException($"Destination must be at least {Size} bytes.", nameof(destination));
 		}
 
 		BinaryPrimitives.WriteUInt16BigEndian(destination, ManufacturerId);

@@ -266,7 +266,7 @@ public static class FTC_SessionExt
 			return ftc_transfer_download_response;// we got the next file packet
 		}
 
-		throw new FatalException( "FTC_TransferDownload: Granted additional time for 3 retries. Device still asking for more." );
+		throw new FatalException( $"FTC_TransferDownload: Granted additional time for {FTC_RETRIES} retries. Device still asking for more." );
 	}
 
 

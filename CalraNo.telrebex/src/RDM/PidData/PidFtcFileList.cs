@@ -33,7 +33,7 @@ public sealed class PidFtcFileList(string name) : PidDataElement(name)
         // A partial trailing entry rejects the whole payload. An empty payload gives no entries.
         if ((bytes.Length % EntrySize) != 0)
         {
-            throw new ArgumentException("FTC_FILELIST payload length is not a multiple of 43 bytes.");
+            throw new ArgumentException($"FTC_FILELIST payload length is not a multiple of {EntrySize} bytes.");
         }
 
         // With six or more entries (258 bytes or more) the byte cast wraps, so Length does not
