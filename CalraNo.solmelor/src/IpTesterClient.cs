@@ -788,12 +788,12 @@ public sealed class IpTesterClient : IDisposable {
         // another 'I', the second one becomes the new candidate, so a marker right after a stray
         // 'I' is still found.
         while (true) {
-            if (b != (byte) 'I') {
+            if (b != ProtocolConstants.FrameHeader0) {
                 b = await ReadByteAsync( stream, deadline, cancellationToken ).ConfigureAwait( false );
                 continue;
             }
             var next = await ReadByteAsync( stream, deadline, cancellationToken ).ConfigureAwait( false );
-            if (next == (byte) 'P') {
+            if (next == ProtocolConstants.FrameHeader1) {
                 break;
             }
             // The non-'P' byte might itself be the 'I' of a real marker, so it is tested again
@@ -802,16 +802,16 @@ public sealed class IpTesterClient : IDisposable {
         }
 
         // Read the rest of the fixed header, then the payload and the trailing bytes.
-        var fixedHeader = new byte[6];
+        var fixedHeader = new byte[ProtocolConstants.FixedHeaderBytes];
         await ReadExactAsync( stream, fixedHeader, deadline, cancellationToken ).ConfigureAwait( false );
         var payloadLength = (fixedHeader[4] << 8) | fixedHeader[5];
 
         // A frame is the 2-byte marker, the 6-byte fixed header, the payload and 4 trailing bytes,
         // so 12 bytes plus the payload. For example, a 16-byte payload gives a 28-byte frame.
         // Bytes 4 and 5 of the fixed header carry the payload length, high byte first.
-        var rawBytes = new byte[12 + payloadLength];
-        rawBytes[0] = 0x49;
-        rawBytes[1] = 0x50;
+        var rawBytes = new byte[ProtocolConstants.FrameOverheadBytes + payloadLength];
+        rawBytes[0] = ProtocolConstants.FrameHeader0;
+        rawBytes[1] = ProtocolConstants.FrameHeader1;
         fixedHeader.CopyTo( rawBytes, 2 );
         // The marker and header are already in place, so only the payload and the trailing bytes
         // are read, starting at index 8.

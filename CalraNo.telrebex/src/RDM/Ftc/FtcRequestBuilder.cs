@@ -12,7 +12,7 @@ public static class FtcRequestBuilder
     /// leading file bytes at 10, whole-file CRC at 26 and packet CRC at 28. For a 10-byte file,
     /// bytes 20 to 25 stay zero.
     /// </summary>
-    public static byte[] BuildInitiateSet(byte sessionId, byte fileId, FtcTransferFlags transferFlags, ReadOnlySpan<byte> fileData, ushort ftcVersion = 3)
+    public static byte[] BuildInitiateSet(byte sessionId, byte fileId, FtcTransferFlags transferFlags, ReadOnlySpan<byte> fileData, ushort ftcVersion = FtcConstants.FtcVersion)
     {
         var buffer = new byte[30];
         buffer[0] = sessionId;
@@ -33,7 +33,7 @@ public static class FtcRequestBuilder
     /// <summary>
     /// Six bytes with no CRC. Byte 0 is left zero because no session exists yet.
     /// </summary>
-    public static byte[] BuildInitiateGet(byte fileId, FtcTransferFlags transferFlags, ushort ftcVersion = 3)
+    public static byte[] BuildInitiateGet(byte fileId, FtcTransferFlags transferFlags, ushort ftcVersion = FtcConstants.FtcVersion)
     {
         byte[] buffer = { 0x00, fileId, 0x00, 0x00, 0x00, 0x00 };
         BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(2), ftcVersion);
