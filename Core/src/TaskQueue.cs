@@ -24,11 +24,7 @@ public class TaskQueue
         // The wrapper never throws; failures from the generator surface only on the returned task,
         // so a consumer loop survives them.
         Func<Task> job = async () => { try { await taskGenerator(); result.TrySetResult(true); } catch (Exception e) { result.TrySetException(e); } };
-        lock (PendingCancels)
-        {
-            PendingCancels[job] = () => result.TrySetCanceled();
-            AsyncQueue.Enqueue(job, id, replace);
-        }
+        Add(job, () => result.TrySetCanceled(), id, replace);
         return result.Task;
     }
 
@@ -37,12 +33,17 @@ public class TaskQueue
         var result = new TaskCompletionSource<R>();
         // This overload has no id, so it is always queued and never replaced.
         Func<Task> job = async () => { try {var r = await taskGenerator(); result.TrySetResult(r); } catch (Exception e) { result.TrySetException(e); } };
+        Add(job, () => result.TrySetCanceled());
+        return result.Task;
+    }
+
+    private void Add(Func<Task> job, Action cancel, string id = "", bool replace = false)
+    {
         lock (PendingCancels)
         {
-            PendingCancels[job] = () => result.TrySetCanceled();
-            AsyncQueue.Enqueue(job);
+            PendingCancels[job] = cancel;
+            AsyncQueue.Enqueue(job, id, replace);
         }
-        return result.Task;
     }
 
     /// <summary>

@@ -161,7 +161,7 @@ namespace AvaloniaCommon.Controls
             // Clearing before adding keeps only the current filter's categories; AddRange alone
             // would accumulate entries from every earlier value.
             this.CategoryFilters.Clear();
-            this.CategoryFilters.AddRange(this.CategoryFilter.Split(",", StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0));
+            this.CategoryFilters.AddRange(this.CategoryFilter.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
             this.OnViewModelChanged();
         }
         

@@ -90,10 +90,8 @@ namespace Core.Net
             }
             catch (SocketException)
             {
-                // A reset or aborted receive drops this datagram; re-arm unless the socket is gone.
-                try { ReceiveSocket?.BeginReceive(new AsyncCallback(OnUdpReceived), null!); }
-                catch (ObjectDisposedException) { }
-                return;
+                // A reset or aborted receive drops this datagram; the loop re-arms below.
+                message = [];
             }
 
             // Empty datagrams are dropped and never published.
