@@ -119,9 +119,9 @@ namespace CalraNo.zalleria
             this.PID = inpPID;
             if (PIDMap.ContainsKey(inpPID))
             {
-                // The shared map list is used directly, so filling this instance changes the
-                // element values seen by every other instance of the same type.
-                this.DataElements = PIDMap[inpPID];
+                // Fresh elements, as FromBytes makes them, keep the shared template objects in
+                // PIDMap unchanged.
+                this.DataElements = PIDMap[inpPID].Select(item => (PIDDataElement)Activator.CreateInstance(item.GetType(), item.Name)!).ToList();
             }
             else
             {

@@ -23,7 +23,7 @@ public static class Cloner
     /// <summary>
     /// Clone the given object. Uses a new ReflectionCloner to do the work.
     /// </summary>
-    public static T? Clone<T>(T source, bool deepClone = false) where T : class
+    public static T? Clone<T>(T source, bool deepClone = true) where T : class
     {
         // A fresh cloner per call keeps its object map from mixing separate clone operations.
         var cloner = new ReflectionCloner();

@@ -55,6 +55,24 @@ public class FtcUploadTests
         // The transfer completes; the line then stops the session at the commit.
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         Assert.Equal(TaskStatus.RanToCompletion, session.TransferComplete.Status);
+        Assert.True(session.UploadComplete.IsCanceled);
+    }
+
+    [Fact]
+    public async Task Invalid_file_crc_test_passes_when_the_device_reports_the_crc_error()
+    {
+        var (device, directory, line) = DeviceWithSlot(FTC_Responder_Capabilities.Accept_Upload);
+        directory.Tests.InvalidFileCrcTest = true;
+        line.BlockSize = 16;
+        // The device reports the altered CRC it was sent for "123456789" (0x29B1) and the CRC error.
+        line.CommitStatus = FTC_ResponseStatus.FTC_RS_FILE_CRC_ERROR;
+        line.CommitCrc = RDM.Misc.Scramble(0x29B1);
+        UpdateTask upload = new(device, "123456789"u8.ToArray());
+        FTC_Upload session = upload.Target.CreateUploadSession(upload, UploadMode.ASYNC);
+
+        _ = directory.StartSession(session);
+
+        Assert.True(await session.UploadComplete.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]
@@ -102,7 +120,8 @@ public class FtcUploadTests
     /// <summary>
     /// Answers GET FTC_INITIATE with "no session" and keeps the SET FTC_INITIATE. Without a BlockSize it stops the
     /// session there; with one it accepts the transfer, acknowledges each uploaded block, serves DeviceFile as one
-    /// download packet with DeviceFileCrc as its file CRC, and stops the session at the commit.
+    /// download packet with DeviceFileCrc as its file CRC, and stops the session at the commit unless a CommitStatus
+    /// is set, which it answers with CommitCrc.
     /// Other requests are recorded and answered with an empty reply, PersonalityCount for DMX_PERSONALITY.
     /// </summary>
     public class RecordingLine : CComponent, IRDMDeviceLine
@@ -111,6 +130,8 @@ public class FtcUploadTests
         public byte BlockSize;
         public byte[] DeviceFile = [];
         public uint DeviceFileCrc;
+        public FTC_ResponseStatus? CommitStatus;
+        public ushort CommitCrc;
         public byte PersonalityCount;
         public List<PDSection> Requests = [];
         private readonly Subject<IRDMPacket> responses = new();
@@ -138,6 +159,10 @@ public class FtcUploadTests
                     response["ResponseData"] = DeviceFileCrc;
                     response["Data"] = new ByteData(DeviceFile);
                     response["PacketCRC"] = response.CalculateCRC();
+                    return Task.FromResult(response);
+                case (ParameterId.FTC_COMMIT, _) when CommitStatus != null:
+                    response["ResponseStatus"] = CommitStatus;
+                    response["CalculatedFileCRC"] = CommitCrc;
                     return Task.FromResult(response);
             }
             if (rdmRequest.Pid == ParameterId.FTC_INITIATE)

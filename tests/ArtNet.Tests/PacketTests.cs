@@ -55,6 +55,20 @@ public class PacketTests
     }
 
     [Fact]
+    public void ArtAddress_sends_its_switches_names_and_command()
+    {
+        var address = new ArtAddress { NetSwitch = 0x81, BindIndex = 1, SubSwitch = 0x82, AcnPriority = 100, Command = ArtAddressCommand.AcClearOp1 };
+        address.PortName[0] = (byte)'N';
+        address.SwOut[0] = 0x83;
+
+        // Header (10), version (2), switches (2), port name (18), long name (64), SwIn, SwOut, then SubSwitch, priority, command.
+        byte[] data = address.Data;
+        Assert.Equal(107, data.Length);
+        Assert.Equal(new byte[] { 0, 14, 0x81, 1, (byte)'N' }, data[10..15]);
+        Assert.Equal(new byte[] { 0x83, 0, 0, 0, 0x82, 100, 0x90 }, data[100..107]);
+    }
+
+    [Fact]
     public void ArtRdm_carries_an_RDM_response_with_its_parameter_data()
     {
         var pd = (DmxStartAdress.GetResponse)PIDDefinition.Get(ParameterId.DMX_START_ADDRESS).Create(RDMCommandClass.GET_RESPONSE);

@@ -6,6 +6,9 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Core;
+using DeviceModel;
+using RDM;
 using ReactiveUI.Avalonia;
 using Xunit;
 
@@ -38,6 +41,19 @@ public sealed class ControlTests
 public class TestApp : Application
 {
     public static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+
+    class TestProject : CProject { }
+    class TestApplication : CApplication<TestApplication, TestProject> { }
+    static Task? modules;
+
+    /// <summary>Starts the application object, then the modules, once, as the program does.</summary>
+    public static Task StartModules() => modules ??= Start();
+
+    static async Task Start()
+    {
+        _ = TestApplication.Instance;
+        await CModules.Initialize(typeof(CoreModule), typeof(RDMModule), typeof(DeviceModelModule), typeof(AvaloniaCommonModule));
+    }
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI(_ => { });
 

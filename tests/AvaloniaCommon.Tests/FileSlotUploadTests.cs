@@ -21,14 +21,10 @@ namespace AvaloniaCommon.Tests;
 /// <summary>A firmware upload started from a file slot's view model (its Upload command), as the FTC directory inspector offers it.</summary>
 public sealed class FileSlotUploadTests
 {
-    class TestProject : CProject { }
-    class TestApplication : CApplication<TestApplication, TestProject> { }
-
     [Fact]
     public Task Upload_advances_the_session_the_status_window_shows() => TestApp.Session.Dispatch(async () =>
     {
-        _ = TestApplication.Instance;
-        await CModules.Initialize(typeof(CoreModule), typeof(RDMModule), typeof(DeviceModelModule), typeof(AvaloniaCommonModule));
+        await TestApp.StartModules();
         Device device = CObject.Create<Device>();
         device.IsDummy = true;
         FTC_Directory directory = CObject.Create<FTC_Directory>();
@@ -59,6 +55,14 @@ public sealed class FileSlotUploadTests
         await shown!.FTCSession.Cancel();
         await upload;
         File.Delete(PickedFile.FileName);
+
+        // Once the window is closed, its log takes no more messages.
+        shown.Close();
+        var log = ((FTC_SessionViewModel)shown.FTCSession.ViewModel).LogMessages;
+        int count = log.Count;
+        Log.Write("After the window closed.");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(count, log.Count);
         return progress.Value;
     }, CancellationToken.None);
 

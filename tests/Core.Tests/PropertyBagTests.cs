@@ -61,12 +61,26 @@ public class PropertyBagTests
         Modules.Start();
         var source = new Booking { At = new DateTime(2024, 5, 1, 20, 0, 0), Price = 12.50m, Length = TimeSpan.FromMinutes(90) };
 
-        var clone = Cloner.Clone(source, true)!;
+        // Deep by default.
+        var clone = Cloner.Clone(source)!;
 
         // DateTime, decimal and TimeSpan members are copied by value.
         Assert.NotSame(source, clone);
         Assert.Equal(source.At, clone.At);
         Assert.Equal(12.50m, clone.Price);
         Assert.Equal(TimeSpan.FromMinutes(90), clone.Length);
+    }
+
+    [Fact]
+    public void KeySubscriberSeesValuesAddedAfterItsLastOneWasRemoved()
+    {
+        var objects = new Core.Misc.DynamicData.CMultiDictionary<string, string>();
+        var seen = DynamicData.ObservableListEx.AsObservableList(objects.Connect("fixture"));
+
+        objects.Add("fixture", "W300");
+        objects.Remove("fixture", "W300");
+        objects.Add("fixture", "W600");
+
+        Assert.Equal(["W600"], seen.Items);
     }
 }

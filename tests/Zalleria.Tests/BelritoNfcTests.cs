@@ -53,4 +53,16 @@ public class BelritoNfcTests
             nfc.CloseSession();
         }
     }
+
+    [Fact]
+    public void PidsOfOneTypeKeepTheirOwnValues()
+    {
+        var first = new GenericPID(PIDType.DEVICE_LABEL);
+        var second = new GenericPID(PIDType.DEVICE_LABEL);
+
+        first.FillDataElementsFromBytes("Lamp"u8);
+
+        Assert.Equal("Lamp", first.DataElements[0].ValueToString());
+        Assert.NotEqual("Lamp", second.DataElements[0].ValueToString());
+    }
 }

@@ -11,22 +11,27 @@ namespace ArtNet.Packets
 		public byte AcnPriority;
 		public ArtAddressCommand Command;
 		public byte[] PortName = new byte[18];
-		/// <summary>
-		/// Hides the base ProtVer constant; this 64-byte array is written in place of the 2-byte
-		/// version field.
-		/// </summary>
-		public new byte[] ProtVer = new byte[64];
+		public byte[] LongName = new byte[64];
 		public byte[] SwIn = new byte[4];
 		public byte[] SwOut = new byte[4];
 
 		/// <summary>
-		/// Only the header and ProtVer are written; the other fields never reach the wire.
+		/// Fields in Art-Net order after the header: version, switches, names, port switches, command.
 		/// </summary>
 		protected override void Compile(NetworkWriter w)
 		{
 			base.Compile(w);
 
 			w.Write(ProtVer);
+			w.Write(NetSwitch);
+			w.Write(BindIndex);
+			w.Write(PortName);
+			w.Write(LongName);
+			w.Write(SwIn);
+			w.Write(SwOut);
+			w.Write(SubSwitch);
+			w.Write(AcnPriority);
+			w.Write((byte)Command);
 		}
 	}
 }

@@ -25,7 +25,8 @@ public class PropertyBagInspector : PropertyInspector
         // A property whose value is not an IPropertyBag yields a null bag, and the group stays
         // hidden.
         IPropertyBag? currentBag = p.Value as IPropertyBag;
-        HashSet<string>? categoryFilters = inspector?.CategoryFilters;
+        // Without a parent inspector no filter is set, and every property passes.
+        HashSet<string>? categoryFilters = inspector?.CategoryFilters ?? new HashSet<string>();
 
         TextBlock headline = new()
         {
@@ -115,8 +116,7 @@ public class PropertyBagInspector : PropertyInspector
 
     private static bool MatchesFilters(IProperty property, HashSet<string>? categoryFilters)
     {
-        // With no filter set nothing matches, so the group stays hidden; an empty set matches
-        // every property.
+        // An empty set matches every property.
         if (categoryFilters == null) return false;
         return categoryFilters.All(c => property.Categories.Contains(c));
     }

@@ -9,7 +9,7 @@ namespace AvaloniaCommon
     /// </summary>
     public static class RxApp
     {
-        /// <summary>Runs work on Avalonia's UI thread (posted through its dispatcher).</summary>
-        public static IScheduler MainThreadScheduler { get; } = new SynchronizationContextScheduler(new AvaloniaSynchronizationContext());
+        /// <summary>Runs work on Avalonia's UI thread (posted through the dispatcher it has when asked).</summary>
+        public static IScheduler MainThreadScheduler => new SynchronizationContextScheduler(new AvaloniaSynchronizationContext(Dispatcher.UIThread, DispatcherPriority.Default));
     }
 }

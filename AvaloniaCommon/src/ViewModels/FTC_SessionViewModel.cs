@@ -22,6 +22,11 @@ namespace AvaloniaCommon.ViewModels
         [Internal] public IProperty<ICommand> CancelProperty;
         [Internal] public IProperty<ICommand> CloseProperty;
 
+        /// <summary>
+        /// The log subscription, which the status window releases when it closes.
+        /// </summary>
+        public IDisposable? LogSubscription;
+
         [Internal]
         public ObservableCollection<ILogItem> LogMessages
         {
@@ -84,13 +89,13 @@ namespace AvaloniaCommon.ViewModels
             // Only Warning, Log, Error and Debug entries get through. Moving to the main-thread
             // scheduler first matters because OnLog adds to LogMessages, whose change
             // notifications reach bound UI controls.
-            Log.Stream.ObserveOn(RxApp.MainThreadScheduler).Where(i => (i.LogType == LogType.Warning) || (i.LogType == LogType.Log) ||
+            LogSubscription = Log.Stream.ObserveOn(RxApp.MainThreadScheduler).Where(i => (i.LogType == LogType.Warning) || (i.LogType == LogType.Log) ||
             (i.LogType == LogType.Error) || (i.LogType == LogType.Debug)).Subscribe(OnLog);
         }
 
         /// <summary>
-        /// Appends each message in arrival order and never trims, so the list grows for as long as
-        /// the subscription lives.
+        /// Appends each message in arrival order and never trims, so the list grows until the
+        /// subscription is released.
         /// </summary>
         protected void OnLog(ILogItem msg)
         {

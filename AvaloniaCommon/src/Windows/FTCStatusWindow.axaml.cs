@@ -30,4 +30,10 @@ public partial class FTCStatusWindow : Window
 
         var LogModel2 = new ObservableCollection<Core.ILogItem>() { };
     }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        (FTCSession?.ViewModel as ViewModels.FTC_SessionViewModel)?.LogSubscription?.Dispose();
+        base.OnClosed(e);
+    }
 }

@@ -325,8 +325,10 @@ public static class FTC_SessionExt
 		var TransferUploadTimeout = CModules.Get<RDMModule>().Settings.FTCTimeoutInterval;
 		var ftc_commit_last_reponse = await session.Device.GetComponent< IRDMDeviceLine>().RDMRequest( ftc_commit_last, TransferUploadTimeout, FTC_RETRIES, c );
 		FTC_ResponseStatus responseStatus = (FTC_ResponseStatus)ftc_commit_last_reponse[ "ResponseStatus" ];
-		// INPROGRESS counts as success; the device is still working on the commit.
-		if ( responseStatus == FTC_ResponseStatus.FTC_RS_STATUSOK || responseStatus == FTC_ResponseStatus.FTC_RS_STATUS_INPROGRESS )
+		// INPROGRESS counts as success; the device is still working on the commit. The invalid-CRC
+		// test expects the CRC error.
+		if ( responseStatus == FTC_ResponseStatus.FTC_RS_STATUSOK || responseStatus == FTC_ResponseStatus.FTC_RS_STATUS_INPROGRESS
+			|| ( session.FTCDirectory.Tests.InvalidFileCrcTest && responseStatus == FTC_ResponseStatus.FTC_RS_FILE_CRC_ERROR ) )
 		{
 			return ftc_commit_last_reponse;
 		}
@@ -343,7 +345,8 @@ public static class FTC_SessionExt
 		var TransferUploadTimeout = CModules.Get<RDMModule>().Settings.FTCTimeoutInterval;
 		var ftc_commit_last_reponse = await session.Device.GetComponent< IRDMDeviceLine>().RDMRequest( ftc_commit_last, TransferUploadTimeout, FTC_RETRIES, c );
 		FTC_ResponseStatus responseStatus = ( FTC_ResponseStatus ) ftc_commit_last_reponse[ "ResponseStatus" ];
-		if ( responseStatus == FTC_ResponseStatus.FTC_RS_STATUSOK || responseStatus == FTC_ResponseStatus.FTC_RS_STATUS_INPROGRESS )
+		if ( responseStatus == FTC_ResponseStatus.FTC_RS_STATUSOK || responseStatus == FTC_ResponseStatus.FTC_RS_STATUS_INPROGRESS
+			|| ( session.FTCDirectory.Tests.InvalidFileCrcTest && responseStatus == FTC_ResponseStatus.FTC_RS_FILE_CRC_ERROR ) )
 		{
 			return ftc_commit_last_reponse;
 		}

@@ -123,7 +123,8 @@ public abstract class FTC_Upload_Common : FTC_Upload
 
             var status = (FTC_ResponseStatus)response["ResponseStatus"];
 
-            if (status != FTC_ResponseStatus.FTC_RS_STATUSOK)
+            // The invalid-CRC test expects the CRC error and checks it below.
+            if (status != FTC_ResponseStatus.FTC_RS_STATUSOK && !(FTCDirectory.Tests.InvalidFileCrcTest && status == FTC_ResponseStatus.FTC_RS_FILE_CRC_ERROR))
             {
                 throw new Exception($"FTC Commit failed with status {status}.");
             }
@@ -200,6 +201,7 @@ public abstract class FTC_Upload_Common : FTC_Upload
         {
             // Try variants are used because a completion may already be set earlier in the run.
             TransferCompleted.TrySetCanceled();
+            UpdateCompleted.TrySetCanceled();
             OwnerTask.UpdateState = UpdateState.NONE;
             throw;
         }

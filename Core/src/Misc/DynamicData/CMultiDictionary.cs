@@ -61,13 +61,8 @@ namespace Core.Misc.DynamicData
         {
             if (_Cache.TryGetValue(key, out CSourceList<TValue> source))
             {
+                // The emptied list stays under its key, so its subscribers see later adds.
                 source.Remove(value);
-                // The key is dropped once its list empties; subscribers still hold the old list,
-                // and a later Add creates a new one they will not see.
-                if (source.Count == 0)
-                {
-                    _Cache.Remove(key);
-                }
             }
         }
 
