@@ -26,7 +26,7 @@ public class PropertyBagInspector : PropertyInspector
         // hidden.
         IPropertyBag? currentBag = p.Value as IPropertyBag;
         // Without a parent inspector no filter is set, and every property passes.
-        HashSet<string>? categoryFilters = inspector?.CategoryFilters ?? new HashSet<string>();
+        HashSet<string> categoryFilters = inspector?.CategoryFilters ?? new HashSet<string>();
 
         TextBlock headline = new()
         {
@@ -114,10 +114,9 @@ public class PropertyBagInspector : PropertyInspector
         return result;
     }
 
-    private static bool MatchesFilters(IProperty property, HashSet<string>? categoryFilters)
+    private static bool MatchesFilters(IProperty property, HashSet<string> categoryFilters)
     {
         // An empty set matches every property.
-        if (categoryFilters == null) return false;
         return categoryFilters.All(c => property.Categories.Contains(c));
     }
 }
